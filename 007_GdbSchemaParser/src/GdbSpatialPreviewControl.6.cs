@@ -1,0 +1,909 @@
+/*
+ * Runs self-checks against this control's picking, selection and label-cache paths and returns
+ * result records for a caller to inspect. Each check follows the same order: build small synthetic
+ * GeometryData, snapshot the instance fields it will change, subscribe local handlers to the
+ * control's events, install the test data and projection, then run the picks, hit tests, label
+ * passes or focus calls. The pass flag combines direct TryPickOid results, event counts recorded
+ * by the handlers, and the contents of _selectedOids. A finally block unsubscribes the handlers
+ * and writes every snapshotted field back, so a failed check still leaves the view as it was.
+ */
+using System;
+using System.Buffers;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace GdbSchemaParser;
+
+public partial class GdbSpatialPreviewControl : UserControl
+{
+    /// <summary>
+    /// Checks that a click is resolved against _hitData rather than against the rendered _data. The
+    /// rendered square covers the centre point, but the hit data has a hole there. A click in the
+    /// hole must pick and select nothing, and a click in the solid band must pick and select only
+    /// feature 7.
+    /// </summary>
+    internal LodScreenSimplifyPickIsolationSmokeResult RunLodScreenSimplifyPickIsolationSmoke()
+    {
+        var pickedOids = new List<long?>();
+        var selectionChanges = new List<long[]>();
+
+        // Gives the overlay a 400 by 240 canvas, matching _projCanvasHeight below, and empties it
+        // before the check draws anything.
+        EnsureFeatureOverlay(400, 240);
+        ClearFeatureOverlay();
+
+        // Hit geometry for one feature: a 0..100 outer square and a 40..60 inner ring. The two
+        // Expand calls give it a 0..100 extent on both axes before the index is built.
+        var coarseHitData = new GeometryData { FeatureCount = 1 };
+        coarseHitData.PolygonParts.Add(BuildSmokeRing((0, 0), (100, 0), (100, 100), (0, 100), (0, 0)));
+        // This ring is wound opposite to the outer one. The pass condition expects a pick at its
+        // centre to return null, so picking must treat it as a hole.
+        coarseHitData.PolygonParts.Add(BuildSmokeRing((40, 40), (40, 60), (60, 60), (60, 40), (40, 40)));
+        coarseHitData.Expand(0, 0);
+        coarseHitData.Expand(100, 100);
+        // A single TagFeature call follows both rings, and the pass condition expects a pick
+        // anywhere in the solid band to return 7.
+        coarseHitData.TagFeature(7);
+        coarseHitData.BuildIndex();
+
+        // Stands in for the drawn shape: the same outer square without the hole, tagged 999. Any
+        // selection of 999 therefore means picking read the rendered data instead of the hit data.
+        var renderedSelectionData = new GeometryData { FeatureCount = 1 };
+        renderedSelectionData.PolygonParts.Add(BuildSmokeRing((0, 0), (100, 0), (100, 100), (0, 100), (0, 0)));
+        renderedSelectionData.Expand(0, 0);
+        renderedSelectionData.Expand(100, 100);
+        renderedSelectionData.TagFeature(999);
+        renderedSelectionData.BuildIndex();
+
+        // Snapshot of every field the check overwrites. The finally block restores each one,
+        // including the projection, the selection sets and the single selected oid.
+        var savedCurrent = _current;
+        var savedData = _data;
+        var savedHitData = _hitData;
+        var savedSelectionData = _selectionData;
+        var savedProjReady = _projReady;
+        var savedProjScale = _projScale;
+        var savedProjOffsetX = _projOffsetX;
+        var savedProjOffsetY = _projOffsetY;
+        var savedProjCanvasHeight = _projCanvasHeight;
+        // ToArray copies the set now, because the try block clears it and the hit tests add to it
+        // before the restore runs.
+        var savedSelectedOids = _selectedOids.ToArray();
+        var savedFocusedSelectionOids = _focusedSelectionOids.ToArray();
+        var savedSelectedOid = _selectedOid;
+
+        // Local handlers record each event in order. ToArray keeps each selection as it was when
+        // the event fired, even if the set changes later.
+        void OnFeaturePicked(object? sender, FeaturePickedEventArgs e)
+            => pickedOids.Add(e.Oid);
+
+        void OnSpatialSelectionChanged(object? sender, SpatialSelectionChangedEventArgs e)
+            => selectionChanges.Add(e.SelectedOids.ToArray());
+
+        // Subscribed before the try so the finally block can always remove them; otherwise the
+        // handlers would keep firing on later real clicks.
+        FeaturePicked += OnFeaturePicked;
+        SpatialSelectionChanged += OnSpatialSelectionChanged;
+
+        try
+        {
+            // Rendered data goes to _data, while hit testing and selection both read the coarse
+            // data. That split is exactly what this check exercises.
+            _current = LayerActivationEventArgs.Empty;
+            _data = renderedSelectionData;
+            _hitData = coarseHitData;
+            _selectionData = coarseHitData;
+            _selectedOid = null;
+            _selectedOids.Clear();
+            _focusedSelectionOids.Clear();
+
+            // Projection used to build click points: screenX = x·2 + 0 and screenY = 240 − y·2.
+            // The world square 0..100 spans screen x 0..200 and screen y 240..40.
+            _projReady = true;
+            _projScale = 2.0;
+            _projOffsetX = 0;
+            _projOffsetY = 240;
+            _projCanvasHeight = 240;
+
+            // The search box is ±4 world units around the pick point. Around (50,50) it spans
+            // 46..54, entirely inside the 40..60 hole and 6 units from its edges.
+            const double tolerance = 4.0;
+            var renderedPick = TryPickOid(
+                renderedSelectionData,
+                new Bounds(50 - tolerance, 50 - tolerance, 50 + tolerance, 50 + tolerance),
+                50,
+                50,
+                tolerance);
+            // Same point against the hit data. The pass condition requires null here, because the
+            // point falls in the hole.
+            var coarseOuterPick = TryPickOid(
+                coarseHitData,
+                new Bounds(50 - tolerance, 50 - tolerance, 50 + tolerance, 50 + tolerance),
+                50,
+                50,
+                tolerance);
+            // Around (20,20) the box spans 16..24. That is inside the outer square and well clear
+            // of both the hole at 40 and the edge at 0, so feature 7 is expected.
+            var coarseHolePick = TryPickOid(
+                coarseHitData,
+                new Bounds(20 - tolerance, 20 - tolerance, 20 + tolerance, 20 + tolerance),
+                20,
+                20,
+                tolerance);
+            // Event counts before the first simulated click, so each click's effect is measured as
+            // a difference.
+            int pickedBeforeRendered = pickedOids.Count;
+            int selectionChangesBeforeRendered = selectionChanges.Count;
+
+            // World (50,50) becomes screen (50·2 + 0, 240 − 50·2) = (100, 140). This is the centre
+            // of the hole in the hit data but still inside the rendered square.
+            PerformHitTest(new Point(50 * _projScale + _projOffsetX, _projOffsetY - 50 * _projScale));
+            int pickedAfterRendered = pickedOids.Count;
+            int selectionChangesAfterRendered = selectionChanges.Count;
+            int selectedCountAfterRendered = _selectedOids.Count;
+            bool selectedCoarseOuterAfterRendered = _selectedOids.Contains(999);
+
+            // World (20,20) becomes screen (40, 200), in the solid band of feature 7.
+            PerformHitTest(new Point(20 * _projScale + _projOffsetX, _projOffsetY - 20 * _projScale));
+            int pickedAfterCoarseHole = pickedOids.Count;
+            int selectionChangesAfterCoarseHole = selectionChanges.Count;
+            bool selectedRenderedAfterCoarseHole = _selectedOids.Contains(7);
+            bool selectedCoarseOuter = _selectedOids.Contains(999);
+
+            // Reads the most recent event payloads, falling back to null or an empty array when
+            // nothing fired.
+            long? lastPickedOid = pickedOids.Count > 0 ? pickedOids[^1] : null;
+            long[] lastSelectionOids = selectionChanges.Count > 0 ? selectionChanges[^1] : Array.Empty<long>();
+
+            // Passes only if the direct picks give 999, null and 7, and the click in the hole
+            // raised no pick or selection event and left nothing selected. The second click must
+            // raise exactly one of each, naming only 7, and 999 must never be selected.
+            bool pass =
+                renderedPick.Oid == 999 &&
+                coarseOuterPick.Oid is null &&
+                coarseHolePick.Oid == 7 &&
+                pickedAfterRendered == pickedBeforeRendered &&
+                selectionChangesAfterRendered == selectionChangesBeforeRendered &&
+                selectedCountAfterRendered == 0 &&
+                !selectedCoarseOuterAfterRendered &&
+                pickedAfterCoarseHole == pickedAfterRendered + 1 &&
+                selectionChangesAfterCoarseHole == selectionChangesAfterRendered + 1 &&
+                lastPickedOid == 7 &&
+                lastSelectionOids.Length == 1 &&
+                lastSelectionOids[0] == 7 &&
+                selectedRenderedAfterCoarseHole &&
+                !selectedCoarseOuter;
+
+            // Reports each click's event counts as differences from the counts taken before it, so
+            // events that were already counted don't distort the figures.
+            return new LodScreenSimplifyPickIsolationSmokeResult(
+                pass,
+                renderedPick.Oid,
+                coarseOuterPick.Oid,
+                coarseHolePick.Oid,
+                pickedAfterRendered - pickedBeforeRendered,
+                selectionChangesAfterRendered - selectionChangesBeforeRendered,
+                selectedCountAfterRendered,
+                pickedAfterCoarseHole - pickedAfterRendered,
+                selectionChangesAfterCoarseHole - selectionChangesAfterRendered,
+                lastPickedOid,
+                lastSelectionOids.Length,
+                selectedRenderedAfterCoarseHole,
+                selectedCoarseOuter);
+        }
+        finally
+        {
+            // Handlers come off first, so the restore below raises nothing into this check's
+            // lists.
+            FeaturePicked -= OnFeaturePicked;
+            SpatialSelectionChanged -= OnSpatialSelectionChanged;
+            _current = savedCurrent;
+            _data = savedData;
+            _hitData = savedHitData;
+            _selectionData = savedSelectionData;
+            _projReady = savedProjReady;
+            _projScale = savedProjScale;
+            _projOffsetX = savedProjOffsetX;
+            _projOffsetY = savedProjOffsetY;
+            _projCanvasHeight = savedProjCanvasHeight;
+            _selectedOid = savedSelectedOid;
+            // Restores by Clear and Add rather than assigning new sets, which keeps the same
+            // collection instances the control already holds.
+            _selectedOids.Clear();
+            foreach (long oid in savedSelectedOids)
+                _selectedOids.Add(oid);
+            _focusedSelectionOids.Clear();
+            foreach (long oid in savedFocusedSelectionOids)
+                _focusedSelectionOids.Add(oid);
+        }
+    }
+
+    /// <summary>
+    /// Turns coordinate tuples into a PointF list in the order given. Every caller repeats the
+    /// first point at the end to close the ring.
+    /// </summary>
+    private static List<PointF> BuildSmokeRing(params (double X, double Y)[] points)
+        => points.Select(point => new PointF(point.X, point.Y)).ToList();
+
+    /// <summary>
+    /// Checks that a feature made of two separate squares is not picked in the gap between them,
+    /// even though the rendered shape is one rectangle spanning that gap. Clicking in the gap must
+    /// do nothing; clicking a square must select only 7.
+    /// </summary>
+    internal LodMultipartPickIsolationSmokeResult RunLodMultipartPickIsolationSmoke()
+    {
+        var pickedOids = new List<long?>();
+        var selectionChanges = new List<long[]>();
+
+        EnsureFeatureOverlay(400, 240);
+        ClearFeatureOverlay();
+
+        // Two 20 by 20 squares at x 0..20 and 40..60, both on y 0..20. This leaves a 20-unit gap
+        // from x 20 to 40.
+        var multipartHitData = new GeometryData { FeatureCount = 1 };
+        multipartHitData.PolygonParts.Add(BuildSmokeRing((0, 0), (20, 0), (20, 20), (0, 20), (0, 0)));
+        multipartHitData.PolygonParts.Add(BuildSmokeRing((40, 0), (60, 0), (60, 20), (40, 20), (40, 0)));
+        multipartHitData.Expand(0, 0);
+        multipartHitData.Expand(60, 20);
+        // One TagFeature call after both parts. The pass condition expects picks in either square
+        // to return 7.
+        multipartHitData.TagFeature(7);
+        multipartHitData.BuildIndex();
+
+        var renderedSelectionData = new GeometryData { FeatureCount = 1 };
+        renderedSelectionData.PolygonParts.Add(BuildSmokeRing((0, 0), (60, 0), (60, 20), (0, 20), (0, 0)));
+        renderedSelectionData.Expand(0, 0);
+        renderedSelectionData.Expand(60, 20);
+        renderedSelectionData.TagFeature(999);
+        renderedSelectionData.BuildIndex();
+
+        var savedCurrent = _current;
+        var savedData = _data;
+        var savedHitData = _hitData;
+        var savedSelectionData = _selectionData;
+        var savedProjReady = _projReady;
+        var savedProjScale = _projScale;
+        var savedProjOffsetX = _projOffsetX;
+        var savedProjOffsetY = _projOffsetY;
+        var savedProjCanvasHeight = _projCanvasHeight;
+        var savedSelectedOids = _selectedOids.ToArray();
+        var savedFocusedSelectionOids = _focusedSelectionOids.ToArray();
+        var savedSelectedOid = _selectedOid;
+
+        void OnFeaturePicked(object? sender, FeaturePickedEventArgs e)
+            => pickedOids.Add(e.Oid);
+
+        void OnSpatialSelectionChanged(object? sender, SpatialSelectionChangedEventArgs e)
+            => selectionChanges.Add(e.SelectedOids.ToArray());
+
+        FeaturePicked += OnFeaturePicked;
+        SpatialSelectionChanged += OnSpatialSelectionChanged;
+
+        try
+        {
+            _current = LayerActivationEventArgs.Empty;
+            _data = renderedSelectionData;
+            _hitData = multipartHitData;
+            _selectionData = multipartHitData;
+            _selectedOid = null;
+            _selectedOids.Clear();
+            _focusedSelectionOids.Clear();
+
+            _projReady = true;
+            // With scale 4 and offset 240, world (x, y) maps to screen (4x, 240 − 4y). The 60 by
+            // 20 feature spans screen x 0..240 and screen y 240..160.
+            _projScale = 4.0;
+            _projOffsetX = 0;
+            _projOffsetY = 240;
+            _projCanvasHeight = 240;
+
+            const double tolerance = 4.0;
+            // Around (30,10) the box spans x 26..34, inside the rendered rectangle, so 999 is
+            // expected.
+            var renderedLeftPick = TryPickOid(
+                renderedSelectionData,
+                new Bounds(30 - tolerance, 10 - tolerance, 30 + tolerance, 10 + tolerance),
+                30,
+                10,
+                tolerance);
+            // The same box against the hit data lies in the gap, 6 units from the squares at x 20
+            // and x 40, so null is expected.
+            var multipartLeftPick = TryPickOid(
+                multipartHitData,
+                new Bounds(30 - tolerance, 10 - tolerance, 30 + tolerance, 10 + tolerance),
+                30,
+                10,
+                tolerance);
+            // Centre of the square at x 0..20, where 7 is expected.
+            var multipartRightPick = TryPickOid(
+                multipartHitData,
+                new Bounds(10 - tolerance, 10 - tolerance, 10 + tolerance, 10 + tolerance),
+                10,
+                10,
+                tolerance);
+            // Centre of the square at x 40..60; getting 7 here shows both parts carry the same
+            // tag.
+            var multipartFarRightPick = TryPickOid(
+                multipartHitData,
+                new Bounds(50 - tolerance, 10 - tolerance, 50 + tolerance, 10 + tolerance),
+                50,
+                10,
+                tolerance);
+            int pickedBeforeRendered = pickedOids.Count;
+            int selectionChangesBeforeRendered = selectionChanges.Count;
+
+            // World (30,10) becomes screen (120, 200), in the gap. No pick, selection event or
+            // selection may follow.
+            PerformHitTest(new Point(30 * _projScale + _projOffsetX, _projOffsetY - 10 * _projScale));
+            int pickedAfterRendered = pickedOids.Count;
+            int selectionChangesAfterRendered = selectionChanges.Count;
+            int selectedCountAfterRendered = _selectedOids.Count;
+            bool selectedRenderedAfterRendered = _selectedOids.Contains(999);
+
+            // World (10,10) becomes screen (40, 200), inside a square of feature 7.
+            PerformHitTest(new Point(10 * _projScale + _projOffsetX, _projOffsetY - 10 * _projScale));
+            int pickedAfterMultipart = pickedOids.Count;
+            int selectionChangesAfterMultipart = selectionChanges.Count;
+            bool selectedMultipartRight = _selectedOids.Contains(7);
+            bool selectedRenderedAfterMultipart = _selectedOids.Contains(999);
+
+            long? lastPickedOid = pickedOids.Count > 0 ? pickedOids[^1] : null;
+            long[] lastSelectionOids = selectionChanges.Count > 0 ? selectionChanges[^1] : Array.Empty<long>();
+
+            // Passes only if the direct picks give 999, null, 7 and 7, and the click in the gap
+            // changes nothing. The click on the square must raise exactly one pick and one
+            // selection event, both naming only 7, with 999 never selected.
+            bool pass =
+                renderedLeftPick.Oid == 999 &&
+                multipartLeftPick.Oid is null &&
+                multipartRightPick.Oid == 7 &&
+                multipartFarRightPick.Oid == 7 &&
+                pickedAfterRendered == pickedBeforeRendered &&
+                selectionChangesAfterRendered == selectionChangesBeforeRendered &&
+                selectedCountAfterRendered == 0 &&
+                !selectedRenderedAfterRendered &&
+                pickedAfterMultipart == pickedAfterRendered + 1 &&
+                selectionChangesAfterMultipart == selectionChangesAfterRendered + 1 &&
+                lastPickedOid == 7 &&
+                lastSelectionOids.Length == 1 &&
+                lastSelectionOids[0] == 7 &&
+                selectedMultipartRight &&
+                !selectedRenderedAfterMultipart;
+
+            return new LodMultipartPickIsolationSmokeResult(
+                pass,
+                renderedLeftPick.Oid,
+                multipartLeftPick.Oid,
+                multipartRightPick.Oid,
+                multipartFarRightPick.Oid,
+                pickedAfterRendered - pickedBeforeRendered,
+                selectionChangesAfterRendered - selectionChangesBeforeRendered,
+                selectedCountAfterRendered,
+                pickedAfterMultipart - pickedAfterRendered,
+                selectionChangesAfterMultipart - selectionChangesAfterRendered,
+                lastPickedOid,
+                lastSelectionOids.Length,
+                selectedMultipartRight,
+                selectedRenderedAfterMultipart);
+        }
+        finally
+        {
+            // Same teardown as the other pick checks: handlers off, then every snapshotted field
+            // written back.
+            FeaturePicked -= OnFeaturePicked;
+            SpatialSelectionChanged -= OnSpatialSelectionChanged;
+            _current = savedCurrent;
+            _data = savedData;
+            _hitData = savedHitData;
+            _selectionData = savedSelectionData;
+            _projReady = savedProjReady;
+            _projScale = savedProjScale;
+            _projOffsetX = savedProjOffsetX;
+            _projOffsetY = savedProjOffsetY;
+            _projCanvasHeight = savedProjCanvasHeight;
+            _selectedOid = savedSelectedOid;
+            _selectedOids.Clear();
+            foreach (long oid in savedSelectedOids)
+                _selectedOids.Add(oid);
+            _focusedSelectionOids.Clear();
+            foreach (long oid in savedFocusedSelectionOids)
+                _focusedSelectionOids.Add(oid);
+        }
+    }
+
+    internal LodOverlapPickIsolationSmokeResult RunLodOverlapPickIsolationSmoke()
+    {
+        var pickedOids = new List<long?>();
+        var selectionChanges = new List<long[]>();
+
+        EnsureFeatureOverlay(400, 240);
+        ClearFeatureOverlay();
+
+        // Two features in one dataset. Each ring is tagged right after it is added: the 0..100
+        // square as 7 and the 40..60 square as 8. Expand and BuildIndex run only after both tags.
+        var overlapHitData = new GeometryData { FeatureCount = 2 };
+        overlapHitData.PolygonParts.Add(BuildSmokeRing((0, 0), (100, 0), (100, 100), (0, 100), (0, 0)));
+        overlapHitData.TagFeature(7);
+        // Unlike the hole check, this ring has the same winding as the outer square. The pass
+        // condition expects it to be picked as its own feature rather than treated as a hole.
+        overlapHitData.PolygonParts.Add(BuildSmokeRing((40, 40), (60, 40), (60, 60), (40, 60), (40, 40)));
+        overlapHitData.TagFeature(8);
+        overlapHitData.Expand(0, 0);
+        overlapHitData.Expand(100, 100);
+        overlapHitData.BuildIndex();
+
+        var renderedSelectionData = new GeometryData { FeatureCount = 1 };
+        renderedSelectionData.PolygonParts.Add(BuildSmokeRing((0, 0), (100, 0), (100, 100), (0, 100), (0, 0)));
+        renderedSelectionData.Expand(0, 0);
+        renderedSelectionData.Expand(100, 100);
+        renderedSelectionData.TagFeature(999);
+        renderedSelectionData.BuildIndex();
+
+        var savedCurrent = _current;
+        var savedData = _data;
+        var savedHitData = _hitData;
+        var savedSelectionData = _selectionData;
+        var savedProjReady = _projReady;
+        var savedProjScale = _projScale;
+        var savedProjOffsetX = _projOffsetX;
+        var savedProjOffsetY = _projOffsetY;
+        var savedProjCanvasHeight = _projCanvasHeight;
+        var savedSelectedOids = _selectedOids.ToArray();
+        var savedFocusedSelectionOids = _focusedSelectionOids.ToArray();
+        var savedSelectedOid = _selectedOid;
+
+        void OnFeaturePicked(object? sender, FeaturePickedEventArgs e)
+            => pickedOids.Add(e.Oid);
+
+        void OnSpatialSelectionChanged(object? sender, SpatialSelectionChangedEventArgs e)
+            => selectionChanges.Add(e.SelectedOids.ToArray());
+
+        FeaturePicked += OnFeaturePicked;
+        SpatialSelectionChanged += OnSpatialSelectionChanged;
+
+        try
+        {
+            _current = LayerActivationEventArgs.Empty;
+            _data = renderedSelectionData;
+            _hitData = overlapHitData;
+            _selectionData = overlapHitData;
+            _selectedOid = null;
+            _selectedOids.Clear();
+            _focusedSelectionOids.Clear();
+
+            _projReady = true;
+            _projScale = 2.0;
+            _projOffsetX = 0;
+            _projOffsetY = 240;
+            _projCanvasHeight = 240;
+
+            const double tolerance = 4.0;
+            var renderedPick = TryPickOid(
+                renderedSelectionData,
+                new Bounds(50 - tolerance, 50 - tolerance, 50 + tolerance, 50 + tolerance),
+                50,
+                50,
+                tolerance);
+            // The box around (50,50) spans 46..54, which lies in both squares. The pass condition
+            // requires 8, the inner one.
+            var coarseOverlapPick = TryPickOid(
+                overlapHitData,
+                new Bounds(50 - tolerance, 50 - tolerance, 50 + tolerance, 50 + tolerance),
+                50,
+                50,
+                tolerance);
+            // The box around (20,20) spans 16..24, which lies only in the outer square, so 7 is
+            // expected.
+            var coarseOuterPick = TryPickOid(
+                overlapHitData,
+                new Bounds(20 - tolerance, 20 - tolerance, 20 + tolerance, 20 + tolerance),
+                20,
+                20,
+                tolerance);
+            int pickedBeforeRendered = pickedOids.Count;
+            int selectionChangesBeforeRendered = selectionChanges.Count;
+
+            // World (50,50) becomes screen (100, 140), where both hit features and the rendered
+            // square overlap.
+            PerformHitTest(new Point(50 * _projScale + _projOffsetX, _projOffsetY - 50 * _projScale));
+            int pickedAfterRendered = pickedOids.Count;
+            int selectionChangesAfterRendered = selectionChanges.Count;
+            bool selectedCoarseInnerAfterRendered = _selectedOids.Contains(8);
+            bool selectedRenderedAfterRendered = _selectedOids.Contains(999);
+
+            long? lastPickedOid = pickedOids.Count > 0 ? pickedOids[^1] : null;
+            long[] lastSelectionOids = selectionChanges.Count > 0 ? selectionChanges[^1] : Array.Empty<long>();
+
+            // Requires exactly one pick and one selection event from the click, both naming only
+            // 8, with 8 in _selectedOids and 999 absent.
+            bool pass =
+                renderedPick.Oid == 999 &&
+                coarseOverlapPick.Oid == 8 &&
+                coarseOuterPick.Oid == 7 &&
+                pickedAfterRendered == pickedBeforeRendered + 1 &&
+                selectionChangesAfterRendered == selectionChangesBeforeRendered + 1 &&
+                lastPickedOid == 8 &&
+                lastSelectionOids.Length == 1 &&
+                lastSelectionOids[0] == 8 &&
+                selectedCoarseInnerAfterRendered &&
+                !selectedRenderedAfterRendered;
+
+            return new LodOverlapPickIsolationSmokeResult(
+                pass,
+                renderedPick.Oid,
+                coarseOverlapPick.Oid,
+                coarseOuterPick.Oid,
+                pickedAfterRendered - pickedBeforeRendered,
+                selectionChangesAfterRendered - selectionChangesBeforeRendered,
+                lastPickedOid,
+                lastSelectionOids.Length,
+                selectedCoarseInnerAfterRendered,
+                selectedRenderedAfterRendered);
+        }
+        finally
+        {
+            // Unsubscribes, then restores all fields, just as the other pick checks do.
+            FeaturePicked -= OnFeaturePicked;
+            SpatialSelectionChanged -= OnSpatialSelectionChanged;
+            _current = savedCurrent;
+            _data = savedData;
+            _hitData = savedHitData;
+            _selectionData = savedSelectionData;
+            _projReady = savedProjReady;
+            _projScale = savedProjScale;
+            _projOffsetX = savedProjOffsetX;
+            _projOffsetY = savedProjOffsetY;
+            _projCanvasHeight = savedProjCanvasHeight;
+            _selectedOid = savedSelectedOid;
+            _selectedOids.Clear();
+            foreach (long oid in savedSelectedOids)
+                _selectedOids.Add(oid);
+            _focusedSelectionOids.Clear();
+            foreach (long oid in savedFocusedSelectionOids)
+                _focusedSelectionOids.Add(oid);
+        }
+    }
+
+    /// <summary>
+    /// Checks two things. Drawing the same labels twice hits the display cache the second time, and
+    /// a label that exists only for display cannot be focused or selected, while a real point
+    /// feature can.
+    /// </summary>
+    internal AnnotationDisplayCacheZoomIsolationSmokeResult RunAnnotationDisplayCacheZoomIsolationSmoke()
+    {
+        var selectionChanges = new List<long[]>();
+
+        EnsureFeatureOverlay(400, 240);
+        ClearFeatureOverlay();
+        // Zeroes the cache counters so the snapshots below measure only this check's calls.
+        ResetAnnotationDisplayCacheDebugState();
+
+        // One point feature, oid 7 on layer 0 at (10,10). It becomes the data, hit and selection
+        // source.
+        var pointData = new GeometryData { FeatureCount = 1 };
+        pointData.Points.Add(new PointF(10, 10));
+        pointData.PointOids.Add(7);
+        pointData.PointLayerIds.Add(0);
+        pointData.Expand(0, 0);
+        pointData.Expand(100, 100);
+        pointData.BuildIndex();
+
+        // Label-only data that is drawn but never installed into _data, _hitData or
+        // _selectionData. Its fourth argument, 999, is the oid the later focus attempt uses.
+        var annotationDisplayData = new GeometryData { FeatureCount = 1 };
+        annotationDisplayData.AnnotationLabels.Add(new AnnotationLabel(
+            80,
+            80,
+            "DISPLAY-ONLY",
+            999,
+            0,
+            12,
+            "Arial",
+            false,
+            false,
+            false,
+            null,
+            null,
+            0,
+            0,
+            0,
+            0));
+        // Gives the label data a 0..100 extent, matching the viewport passed to the label calls.
+        annotationDisplayData.Expand(0, 0);
+        annotationDisplayData.Expand(100, 100);
+
+        // Only data and selection fields are saved, because this check never touches the
+        // projection fields.
+        var savedCurrent = _current;
+        var savedData = _data;
+        var savedHitData = _hitData;
+        var savedSelectionData = _selectionData;
+        var savedSelectedOids = _selectedOids.ToArray();
+        var savedFocusedSelectionOids = _focusedSelectionOids.ToArray();
+        var savedSelectedOid = _selectedOid;
+
+        void OnSpatialSelectionChanged(object? sender, SpatialSelectionChangedEventArgs e)
+            => selectionChanges.Add(e.SelectedOids.ToArray());
+
+        SpatialSelectionChanged += OnSpatialSelectionChanged;
+
+        try
+        {
+            _current = LayerActivationEventArgs.Empty;
+            _data = pointData;
+            _hitData = pointData;
+            _selectionData = pointData;
+            _selectedOid = null;
+            _selectedOids.Clear();
+            _focusedSelectionOids.Clear();
+
+            // Counter snapshot taken before any label has been drawn.
+            var beforeStore = GetAnnotationDisplayCacheDebugSnapshot();
+            var labelViewport = new Bounds(0, 0, 100, 100);
+            const double scale = 2.0;
+            const double offsetX = 0;
+            const double canvasHeight = 240;
+
+            // The first draw is expected to add one miss and one store to the counters.
+            AddAnnotationLabelsToOverlay(annotationDisplayData, labelViewport, scale, offsetX, canvasHeight, false, false);
+            var afterMiss = GetAnnotationDisplayCacheDebugSnapshot();
+
+            // The overlay is emptied before the second draw with the same arguments. The pass
+            // condition requires a hit and still only one entry, so the cache outlives
+            // ClearFeatureOverlay.
+            ClearFeatureOverlay();
+            AddAnnotationLabelsToOverlay(annotationDisplayData, labelViewport, scale, offsetX, canvasHeight, false, false);
+            var afterHit = GetAnnotationDisplayCacheDebugSnapshot();
+
+            int selectionChangesBeforeFocus = selectionChanges.Count;
+            // Focusing 999 must return false and leave both the event count and the selection at
+            // zero. The label's oid appears in no data the control selects from.
+            bool displayOnlyFocused = TryFocusDisplayedFeature(LayerActivationEventArgs.Empty, 999);
+            int selectionChangesAfterDisplayOnlyFocus = selectionChanges.Count - selectionChangesBeforeFocus;
+            int selectedCountAfterDisplayOnlyFocus = _selectedOids.Count;
+
+            int selectionChangesBeforePointFocus = selectionChanges.Count;
+            // Focusing the real point must return true and raise exactly one selection event.
+            bool pointFocused = TryFocusDisplayedFeature(LayerActivationEventArgs.Empty, 7);
+            int selectionChangesAfterPointFocus = selectionChanges.Count - selectionChangesBeforePointFocus;
+            bool selectedPoint = _selectedOids.Contains(7);
+            bool selectedDisplayOnly = _selectedOids.Contains(999);
+
+            long[] lastSelectionOids = selectionChanges.Count > 0 ? selectionChanges[^1] : Array.Empty<long>();
+
+            // Combines the cache counter steps (miss and store, then a hit with one entry) with
+            // the focus outcomes. The last selection must be exactly [7], and 999 must not be
+            // selected.
+            bool pass =
+                afterMiss.Misses == beforeStore.Misses + 1 &&
+                afterMiss.Stores == beforeStore.Stores + 1 &&
+                afterHit.Hits == afterMiss.Hits + 1 &&
+                afterHit.EntryCount == 1 &&
+                !displayOnlyFocused &&
+                selectionChangesAfterDisplayOnlyFocus == 0 &&
+                selectedCountAfterDisplayOnlyFocus == 0 &&
+                pointFocused &&
+                selectionChangesAfterPointFocus == 1 &&
+                lastSelectionOids.Length == 1 &&
+                lastSelectionOids[0] == 7 &&
+                selectedPoint &&
+                !selectedDisplayOnly;
+
+            return new AnnotationDisplayCacheZoomIsolationSmokeResult(
+                pass,
+                beforeStore,
+                afterMiss,
+                afterHit,
+                displayOnlyFocused,
+                selectionChangesAfterDisplayOnlyFocus,
+                selectedCountAfterDisplayOnlyFocus,
+                pointFocused,
+                selectionChangesAfterPointFocus,
+                lastSelectionOids.Length,
+                selectedPoint,
+                selectedDisplayOnly);
+        }
+        finally
+        {
+            // Removes the handler and writes back the saved data and selection fields.
+            SpatialSelectionChanged -= OnSpatialSelectionChanged;
+            _current = savedCurrent;
+            _data = savedData;
+            _hitData = savedHitData;
+            _selectionData = savedSelectionData;
+            _selectedOid = savedSelectedOid;
+            _selectedOids.Clear();
+            foreach (long oid in savedSelectedOids)
+                _selectedOids.Add(oid);
+            _focusedSelectionOids.Clear();
+            foreach (long oid in savedFocusedSelectionOids)
+                _focusedSelectionOids.Add(oid);
+        }
+    }
+
+    /// <summary>
+    /// Lays out a grid of labels, draws them twice at a map scale set by scaleDenominator, and
+    /// reports cache counters, timings and overlay sizes. It also confirms that label drawing
+    /// leaves the control's data and selection untouched.
+    /// </summary>
+    internal AnnotationDisplayCacheScaleSmokeResult RunAnnotationDisplayCacheScaleSmoke(
+        int labelCount,
+        int columns,
+        long scaleDenominator)
+    {
+        // Clamps the inputs. A labelCount of 0 becomes 1, columns is held to 1..labelCount (50
+        // columns with 10 labels becomes 10), and scaleDenominator is held to at least 1.
+        labelCount = Math.Max(1, labelCount);
+        columns = Math.Max(1, Math.Min(columns, labelCount));
+        scaleDenominator = Math.Max(1, scaleDenominator);
+
+        const double canvasWidth = 1280;
+        const double canvasHeight = 720;
+        // Grid spacing of one world unit between neighbouring labels.
+        const double labelSpacingCss = 1.0;
+
+        EnsureFeatureOverlay(canvasWidth, canvasHeight);
+        ClearFeatureOverlay();
+        ResetAnnotationDisplayCacheDebugState();
+
+        var annotationData = new GeometryData { FeatureCount = labelCount };
+        // Fills the grid row by row. With columns 3, label i = 7 gets column 7 % 3 = 1 and row 7 /
+        // 3 = 2, so it sits at (1,2). Its text is "L8" and its id is 8.
+        for (int i = 0; i < labelCount; i++)
+        {
+            int column = i % columns;
+            int row = i / columns;
+            double x = column * labelSpacingCss;
+            double y = row * labelSpacingCss;
+            annotationData.AnnotationLabels.Add(new AnnotationLabel(
+                x,
+                y,
+                "L" + (i + 1).ToString(CultureInfo.InvariantCulture),
+                i + 1,
+                0,
+                12,
+                "Arial",
+                false,
+                false,
+                false,
+                null,
+                null,
+                0,
+                0,
+                0,
+                0));
+            // Grows the extent label by label; the viewport below is centred on it.
+            annotationData.Expand(x, y);
+        }
+
+        // Only these fields are saved, because this check draws labels and changes nothing else
+        // except the selection sets it clears.
+        var savedData = _data;
+        var savedHitData = _hitData;
+        var savedSelectionData = _selectionData;
+        var savedSelectedOids = _selectedOids.ToArray();
+        var savedFocusedSelectionOids = _focusedSelectionOids.ToArray();
+
+        // Empties both selection sets before drawing. The pass condition then requires them to be
+        // still empty afterwards.
+        _selectedOids.Clear();
+        _focusedSelectionOids.Clear();
+        try
+        {
+            // scaleMetersPerRank is world units per pixel (scaleDenominator ×
+            // CssMetersPerPixelAt96Dpi), and scale is its reciprocal. A 1280 by 720 canvas then
+            // covers 1280 × and 720 × that many units. A larger denominator widens the viewport,
+            // which takes in more of the grid.
+            double scaleMetersPerRank = scaleDenominator * CssMetersPerPixelAt96Dpi;
+            double scale = 1.0 / scaleMetersPerRank;
+            double viewportWidthMeters = canvasWidth * scaleMetersPerRank;
+            double viewportHeightMeters = canvasHeight * scaleMetersPerRank;
+            // Centre of the label extent. The viewport is laid symmetrically around it.
+            double centerX = (annotationData.MinX + annotationData.MaxX) * 0.5;
+            double centerY = (annotationData.MinY + annotationData.MaxY) * 0.5;
+            var labelViewport = new Bounds(
+                centerX - viewportWidthMeters * 0.5,
+                centerY - viewportHeightMeters * 0.5,
+                centerX + viewportWidthMeters * 0.5,
+                centerY + viewportHeightMeters * 0.5);
+            // Makes the viewport's MinX land at screen x 0, because MinX·scale + offsetX = 0.
+            double offsetX = -labelViewport.MinX * scale;
+            // Shifting the height by MinY·scale makes canvasHeight − y·scale equal 720 at MinY and
+            // 0 at MaxY, since (MaxY − MinY)·scale is 720.
+            double canvasHeightForScale = canvasHeight + labelViewport.MinY * scale;
+            // Reported only; the pass condition doesn't use this count or the layout limits below.
+            int expectedViewportLabels = CountViewportAnnotationLabels(annotationData, labelViewport);
+            var layout = AnnotationLayoutOptions.CreateReadable(
+                annotationData,
+                labelViewport,
+                canvasWidth,
+                canvasHeight,
+                scale,
+                false);
+
+            // Times the first draw, which is expected to miss and store. The milliseconds are
+            // reported and not judged.
+            var beforeFirst = GetAnnotationDisplayCacheDebugSnapshot();
+            var firstSw = Stopwatch.StartNew();
+            AddAnnotationLabelsToOverlay(annotationData, labelViewport, scale, offsetX, canvasHeightForScale, false, false);
+            firstSw.Stop();
+            var afterFirst = GetAnnotationDisplayCacheDebugSnapshot();
+            // A null overlay counts as 0 children, which fails the overlayChildren > 0 condition.
+            int overlayChildren = _featureOverlay?.Children.Count ?? 0;
+            long firstMs = firstSw.ElapsedMilliseconds;
+
+            // Second draw after clearing the overlay. It should be served from the cache and add
+            // the same number of children as the first.
+            ClearFeatureOverlay();
+            var secondSw = Stopwatch.StartNew();
+            AddAnnotationLabelsToOverlay(annotationData, labelViewport, scale, offsetX, canvasHeightForScale, false, false);
+            secondSw.Stop();
+            var afterSecond = GetAnnotationDisplayCacheDebugSnapshot();
+            int secondOverlayChildren = _featureOverlay?.Children.Count ?? 0;
+            long secondMs = secondSw.ElapsedMilliseconds;
+
+            // Label drawing must neither replace _hitData or _data nor change their annotation
+            // counts. Both checks use the counts in the snapshots.
+            bool originalHitPreserved = ReferenceEquals(_hitData, savedHitData) &&
+                afterSecond.HitDataAnnotationCount == beforeFirst.HitDataAnnotationCount;
+            bool originalDataPreserved = ReferenceEquals(_data, savedData) &&
+                afterSecond.DataAnnotationCount == beforeFirst.DataAnnotationCount;
+            // Requires one miss and one store, then one hit with a single entry, and the same
+            // non-zero child count on both draws. The original data and hit data must be kept and
+            // both selection sets left empty.
+            bool pass =
+                afterFirst.Misses == beforeFirst.Misses + 1 &&
+                afterFirst.Stores == beforeFirst.Stores + 1 &&
+                afterSecond.Hits == afterFirst.Hits + 1 &&
+                afterSecond.EntryCount == 1 &&
+                overlayChildren > 0 &&
+                secondOverlayChildren == overlayChildren &&
+                originalHitPreserved &&
+                originalDataPreserved &&
+                _selectedOids.Count == 0 &&
+                _focusedSelectionOids.Count == 0;
+
+            return new AnnotationDisplayCacheScaleSmokeResult(
+                pass,
+                labelCount,
+                columns,
+                scaleDenominator,
+                labelViewport.MinX,
+                labelViewport.MinY,
+                labelViewport.MaxX,
+                labelViewport.MaxY,
+                expectedViewportLabels,
+                layout.MaxCandidateCount,
+                layout.MaxVisibleLabels,
+                firstMs,
+                secondMs,
+                beforeFirst,
+                afterFirst,
+                afterSecond,
+                overlayChildren,
+                secondOverlayChildren,
+                originalHitPreserved,
+                originalDataPreserved,
+                _selectedOids.Count);
+        }
+        finally
+        {
+            // Writes back the saved data fields and selection sets by Clear and Add, keeping the
+            // same collection instances.
+            _data = savedData;
+            _hitData = savedHitData;
+            _selectionData = savedSelectionData;
+            _selectedOids.Clear();
+            foreach (long oid in savedSelectedOids)
+                _selectedOids.Add(oid);
+            _focusedSelectionOids.Clear();
+            foreach (long oid in savedFocusedSelectionOids)
+                _focusedSelectionOids.Add(oid);
+        }
+    }
+}
