@@ -197,7 +197,7 @@ internal static class FileGdbSemanticReader
         {
             // Covers a missing system table, a missing required field, a duplicate UUID or any
             // read error. Partial results are discarded.
-            issues.Add(new DataSourceIssueDescriptor(DataSourceIssueSeverity.Error, "filegdb.semantics.read-failed", Message: "FileGDB 完整语义目录读取失败：" + ex.Message));
+            issues.Add(new DataSourceIssueDescriptor(DataSourceIssueSeverity.Error, "filegdb.semantics.read-failed", DataSourceIssueScope.DataSource, Message: "FileGDB 完整语义目录读取失败：" + ex.Message));
             return new GeodatabaseSemanticSnapshotDescriptor(sourcePath, [], issues);
         }
     }

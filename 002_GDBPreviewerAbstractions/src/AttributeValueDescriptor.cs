@@ -3,4 +3,4 @@
  */
 namespace GDBPreviewer.Abstractions;
 
-public sealed record AttributeValueDescriptor(AttributeValueKind Kind, string? CanonicalValue);
+public sealed record AttributeValueDescriptor(AttributeValueKind Kind, string? CanonicalValue = null);

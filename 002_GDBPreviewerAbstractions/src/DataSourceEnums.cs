@@ -7,30 +7,37 @@ namespace GDBPreviewer.Abstractions;
 
 public enum DataSourceIssueScope
 {
-    DataSource, Layer, Field, Feature, Export
+    DataSource, Layer, Field, Feature, Export,
+    Archive = DataSource, Session = DataSource
 }
 
 public enum DataSourceIssueSeverity
 {
-    Info, Warning, Error
+    Info, Warning, Error,
+    Blocking = Error
 }
 
 public enum ExportCrsStatus
 {
-    NotApplicable, Present, Missing, Assigned
+    NotApplicable, Present, Missing, Assigned,
+    Preserved = Present, UndefinedSourceCrs = Missing
 }
 
 public enum ExportMissingCrsDecision
 {
-    Unspecified, PreserveRawCoordinates, AssignSpatialReference, Cancel
+    Unspecified, PreserveRawCoordinates, AssignSpatialReference, Cancel,
+    Undecided = Unspecified, PreserveRaw = PreserveRawCoordinates, PreserveUndefined = PreserveRawCoordinates,
+    CancelExport = Cancel, AssignWkt = AssignSpatialReference
 }
 
 public enum ExportNameConflictPolicy
 {
-    AutoRename, Fail
+    AutoRename, Fail,
+    Reject = Fail
 }
 
 public enum FieldDomainKind
 {
-    None, CodedValue, Range
+    None, CodedValue, Range,
+    CodedValues = CodedValue
 }

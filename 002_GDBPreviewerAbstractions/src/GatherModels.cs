@@ -11,7 +11,7 @@ namespace GDBPreviewer.Abstractions;
 public sealed record GatherPlanItemDescriptor(string StableId, string SourcePath, string SourceCatalogPath, string SourceName, GeodatabaseObjectKind Kind, string TargetCatalogPath, string TargetName, GatherPlanItemState State, string DecisionReason, IReadOnlyList<string> DependencyStableIds, string SourceNativeName = "", string SourceDefinitionXml = "");
 public sealed record GatherPlanDescriptor(GatherRequestDescriptor Request, bool CanExecute, IReadOnlyList<GatherPlanItemDescriptor> Items, IReadOnlyList<DataSourceIssueDescriptor> Issues, string Summary);
 public sealed record GatherProgressDescriptor(int CompletedItemCount, int TotalItemCount, string CurrentStableId, string Message);
-public sealed record GatherResultDescriptor(bool Succeeded, string DestinationPath, int GatheredItemCount, int SkippedItemCount, IReadOnlyList<DataSourceIssueDescriptor> Issues, string Message, bool Committed);
+public sealed record GatherResultDescriptor(bool Succeeded, string DestinationPath, int GatheredItemCount, int SkippedItemCount, IReadOnlyList<DataSourceIssueDescriptor> Issues, string Message, bool Committed = false);
 
 public static class NewFileGdbPathPolicy
 {

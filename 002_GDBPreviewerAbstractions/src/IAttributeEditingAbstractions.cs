@@ -8,22 +8,27 @@ namespace GDBPreviewer.Abstractions;
 
 public enum AttributeValueKind
 {
-    Null, String, Int64, Double, Decimal, Boolean, DateTime, Guid, Binary
+    Null, String, Int64, Double, Decimal, Boolean, DateTime, Guid, Binary,
+    Integer = Int64, Float = Double, Float64 = Double, Text = String, Unknown = Null
 }
 
 public enum AttributeCommitStatus
 {
-    Committed, Rejected, RolledBack, NeedsReconciliation, Unsupported
+    Committed, Rejected, RolledBack, NeedsReconciliation, Unsupported,
+    Succeeded = Committed, Failed = Rejected, ReadOnly = Unsupported, UnknownAfterFailure = NeedsReconciliation,
+    ResultUnknown = NeedsReconciliation, CompensationFailed = RolledBack
 }
 
 public enum AttributeItemCommitStatus
 {
-    Committed, Unchanged, Conflict, ValidationFailed, Failed, RolledBack, Skipped, Unknown
+    Committed, Unchanged, Conflict, ValidationFailed, Failed, RolledBack, Skipped, Unknown,
+    UnknownAfterFailure = Unknown
 }
 
 public enum AttributeEditAtomicity
 {
-    None, Compensating, Atomic
+    None, Compensating, Atomic,
+    AtomicChangeSet = 3, SequentialFileSetWithSchemaValidation = 4
 }
 
 public interface IDataSourceAttributeSession

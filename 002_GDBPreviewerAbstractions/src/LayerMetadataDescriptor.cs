@@ -10,6 +10,6 @@ public sealed record LayerMetadataDescriptor(
     long FeatureCount,
     IReadOnlyList<FieldDescriptor> Fields,
     string? SpatialReferenceName,
-    LayerExtent? Extent,
+    LayerExtent Extent,
     LayerCapabilityDescriptor Capability,
     IReadOnlyList<DataSourceIssueDescriptor> Issues);

@@ -10,5 +10,6 @@ public enum PreviewFrameKind
 {
     Overview = 0,
     Viewport = 1,
-    Pick = 2
+    Pick = 2,
+    ViewportDetail = Viewport
 }

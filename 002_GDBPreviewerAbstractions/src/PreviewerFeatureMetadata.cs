@@ -8,13 +8,16 @@ public enum PreviewerFeatureCategory
     Preview = 0,
     Export = 1,
     Diagnostics = 2,
-    Workflow = 3
+    Workflow = 3,
+    DataExport = Export,
+    Tabulation = 4
 }
 
 public enum PreviewerFeatureOrigin
 {
     Intrinsic = 0,
-    Extension = 1
+    Extension = 1,
+    Internal = Extension
 }
 
 public enum PreviewerGeometryKind
@@ -30,5 +33,13 @@ public enum PreviewerGeometryKind
     Polyline = 4,
     Polygon = 5,
     Raster = 6,
-    Annotation = 7
+    Annotation = 7,
+    MultiPoint = Multipoint,
+    Line = Polyline,
+    Table = None,
+    NonSpatial = None,
+    Geometryless = None,
+    NoGeometry = None,
+    MultiPatch = 8,
+    WebLayer = 9
 }

@@ -11,13 +11,18 @@ public enum PreviewerDataSourceKind
 {
     FileGdb = 0,
     Shapefile = 1,
-    PersonalGdbMdb = 2
+    PersonalGdbMdb = 2,
+    PersonalGdb = PersonalGdbMdb,
+    PersonalGeodatabase = PersonalGdbMdb,
+    Gdb = FileGdb,
+    Unknown = -1
 }
 
 public enum PreviewerExportFormat
 {
     Shapefile = 0,
-    FileGdb = 1
+    FileGdb = 1,
+    FileGeodatabase = FileGdb
 }
 
 public enum PreviewerExportScope
@@ -25,5 +30,6 @@ public enum PreviewerExportScope
     Layer = 0,
     SelectedFeatures = 1,
     Layers = 2,
-    DataSource = 3
+    DataSource = 3,
+    Batch = Layers
 }

@@ -57,6 +57,25 @@ internal static class GdbReadNative
         None = 100,
     }
 
+    // OGRFieldType（OGR 字段类型常量）
+    public enum OgrFieldType
+    {
+        Integer = 0,
+        IntegerList = 1,
+        Real = 2,
+        RealList = 3,
+        String = 4,
+        StringList = 5,
+        WideString = 6,
+        WideStringList = 7,
+        Binary = 8,
+        Date = 9,
+        Time = 10,
+        DateTime = 11,
+        Integer64 = 12,
+        Integer64List = 13,
+    }
+
     /// <summary>
     /// One readable layer as reported by ReadLayers, holding everything the previewer needs without
     /// opening the data source again.

@@ -651,7 +651,7 @@ internal static class MdbExporter
 
         var rows = fids != null && fids.Count > 0
             ? GdbReadNative.ReadFeaturesByFids(srcPath, layerIndex, fids)
-            : GdbReadNative.ReadFeatures(srcPath, layerIndex, layer.Fields.Count);
+            : GdbReadNative.ReadFeatures(srcPath, layerIndex, layer.Fields.Count, false, 0);
 
         // With the rows already loaded, the first row with a valid WKB type decides the geometry
         // code before the metadata is consulted.

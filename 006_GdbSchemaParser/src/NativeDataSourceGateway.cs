@@ -14,6 +14,10 @@ public static class NativeDataSourceGateway {
         return new NativeDataSourceSession(path, kind);
     }
 
+    public static IDataSourceSession Open(string path) {
+        return Open(path, NativeDataSourceSession.GuessKind(path));
+    }
+
     public static void RecoverPendingShapefileTransaction(string path) {
         NativeDataSourceSession.RecoverPendingShapefileTransaction(path, null);
     }

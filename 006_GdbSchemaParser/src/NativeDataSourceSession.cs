@@ -3214,7 +3214,7 @@ internal sealed class NativeDataSourceSession : IDataSourceSession
     /// Decided by extension only: .shp and .mdb are recognised, and anything else is treated as a
     /// FileGdb folder.
     /// </summary>
-    private static PreviewerDataSourceKind GuessKind(string path)
+    internal static PreviewerDataSourceKind GuessKind(string path)
     {
         if (path.EndsWith(".shp", StringComparison.OrdinalIgnoreCase))
         {

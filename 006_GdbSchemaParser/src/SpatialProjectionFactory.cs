@@ -188,7 +188,7 @@ internal static class SpatialProjectionFactory
         south = false;
         var text = sourceName.ToLowerInvariant();
 
-        var utmMatch = Regex.Match(text, @"(?:utm|epsg[: ]?32[67])\D*(\d{1,2})\s*([ns])?");
+        var utmMatch = Regex.Match(text, @"(?:utm|epsg[: ]?32(?<h>[67]))\D*(\d{1,2})\s*([ns])?");
         if (!utmMatch.Success)
             return false;
 
@@ -197,10 +197,9 @@ internal static class SpatialProjectionFactory
         if (!int.TryParse(utmMatch.Groups[1].Value, out zone) || zone is < 1 or > 60)
             return false;
 
-        // A trailing "s" or the word "south" anywhere selects the southern hemisphere. EPSG 327xx
-        // codes are not treated as southern by this test alone.
+        // A trailing "s", the word "south" anywhere or an EPSG 327xx code selects the southern hemisphere.
         south = string.Equals(utmMatch.Groups[2].Value, "s", StringComparison.OrdinalIgnoreCase)
-            || text.Contains("south");
+            || text.Contains("south") || utmMatch.Groups["h"].Value == "7";
 
         return true;
     }
