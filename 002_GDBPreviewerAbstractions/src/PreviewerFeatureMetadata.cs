@@ -17,7 +17,7 @@ public enum PreviewerFeatureOrigin
 {
     Intrinsic = 0,
     Extension = 1,
-    Internal = Extension
+    Internal = Intrinsic
 }
 
 public enum PreviewerGeometryKind

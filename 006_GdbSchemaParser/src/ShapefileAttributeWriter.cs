@@ -240,7 +240,9 @@ internal static class ShapefileAttributeWriter
                 };
                 break;
             default:
-                var encoded = encoding.GetBytes(value ?? string.Empty);
+                byte[] encoded;
+                try { encoded = encoding.GetBytes(value ?? string.Empty); }
+                catch (EncoderFallbackException) { throw new GdbEditException($"Shapefile 字段 [{field.Name}] 的值无法用 DBF 编码 {encoding.WebName} 保存：{value}"); }
                 if (encoded.Length > field.Width)
                     throw new GdbEditException($"Shapefile 字段 [{field.Name}] 最多 {field.Width} 字节，值过长。");
                 var padded = new byte[field.Width];
@@ -266,9 +268,16 @@ internal static class ShapefileAttributeWriter
 
     /// <summary>
     /// The .cpg wins over the language driver byte, as in GDAL. Without either, GDAL reads the DBF
-    /// as ISO-8859-1.
+    /// as ISO-8859-1. Text the code page cannot hold is refused rather than written as '?'.
     /// </summary>
     private static Encoding ResolveEncoding(string dbfPath, byte languageDriver)
+    {
+        var encoding = (Encoding)ResolveCodePage(dbfPath, languageDriver).Clone();
+        encoding.EncoderFallback = EncoderFallback.ExceptionFallback;
+        return encoding;
+    }
+
+    private static Encoding ResolveCodePage(string dbfPath, byte languageDriver)
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var cpgPath = Path.ChangeExtension(dbfPath, ".cpg");

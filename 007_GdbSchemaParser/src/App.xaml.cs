@@ -11,7 +11,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Windows;
 using GDBPreviewer.Abstractions;
-using GdbSchemaParser.Schema;
 using Microsoft.Win32;
 
 namespace GdbSchemaParser;

@@ -25,10 +25,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using GDBPreviewer.Abstractions.Diagnostics;
-using GDBPreviewer.Abstractions.Logging;
-using GDBPreviewer.Layers.Features;
-using GDBPreviewer.Layers.Field;
 
 internal sealed partial class AttributeTableWindow
 {
@@ -164,7 +160,7 @@ internal sealed partial class AttributeTableWindow
             candidate.Name.Equals(fieldName, StringComparison.OrdinalIgnoreCase));
         return string.IsNullOrWhiteSpace(field?.Name)
             ? fieldName
-            : GetHeaderString(field.Value.Name, field.Value.AliasName);
+            : GetHeaderString(field.Value.Name, field.Value.Alias);
     }
 
     private void ApplySort(string fieldName, ListSortDirection direction)
@@ -729,6 +725,12 @@ internal sealed partial class AttributeTableWindow
             return;
         }
 
+        // Inside an open cell editor Ctrl+C/V/Z/Y belong to its TextBox; only Ctrl+S is taken.
+        if (e.OriginalSource is TextBox && e.Key != Key.S)
+        {
+            return;
+        }
+
         if (e.Key == Key.C)
         {
             CopySelectionToClipboard();
@@ -780,12 +782,12 @@ internal sealed partial class AttributeTableWindow
             .Distinct()
             .ToList();
         var fieldNames = selectedCells
-            .Select(cell => cell.FieldName)
+            .Select(cell => cell.Field)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
         var cellValues = selectedCells.ToDictionary(
-            cell => (cell.Row, cell.FieldName),
-            cell => cell.Value);
+            cell => (cell.Row, cell.Field),
+            cell => cell.Text);
 
         var outputBuilder = new StringBuilder();
 

@@ -5,8 +5,9 @@
  * header text, and runs the writer on a background thread. A ProgressController shows progress and
  * supplies the cancellation token. Cancellation, whether seen after the writer returns or thrown
  * as OperationCanceledException, deletes the partial file, while other failures are logged and
- * shown. Small enums, a cell-selection comparer, a field option type and layout helpers for the
- * statistics window sit alongside.
+ * shown. Small enums, the field metadata, statistics and resolved-clause records, a
+ * cell-selection comparer, a field option type and layout helpers for the statistics window sit
+ * alongside.
  */
 using System;
 using System.Collections.Generic;
@@ -19,6 +20,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Globalization;
 using System.Data;
+using GDBPreviewer.Abstractions;
 using Microsoft.Win32;
 
 namespace GdbSchemaParser;
@@ -43,22 +45,22 @@ internal sealed partial class AttributeTableWindow : Window
         bool ExportContainsDisplayOid);
 
     /// <summary>
-    /// Treats two cells as the same when they share the same DataRow instance and their property
+    /// Treats two cells as the same when they share the same DataRow instance and their field
     /// names differ at most in case, so "NAME" and "name" on one row collapse to one set entry.
     /// </summary>
-    private sealed class CellSelectionComparer : IEqualityComparer<(DataRow Row, string PropertyName)>
+    private sealed class CellSelectionComparer : IEqualityComparer<(DataRow Row, string Field)>
     {
-        public bool Equals((DataRow Row, string PropertyName) x, (DataRow Row, string PropertyName) y)
+        public bool Equals((DataRow Row, string Field) x, (DataRow Row, string Field) y)
         {
             return ReferenceEquals(x.Row, y.Row)
-                && string.Equals(x.PropertyName, y.PropertyName, StringComparison.OrdinalIgnoreCase);
+                && string.Equals(x.Field, y.Field, StringComparison.OrdinalIgnoreCase);
         }
 
-        public int GetHashCode((DataRow Row, string PropertyName) obj)
+        public int GetHashCode((DataRow Row, string Field) obj)
         {
-            // The identity hash matches the ReferenceEquals test above. PropertyName must not be
+            // The identity hash matches the ReferenceEquals test above. Field must not be
             // null here, because the ordinal ignore-case comparer throws on null.
-            return HashCode.Combine(RuntimeHelpers.GetHashCode(obj.Row), StringComparer.OrdinalIgnoreCase.GetHashCode(obj.PropertyName));
+            return HashCode.Combine(RuntimeHelpers.GetHashCode(obj.Row), StringComparer.OrdinalIgnoreCase.GetHashCode(obj.Field));
         }
     }
 
@@ -83,8 +85,61 @@ internal sealed partial class AttributeTableWindow : Window
         CategoricalText,
         FreeText,
         Empty,
-        Mixed
+        Mixed,
+        GeometryLike,
+        BinaryLike,
+        Number = Numeric
     }
+
+    /// <summary>
+    /// What the window knows of one column: the header alias, the source type name ("OID" for the
+    /// FID column), the kind the loader inferred and the schema, when the source supplied one.
+    /// </summary>
+    private sealed record FieldMetadata(
+        string Name,
+        string Alias,
+        string OriginalTypeName,
+        FieldKind InitialKind,
+        FieldSchemaDescriptor? Schema);
+
+    /// <summary>
+    /// Figures of one field over the rows CalculateFieldStatistics was given.
+    /// </summary>
+    private sealed record FieldStatistics(
+        string FieldName,
+        string OriginalTypeName,
+        FieldKind FieldKind,
+        int TotalCount,
+        int NonEmptyCount,
+        int EmptyCount,
+        int UniqueCount,
+        bool HasNumeric,
+        decimal? Min,
+        decimal? Max,
+        decimal? Sum,
+        decimal? Average,
+        int NumericCount,
+        int NumericParseFailureCount,
+        DateTime? EarliestDate,
+        DateTime? LatestDate,
+        int DateCount,
+        int DateParseFailureCount,
+        int MaxTextLength,
+        double AverageTextLength,
+        IReadOnlyList<(string Value, int Count)> TopValues)
+    {
+        /// <summary>
+        /// Distinct values as a percentage of non-empty values; 0 when there are none.
+        /// </summary>
+        public double UniqueRate => NonEmptyCount == 0 ? 0d : UniqueCount * 100.0 / NonEmptyCount;
+
+        public int DuplicateCount => Math.Max(0, NonEmptyCount - UniqueCount);
+    }
+
+    /// <summary>
+    /// A selection clause together with the table column its field name resolved to.
+    /// </summary>
+    private sealed record ResolvedAttributeClause(DataColumn Column, AttributeSelectionClause Clause);
 
     private enum EditValueCategory
     {

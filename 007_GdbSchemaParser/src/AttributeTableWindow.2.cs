@@ -15,8 +15,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
-using GdbPreviewer;
-using GdbPreviewer.Abstractions;
 
 namespace GdbSchemaParser;
 
@@ -111,7 +109,7 @@ internal sealed partial class AttributeTableWindow : Window
             ToolTip = "放弃所有未保存的修改，恢复到上次保存的状态",
             Visibility = CanEditAttributes ? Visibility.Visible : Visibility.Collapsed,
         };
-        _undoEditBtn.Click += (_, _) => DiscardPendingEdits(prompt: true);
+        _undoEditBtn.Click += (_, _) => DiscardPendingEdits(showStatus: true);
         titleRight.Children.Add(_undoEditBtn);
 
         _exportBtn = new Button

@@ -199,7 +199,7 @@ internal sealed partial class AttributeTableWindow : Window
         // `IsFieldVisible` shows only that field instead of treating the empty set as all fields.
         if (_visibleFieldNames.Count == 0 && _layerFields is not null)
         {
-            var preferredField = _layerFields.FirstOrDefault(field => !string.IsNullOrWhiteSpace(field.name)).name;
+            var preferredField = _layerFields.FirstOrDefault(field => !string.IsNullOrWhiteSpace(field.Name)).Name;
             if (!string.IsNullOrWhiteSpace(preferredField))
             {
                 _visibleFieldNames.Add(preferredField);
@@ -278,10 +278,10 @@ internal sealed partial class AttributeTableWindow : Window
             var fieldName = col.SortMemberPath;
             // `FirstOrDefault` on the tuple list yields a default tuple with a null name when
             // nothing matches, so columns without a layer field keep their current header.
-            var match = _layerFields.FirstOrDefault(f => f.name == fieldName);
-            if (match.name != null)
+            var match = _layerFields.FirstOrDefault(f => f.Name == fieldName);
+            if (match.Name != null)
             {
-                col.Header = GetHeaderString(match.name, match.alias);
+                col.Header = GetHeaderString(match.Name, match.Alias);
             }
         }
     }

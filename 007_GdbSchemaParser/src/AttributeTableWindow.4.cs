@@ -57,8 +57,9 @@ internal sealed partial class AttributeTableWindow : Window
             // example, one copied value pasted over six selected cells gives all six the same
             // value.
             var raw = matrix[target.SourceRow % matrix.Count][target.SourceColumn % matrix[target.SourceRow % matrix.Count].Count];
+            string? error = null;
             if (!CanEditField(target.Field) || !TryGetRowOid(target.Row, out var oid) ||
-                !TryNormalizeEditValue(target.Field, raw, out var nativeValue, out var error))
+                !TryNormalizeEditValue(target.Field, raw, out var nativeValue, out error))
             {
                 // When the field is read-only or the row has no object ID, error is still null, so
                 // a generic reason is shown instead.

@@ -23,7 +23,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 using GDBPreviewer.Abstractions;
-using GDBPreviewer.Infrastructure.Native;
 using Microsoft.Win32;
 
 namespace GdbSchemaParser;
@@ -190,7 +189,7 @@ internal sealed partial class AttributeTableWindow : Window
             Icon = UiKit.MenuGlyph("\uEDE1"),
             Style = UiKit.MenuItemStyle()
         };
-        excelSelected.Click += (_, _) => _ = ExportTabularAsync(CsvExportScope.Selected, TabularExportFormat.Excel);
+        excelSelected.Click += (_, _) => _ = ExportVisibleTableAsync(TabularExportFormat.Excel, CsvExportScope.Selected);
         items.Add(excelSelected);
 
         var excelAll = new MenuItem
@@ -199,7 +198,7 @@ internal sealed partial class AttributeTableWindow : Window
             Icon = UiKit.MenuGlyph("\uEDE1"),
             Style = UiKit.MenuItemStyle()
         };
-        excelAll.Click += (_, _) => _ = ExportTabularAsync(CsvExportScope.All, TabularExportFormat.Excel);
+        excelAll.Click += (_, _) => _ = ExportVisibleTableAsync(TabularExportFormat.Excel, CsvExportScope.All);
         items.Add(excelAll);
 
         items.Add(UiKit.MenuSeparator());
@@ -338,7 +337,7 @@ internal sealed partial class AttributeTableWindow : Window
         {
             _statusText.Text = "正在导出" + scopeLabel + "，请稍候...";
             DiagnosticsLog.Info($"开始属性表空间导出：{_layerName} {scopeLabel} -> {outPath}");
-            using (DiagnosticsLog.Measure("导出属性表空间数据 " + _layerName, writeResult: true))
+            using (DiagnosticsLog.Measure("导出属性表空间数据 " + _layerName))
             {
                 using var session = PreviewerRuntime.Kernel.Open(_gdbPath);
                 // A new geodatabase also gets safeName as a dataset name, and a null OID list
@@ -414,7 +413,7 @@ internal sealed partial class AttributeTableWindow : Window
 
     private async Task ExportToCsvAsync(CsvExportScope scope)
     {
-        await ExportTabularAsync(scope, TabularExportFormat.Csv);
+        await ExportVisibleTableAsync(TabularExportFormat.Csv, scope);
     }
 
     /// <summary>

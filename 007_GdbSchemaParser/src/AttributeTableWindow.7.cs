@@ -61,7 +61,7 @@ internal sealed partial class AttributeTableWindow : Window
             // Task.Run throws OperationCanceledException if the token is already canceled before
             // the read starts. ConfigureAwait(true) resumes on the UI thread, which everything
             // after the await needs because it touches controls and window state.
-            using (DiagnosticsLog.Measure("属性表加载 " + _layerName, perfRun: true))
+            using (DiagnosticsLog.Measure("属性表加载 " + _layerName))
                 readResult = await Task.Run(() =>
                 {
                     progress.ReportPercent(0, "正在读取图层信息...");

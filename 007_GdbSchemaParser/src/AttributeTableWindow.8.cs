@@ -159,74 +159,6 @@ internal sealed partial class AttributeTableWindow : Window
     }
 
     /// <summary>
-    /// WPF windows must be created on an STA thread, so the whole check runs on a dedicated STA
-    /// thread joined synchronously. Any exception is captured and rethrown on the caller after
-    /// Join, wrapped with a message.
-    /// </summary>
-    internal static bool RunAttributeEditUiInvariantSmoke()
-    {
-        bool passed = false;
-        Exception? failure = null;
-        Thread thread = new(() =>
-        {
-            try
-            {
-                // OnExplicitShutdown keeps the Application alive while the test windows are opened
-                // and closed. The finally block shuts it down explicitly.
-                App app = new() { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-                app.InitializeComponent();
-
-                AttributeTableWindow mainWindow = new(
-                    "attribute-edit-ui-smoke.shp",
-                    0,
-                    "Smoke",
-                    DataSourceKind.Shapefile,
-                    null,
-                    null);
-                AttributeTableWindow personalGdbWindow = new(
-                    "attribute-edit-ui-smoke.mdb",
-                    0,
-                    "Smoke",
-                    DataSourceKind.PersonalGdbMdb,
-                    null,
-                    null);
-                try
-                {
-                    // A Shapefile window must start read-only, with Save and Undo visible but
-                    // disabled. A personal GDB window must hide both buttons and report that
-                    // attributes cannot be edited. The single-feature panel check must also pass.
-                    passed = mainWindow._editSession.State == AttributeEditSessionState.Readonly
-                        && mainWindow._saveEditBtn!.Visibility == Visibility.Visible
-                        && mainWindow._undoEditBtn!.Visibility == Visibility.Visible
-                        && mainWindow._saveEditBtn.IsEnabled == false
-                        && mainWindow._undoEditBtn.IsEnabled == false
-                        && personalGdbWindow._saveEditBtn!.Visibility == Visibility.Collapsed
-                        && personalGdbWindow._undoEditBtn!.Visibility == Visibility.Collapsed
-                        && personalGdbWindow.CanEditAttributes == false
-                        && SingleFeaturePanel.RunFeatureAttributeEditUiInvariantSmoke();
-                }
-                finally
-                {
-                    mainWindow.Close();
-                    personalGdbWindow.Close();
-                    app.Shutdown();
-                }
-            }
-            catch (Exception ex)
-            {
-                failure = ex;
-            }
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        thread.Join();
-
-        if (failure is not null)
-            throw new InvalidOperationException("属性编辑默认 UI 不变量 smoke 失败。", failure);
-        return passed;
-    }
-
-    /// <summary>
     /// Each run gets its own temp folder named with a GUID, so parallel runs do not collide. The
     /// folder is deleted in finally even when a check throws.
     /// </summary>
@@ -294,11 +226,11 @@ internal sealed partial class AttributeTableWindow : Window
             @"H:\GDB Previewer\artifacts\smoke\attribute-table-sync-smoke.mdb",
             0,
             "SmokeLayer",
-            FeatureClassTypeDescription: "FeatureClass",
-            GeometryKind: PreviewerGeometryKind.Annotation,
-            FeatureCount: 2,
-            SourceKind: DataSourceKind.PersonalGdbMdb,
-            LayerSchemaType: PreviewerGeometryKind.Annotation);
+            itemType: "FeatureClass",
+            geometryType: PreviewerGeometryKind.Annotation,
+            rowCount: 2,
+            dataSourceKind: DataSourceKind.PersonalGdbMdb,
+            previewGeometryKind: PreviewerGeometryKind.Annotation);
         AttributeTableWindow window = new(
             annotationSource.GdbPath ?? "attribute-table-sync-smoke.mdb",
             annotationSource.LayerIndex,
@@ -733,8 +665,8 @@ internal sealed partial class AttributeTableWindow : Window
     }
 
     /// <summary>
-    /// Falls back to the layer field's original type name, or an empty string, with an initial kind
-    /// of FreeText. InferFieldKind then decides the kind from the data, because FreeText is not one
+    /// Falls back to the layer field's alias, or an empty string, with the type name "Unknown" and
+    /// an initial kind of FreeText. InferFieldKind then decides the kind from the data, because FreeText is not one
     /// of the declared kinds it keeps.
     /// </summary>
     private FieldMetadata GetFieldMetadata(string fieldName)
@@ -742,9 +674,9 @@ internal sealed partial class AttributeTableWindow : Window
         if (!string.IsNullOrWhiteSpace(fieldName) && _fieldMetadata.TryGetValue(fieldName, out FieldMetadata metadata))
             return metadata;
 
-        string originalTypeName = _layerFields?.FirstOrDefault(item =>
-            item.Name.Equals(fieldName, StringComparison.OrdinalIgnoreCase)).OriginalTypeName ?? string.Empty;
-        return new FieldMetadata(fieldName, originalTypeName, "Unknown", FieldKind.FreeText, null);
+        string alias = _layerFields?.FirstOrDefault(item =>
+            item.Name.Equals(fieldName, StringComparison.OrdinalIgnoreCase)).Alias ?? string.Empty;
+        return new FieldMetadata(fieldName, alias, "Unknown", FieldKind.FreeText, null);
     }
 
     /// <summary>

@@ -18,9 +18,6 @@ using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Controls;
 using GDBPreviewer.Abstractions;
-using GDBPreviewer.Abstractions.Models;
-using GDBPreviewer.Abstractions.Utilities;
-using GDBPreviewer.Kernel.Utilities;
 
 
 namespace GdbSchemaParser
@@ -546,8 +543,8 @@ namespace GdbSchemaParser
             if (_layerFields != null)
             {
                 var actual = _layerFields.FirstOrDefault(f => f.Alias.Equals(fieldName, StringComparison.OrdinalIgnoreCase));
-                if (!string.IsNullOrWhiteSpace(actual.FieldName) && _fullTable.Columns.Contains(actual.FieldName))
-                    return _fullTable.Columns[actual.FieldName];
+                if (!string.IsNullOrWhiteSpace(actual.Name) && _fullTable.Columns.Contains(actual.Name))
+                    return _fullTable.Columns[actual.Name];
             }
 
             return null;

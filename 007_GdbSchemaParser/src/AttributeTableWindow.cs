@@ -18,7 +18,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Threading;
 using GDBPreviewer.Abstractions;
-using GDBPreviewer.Infrastructure.Native;
 using Microsoft.Win32;
 
 namespace GdbSchemaParser
@@ -85,7 +84,7 @@ namespace GdbSchemaParser
         private TextBlock _pageInfoText;
 
         // Search field selector
-        private List<(string Name, string AliasName)> _layerFields;
+        private List<(string Name, string Alias)> _layerFields;
         private CheckBox _chkName;
         private CheckBox _chkAlias;
 

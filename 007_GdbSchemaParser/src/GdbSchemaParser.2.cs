@@ -288,13 +288,13 @@ internal static class PrestyleValidation
 {
     /// <summary>
     /// Length is measured after trimming. A null value counts as length 0, so it passes only when
-    /// min is 0.
+    /// minimum is 0.
     /// </summary>
-    internal static void Text(string value, string path, int min, int max)
+    internal static void Text(string value, string path, int minimum = 0, int maximum = int.MaxValue)
     {
         int length = value?.Trim().Length ?? 0;
-        if (length < min || length > max)
-            throw new InvalidDataException($"{path} 长度必须在 {min} 到 {max} 之间。");
+        if (length < minimum || length > maximum)
+            throw new InvalidDataException($"{path} 长度必须在 {minimum} 到 {maximum} 之间。");
     }
 
     internal static void Count<T>(ICollection<T> values, string path, int min, int max)

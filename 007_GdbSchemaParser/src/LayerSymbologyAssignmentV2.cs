@@ -205,7 +205,7 @@ internal sealed class SymbologyAssignmentStoreV2
             var recovered = backup.Assignment;
             // The primary file is rebuilt from the recovered backup. The detail falls back to the
             // primary's failure message so the reason for recovery is kept.
-            AtomicFileWriter.Write(path, SymbologyAssignmentSerializer.Serialize(recovered), createBackup: false);
+            AtomicFileWriter.Write(path, SymbologyAssignmentSerializer.Serialize(recovered), backupCurrent: false);
             Remember(cacheKey, recovered);
             return new SymbologyAssignmentLoadResult(
                 backup.WasMigrated

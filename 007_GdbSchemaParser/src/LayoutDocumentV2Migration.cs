@@ -7,6 +7,7 @@
  * locks, styling, map settings and matched legend links onto elements that have the same id and
  * kind in the current document.
  */
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -335,6 +336,7 @@ internal static class LayoutDocumentV2Migration
             if (element.Id is "map" or "title" or "legend" or "scale" or "north")
                 element.Name = preserved.Name;
             element.Locked = preserved.Locked;
+            element.Deleted = preserved.Deleted;
             element.Opacity = preserved.Opacity;
             element.Transform = DeepClone(preserved.Transform);
             element.Appearance = DeepClone(preserved.Appearance);

@@ -36,7 +36,7 @@ namespace GdbSchemaParser
         /// value is set here.
         /// </summary>
         private string _pendingSaveStatus = "已自动保存";
-        private readonly List<(FrameworkElement, double, double)> _dragElementStarts = new();
+        private readonly List<(FrameworkElement Element, double Left, double Top)> _dragElementStarts = new();
         private string _layoutSceneLastCancelReason = string.Empty;
         private string _layoutSceneLastRejectionReason = string.Empty;
         private string _dataSourcePath = string.Empty;

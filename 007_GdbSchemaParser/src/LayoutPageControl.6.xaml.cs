@@ -84,7 +84,7 @@ namespace GdbSchemaParser
         // no Tag matches, FirstOrDefault returns null and the combo ends up with no selection.
         ElementAnchorCombo.SelectedItem = ElementAnchorCombo.Items
           .OfType<global::System.Windows.Controls.ComboBoxItem>()
-          .FirstOrDefault(item => string.Equals(item.Tag as string, layoutV2Element.Transform.RotationAnchor, StringComparison.Ordinal));
+          .FirstOrDefault(item => string.Equals(item.Tag as string, layoutV2Element.Transform.Anchor, StringComparison.Ordinal));
         ElementAspectLockCheckBox.IsChecked = layoutV2Element.Transform.LockAspectRatio;
         ElementFlipHorizontalCheckBox.IsChecked = layoutV2Element.Transform.FlipHorizontal;
         ElementFlipVerticalCheckBox.IsChecked = layoutV2Element.Transform.FlipVertical;

@@ -19,7 +19,6 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using GDBPreviewer.Abstractions;
-using GDBPreviewer.Infrastructure;
 using WpfButton = System.Windows.Controls.Button;
 using WpfOrientation = System.Windows.Controls.Orientation;
 using WpfPanel = System.Windows.Controls.Panel;
@@ -426,7 +425,7 @@ internal sealed class LayoutRecordManager
     /// </summary>
     internal LayoutRecordInfoV1 CreateAutoNamedRecord(
         LayoutDocumentV2 seed,
-        BitmapSource? snapshot)
+        BitmapSource? snapshot = null)
     {
         return CreateRecord(MakeAutomaticLayoutName(), seed, snapshot);
     }

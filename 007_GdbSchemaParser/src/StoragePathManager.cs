@@ -227,7 +227,7 @@ internal static class StoragePathManager
                 throw new IOException(errorMessage);
             }
 
-            new SymbologyDefaultsStore(requestedSymbologyRoot).Save(symbologyDefaults, ensureDirectories: true);
+            new SymbologyDefaultsStore(requestedSymbologyRoot).Save(symbologyDefaults);
             // From here the defaults file on disk may hold the new content, which the rollback
             // needs to know.
             symbologySemanticChanged = true;
@@ -262,7 +262,7 @@ internal static class StoragePathManager
                 try
                 {
                     new SymbologyDefaultsStore(previousSymbologyRoot)
-                        .Save(previousSymbologyDefaults, ensureDirectories: true);
+                        .Save(previousSymbologyDefaults);
                 }
                 catch
                 {

@@ -214,7 +214,10 @@ bool ClipSegment(double& x0, double& y0, double& x1, double& y1, int w, int h)
 
 void StrokeRing(Canvas& c, const Ring& ring, uint32_t colour)
 {
-    if (ring.size() == 1) { c.Put(static_cast<int>(std::floor(ring[0].first)), static_cast<int>(std::floor(ring[0].second)), colour); return; }
+    if (ring.size() == 1) {
+        c.Put(ClampToInt(std::floor(ring[0].first), -1, c.width), ClampToInt(std::floor(ring[0].second), -1, c.height), colour);
+        return;
+    }
     for (size_t i = 1; i < ring.size(); i++) {
         double x0 = ring[i - 1].first, y0 = ring[i - 1].second, x1 = ring[i].first, y1 = ring[i].second;
         if (!ClipSegment(x0, y0, x1, y1, c.width, c.height)) continue;
@@ -296,8 +299,8 @@ int64_t DrawGeometry(Canvas& c, OGRGeometryH g, const Mapping& m, const Colours&
     OGRwkbGeometryType t = OGR_GT_Flatten(OGR_G_GetGeometryType(g));
     if (t == wkbPoint) {
         if (OGR_G_IsEmpty(g)) return 0;
-        int cx = static_cast<int>(std::floor(std::max(-1e9, std::min(1e9, m.Px(OGR_G_GetX(g, 0))))));
-        int cy = static_cast<int>(std::floor(std::max(-1e9, std::min(1e9, m.Py(OGR_G_GetY(g, 0))))));
+        int cx = ClampToInt(std::floor(m.Px(OGR_G_GetX(g, 0))), -3, c.width + 2);
+        int cy = ClampToInt(std::floor(m.Py(OGR_G_GetY(g, 0))), -3, c.height + 2);
         for (int dy = -2; dy <= 2; dy++)
             for (int dx = -2; dx <= 2; dx++) c.Put(cx + dx, cy + dy, colours.point);
         return 1;

@@ -52,8 +52,8 @@ internal static class GdalNative
     internal static extern IntPtr GDALOpenEx(
         [MarshalAs(UnmanagedType.LPUTF8Str)] string path,
         uint openFlags,
-        [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPUTF8Str)] string?[] allowedDrivers,
-        [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPUTF8Str)] string?[] openOptions,
+        [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr)] string?[] allowedDrivers,
+        [MarshalAs(UnmanagedType.LPArray, ArraySubType = UnmanagedType.LPStr)] string?[] openOptions,
         IntPtr siblingFiles);
 
     [DllImport(Lib, CallingConvention = CallingConvention.Cdecl)]

@@ -1,0 +1,10 @@
+namespace GdbSchemaParser;
+
+internal enum AttributeEditSessionChangeKind
+{
+    Staged,
+    Restored,
+    Discarded,
+    Committed,
+    StateChanged
+}

@@ -1,0 +1,11 @@
+namespace GdbSchemaParser;
+
+internal enum AttributeEditSessionState
+{
+    Clean,
+    Dirty,
+    Invalid,
+    Saving,
+    Conflict,
+    Unknown
+}
