@@ -1849,7 +1849,7 @@ internal sealed class NativeDataSourceSession : IDataSourceSession
 
     /// <summary>
     /// Checks that the temporary output matches the sources before anything is replaced. For GDB
-    /// output the layer count must equal the plan's. Each layer must then match in feature count,
+    /// output the layer count must equal the plan's (a whole-source copy may hold more). Each layer must then match in feature count,
     /// geometry family, field count, each field's expected name and type in order, attribute
     /// values, extent (whole-layer exports only) and coordinate system. The first difference throws
     /// InvalidDataException.
@@ -1864,7 +1864,10 @@ internal sealed class NativeDataSourceSession : IDataSourceSession
         var destinationLayers = plan.Format == PreviewerExportFormat.FileGdb
             ? GdbReadNative.ReadLayers(plan.DestinationPath)
             : null;
-        if (destinationLayers is not null && destinationLayers.Count != plan.Layers.Count)
+        // A whole-source copy also carries the non-spatial layers the plan leaves out.
+        if (destinationLayers is not null && (plan.Request.Scope == PreviewerExportScope.DataSource
+                ? destinationLayers.Count < plan.Layers.Count
+                : destinationLayers.Count != plan.Layers.Count))
         {
             throw new InvalidDataException(
                 $"导出完整性校验失败：预期 {plan.Layers.Count:N0} 个图层，实际 {destinationLayers.Count:N0} 个。正式输出未替换。");

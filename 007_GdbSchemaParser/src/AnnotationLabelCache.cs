@@ -2,7 +2,7 @@
  * Two positional records carry annotation label cache data: one gathers every value a cache write
  * takes, the other pairs stored metadata with labels on read.
  */
-using GdbSpatialPreviewControl;
+using static GdbSchemaParser.GdbSpatialPreviewControl;
 using System.Buffers;
 using System.Collections.Generic;
 

@@ -192,9 +192,9 @@ internal sealed partial class AttributeTableWindow
         }
 
         // Example: Name ascending and Area descending give "[Name] ASC, [Area] DESC", stored so
-        // later page loads can reapply it.
+        // later page loads can reapply it. Numeric fields sort on their hidden number column.
         _currentSortExpression = string.Join(", ", validRules.Select(rule =>
-            $"{EscapeDataViewColumnName(rule.FieldName)} {(rule.Direction == ListSortDirection.Ascending ? "ASC" : "DESC")}"));
+            $"{EscapeDataViewColumnName(GetSortColumnName(rule.FieldName))} {(rule.Direction == ListSortDirection.Ascending ? "ASC" : "DESC")}"));
         _fullTable.DefaultView.Sort = _currentSortExpression;
         _currentSortDescription = string.Join("，", validRules.Select(rule =>
             $"{GetFieldDisplayName(rule.FieldName)} {(rule.Direction == ListSortDirection.Ascending ? "升序" : "降序")}"));
@@ -217,6 +217,14 @@ internal sealed partial class AttributeTableWindow
 
         try
         {
+            // The hidden number columns the expression names are rebuilt for the new table.
+            foreach (var numericFieldName in _numericFieldNames)
+            {
+                if (_currentSortExpression.Contains(EscapeDataViewColumnName(SortValueColumnPrefix + numericFieldName), StringComparison.Ordinal))
+                {
+                    GetSortColumnName(numericFieldName);
+                }
+            }
             _fullTable.DefaultView.Sort = _currentSortExpression;
         }
         catch (Exception ex)
@@ -258,6 +266,38 @@ internal sealed partial class AttributeTableWindow
         {
             ApplySortRules(dialog.SortRules);
         }
+    }
+
+    /// <summary>
+    /// Field columns hold text, so a numeric field is sorted on a hidden double column filled from
+    /// its cells (DBNull where a cell is empty or not a number); 2 then sorts before 10. Other
+    /// fields sort on themselves. The number column is refilled on every call, so edits count.
+    /// </summary>
+    private string GetSortColumnName(string fieldName)
+    {
+        if (_fullTable == null || !_numericFieldNames.Contains(fieldName) || !_fullTable.Columns.Contains(fieldName))
+        {
+            return fieldName;
+        }
+
+        var sortColumnName = SortValueColumnPrefix + fieldName;
+        var sortColumn = _fullTable.Columns[sortColumnName] ?? _fullTable.Columns.Add(sortColumnName, typeof(double));
+        _fullTable.BeginLoadData();
+        try
+        {
+            foreach (DataRow row in _fullTable.Rows)
+            {
+                row[sortColumn] = double.TryParse(Convert.ToString(row[fieldName], CultureInfo.InvariantCulture),
+                    NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var number)
+                    ? number
+                    : DBNull.Value;
+            }
+        }
+        finally
+        {
+            _fullTable.EndLoadData();
+        }
+        return sortColumnName;
     }
 
     private static string EscapeDataViewColumnName(string columnName)

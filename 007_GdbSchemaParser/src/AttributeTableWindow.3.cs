@@ -102,15 +102,17 @@ internal sealed partial class AttributeTableWindow : Window
     }
 
     /// <summary>
-    /// Internal columns are the filter flag, the feature id and any raw-value copy whose name
-    /// starts with `RawValueColumnPrefix`. A null name matches none of the three checks, so it
-    /// counts as a user column.
+    /// Internal columns are the filter flag, the feature id, any raw-value copy whose name starts
+    /// with `RawValueColumnPrefix` and any sort-number copy whose name starts with
+    /// `SortValueColumnPrefix`. A null name matches none of the checks, so it counts as a user
+    /// column.
     /// </summary>
     private static bool IsInternalColumn(string? columnName)
     {
         return string.Equals(columnName, VisibleFilterColumnName, StringComparison.Ordinal)
                || string.Equals(columnName, FeatureIdColumnName, StringComparison.Ordinal)
-               || columnName?.StartsWith(RawValueColumnPrefix, StringComparison.Ordinal) == true;
+               || columnName?.StartsWith(RawValueColumnPrefix, StringComparison.Ordinal) == true
+               || columnName?.StartsWith(SortValueColumnPrefix, StringComparison.Ordinal) == true;
     }
 
     /// <summary>

@@ -381,6 +381,18 @@ internal sealed partial class AttributeTableWindow : Window
             error = $"最多允许 {maximumLength:N0} 个字符，已撤销修改。";
             return false;
         }
+        // For coded-value domains the untrimmed input must equal a canonical code exactly and with
+        // matching case, whatever the field's category. An empty code list lets any value through.
+        if (schema?.Domain?.Kind == FieldDomainKind.CodedValue)
+        {
+            IReadOnlyList<FieldDomainCodeDescriptor> codes = schema.Domain.CodedValues;
+            if (codes is { Count: > 0 } &&
+                !codes.Any(code => string.Equals(code.Value.CanonicalValue ?? string.Empty, input, StringComparison.Ordinal)))
+            {
+                error = "不属于字段允许值，已撤销修改。";
+                return false;
+            }
+        }
         EditValueCategory category = ClassifyEditField(fieldName);
 
         switch (category)
@@ -421,8 +433,9 @@ internal sealed partial class AttributeTableWindow : Window
                     return true;
                 }
                 // Parses with the invariant culture and allows thousands separators and exponents.
-                // For example, "1,234.5" and "1e3" both pass, and the trimmed text is staged
-                // unchanged.
+                // For example, "1,234.5" and "1e3" both pass, and are staged as the parsed value's
+                // round-trip text ("1234.5", "1000"), which the native writer and the save
+                // read-back both parse.
                 if (!double.TryParse(trimmed,
                         System.Globalization.NumberStyles.AllowLeadingWhite |
                         System.Globalization.NumberStyles.AllowTrailingWhite |
@@ -430,12 +443,12 @@ internal sealed partial class AttributeTableWindow : Window
                         System.Globalization.NumberStyles.AllowDecimalPoint |
                         System.Globalization.NumberStyles.AllowThousands |
                         System.Globalization.NumberStyles.AllowExponent,
-                        System.Globalization.CultureInfo.InvariantCulture, out _))
+                        System.Globalization.CultureInfo.InvariantCulture, out double parsedFloat))
                 {
                     error = "需要数值，已撤销修改。";
                     return false;
                 }
-                writeValue = trimmed;
+                writeValue = parsedFloat.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
                 return true;
 
             case EditValueCategory.DateTime:
@@ -449,17 +462,19 @@ internal sealed partial class AttributeTableWindow : Window
                     writeValue = null;
                     return true;
                 }
-                // Tries the invariant culture first, then the current culture. Only the trimmed
-                // text is staged; the parsed date is discarded.
+                // Tries the invariant culture first, then the current culture. The parsed date is
+                // staged as invariant ISO text, which the save read-back parses with the invariant
+                // culture.
                 if (!DateTime.TryParse(trimmed, System.Globalization.CultureInfo.InvariantCulture,
-                        System.Globalization.DateTimeStyles.None, out _) &&
+                        System.Globalization.DateTimeStyles.None, out DateTime parsedDate) &&
                     !DateTime.TryParse(trimmed, System.Globalization.CultureInfo.CurrentCulture,
-                        System.Globalization.DateTimeStyles.None, out _))
+                        System.Globalization.DateTimeStyles.None, out parsedDate))
                 {
                     error = "需要合法日期/时间，已撤销修改。";
                     return false;
                 }
-                writeValue = trimmed;
+                writeValue = parsedDate.ToString(parsedDate.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss",
+                    System.Globalization.CultureInfo.InvariantCulture);
                 return true;
 
             case EditValueCategory.Guid:
@@ -495,18 +510,6 @@ internal sealed partial class AttributeTableWindow : Window
                 return false;
 
             default:
-                // For coded-value domains the untrimmed input must equal a canonical code exactly
-                // and with matching case. An empty code list lets any value through.
-                if (schema?.Domain?.Kind == FieldDomainKind.CodedValue)
-                {
-                    IReadOnlyList<FieldDomainCodeDescriptor> codes = schema.Domain.CodedValues;
-                    if (codes is { Count: > 0 } &&
-                        !codes.Any(code => string.Equals(code.Value.CanonicalValue ?? string.Empty, input, StringComparison.Ordinal)))
-                    {
-                        error = "不属于字段允许值，已撤销修改。";
-                        return false;
-                    }
-                }
                 // 文本/其他：保留原值（含原样字符串）
                 writeValue = input;
                 return true;

@@ -658,7 +658,9 @@ internal sealed partial class AttributeTableWindow : Window
 
     /// <summary>
     /// Copies name and data type only; reading row[column] needs the rows and columns to come from
-    /// _fullTable, since a DataRow rejects a column of another table.
+    /// _fullTable, since a DataRow rejects a column of another table. Numeric fields, held as
+    /// text, are exported as numbers (decimal) wherever the text parses, so Excel gets number
+    /// cells; text that does not parse is kept as it is.
     /// </summary>
     private DataTable CreateExportTable(IEnumerable<DataRow> rows, IReadOnlyList<DataColumn> columns)
     {
@@ -668,14 +670,18 @@ internal sealed partial class AttributeTableWindow : Window
         }
 
         var table = new DataTable(_fullTable.TableName);
-        foreach (var column in columns)
+        var numeric = columns.Select(column => _numericFieldNames.Contains(column.ColumnName)).ToArray();
+        for (var index = 0; index < columns.Count; index++)
         {
-            table.Columns.Add(column.ColumnName, column.DataType);
+            table.Columns.Add(columns[index].ColumnName, numeric[index] ? typeof(object) : columns[index].DataType);
         }
 
         foreach (var row in rows)
         {
-            var values = columns.Select(column => row[column]).ToArray();
+            var values = columns.Select((column, index) => numeric[index] && row[column] is string text
+                && decimal.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var number)
+                ? number
+                : row[column]).ToArray();
             table.Rows.Add(values);
         }
 

@@ -577,7 +577,7 @@ internal sealed partial class AttributeTableWindow : Window
 
     /// <summary>
     /// Opens its own session for each call and disposes it on return. It builds the same column
-    /// layout as the unpaged read, but keeps field aliases that differ from the name ignoring case.
+    /// layout as the unpaged read, and keeps field aliases that differ from the name ignoring case.
     /// An out-of-range layer index yields an empty table with paging state (0, 0, false), so the
     /// window stays in paged mode with no rows.
     /// </summary>
@@ -673,8 +673,8 @@ internal sealed partial class AttributeTableWindow : Window
     }
 
     /// <summary>
-    /// Unpaged bulk read that fills the caller's table and lists in place. Aliases are always left
-    /// empty here. The read stops at 10,000,000 rows or when memory pressure goes above
+    /// Unpaged bulk read that fills the caller's table and lists in place. Aliases follow the paged
+    /// reader's rule (empty when equal to the name ignoring case). The read stops at 10,000,000 rows or when memory pressure goes above
     /// MemoryLoadAbortThreshold.
     /// </summary>
     private AttributeDataReadResult ReadFeatureStreamData(
@@ -710,10 +710,14 @@ internal sealed partial class AttributeTableWindow : Window
             // OGR 类型名称
             var fieldTypeName = DescribeFeatureStreamFieldType(field.NativeType);
 
+            var alias = string.Equals(field.Alias, field.Name, StringComparison.OrdinalIgnoreCase)
+                ? string.Empty
+                : field.Alias;
+
             dt.Columns.Add(new DataColumn(columnName, typeof(string)));
             dt.Columns.Add(new DataColumn(RawValueColumnName(columnName), typeof(string)));
-            fieldsMeta.Add((columnName, ""));
-            fieldMetadata.Add(new FieldMetadata(columnName, string.Empty, fieldTypeName,
+            fieldsMeta.Add((columnName, alias));
+            fieldMetadata.Add(new FieldMetadata(columnName, alias, fieldTypeName,
                 InferFeatureStreamFieldKind(field.NativeType, columnName), field.Schema));
 
             if (IsFeatureStreamNumericType(field.NativeType))

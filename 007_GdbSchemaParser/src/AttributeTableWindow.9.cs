@@ -194,7 +194,9 @@ namespace GdbSchemaParser
 
             // Sorting happens after filtering and deduplication, so the same table and request
             // always produce the same page boundaries.
-            values.Sort((left, right) => CompareUniqueValues(column.DataType, left, right));
+            // Field columns hold text, so numeric fields are compared as numbers by their name.
+            values.Sort((left, right) => CompareUniqueValues(
+                _numericFieldNames.Contains(column.ColumnName) ? typeof(double) : column.DataType, left, right));
             // The offset is clamped to the list length, so an offset past the end yields an empty
             // page instead of failing.
             var offset = Math.Clamp(request.Offset, 0, values.Count);

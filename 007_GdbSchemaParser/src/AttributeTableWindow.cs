@@ -36,6 +36,7 @@ namespace GdbSchemaParser
         private const string VisibleFilterColumnName = "__GDBPreviewerVisible";
         private const string FeatureIdColumnName = "__GDBPreviewerFeatureId";
         private const string RawValueColumnPrefix = "__GDBPreviewerRaw:";
+        private const string SortValueColumnPrefix = "__GDBPreviewerSort:";
 
         // ------------------------------------------------------------------
         // State

@@ -178,12 +178,12 @@ internal sealed class CompiledPrestyleRenderer
         SymbolDefinition symbol = renderer.BaseSymbol.Clone();
         switch (symbol.Geometry)
         {
-            case SymbolGeometryKind.Marker:
-            case SymbolGeometryKind.CharacterMarker:
+            case SymbolGeometryKind.Point:
+            case SymbolGeometryKind.Line:
                 symbol.ApplySizeMetric(size);
                 break;
             default:
-                // Proportional sizing only applies to marker geometries; any other base symbol
+                // Proportional sizing only applies to point and line symbols; a polygon base symbol
                 // hides the feature.
                 return PrestyleEvaluation.Hidden;
         }
@@ -234,7 +234,7 @@ internal sealed class CompiledPrestyleRenderer
     {
         foreach (DictionaryRuleDefinition rule in renderer.Rules)
         {
-            bool matched = rule.MatchMode == DictionaryLogicalOperator.All
+            bool matched = rule.MatchMode == DictionaryMatchMode.All
                 ? rule.Conditions.All(condition => Matches(condition, values))
                 : rule.Conditions.Any(condition => Matches(condition, values));
             if (matched)

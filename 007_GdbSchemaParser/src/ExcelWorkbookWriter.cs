@@ -270,11 +270,11 @@ internal static class ExcelWorkbookWriter
 
     private static bool IsTextColumn(System.Data.DataColumn column, object? value)
     {
-        // String columns are always text. Guid, DateTime, DateTimeOffset and byte[] values are
-        // text even in an object-typed column. Everything else, including bool, goes down the
+        // String columns are always text. String, Guid, DateTime, DateTimeOffset and byte[] values
+        // are text even in an object-typed column. Everything else, including bool, goes down the
         // numeric path.
         return column.DataType == typeof(string)
-            || value is Guid or DateTime or DateTimeOffset or byte[];
+            || value is string or Guid or DateTime or DateTimeOffset or byte[];
     }
 
     private static void WriteRow(XmlWriter xml, int rowIndex, IReadOnlyList<(object? Value, bool Text)> values)

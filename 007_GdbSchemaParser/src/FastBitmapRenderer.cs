@@ -874,7 +874,7 @@ internal sealed class FastBitmapRenderer
                     // extend past both ends. For butt caps each end is pulled in by that radius so
                     // the visible dash stays close to its nominal length. Dashes no longer than
                     // twice the inset are drawn without trimming.
-                    if (stroke.DashCap == SymbolCapStyle.Butt && stroke.Metric > 1)
+                    if (stroke.DashCap == StrokeDashCap.Butt && stroke.Metric > 1)
                     {
                         double inset = (stroke.Metric - 1) / 2.0;
                         double ux = dx / segment, uy = dy / segment;

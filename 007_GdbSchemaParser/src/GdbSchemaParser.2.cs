@@ -435,10 +435,10 @@ internal sealed class PrestyleCanonicalBuilder
     /// </summary>
     internal PrestyleCanonicalBuilder Add<T>(T value) where T : struct, Enum => Add(value.ToString());
     /// <summary>
-    /// Legend text is skipped in Document scope. Document text is recorded only in Document scope.
+    /// Legend text is skipped in Render scope. Document text is recorded only in Document scope.
     /// </summary>
     internal PrestyleCanonicalBuilder AddLegendText(string? value) =>
-        Scope == PrestyleFingerprintScope.Document ? this : Add(value);
+        Scope == PrestyleFingerprintScope.Render ? this : Add(value);
     internal PrestyleCanonicalBuilder AddDocumentText(string? value) =>
         Scope != PrestyleFingerprintScope.Document ? this : Add(value);
     /// <summary>

@@ -4,7 +4,6 @@
  * overall Passed flag.
  */
 using GDBPreviewer.Abstractions;
-using GDBPreviewer.Infrastructure.Native;
 using Microsoft.Win32;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using Path = System.IO.Path;

@@ -490,7 +490,7 @@ namespace GdbSchemaParser
 
             return left is not null &&
                    right is not null &&
-                   left.Key.Equals(right.Key) &&
+                   AttributeCellKeyComparer.Instance.Equals(left.Key, right.Key) &&
                    ValuesEqual(left.OriginalValue, left.OriginalCellText, right.OriginalValue, right.OriginalCellText) &&
                    ValuesEqual(left.Value, left.CellText, right.Value, right.CellText);
         }

@@ -29,7 +29,6 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using GDBPreviewer.Abstractions;
-using GDBPreviewer.Infrastructure.Native;
 using GdbSchemaParser;
 using GDBPreviewer.Modules.FileGdb;
 using GDBPreviewer.Modules.PersonalGdb;

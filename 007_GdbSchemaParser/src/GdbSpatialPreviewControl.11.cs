@@ -82,7 +82,6 @@ public partial class GdbSpatialPreviewControl : UserControl
     private int[] _lnBotY = new int[256];
     private double _zoom = 1d;
     private string _spatialRefName = string.Empty;
-    private string _presentedPerfSummary = string.Empty;
     /// <summary>
     /// Most-recent-first list of cache keys already built; the hash set mirrors it for fast lookup,
     /// and RememberAutomaticPrebuildKey changes both together.
@@ -91,12 +90,6 @@ public partial class GdbSpatialPreviewControl : UserControl
     private readonly HashSet<string> _automaticPrebuildKeySet = new(StringComparer.Ordinal);
     private readonly Dictionary<string, RasterCacheEntry> _rasterCache = new(StringComparer.Ordinal);
     private readonly LinkedList<string> _rasterCacheOrder = new();
-    private readonly object _nativeSessionLock = new();
-    /// <summary>
-    /// Keys compare ignoring case, so two keys that differ only in letter case map to the same
-    /// native session.
-    /// </summary>
-    private readonly Dictionary<string, GdbPreviewNativeSession> _nativeSessions = new(StringComparer.OrdinalIgnoreCase);
     private int _nativeRecoveryLoadId = -1;
     private double _projScale = 1d;
     private readonly FastBitmapRenderer _fastRenderer = new();

@@ -14,8 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media.Effects;
 using GDBPreviewer.Abstractions;
-using GDBPreviewer.Infrastructure;
-using GDBPreviewer.Infrastructure.Native;
 using Microsoft.Win32;
 
 namespace GdbSchemaParser;

@@ -49,13 +49,6 @@ public partial class GdbSpatialPreviewControl : UserControl
     /// 67,108,864 bytes, exactly this limit, so it is still accepted.
     /// </summary>
     private const long RasterCacheMaxBytes = 64L * 1024 * 1024;
-    private LayerActivationEventArgs? _current;
-    /// <summary>
-    /// When non-empty, this list takes precedence over _current for both the scene identity and
-    /// viewport detail reads. Background work compares its captured reference against this field to
-    /// detect a layer change.
-    /// </summary>
-    private IReadOnlyList<LayerActivationEventArgs>? _activeLayers;
     /// <summary>
     /// Frame that Render draws. Render returns at once when it is null or has no bounds.
     /// </summary>
@@ -75,21 +68,10 @@ public partial class GdbSpatialPreviewControl : UserControl
     /// </summary>
     private bool _isFullLayerLoading;
     /// <summary>
-    /// Key of the raster currently on screen. Render compares a fresh key against it to skip both
-    /// redrawing and cache lookup.
-    /// </summary>
-    private string? _presentedRasterKey;
-    /// <summary>
     /// Memoized scene identity. It is returned unchanged while non-blank, so layer or symbology
     /// changes only reach the cache keys after this field is cleared.
     /// </summary>
     private string? _currentRasterSceneIdentity;
-    private long _presentedDrawn;
-    /// <summary>
-    /// ShouldRequestViewportDetail requires this to be at least 2.0 before any detailed read is
-    /// attempted.
-    /// </summary>
-    private double _zoom = 1.0;
     /// <summary>
     /// Incremented for each detail read. The dispatched result and the prefetch loop stop once it
     /// no longer matches the id they captured.
@@ -100,17 +82,7 @@ public partial class GdbSpatialPreviewControl : UserControl
     /// cleared on an empty or failed read so a later Render can retry.
     /// </summary>
     private string? _viewportDetailKey;
-    private Image? _previewImage;
     private long _rasterCacheBytes;
-    private string? _presentedPerfSummary;
-    /// <summary>
-    /// The dictionary holds the entries, while the linked list keeps LRU order with the most
-    /// recently used key first. Both are only touched together.
-    /// </summary>
-    private readonly Dictionary<string, RasterCacheEntry> _rasterCache = new();
-    private readonly LinkedList<string> _rasterCacheOrder = new();
-    private readonly FastBitmapRenderer _fastRenderer;
-    internal Border PreviewViewport;
     /// <summary>
     /// Separates viewport geometry entries from other entries in the shared MemoryManager.
     /// </summary>
@@ -245,11 +217,6 @@ public partial class GdbSpatialPreviewControl : UserControl
 
     internal static bool RunSessionCacheIdentitySmoke()
         => SessionCacheIdentityProvider.RunSmoke();
-
-    /// <summary>
-    /// Static, so every instance of the control draws ids from one provider.
-    /// </summary>
-    private static readonly SessionCacheIdentityProvider s_cacheIdentityProvider = new();
 
     /// <summary>
     /// On a hit, moves the key to the LRU front and shows the stored frozen bitmap. It then

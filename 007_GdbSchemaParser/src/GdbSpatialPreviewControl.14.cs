@@ -17,7 +17,6 @@ namespace GdbSchemaParser;
 
 public partial class GdbSpatialPreviewControl : UserControl
 {
-    private sealed record AnnotationDisplayFrame(IReadOnlyList<AnnotationPlacement> Placements);
 
     /// <summary>
     /// Outcome of prebuilding annotation labels: the cache path, the elapsed milliseconds and the

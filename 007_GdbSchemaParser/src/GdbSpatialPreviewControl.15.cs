@@ -15,43 +15,11 @@ using System.Windows;
 using System.Windows.Threading;
 using System.Windows.Controls;
 using GDBPreviewer;
-using GDBPreviewer.Abstractions.GeoJson;
-using GDBPreviewer.Abstractions.Spatial;
-using GDBPreviewer.Main.Rendering;
-using GDBPreviewer.Main.Overview;
-using GDBPreviewer.Main.Dialogs;
-using GDBPreviewer.Main.GeometryType;
-using GDBPreviewer.Main.Symbology;
-using GDBPreviewer.Main.Identify;
-using GDBPreviewer.Main.TableTopics;
-using GDBPreviewer.Main.TopologyChecker;
-using NativeBitmapHandle = GDBPreviewer.Infrastructure.Native.NativeBitmapHandle;
-using NativePointF = GDBPreviewer.Infrastructure.Native.NativePointF;
-using NativeFeatureBounds = GDBPreviewer.Infrastructure.Native.NativeFeatureBounds;
-using NativeCapabilityOptions = GDBPreviewer.Infrastructure.Native.NativeCapabilityOptions;
-using NativeLegendPatch = GDBPreviewer.Infrastructure.Native.NativeLegendPatch;
-using NativeLegendEntries = GDBPreviewer.Infrastructure.Native.NativeLegendEntries;
-using static GDBPreviewer.Infrastructure.Native.IGdbNativeBackend;
-using NativeFeatureBoundsMany = GDBPreviewer.Infrastructure.Native.NativeFeatureBoundsMany;
-using NativeRenderOptions = GDBPreviewer.Infrastructure.Native.NativeRenderOptions;
-using NativeRenderSurface = GDBPreviewer.Infrastructure.Native.NativeRenderSurface;
-using NativePaintStyle = GDBPreviewer.Infrastructure.Native.NativePaintStyle;
-using NativeOverlayMarker = GDBPreviewer.Infrastructure.Native.NativeOverlayMarker;
-using NativeSelectionBounds = GDBPreviewer.Infrastructure.Native.NativeSelectionBounds;
-using NativeHighlightStyle = GDBPreviewer.Infrastructure.Native.NativeHighlightStyle;
-using NativeSelectionHighlight = GDBPreviewer.Infrastructure.Native.NativeSelectionHighlight;
-using NativeAdvancedStyle = GDBPreviewer.Infrastructure.Native.NativeAdvancedStyle;
-using NativeAdvancedLabelStyle = GDBPreviewer.Infrastructure.Native.NativeAdvancedLabelStyle;
 
 namespace GdbSchemaParser
 {
     public partial class GdbSpatialPreviewControl : UserControl
     {
-        private readonly record struct PixelBounds(
-            int MinX,
-            int MinY,
-            int MaxX,
-            int MaxY);
 
         /// <summary>
         /// Holds per-vertex arrays that are reused across calls instead of being allocated each

@@ -13,12 +13,6 @@ public partial class GdbSpatialPreviewControl
     /// As readonly record structs, these results compare by value, so two checks that report
     /// identical fields are equal.
     /// </summary>
-    internal readonly record struct AnchoredZoomContractSmokeResult(
-        bool Passed,
-        int CursorCount,
-        double MaxAnchorPixelError,
-        double InteriorClampShift,
-        bool DetachedViewClampedToBoundary);
 
     internal readonly record struct NativeFrameCompletenessContractSmokeResult(
         bool Passed,

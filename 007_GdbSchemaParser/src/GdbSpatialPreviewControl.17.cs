@@ -18,13 +18,9 @@ using System.Windows.Media;
 using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
 using GDBPreviewer.Abstractions;
-using GDBPreviewer.GpuUi;
-using GDBPreviewer.GpuUi.Ui.Messages;
-using GDBPreviewer.Infrastructure.Native;
 using GDBPreviewer.Modules.FileGdb;
 using Microsoft.Win32;
 using Colour = System.Windows.Media.Color;
-using LowLevel = GDBPreviewer.Kernel.CadForge.BridgeHost;
 using WinFormsApp = System.Windows.Forms.Application;
 using SizeF = System.Windows.Size;
 namespace GdbSchemaParser
@@ -51,7 +47,7 @@ public partial class GdbSpatialPreviewControl : UserControl
         /// with identical counters are equal. HitDataStable and DataStable are stored flags, not
         /// computed from the snapshots, so they must be set consistently by the caller.
         /// </summary>
-        internal readonly record struct AnnotationDisplayCacheDebugSmokeResult(
+        internal readonly partial record struct AnnotationDisplayCacheDebugSmokeResult(
             bool Passed,
             AnnotationDisplayCacheDebugSnapshot Before,
             AnnotationDisplayCacheDebugSnapshot AfterFirst,

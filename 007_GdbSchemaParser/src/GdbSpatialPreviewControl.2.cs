@@ -11,12 +11,8 @@
 using System.IO;
 using System.Text.Json;
 using System.Windows.Controls;
-using GDBPreviewer.Core.Symbology;
-using GDBPreviewer.Core.Rendering;
-using GDBPreviewer.Core.Models;
 using System.Windows;
 using System.Windows.Media;
-using GDBPreviewer.Services;
 using System.Buffers;
 using System.Collections.Concurrent;
 using System.Globalization;

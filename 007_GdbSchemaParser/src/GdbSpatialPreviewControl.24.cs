@@ -327,5 +327,143 @@ public partial class GdbSpatialPreviewControl : UserControl
         }
 
         return completed;
+
+
+    /// <summary>
+    /// The automatic flag silences every status message and skips the refresh after success. Manual
+    /// runs report each outcome in the status text.
+    /// </summary>
+    private async Task<bool> PrebuildCurrentViewportTileCacheAsync(bool automatic = false)
+    {
+        if (_current is null || _data is null || !_data.HasBounds)
+        {
+            if (!automatic)
+                TxtPreviewStatus.Text = "请先选择并渲染一个空间图层。";
+            return false;
+        }
+
+        if (_singleOid is not null || _selectionOnlyPreviewMode)
+        {
+            if (!automatic)
+                TxtPreviewStatus.Text = "单要素或选择预览无需预构建显示缓存。";
+            return false;
+        }
+
+        // Annotation layers with metadata use the label cache path rather than the tile cache.
+        if (IsAnnotationLayer(_current) &&
+            _current.LayerMetadata is not null)
+        {
+            return await PrebuildCurrentAnnotationLabelCacheAsync(_current, automatic);
+        }
+
+        LayerActivationEventArgs[] layers = GetNativeRasterLayers(_data)
+            .Where(IsPointLinePolygonLayer)
+            .ToArray();
+        if (layers.Length == 0)
+        {
+            if (!automatic)
+                TxtPreviewStatus.Text = "当前显示缓存预构建仅支持普通几何图层。";
+            return false;
+        }
+
+        if (!TryCaptureCurrentNativeViewport(
+                out Bounds viewport,
+                out double scale,
+                out int width,
+                out int height))
+        {
+            if (!automatic)
+                TxtPreviewStatus.Text = "当前视口无效，无法预构建显示缓存。";
+            return false;
+        }
+
+        // The counter gives each run a new id. The same id is passed to the native call and is
+        // used by CancelNativeCachePrebuild to cancel it.
+        int requestId = Interlocked.Increment(ref _prebuildRequestId);
+        var cts = new CancellationTokenSource();
+        // Storing the source lets CancelNativeCachePrebuild cancel this run while it is awaited.
+        _prebuildCts = cts;
+        SetPrebuildBusy(true);
+        ClearPrebuildStatusSummary();
+        if (!automatic)
+            TxtPreviewStatus.Text = "正在预构建当前视口显示缓存…";
+
+        try
+        {
+            // ConfigureAwait(true) brings the continuation back to the UI thread, which the status
+            // and field updates below need.
+            NativeCachePrebuildResult result = await Task.Run(() =>
+                PrebuildNativeViewportTileCache(
+                    layers,
+                    viewport,
+                    scale,
+                    width,
+                    height,
+                    requestId,
+                    cts.Token), cts.Token).ConfigureAwait(true);
+
+            // A run cancelled while the work finished anyway still returns false silently, so a
+            // cancelled run never updates the view.
+            if (cts.IsCancellationRequested)
+                return false;
+
+            // "Not attempted", for example an unsupported scale, is shown without the failure
+            // prefix used for real failures below.
+            if (!result.Attempted)
+            {
+                ClearPrebuildStatusSummary();
+                if (!automatic)
+                    TxtPreviewStatus.Text = result.Message;
+                return false;
+            }
+
+            if (!result.Succeeded)
+            {
+                ClearPrebuildStatusSummary();
+                if (!automatic)
+                    TxtPreviewStatus.Text = "显示缓存预构建失败：" + result.Message;
+                return false;
+            }
+
+            string summary = BuildPrebuildSummary(result);
+            PerfLog(summary);
+            if (!ShouldRefreshViewportAfterPrebuild(automatic))
+                return true;
+
+            // The summary and the raster key of the current frame are held so the status can be
+            // restored once the refreshed frame arrives.
+            _pendingPrebuildStatusSummary = summary;
+            _pendingPrebuildStatusRasterKey = _presentedRasterKey;
+            TxtPreviewStatus.Text = summary + "；正在刷新当前视口…";
+            // Clearing the presented key, scene identity and raster cache stops Render from
+            // reusing the bitmap drawn before the cache existed.
+            _presentedRasterKey = null;
+            _currentRasterSceneIdentity = null;
+            _presentedPerfSummary = string.Empty;
+            ClearRasterCache();
+            Render();
+            return true;
+        }
+        catch (OperationCanceledException)
+        {
+            ClearPrebuildStatusSummary();
+            if (!automatic)
+                TxtPreviewStatus.Text = "显示缓存预构建已取消。";
+            return false;
+        }
+        finally
+        {
+            // Busy state is cleared only if this run still owns _prebuildCts. A cancel or a newer
+            // run may already have replaced it, and that owner manages busy state. The source is
+            // disposed either way.
+            if (ReferenceEquals(_prebuildCts, cts))
+            {
+                _prebuildCts = null;
+                SetPrebuildBusy(false);
+            }
+
+            cts.Dispose();
+        }
+    }
     }
 }

@@ -7,7 +7,6 @@
  * layout is kept in a small least-recently-used cache keyed by view state. PolygonCentroid and
  * PointInRing find a label point that lies inside a ring.
  */
-using GeoCore.Abstractions;
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Net.Http;

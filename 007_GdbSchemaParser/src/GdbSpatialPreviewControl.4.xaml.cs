@@ -24,7 +24,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Threading;
 using GDBPreviewer.Abstractions;
-using GDBPreviewer.Abstractions.Events;
 
 namespace GdbSchemaParser
 {

@@ -905,5 +905,403 @@ public partial class GdbSpatialPreviewControl : UserControl
             foreach (long oid in savedFocusedSelectionOids)
                 _focusedSelectionOids.Add(oid);
         }
+
+    private LayerActivationEventArgs? _current;
+    /// <summary>
+    /// When non-empty, this list takes precedence over _current for both the scene identity and
+    /// viewport detail reads. Background work compares its captured reference against this field to
+    /// detect a layer change.
+    /// </summary>
+    private IReadOnlyList<LayerActivationEventArgs>? _activeLayers;
+    /// <summary>
+    /// Key of the raster currently on screen. Render compares a fresh key against it to skip both
+    /// redrawing and cache lookup.
+    /// </summary>
+    private string? _presentedRasterKey;
+    private long _presentedDrawn;
+    /// <summary>
+    /// ShouldRequestViewportDetail requires this to be at least 2.0 before any detailed read is
+    /// attempted.
+    /// </summary>
+    private double _zoom = 1.0;
+    private Image? _previewImage;
+    private string? _presentedPerfSummary;
+    /// <summary>
+    /// The dictionary holds the entries, while the linked list keeps LRU order with the most
+    /// recently used key first. Both are only touched together.
+    /// </summary>
+    private readonly Dictionary<string, RasterCacheEntry> _rasterCache = new();
+    private readonly LinkedList<string> _rasterCacheOrder = new();
+    private readonly FastBitmapRenderer _fastRenderer;
+    internal Border PreviewViewport;
+
+    /// <summary>
+    /// Static, so every instance of the control draws ids from one provider.
+    /// </summary>
+    private static readonly SessionCacheIdentityProvider s_cacheIdentityProvider = new();
+
+    private string _presentedPerfSummary = string.Empty;
+    private readonly object _nativeSessionLock = new();
+    /// <summary>
+    /// Keys compare ignoring case, so two keys that differ only in letter case map to the same
+    /// native session.
+    /// </summary>
+    private readonly Dictionary<string, GdbPreviewNativeSession> _nativeSessions = new(StringComparer.OrdinalIgnoreCase);
+
+    private readonly partial struct MapPoint : IEquatable<MapPoint>
+    {
+        /// <summary>
+        /// Multiplies the first field's hash by a fixed constant before adding the second, so the
+        /// two coordinates are not treated symmetrically. A point and the same point with its
+        /// values swapped usually hash differently. Overflow in the product wraps under the default
+        /// unchecked context.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            return EqualityComparer<double>.Default.GetHashCode(dct) * -1521134295
+                + EqualityComparer<double>.Default.GetHashCode(dcu);
+        }
+
+        /// <summary>
+        /// Boxed comparisons go to the typed overload, so null or any other type returns false.
+        /// </summary>
+        public override bool Equals(object? obj)
+        {
+            return obj is MapPoint other && Equals(other);
+        }
+
+        public bool Equals(MapPoint other)
+        {
+            // EqualityComparer<double>.Default uses double.Equals, which treats NaN as equal to
+            // NaN, unlike the == operator. This keeps equal points hashing alike even when a
+            // coordinate is NaN.
+            return EqualityComparer<double>.Default.Equals(dct, other.dct)
+                && EqualityComparer<double>.Default.Equals(dcu, other.dcu);
+        }
+
+        /// <summary>
+        /// Lets callers write var (x, y) = point, with values read from the X and Y properties in
+        /// that order.
+        /// </summary>
+        public void Deconstruct(out double X, out double Y)
+        {
+            X = this.X;
+            Y = this.Y;
+        }
+    }
+    private readonly partial struct SourcePickResult : IEquatable<SourcePickResult>
+    {
+        /// <summary>
+        /// Sets Uncertain together with Activation and Oid, so a pick can hold an activation
+        /// without any object id.
+        /// </summary>
+        public SourcePickResult(
+            LayerActivationEventArgs Activation,
+            long? Oid,
+            bool Uncertain)
+        {
+            this.Activation = Activation;
+            this.Oid = Oid;
+            this.Uncertain = Uncertain;
+        }
+
+        public LayerActivationEventArgs Activation { get; init; }
+
+        /// <summary>
+        /// Null when the pick yielded no object id.
+        /// </summary>
+        public long? Oid { get; init; }
+    }
+
+        private readonly record struct PixelBounds(
+            int MinX,
+            int MinY,
+            int MaxX,
+            int MaxY);
+
+    internal readonly record struct AnchoredZoomContractSmokeResult(
+        bool Passed,
+        int CursorCount,
+        double MaxAnchorPixelError,
+        double InteriorClampShift,
+        bool DetachedViewClampedToBoundary);
+
+    private sealed record AnnotationDisplayFrame(IReadOnlyList<AnnotationPlacement> Placements);
+
+        private sealed partial record RasterCacheEntry(ImageSource Image, long Drawn, string PerfSummary, long EstimatedBytes);
+
+        internal readonly partial struct AutomaticPrebuildSmokeResult : IEquatable<AutomaticPrebuildSmokeResult>
+        {
+            /// <summary>
+            /// Compares all seventeen stored values in turn and stops at the first one that
+            /// differs. Strings use the default string comparer, so the match is ordinal and
+            /// case-sensitive, and two null strings count as equal.
+            /// </summary>
+            public bool Equals(AutomaticPrebuildSmokeResult other)
+            {
+                return EqualityComparer<bool>.Default.Equals(dbg, other.dbg)
+                    && EqualityComparer<string>.Default.Equals(dbh, other.dbh)
+                    && EqualityComparer<string>.Default.Equals(dbi, other.dbi)
+                    && EqualityComparer<long>.Default.Equals(dbj, other.dbj)
+                    && EqualityComparer<string>.Default.Equals(dbk, other.dbk)
+                    && EqualityComparer<string>.Default.Equals(dbl, other.dbl)
+                    && EqualityComparer<bool>.Default.Equals(dbm, other.dbm)
+                    && EqualityComparer<bool>.Default.Equals(dbn, other.dbn)
+                    && EqualityComparer<long>.Default.Equals(dbo, other.dbo)
+                    && EqualityComparer<int>.Default.Equals(dbp, other.dbp)
+                    && EqualityComparer<bool>.Default.Equals(dbq, other.dbq)
+                    && EqualityComparer<long>.Default.Equals(dbr, other.dbr)
+                    && EqualityComparer<long>.Default.Equals(dbs, other.dbs)
+                    && EqualityComparer<bool>.Default.Equals(dbt, other.dbt)
+                    && EqualityComparer<int>.Default.Equals(dbu, other.dbu)
+                    && EqualityComparer<int>.Default.Equals(dbv, other.dbv)
+                    && EqualityComparer<int>.Default.Equals(dbw, other.dbw);
+            }
+
+            /// <summary>
+            /// Lets a caller unpack the result positionally, as in var (passed, path, layer, ...) =
+            /// result. The order of the out parameters sets the position of each value, so
+            /// inserting a parameter shifts every later position at each call site that unpacks
+            /// this way.
+            /// </summary>
+            public void Deconstruct(
+                out bool Passed,
+                out string SamplePath,
+                out string LayerName,
+                out long ScaleDenominator,
+                out string CacheRoot,
+                out string CachePath,
+                out bool CacheExistedBefore,
+                out bool CacheExistsAfter,
+                out long CacheBytes,
+                out int LabelCount,
+                out bool AutomaticKeyBuilt,
+                out long WaitMilliseconds,
+                out long WaitTargetMilliseconds,
+                out bool InFlightCleared,
+                out int DataAnnotationCount,
+                out int HitDataAnnotationCount,
+                out int SelectedOidCount)
+            {
+                Passed = this.Passed;
+                SamplePath = this.SamplePath;
+                LayerName = this.LayerName;
+                ScaleDenominator = this.ScaleDenominator;
+                CacheRoot = this.CacheRoot;
+                CachePath = this.CachePath;
+                CacheExistedBefore = this.CacheExistedBefore;
+                CacheExistsAfter = this.CacheExistsAfter;
+                CacheBytes = this.CacheBytes;
+                LabelCount = this.LabelCount;
+                AutomaticKeyBuilt = this.AutomaticKeyBuilt;
+                WaitMilliseconds = this.WaitMilliseconds;
+                WaitTargetMilliseconds = this.WaitTargetMilliseconds;
+                InFlightCleared = this.InFlightCleared;
+                DataAnnotationCount = this.DataAnnotationCount;
+                HitDataAnnotationCount = this.HitDataAnnotationCount;
+                SelectedOidCount = this.SelectedOidCount;
+            }
+        }
+
+    #region AnnotationDisplayCacheZoomIsolationSmokeResult
+
+    internal readonly partial struct AnnotationDisplayCacheZoomIsolationSmokeResult : IEquatable<AnnotationDisplayCacheZoomIsolationSmokeResult>
+    {
+        /// <summary>
+        /// Compares member by member with short-circuit &amp;&amp;, so the first difference ends
+        /// the check. The three snapshot members go through the default comparer, which uses the
+        /// snapshot type's IEquatable implementation if present and otherwise its Equals(object).
+        /// </summary>
+        public bool Equals(AnnotationDisplayCacheZoomIsolationSmokeResult other)
+        {
+            // Fetched once and reused for all three snapshot comparisons.
+            var snapshotComparer = EqualityComparer<AnnotationDisplayCacheDebugSnapshot>.Default;
+            return csb == other.csb
+                && snapshotComparer.Equals(csc, other.csc)
+                && snapshotComparer.Equals(csd, other.csd)
+                && snapshotComparer.Equals(cse, other.cse)
+                && csf == other.csf
+                && csg == other.csg
+                && csh == other.csh
+                && csi == other.csi
+                && csj == other.csj
+                && csk == other.csk
+                && csl == other.csl
+                && csm == other.csm;
+        }
+
+        /// <summary>
+        /// Enables positional syntax such as var (passed, before, ...) = result. Callers bind by
+        /// position, so reordering these twelve parameters would silently shift every such
+        /// deconstruction.
+        /// </summary>
+        public void Deconstruct(
+            out bool Passed,
+            out AnnotationDisplayCacheDebugSnapshot Before,
+            out AnnotationDisplayCacheDebugSnapshot AfterFirst,
+            out AnnotationDisplayCacheDebugSnapshot AfterSecond,
+            out bool DisplayZoomResult,
+            out int DisplayZoomSelectionChangedDelta,
+            out int DisplayZoomSelectedOidCount,
+            out bool FactZoomResult,
+            out int FactZoomSelectionChangedDelta,
+            out int LastSelectionOidCount,
+            out bool SelectedContainsFactOid,
+            out bool SelectedContainsDisplayOid)
+        {
+            // Each out value is copied from the property with the same name.
+            Passed = this.Passed;
+            Before = this.Before;
+            AfterFirst = this.AfterFirst;
+            AfterSecond = this.AfterSecond;
+            DisplayZoomResult = this.DisplayZoomResult;
+            DisplayZoomSelectionChangedDelta = this.DisplayZoomSelectionChangedDelta;
+            DisplayZoomSelectedOidCount = this.DisplayZoomSelectedOidCount;
+            FactZoomResult = this.FactZoomResult;
+            FactZoomSelectionChangedDelta = this.FactZoomSelectionChangedDelta;
+            LastSelectionOidCount = this.LastSelectionOidCount;
+            SelectedContainsFactOid = this.SelectedContainsFactOid;
+            SelectedContainsDisplayOid = this.SelectedContainsDisplayOid;
+        }
+    }
+
+    #endregion
+
+
+    /// <summary>
+    /// Swaps in a one-feature selection and checks two things. Dimming of unselected features must
+    /// be allowed in each case tested, and an overlay-only refresh must redraw the overlay without
+    /// starting a new render or changing the presented raster key and summary. Every field it
+    /// touches is captured first and restored in the finally block, including the overlay's
+    /// children.
+    /// </summary>
+    internal SelectionDimmingInvariantSmokeResult RunSelectionDimmingInvariantSmoke()
+    {
+        var originalBaseHits = _selectedOids.ToArray();
+        var originalData = _data;
+        var originalHitData = _hitData;
+        var originalSelectionData = _selectionData;
+        var originalSelectionActivation = _selectionActivation;
+        var originalPresentedRasterKey = _presentedRasterKey;
+        var originalPresentedPerfSummary = _presentedPerfSummary;
+        var originalProjReady = _projReady;
+        var originalProjScale = _projScale;
+        var originalProjOffsetX = _projOffsetX;
+        var originalProjOffsetY = _projOffsetY;
+        var originalSelectionOnlyPreviewMode = _selectionOnlyPreviewMode;
+        EnsureSelectionOverlay(400, 240);
+        var originalOverlayChildren = _selectionOverlay?.Children.Cast<UIElement>().ToArray() ?? Array.Empty<UIElement>();
+        try
+        {
+            _selectedOids.Clear();
+            _selectedOids.Add(7L);
+            _presentedRasterKey = "selection-base-frame";
+            _presentedPerfSummary = "selection-base-summary";
+            // The placeholder Border makes sure the overlay has a child before the refresh,
+            // starting from a known state.
+            _selectionOverlay?.Children.Clear();
+            _selectionOverlay?.Children.Add(new Border());
+            _data = null;
+            _hitData = null;
+            _selectionData = null;
+            _selectionActivation = null;
+
+            // The second call runs with the same flag still set, so both results come from
+            // selection-only mode.
+            _selectionOnlyPreviewMode = true;
+            var interactiveDimmingAllowed = ShouldDimUnselectedFeatures();
+            var pdfLikeDimmingAllowed = ShouldDimUnselectedFeatures();
+            _selectionOnlyPreviewMode = false;
+
+            var annotationFrame = new GeometryData
+            {
+                FeatureCount = 1,
+                FrameKind = GeometryFrameKind.Selection
+            };
+            // A closed 100 by 100 square tagged with OID 7 matches the selected OID, so the
+            // refresh has something to draw.
+            annotationFrame.PolygonParts.Add(BuildSmokeRing(
+                (0d, 0d),
+                (100d, 0d),
+                (100d, 100d),
+                (0d, 100d),
+                (0d, 0d)));
+            annotationFrame.Expand(0d, 0d);
+            annotationFrame.Expand(100d, 100d);
+            annotationFrame.TagFeature(7L);
+            annotationFrame.BuildIndex();
+            _selectionData = annotationFrame;
+
+            var annotationCandidateDimmingAllowed = ShouldDimUnselectedFeatures();
+            InvalidateSelectionPresentation();
+            _projReady = true;
+            _projScale = 1d;
+            _projOffsetX = 0d;
+            // With scale 1 and offsetY 100, ProjectToScreen maps map Y 0..100 to screen Y 100..0,
+            // so the square fills the top-left 100 pixels.
+            _projOffsetY = 100d;
+            var requestIdBeforeOverlayOnly = _renderRequestId;
+            RefreshSelectionOverlayOnly();
+
+            // An unchanged request id shows that the overlay refresh did not queue a raster
+            // render.
+            var renderRequestIdStable = _renderRequestId == requestIdBeforeOverlayOnly;
+            var rasterLineageUnchanged =
+                string.Equals(_presentedRasterKey, "selection-base-frame", StringComparison.Ordinal) &&
+                string.Equals(_presentedPerfSummary, "selection-base-summary", StringComparison.Ordinal);
+            var overlayChildCountAfter = _selectionOverlay?.Children.Count ?? 0;
+            // Compares the treatment of a fixed input colour against a fixed expected colour,
+            // keeping the alpha of 73.
+            var annotationTreatmentSuppressed = ApplyUnselectedColorTreatmentForSmoke(new RasterPaint(255, 0, 0, 73)) ==
+                new RasterPaint(134, 121, 121, 73);
+
+            var passed = interactiveDimmingAllowed &&
+                annotationCandidateDimmingAllowed &&
+                pdfLikeDimmingAllowed &&
+                annotationTreatmentSuppressed &&
+                renderRequestIdStable &&
+                rasterLineageUnchanged &&
+                overlayChildCountAfter > 0;
+            return new SelectionDimmingInvariantSmokeResult(
+                passed,
+                interactiveDimmingAllowed,
+                annotationCandidateDimmingAllowed,
+                pdfLikeDimmingAllowed,
+                annotationTreatmentSuppressed,
+                renderRequestIdStable,
+                rasterLineageUnchanged,
+                overlayChildCountAfter > 0);
+        }
+        finally
+        {
+            _selectedOids.Clear();
+            foreach (var oid in originalBaseHits)
+                _selectedOids.Add(oid);
+            _data = originalData;
+            _hitData = originalHitData;
+            _selectionData = originalSelectionData;
+            _selectionActivation = originalSelectionActivation;
+            _selectionOnlyPreviewMode = originalSelectionOnlyPreviewMode;
+            _presentedRasterKey = originalPresentedRasterKey;
+            _presentedPerfSummary = originalPresentedPerfSummary;
+            _projReady = originalProjReady;
+            _projScale = originalProjScale;
+            _projOffsetX = originalProjOffsetX;
+            _projOffsetY = originalProjOffsetY;
+            if (_selectionOverlay is not null)
+            {
+                _selectionOverlay.Children.Clear();
+                // The original child elements are added back in their captured order, which keeps
+                // their z-order.
+                foreach (var child in originalOverlayChildren)
+                    _selectionOverlay.Children.Add(child);
+            }
+        }
+    }
+
+        internal bool RunLayoutInspectorContractForSmoke()
+        {
+            return LayoutEditor.RunInspectorContractForSmoke();
+        }
     }
 }

@@ -26,8 +26,6 @@ using System.Windows.Media.Imaging;
 using Microsoft.Win32;
 using System.Net.Http;
 using GDBPreviewer.Abstractions;
-using GDBPreviewer.Infrastructure.Native.FileGdb;
-using ColorMapNs = GDBPreviewer.Kernel.GeoData.Rendering.ColorMap;
 
 namespace GdbSchemaParser
 {
@@ -200,7 +198,6 @@ namespace GdbSchemaParser
             }
         }
 
-        private sealed partial record RasterCacheEntry(ImageSource Image, long Drawn, string PerfSummary, long EstimatedBytes);
 
         /// <summary>
         /// An empty dataset gives no hit, and a truncated one gives no hit with the truncated flag

@@ -23,7 +23,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using GDBPreviewer.Abstractions;
-using GDBPreviewer.Infrastructure;
 using GDBPreviewer.Kernel;
 using GDBPreviewer.Modules.FileGdb;
 using GDBPreviewer.Modules.PersonalGdb;

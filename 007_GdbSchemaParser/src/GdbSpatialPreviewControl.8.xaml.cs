@@ -10,11 +10,6 @@ using System.Security.Cryptography;
 using System.Windows;
 using System.Windows.Media;
 using GDBPreviewer.Abstractions;
-using GDBPreviewer.Applications;
-using GDBPreviewer.Domain.Spatial;
-using GDBPreviewer.Infrastructure.Files;
-using GDBPreviewer.Infrastructure.Native;
-using CoordinateReferenceSystem = GDBPreviewer.Domain.Spatial.CoordinateReferenceSystem;
 using Point = System.Windows.Point;
 using UserControl = System.Windows.Controls.UserControl;
 

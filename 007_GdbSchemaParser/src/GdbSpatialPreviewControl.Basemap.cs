@@ -16,8 +16,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using GdbPreviewer.Kernel;
-using GdbPreviewer.UI.Services;
 
 namespace GdbSchemaParser;
 

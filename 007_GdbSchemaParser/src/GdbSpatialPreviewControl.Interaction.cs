@@ -18,47 +18,6 @@ namespace GdbSchemaParser;
 
 public partial class GdbSpatialPreviewControl
 {
-    private readonly partial struct MapPoint : IEquatable<MapPoint>
-    {
-        /// <summary>
-        /// Multiplies the first field's hash by a fixed constant before adding the second, so the
-        /// two coordinates are not treated symmetrically. A point and the same point with its
-        /// values swapped usually hash differently. Overflow in the product wraps under the default
-        /// unchecked context.
-        /// </summary>
-        public override int GetHashCode()
-        {
-            return EqualityComparer<double>.Default.GetHashCode(dct) * -1521134295
-                + EqualityComparer<double>.Default.GetHashCode(dcu);
-        }
-
-        /// <summary>
-        /// Boxed comparisons go to the typed overload, so null or any other type returns false.
-        /// </summary>
-        public override bool Equals(object? obj)
-        {
-            return obj is MapPoint other && Equals(other);
-        }
-
-        public bool Equals(MapPoint other)
-        {
-            // EqualityComparer<double>.Default uses double.Equals, which treats NaN as equal to
-            // NaN, unlike the == operator. This keeps equal points hashing alike even when a
-            // coordinate is NaN.
-            return EqualityComparer<double>.Default.Equals(dct, other.dct)
-                && EqualityComparer<double>.Default.Equals(dcu, other.dcu);
-        }
-
-        /// <summary>
-        /// Lets callers write var (x, y) = point, with values read from the X and Y properties in
-        /// that order.
-        /// </summary>
-        public void Deconstruct(out double X, out double Y)
-        {
-            X = this.X;
-            Y = this.Y;
-        }
-    }
 
     /// <summary>
     /// Bundles view size, scale, center and offset with the screen and prefetch bounds into one
@@ -267,27 +226,4 @@ public partial class GdbSpatialPreviewControl
         }
     }
 
-    private readonly partial struct SourcePickResult : IEquatable<SourcePickResult>
-    {
-        /// <summary>
-        /// Sets Uncertain together with Activation and Oid, so a pick can hold an activation
-        /// without any object id.
-        /// </summary>
-        public SourcePickResult(
-            LayerActivationEventArgs Activation,
-            long? Oid,
-            bool Uncertain)
-        {
-            this.Activation = Activation;
-            this.Oid = Oid;
-            this.Uncertain = Uncertain;
-        }
-
-        public LayerActivationEventArgs Activation { get; init; }
-
-        /// <summary>
-        /// Null when the pick yielded no object id.
-        /// </summary>
-        public long? Oid { get; init; }
-    }
 }

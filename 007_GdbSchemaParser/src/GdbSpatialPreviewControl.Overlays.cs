@@ -15,6 +15,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 
 namespace GdbSchemaParser;
 
@@ -585,137 +586,6 @@ public partial class GdbSpatialPreviewControl
             cropPercentW,
             cropPercentH,
             cropReason);
-    }
-
-    /// <summary>
-    /// Swaps in a one-feature selection and checks two things. Dimming of unselected features must
-    /// be allowed in each case tested, and an overlay-only refresh must redraw the overlay without
-    /// starting a new render or changing the presented raster key and summary. Every field it
-    /// touches is captured first and restored in the finally block, including the overlay's
-    /// children.
-    /// </summary>
-    internal SelectionDimmingInvariantSmokeResult RunSelectionDimmingInvariantSmoke()
-    {
-        var originalBaseHits = _selectedOids.ToArray();
-        var originalData = _data;
-        var originalHitData = _hitData;
-        var originalSelectionData = _selectionData;
-        var originalSelectionActivation = _selectionActivation;
-        var originalPresentedRasterKey = _presentedRasterKey;
-        var originalPresentedPerfSummary = _presentedPerfSummary;
-        var originalProjReady = _projReady;
-        var originalProjScale = _projScale;
-        var originalProjOffsetX = _projOffsetX;
-        var originalProjOffsetY = _projOffsetY;
-        var originalSelectionOnlyPreviewMode = _selectionOnlyPreviewMode;
-        EnsureSelectionOverlay(400, 240);
-        var originalOverlayChildren = _selectionOverlay?.Children.Cast<UIElement>().ToArray() ?? Array.Empty<UIElement>();
-        try
-        {
-            _selectedOids.Clear();
-            _selectedOids.Add(7L);
-            _presentedRasterKey = "selection-base-frame";
-            _presentedPerfSummary = "selection-base-summary";
-            // The placeholder Border makes sure the overlay has a child before the refresh,
-            // starting from a known state.
-            _selectionOverlay?.Children.Clear();
-            _selectionOverlay?.Children.Add(new Border());
-            _data = null;
-            _hitData = null;
-            _selectionData = null;
-            _selectionActivation = null;
-
-            // The second call runs with the same flag still set, so both results come from
-            // selection-only mode.
-            _selectionOnlyPreviewMode = true;
-            var interactiveDimmingAllowed = ShouldDimUnselectedFeatures();
-            var pdfLikeDimmingAllowed = ShouldDimUnselectedFeatures();
-            _selectionOnlyPreviewMode = false;
-
-            var annotationFrame = new GeometryData
-            {
-                FeatureCount = 1,
-                FrameKind = GeometryFrameKind.Selection
-            };
-            // A closed 100 by 100 square tagged with OID 7 matches the selected OID, so the
-            // refresh has something to draw.
-            annotationFrame.PolygonParts.Add(BuildSmokeRing(
-                (0d, 0d),
-                (100d, 0d),
-                (100d, 100d),
-                (0d, 100d),
-                (0d, 0d)));
-            annotationFrame.Expand(0d, 0d);
-            annotationFrame.Expand(100d, 100d);
-            annotationFrame.TagFeature(7L);
-            annotationFrame.BuildIndex();
-            _selectionData = annotationFrame;
-
-            var annotationCandidateDimmingAllowed = ShouldDimUnselectedFeatures();
-            InvalidateSelectionPresentation();
-            _projReady = true;
-            _projScale = 1d;
-            _projOffsetX = 0d;
-            // With scale 1 and offsetY 100, ProjectToScreen maps map Y 0..100 to screen Y 100..0,
-            // so the square fills the top-left 100 pixels.
-            _projOffsetY = 100d;
-            var requestIdBeforeOverlayOnly = _renderRequestId;
-            RefreshSelectionOverlayOnly();
-
-            // An unchanged request id shows that the overlay refresh did not queue a raster
-            // render.
-            var renderRequestIdStable = _renderRequestId == requestIdBeforeOverlayOnly;
-            var rasterLineageUnchanged =
-                string.Equals(_presentedRasterKey, "selection-base-frame", StringComparison.Ordinal) &&
-                string.Equals(_presentedPerfSummary, "selection-base-summary", StringComparison.Ordinal);
-            var overlayChildCountAfter = _selectionOverlay?.Children.Count ?? 0;
-            // Compares the treatment of a fixed input colour against a fixed expected colour,
-            // keeping the alpha of 73.
-            var annotationTreatmentSuppressed = ApplyUnselectedColorTreatmentForSmoke(new RasterPaint(255, 0, 0, 73)) ==
-                new RasterPaint(134, 121, 121, 73);
-
-            var passed = interactiveDimmingAllowed &&
-                annotationCandidateDimmingAllowed &&
-                pdfLikeDimmingAllowed &&
-                annotationTreatmentSuppressed &&
-                renderRequestIdStable &&
-                rasterLineageUnchanged &&
-                overlayChildCountAfter > 0;
-            return new SelectionDimmingInvariantSmokeResult(
-                passed,
-                interactiveDimmingAllowed,
-                annotationCandidateDimmingAllowed,
-                pdfLikeDimmingAllowed,
-                annotationTreatmentSuppressed,
-                renderRequestIdStable,
-                rasterLineageUnchanged,
-                overlayChildCountAfter > 0);
-        }
-        finally
-        {
-            _selectedOids.Clear();
-            foreach (var oid in originalBaseHits)
-                _selectedOids.Add(oid);
-            _data = originalData;
-            _hitData = originalHitData;
-            _selectionData = originalSelectionData;
-            _selectionActivation = originalSelectionActivation;
-            _selectionOnlyPreviewMode = originalSelectionOnlyPreviewMode;
-            _presentedRasterKey = originalPresentedRasterKey;
-            _presentedPerfSummary = originalPresentedPerfSummary;
-            _projReady = originalProjReady;
-            _projScale = originalProjScale;
-            _projOffsetX = originalProjOffsetX;
-            _projOffsetY = originalProjOffsetY;
-            if (_selectionOverlay is not null)
-            {
-                _selectionOverlay.Children.Clear();
-                // The original child elements are added back in their captured order, which keeps
-                // their z-order.
-                foreach (var child in originalOverlayChildren)
-                    _selectionOverlay.Children.Add(child);
-            }
-        }
     }
 
     /// <summary>

@@ -21,10 +21,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using GdbPreviewer.Core.Facts;
-using GdbPreviewer.Core.Schema;
-using GdbPreviewer.Core.Symbology;
-using GdbSchemaParser.Prestyle;
 
 namespace GdbSchemaParser;
 

@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Interop;
 using System.Windows.Threading;
 using GDBPreviewer.Abstractions;
-using GDBPreviewer.Infrastructure.Native;
 using Microsoft.Win32;
 
 namespace GdbSchemaParser;

@@ -25,7 +25,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using GDBPreviewer.Kernel;
 using GDBPreviewer.Abstractions;
-using GDBPreviewer.Infrastructure.Native;
 
 namespace GdbSchemaParser;
 

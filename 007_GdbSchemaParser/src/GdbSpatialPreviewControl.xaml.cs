@@ -27,7 +27,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using GDBPreviewer.Infrastructure;
 using MediaColor = System.Windows.Media.Color;
 using MediaBrush = System.Windows.Media.Brush;
 using MediaBrushes = System.Windows.Media.Brushes;
@@ -732,10 +731,6 @@ namespace GdbSchemaParser
             }
         }
 
-        internal bool RunLayoutInspectorContractForSmoke()
-        {
-            return LayoutEditor.RunInspectorContractForSmoke();
-        }
 
         internal void SelectLayoutInspectorTabForSmoke(int index)
         {

@@ -65,7 +65,7 @@ namespace GdbSchemaParser
                 // The edits above touched only V2, so the V1 copy is rebuilt from it, and the page
                 // is re-applied with markDirty false so setup does not count as a user edit.
                 _document = LayoutDocumentV2Migration.ToV1(_documentV2);
-                ApplyPageDimensions(markDirty: false);
+                ApplyPageDimensions(initializeMissingBounds: false);
                 // Selection here is the set of layer keys, which are the element ids, with no
                 // single selected element; the refresh then fills the multi-selection panel from
                 // that set.
@@ -182,9 +182,9 @@ namespace GdbSchemaParser
                 elements[2].Transform.RotationDegrees = 11;
                 ArrangeSelectedElements("Left");
                 elements = ids.Select(FindV2Element).ToArray();
-                double rotatedVisualLeft = ComputeExpectedVisualBoundsForSmoke(elements[0]).left;
+                double rotatedVisualLeft = ComputeExpectedVisualBoundsForSmoke(elements[0]).minX;
                 bool rotatedAligned = elements.All(item =>
-                    Math.Abs(ComputeExpectedVisualBoundsForSmoke(item).left - rotatedVisualLeft) < 0.001);
+                    Math.Abs(ComputeExpectedVisualBoundsForSmoke(item).minX - rotatedVisualLeft) < 0.001);
                 // Rotation is reset to zero so the distribute and size steps below work on
                 // unrotated boxes.
                 foreach (var element in elements)

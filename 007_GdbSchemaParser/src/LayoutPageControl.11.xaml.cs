@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using GDBPreviewer.Infrastructure.Native;
 using WpfBtn = System.Windows.Controls.Button;
 using WpfBorder = System.Windows.Controls.Border;
 using WpfCheckBox = System.Windows.Controls.CheckBox;
@@ -188,7 +187,7 @@ public sealed partial class LayoutPageControl : System.Windows.Controls.UserCont
             SelectComboTag(LegendOverflowCombo, "Ellipsis");
             _suppressChanges = previousSuppress;
             // A single commit reads every field set above.
-            CommitLegendProperties(immediatePreview: true);
+            CommitLegendProperties(refreshInspector: true);
             // The legend is fetched again rather than reused, so the checks read whatever objects
             // the commit left in the document.
             legend = FindV2Element("legend");
@@ -276,22 +275,22 @@ public sealed partial class LayoutPageControl : System.Windows.Controls.UserCont
             // && short-circuits, so the first drop runs only when the editor list shows all five
             // items.
             var reordered = LegendItemsList.Items.OfType<LegendItemEditor>().Count() == 5
-                && ApplyLegendItemDrop(dragSource, before, after: false);
+                && ApplyLegendItemDrop(dragSource, before, insertAfter: false);
             legend = FindV2Element("legend");
             properties = legend.Legend;
             reordered &= properties.Items[0].StableLayerId == "e";
             dragSource = properties.Items[0];
             var target = properties.Items[1];
-            reordered &= ApplyLegendItemDrop(dragSource, target, after: true);
+            reordered &= ApplyLegendItemDrop(dragSource, target, insertAfter: true);
             properties = FindV2Element("legend").Legend;
             reordered &= properties.Items[1].StableLayerId == "e";
             dragSource = properties.Items[1];
-            reordered &= ApplyLegendItemDrop(dragSource, null, after: true);
+            reordered &= ApplyLegendItemDrop(dragSource, null, insertAfter: true);
             properties = FindV2Element("legend").Legend;
             reordered &= properties.Items[^1].StableLayerId == "e";
             dragSource = properties.Items[^1];
             before = properties.Items[0];
-            reordered &= ApplyLegendItemDrop(dragSource, before, after: false);
+            reordered &= ApplyLegendItemDrop(dragSource, before, insertAfter: false);
             legend = FindV2Element("legend");
             properties = legend.Legend;
             reordered &= properties.Items[0].StableLayerId == "e";
@@ -473,7 +472,7 @@ public sealed partial class LayoutPageControl : System.Windows.Controls.UserCont
                 var reopened = new LayoutPageControl();
                 // This second control loads the saved layout from the same storage root and data
                 // source.
-                reopened.UseStorageRootForSmoke(_recordManager.LayoutsRoot, _dataSourcePath, useDataSourceCatalog: true);
+                reopened.UseStorageRootForSmoke(_recordManager.LayoutsRoot, _dataSourcePath, createInitialRecord: true);
                 var reopenedLegend = reopened.FindV2Element("legend")?.Legend;
                 // The canvas is measured and arranged before the refresh so the reopened legend
                 // lays out at real page size. Four panel children are expected because b stays
@@ -506,7 +505,7 @@ public sealed partial class LayoutPageControl : System.Windows.Controls.UserCont
                 .ToList();
             sourceUpdated.LegendItems.Reverse();
             sourceUpdated.MapReference.Layers.Reverse();
-            var merged = LayoutDocumentV2Migration.MergeLegacyEdits(_documentV2, sourceUpdated, resetBounds: false);
+            var merged = LayoutDocumentV2Migration.MergeLegacyEdits(_documentV2, sourceUpdated, preserveExistingLegendOrder: false);
             var mergedLegend = merged.Elements.Single(element => element.Id == "legend").Legend;
             var identityAndOverridePreserved = mergedLegend.Items.Select(item => item.StableLayerId).Distinct(StringComparer.Ordinal).Count() == 5
                 && mergedLegend.Items.FirstOrDefault(item => item.StableLayerId == "c")?.NameOverride == "主干道";
@@ -524,7 +523,7 @@ public sealed partial class LayoutPageControl : System.Windows.Controls.UserCont
             sourceDocument.LegendItems = changedCachedColorItems;
             sourceDocument.LegendItems[0].SymbolPngBase64 = SymbologySystem.CreateLegendBitmapBase64(
                 SymbolDefinition.CreateDefault(SymbolGeometryKind.Point));
-            var sourceOwnedUpdated = LayoutDocumentV2Migration.MergeLegacyEdits(_documentV2, sourceDocument, resetBounds: true);
+            var sourceOwnedUpdated = LayoutDocumentV2Migration.MergeLegacyEdits(_documentV2, sourceDocument, preserveExistingLegendOrder: true);
             var sourceSyncedLegend = sourceOwnedUpdated.Elements.Single(element => element.Id == "legend").Legend;
             // The merged order must be a,b,c,d,f. Item b stays hidden. Item a has no override and
             // keeps its source name. Item c keeps its override but takes the new cached name. Item

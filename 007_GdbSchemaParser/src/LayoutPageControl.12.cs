@@ -6,12 +6,15 @@
  * and then pb.fcs, so both links must be set before pc.fcy runs. Two record structs carry refresh
  * telemetry and export requests.
  */
-using GDBPreviewer.Components;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Media.Effects;
+using System.Windows.Media.Imaging;
+using System.Windows.Shapes;
 using Microsoft.Win32;
-using GdbSchemaParser.Services;
 using Application = System.Windows.Application;
 using Button = System.Windows.Controls.Button;
 using Color = System.Windows.Media.Color;
@@ -32,6 +35,9 @@ namespace GdbSchemaParser;
 
 public sealed partial class LayoutPageControl : UserControl
 {
+// Decompiled closure classes: nothing references them (the source lambdas are built), so they stay
+// out of the build.
+#if LAYOUT_DECOMPILED_CLOSURES
     private sealed partial class mj
     {
         /// <summary>
@@ -244,6 +250,7 @@ public sealed partial class LayoutPageControl : UserControl
         internal bool fdb(LayoutRecordListItem item)
             => item.Record?.LayoutId == foreignRecord.LayoutId;
     }
+#endif
 }
 
 /// <summary>

@@ -22,7 +22,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using GDBPreviewer.Contracts;
 using MessageBox = System.Windows.MessageBox;
 using Path = System.Windows.Shapes.Path;
 using UserControl = System.Windows.Controls.UserControl;

@@ -20,10 +20,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Windows.Threading;
-using GdbPreviewer.Kernel.Domain;
-using GDBPreviewer.Desktop.Services;
-using GdbPreviewer.Kernel.Symbology;
-using GdbPreviewer.Modules.FileGdb.Runtime;
 using Microsoft.Win32;
 
 namespace GdbSchemaParser

@@ -21,7 +21,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using GdbSchemaParser.Map;
 
 namespace GdbSchemaParser
 {

@@ -19,8 +19,6 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using GDBPreviewer.Map.Rendering;
-using GDBPreviewer.Models;
 using Microsoft.Win32;
 
 namespace GdbSchemaParser;
@@ -301,7 +299,7 @@ public sealed partial class LayoutPageControl : System.Windows.Controls.UserCont
         {
             SingleSymbolRendererDefinition single => [(string.Empty, single.Symbol)],
             UniqueValueRendererDefinition unique => unique.Items
-                .Select(item => (string.IsNullOrWhiteSpace(item.Label) ? item.Value : item.Label, item.Symbol))
+                .Select(item => (string.IsNullOrWhiteSpace(item.Label) ? string.Join(unique.FieldSeparator, item.Values.Select(v => v ?? "<空值>")) : item.Label, item.Symbol))
                 .Concat(unique.OtherSymbol is null ? [] : [("其他值", unique.OtherSymbol)])
                 .ToArray(),
             ClassifiedRendererDefinition classified => classified.Classes

@@ -9,13 +9,10 @@
  */
 using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
-using GdbPreviewer.Application.Settings;
-using GdbPreviewer.Application.Layout;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using GdbPreviewer.Application.Rendering;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -149,9 +149,9 @@ namespace GdbSchemaParser
           // only when there is no record manager.
           var actualMapDocumentPath = _recordManager?.SourcePath ?? _document.SourcePath;
           MapSourceTextBox.Text = actualMapDocumentPath;
-          // Counts visible layers with distinct Source strings (compared ordinally); three visible
+          // Counts layers with distinct SourceReferenceId strings (compared ordinally); three
           // layers where two share a source give 2, and a missing map reference gives 0.
-          MapLayerCountTextBox.Text = (_document.MapReference?.Layers ?? new()).Where(layer => layer.Visible).DistinctBy(layer => layer.Source, StringComparer.Ordinal).Count().ToString(global::System.Globalization.CultureInfo.InvariantCulture);
+          MapLayerCountTextBox.Text = (_document.MapReference?.Layers ?? new()).DistinctBy(layer => layer.SourceReferenceId, StringComparer.Ordinal).Count().ToString(global::System.Globalization.CultureInfo.InvariantCulture);
           // The cache time is converted from UTC to local time and formatted in the current
           // culture; when there is no cache time, the box is blank.
           MapLastSyncTextBox.Text = _document.MapReference?.CacheGeneratedUtc?.ToLocalTime().ToString("yyyy-MM-dd HH:mm:ss", global::System.Globalization.CultureInfo.CurrentCulture) ?? string.Empty;

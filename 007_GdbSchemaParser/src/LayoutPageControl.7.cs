@@ -8,7 +8,6 @@
  * get one thumb per point, and dragging a thumb reshapes the element through the same transform
  * math.
  */
-using GdbLayoutGeneratorBridge.Generator;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -236,7 +235,7 @@ public sealed partial class LayoutPageControl : UserControl
         // ToV1 runs both before and after these steps, so V1 matches V2 while they run and again
         // when the document is saved.
         ApplyCommonElementState(tag);
-        ApplyTextSpecificState(tag, focusEditor: true);
+        ApplyTextSpecificState(tag, updateAutoHeight: true);
         // The scale bar and north arrow are refreshed whenever the map frame is resized.
         if (tag == "map")
         {

@@ -15,9 +15,6 @@ using System.Windows.Documents;
 using System.Windows.Ink;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using GDBPreviewer.Core.Business;
-using GDBPreviewer.Core.Models;
-using GDBPreviewer.Infrastructure.Native;
 using Microsoft.Win32;
 
 namespace GdbSchemaParser;

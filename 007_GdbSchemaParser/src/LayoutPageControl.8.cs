@@ -671,7 +671,7 @@ public sealed partial class LayoutPageControl
         var bounds = scale?.BoundsMm ?? new LayoutBoundsMmV2
         {
             X = 15,
-            Y = Math.Max(15, pageMetrics.HeightMm - 25),
+            Y = Math.Max(15, pageMetrics.OldHeight - 25),
             Width = 55,
             Height = 8
         };
@@ -685,7 +685,7 @@ public sealed partial class LayoutPageControl
             BoundsMm = new LayoutBoundsMmV2
             {
                 X = bounds.X,
-                Y = Math.Min(Math.Max(0, pageMetrics.HeightMm - 6), bounds.Y + bounds.Height + 1),
+                Y = Math.Min(Math.Max(0, pageMetrics.OldHeight - 6), bounds.Y + bounds.Height + 1),
                 Width = Math.Max(0.1, bounds.Width),
                 Height = 6
             },

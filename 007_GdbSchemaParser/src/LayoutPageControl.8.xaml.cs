@@ -21,10 +21,6 @@ using System.Text.Json;
 using System.Globalization;
 using System.Collections;
 using Microsoft.Win32;
-using GDBPreviewer.Kernel.Map;
-using GDBPreviewer.Kernel.Rendering;
-using GDBPreviewer.Kernel.Services;
-using GDBPreviewer.Kernel.Layout.Runtime;
 namespace GdbSchemaParser;
 
 /// <summary>
@@ -134,7 +130,7 @@ public sealed partial class LayoutPageControl : UserControl
         // _document is always regenerated from _documentV2 after validation, so the V1 copy never
         // carries its own edits.
         _documentV2!.Validate();
-        ApplyTextSpecificState(elementId, selectState: true);
+        ApplyTextSpecificState(elementId, updateAutoHeight: true);
         _document = LayoutDocumentV2Migration.ToV1(_documentV2);
         RefreshElementProperties();
         UpdateSelectionAdorner();
@@ -623,7 +619,7 @@ public sealed partial class LayoutPageControl : UserControl
                 ApplyCustomElementAppearance(legacy, _selectedElement);
             }
         }
-        ApplyTextSpecificState(elementId, selectState: true);
+        ApplyTextSpecificState(elementId, updateAutoHeight: true);
         // _document is regenerated again after the visual updates, so it is taken from _documentV2
         // as it stands right before saving.
         _document = LayoutDocumentV2Migration.ToV1(_documentV2);
@@ -645,21 +641,21 @@ public sealed partial class LayoutPageControl : UserControl
         if (_selectedElement?.Tag?.ToString() == "legend")
         {
             // 提交所有图例相关属性
-            CommitLegendProperties(restartAutoRefresh: false);
+            CommitLegendProperties(refreshInspector: false);
         }
         
         // 3. 如果当前选中了比例尺，提交比例尺属性的任何挂起的更改
         if (_selectedElement?.Tag?.ToString() == "scale")
         {
             // 提交所有比例尺相关属性
-            CommitScaleBarProperties(restartAutoRefresh: false);
+            CommitScaleBarProperties(refreshInspector: false);
         }
         
         // 4. 如果当前选中了指北针，提交指北针属性的任何挂起的更改
         if (_selectedElement?.Tag?.ToString() == "north")
         {
             // 提交所有指北针相关属性
-            CommitNorthProperties(restartAutoRefresh: false);
+            CommitNorthProperties(refreshInspector: false);
         }
         
         // 5. 提交 marker 属性的任何挂起的更改
@@ -669,7 +665,7 @@ public sealed partial class LayoutPageControl : UserControl
         LayoutElementV2? markerElement = FindV2Element(elemId);
         if (markerElement?.Marker != null)
         {
-            CommitMarkerProperties(restartAutoRefresh: false);
+            CommitMarkerProperties(refreshInspector: false);
         }
         
         // 6. 提交通用元素属性的任何挂起的更改

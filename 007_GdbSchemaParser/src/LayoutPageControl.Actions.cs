@@ -19,7 +19,7 @@ public sealed partial class LayoutPageControl
             : units.OrderBy(unit => GetUnitBounds(unit).Top).ThenBy(unit => unit[0].Id, StringComparer.Ordinal).ToList();
         var start = horizontal ? GetUnitBounds(ordered[0]).Left : GetUnitBounds(ordered[0]).Top;
         var end = horizontal ? GetUnitBounds(ordered[^1]).Right : GetUnitBounds(ordered[^1]).Bottom;
-        var totalSize = ordered.Sum(unit => horizontal ? GetUnitBounds(unit).SelectionWidth : GetUnitBounds(unit).SelectionHeight);
+        var totalSize = ordered.Sum(unit => horizontal ? GetUnitBounds(unit).Width : GetUnitBounds(unit).Height);
         // Example: start 0, end 100 and sizes 10, 20 and 10 give a gap of (100 - 0 - 40) / 2 = 30,
         // so the units land at 0, 40 and 90.
         var gap = (end - start - totalSize) / (ordered.Count - 1);
@@ -30,12 +30,12 @@ public sealed partial class LayoutPageControl
             if (horizontal)
             {
                 TranslateUnit(unit, cursor - unitBounds.Left, 0);
-                cursor += unitBounds.SelectionWidth + gap;
+                cursor += unitBounds.Width + gap;
             }
             else
             {
                 TranslateUnit(unit, 0, cursor - unitBounds.Top);
-                cursor += unitBounds.SelectionHeight + gap;
+                cursor += unitBounds.Height + gap;
             }
         }
     }

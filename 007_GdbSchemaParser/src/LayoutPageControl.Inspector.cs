@@ -6,6 +6,9 @@
  * re-commits the whole set. After a V2 change the code validates, rebuilds the V1 _document and
  * only then refreshes the canvas, panels and adorner, which read that copy.
  */
+using System.Windows;
+using System.Windows.Controls;
+
 namespace GdbSchemaParser;
 
 public sealed partial class LayoutPageControl

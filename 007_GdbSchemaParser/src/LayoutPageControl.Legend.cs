@@ -6,6 +6,9 @@
  * layer id, keeps copies of legend names, colours and symbol images. A newly added entry can reuse
  * them, or recover a symbol from the layer's stored symbology.
  */
+using System.Windows;
+using System.Windows.Controls;
+
 namespace GdbSchemaParser;
 
 public sealed partial class LayoutPageControl

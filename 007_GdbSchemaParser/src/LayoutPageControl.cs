@@ -13,13 +13,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
-using GdbSchemaParser.AI.Semantics;
-using GdbSchemaParser.AI.Map;
-using GdbSchemaParser.AI.Map.Preview;
-using GdbSchemaParser.AI;
-using GdbSchemaParser.AI.Remote;
-using GdbSchemaParser.AI.Relations;
-using GdbSchemaParser.AI.Resources;
 
 namespace GdbSchemaParser;
 

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using GDBPreviewer.Infrastructure.Native;
 
 namespace GdbSchemaParser;
 

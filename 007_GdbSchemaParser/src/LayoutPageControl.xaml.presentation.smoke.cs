@@ -152,13 +152,13 @@ namespace GdbSchemaParser
                 _documentV2.MapReference.Layers.Single(item => item.StableLayerId == "layer-b").LayerName = "图层乙（更新）";
                 // Passes only if the refresh reports a change and the resolved name follows the
                 // rename while the stable id stays layer-b.
-                bool automaticallyUpdated = RefreshDynamicTitleContent(showMessage: false) &&
+                bool automaticallyUpdated = RefreshDynamicTitleContent(force: false) &&
                     text.ResolvedContent == "图层乙（更新）" && text.SourceStableLayerId == "layer-b";
                 // Removes the source layer entirely. The refresh is then expected to report no
                 // change and keep the last resolved name as a cache.
                 _documentV2.MapReference.Layers
                     .RemoveAll(item => item.StableLayerId == "layer-b");
-                bool missingLayerUsesCache = !RefreshDynamicTitleContent(showMessage: false) &&
+                bool missingLayerUsesCache = !RefreshDynamicTitleContent(force: false) &&
                     text.ResolvedContent == "图层乙（更新）";
                 // Saves, flushes and reloads through a separate store on the same directory, so
                 // the cached name is confirmed on disk and not just in memory.
@@ -197,7 +197,7 @@ namespace GdbSchemaParser
                     title = FindV2Element("title");
                     string beforeDisabledRename = title.Text.ResolvedContent;
                     RenameActiveRecordForSmoke("布局新名");
-                    bool disabledUpdateIgnored = !RefreshDynamicTitleContent(showMessage: false) &&
+                    bool disabledUpdateIgnored = !RefreshDynamicTitleContent(force: false) &&
                         title.Text.ResolvedContent == beforeDisabledRename;
                     // Turning auto update back on and committing must pick up the record's current
                     // name.
@@ -312,12 +312,12 @@ namespace GdbSchemaParser
                 // The first apply sets the baseline height at zero spacing. Spacing 3 is then
                 // applied twice: the first application must grow the height and the second must
                 // not change it.
-                ApplyTextSpecificState("title", showMessage: true);
+                ApplyTextSpecificState("title", updateAutoHeight: true);
                 double baselineSpacingHeight = title.BoundsMm.Height;
                 title.Text.CharacterSpacingPt = 3;
-                ApplyTextSpecificState("title", showMessage: true);
+                ApplyTextSpecificState("title", updateAutoHeight: true);
                 double spacedHeight = title.BoundsMm.Height;
-                ApplyTextSpecificState("title", showMessage: true);
+                ApplyTextSpecificState("title", updateAutoHeight: true);
                 double repeatedWithoutDriftHeight = title.BoundsMm.Height;
                 SelectElement(LayoutTitleElement);
                 // Sets the width through the bounds text box, calling the LostFocus handler
@@ -401,13 +401,13 @@ namespace GdbSchemaParser
                 // With MaxLines 0 and then 5, both cases must still show two lines and report
                 // truncation, so here the control height is what limits the lines.
                 title.Text.MaxLines = 0;
-                ApplyTextSpecificState("title", showMessage: false);
+                ApplyTextSpecificState("title", updateAutoHeight: false);
                 var unlimitedTwoLineState = LayoutTitleText.GetLayoutStateForSmoke(renderWidth,
                     twoLineRenderHeight);
                 int unlimitedTwoLineVisibleLines = unlimitedTwoLineState.Item1;
                 bool unlimitedTwoLineTruncated = unlimitedTwoLineState.Item2;
                 title.Text.MaxLines = 5;
-                ApplyTextSpecificState("title", showMessage: false);
+                ApplyTextSpecificState("title", updateAutoHeight: false);
                 var explicitTwoLineState = LayoutTitleText.GetLayoutStateForSmoke(renderWidth,
                     twoLineRenderHeight);
                 int explicitTwoLineVisibleLines = explicitTwoLineState.Item1;
@@ -474,12 +474,12 @@ namespace GdbSchemaParser
                 bool spacedLeftRendered = TryFindDominantRedBounds(
                     RenderPageBitmap(96), spacingLeftBounds, out Int32Rect spacedLeftBounds);
                 title.Text.CharacterSpacingPt = 2;
-                ApplyTextSpecificState("title", showMessage: false);
+                ApplyTextSpecificState("title", updateAutoHeight: false);
                 bool widerSpacedLeftRendered = TryFindDominantRedBounds(
                     RenderPageBitmap(96), spacingLeftBounds, out Int32Rect widerSpacedLeftBounds);
                 title.Text.HorizontalAlignment = "Right";
                 title.Text.VerticalAlignment = "Bottom";
-                ApplyTextSpecificState("title", showMessage: false);
+                ApplyTextSpecificState("title", updateAutoHeight: false);
                 bool spacedRightRendered = TryFindDominantRedBounds(
                     RenderPageBitmap(96), spacingLeftBounds, out Int32Rect spacedRightBounds);
                 // Wider spacing must widen the ink. Right/bottom alignment must move it more than

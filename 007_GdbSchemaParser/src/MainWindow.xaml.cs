@@ -21,8 +21,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Markup;
-using GDBPreviewer.EngineBridge.FileGdb;
-using GDBPreviewer.EngineBridge.Shapefile;
 using Microsoft.Win32;
 using WinFormsFolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
 using WinFormsDialogResult = System.Windows.Forms.DialogResult;
@@ -564,7 +562,7 @@ public sealed partial class LayoutPageControl : UserControl, IComponentConnector
     /// Unions the rotated boxes of a unit's members. A unit must be non-empty, because Min and Max
     /// throw on an empty sequence.
     /// </summary>
-    private static (double left, double top, double right, double bottom, double width, double height) GetUnitBounds(List<LayoutElementV2> unit)
+    private static (double Left, double Top, double Right, double Bottom, double Width, double Height) GetUnitBounds(List<LayoutElementV2> unit)
     {
         (double left, double top, double right, double bottom)[] bounds = unit.Select(GetVisualBounds).ToArray();
         double left = bounds.Min(item => item.left);

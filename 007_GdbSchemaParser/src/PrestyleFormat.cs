@@ -37,7 +37,8 @@ internal enum PrestyleFieldType
     Text,
     Number,
     Date,
-    Boolean
+    Boolean,
+    Numeric = Number
 }
 
 internal enum PrestyleFingerprintScope
@@ -102,7 +103,9 @@ internal enum SymbolMarkerShape
 internal enum SymbolMarkerPlacement
 {
     Point,
-    InteriorPoint
+    InteriorPoint,
+    Centroid = InteriorPoint,
+    Vertices = Point
 }
 
 internal enum DictionaryOperator
@@ -201,9 +204,15 @@ internal enum SymbologyAssignmentLoadStatus
     Recovered,
     RecoveredAndMigrated,
     Corrupt,
-    Incompatible
+    Incompatible,
+    LoadedAfterMigration = Migrated,
+    RecoveredFromBackupAfterMigration = RecoveredAndMigrated,
+    RecoveredFromBackup = Recovered,
+    IncompatibleVersion = Incompatible
 }
 
+// LayoutSessionState.cs holds the built copies of these layout enums, so they stay out of the build.
+#if PRESTYLE_FORMAT_LAYOUT_COPIES
 internal enum LayoutCatalogState
 {
     NoRecords,
@@ -216,6 +225,7 @@ internal enum LayoutCreationState
     NewPendingFirstCommit,
     Existing
 }
+#endif
 
 internal enum LayoutSourceStatus
 {
@@ -224,9 +234,16 @@ internal enum LayoutSourceStatus
     Missing,
     AccessDenied,
     Unavailable,
-    Mismatch
+    Mismatch,
+    // Not yet determined; nothing sets it.
+    Unverified,
+    Bound = Resolved,
+    Available = Resolved,
+    Unknown = Unverified
 }
 
+// LayoutSessionState.cs holds the built copies of these layout enums, so they stay out of the build.
+#if PRESTYLE_FORMAT_LAYOUT_COPIES
 internal enum LayoutOpenState
 {
     None,
@@ -247,6 +264,7 @@ internal enum LayoutPersistenceState
     Saving,
     SaveFailed
 }
+#endif
 
 internal enum LayoutSceneRefreshState
 {
@@ -254,7 +272,8 @@ internal enum LayoutSceneRefreshState
     Rendering,
     Provisional,
     Committed,
-    Failed
+    Failed,
+    Pending = Rendering
 }
 
 internal enum LayoutSceneSyncMode
@@ -263,6 +282,8 @@ internal enum LayoutSceneSyncMode
     ContentOnly
 }
 
+// LayoutSessionState.cs holds the built copies of these layout enums, so they stay out of the build.
+#if PRESTYLE_FORMAT_LAYOUT_COPIES
 internal enum LayoutSceneState
 {
     Empty,
@@ -270,13 +291,16 @@ internal enum LayoutSceneState
     Rendering,
     Unavailable
 }
+#endif
 
 internal enum PrestyleLibraryEntryStatus
 {
     Ready,
     Corrupt,
     Incompatible,
-    Unreadable
+    Unreadable,
+    UnsupportedVersion = Incompatible,
+    Invalid = Corrupt
 }
 
 /// <summary>

@@ -267,7 +267,7 @@ internal static class PrestyleSmoke {
         var hatch = ResolvedFillStyle.Hatch(
             new RasterPaint(0xDC, 0x1E, 0x1E, 0xFF), new RasterPaint(0, 0, 0, 0),
             HatchPattern.Horizontal, 4, 1);
-        bitmap.FillProjectedPolygonGroupBand(xs, ys, offsets, counts, indexes, 0, 1, spans, 0, 20, hatch);
+        bitmap.FillProjectedPolygonGroupBand(xs, ys, offsets, counts, indexes, 0, 1, spans, 0, 20, hatch, 0, 0);
         var hatchTop = bitmap.GetPixelForSmoke(10, 8);
         var hatchSpace = bitmap.GetPixelForSmoke(10, 9);
         var hatchDrawn = hatchTop.Item3 > hatchSpace.Item3;
@@ -280,7 +280,7 @@ internal static class PrestyleSmoke {
             new RasterPaint(0, 0, 0, 0), HatchPattern.Horizontal, 8, 1,
             [new(0, new(0xFF, 0xFF, 0xFF, 0xFF)), new(1, new(0x00, 0x00, 0xFF, 0xFF))],
             0, .5, .5, .7);
-        bitmap.FillProjectedPolygonGroupBand(xs, ys, offsets, counts, indexes, 0, 1, spans, 0, 20, gradient);
+        bitmap.FillProjectedPolygonGroupBand(xs, ys, offsets, counts, indexes, 0, 1, spans, 0, 20, gradient, 0, 0);
         var gradientCenter = bitmap.GetPixelForSmoke(15, 9);
         var gradientEdge = bitmap.GetPixelForSmoke(3, 3);
         // Red must fall from the centre toward the corner, and blue must not drop, because both

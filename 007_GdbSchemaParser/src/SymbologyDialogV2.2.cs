@@ -218,7 +218,7 @@ internal sealed partial class SymbologyDialogV2 : Window
         {
             Header = "图层",
             Content = BuildSymbolEditor(symbol, RefreshSchemeAndPreview, RefreshOverview,
-                PrimaryLayer(symbol), () => _visibleSymbolLayerNames)
+                PrimaryLayer(symbol), () => renderer.Colors)
         });
         Grid.SetRow(tabs, 1);
         root.Children.Add(tabs);
@@ -340,11 +340,12 @@ internal sealed partial class SymbologyDialogV2 : Window
         var tabs = DetailTabs();
         var overview = new StackPanel { Margin = new Thickness(4, 12, 4, 4) };
         // A row without a colour starts the picker at a default blue. Every change writes both the
-        // renderer's series at index and the legend row, so the two stay in step; index must be
-        // valid for renderer.Series.
+        // renderer's colour at index and the legend row, so the two stay in step; Colors is padded
+        // with the default blue until index exists.
         overview.Children.Add(ColorRow("颜色", row.Color ?? "#2F80ED", value =>
         {
-            renderer.Series[index].Color = value;
+            while (renderer.Colors.Count <= index) renderer.Colors.Add("#2F80ED");
+            renderer.Colors[index] = value;
             row.Color = value;
         }, () => RefreshChartPreview(renderer)));
         tabs.Items.Add(new TabItem { Header = "总览", Content = overview });

@@ -9,6 +9,8 @@
  * resolved symbol colours into hex strings and gradient brushes for the axis headers.
  */
 using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
 using System.Xml.Linq;
 using BitmapDecoder = System.Windows.Media.Imaging.BitmapDecoder;
 using BitmapFrame = System.Windows.Media.Imaging.BitmapFrame;
@@ -34,10 +36,10 @@ internal sealed partial class SymbologyDialogV2 : Window
         // Only min(symbols, cells) legend rows are built. If there are fewer symbols than cells,
         // the matrix has holes. If there are more, the extra symbols are ignored.
         var cellCount = Math.Min(renderer.Symbols.Count, columns * rows);
-        // Symbols are read row-major, with X varying fastest. With 3 columns, index 4 is tagged
-        // columnIndex 1 and rowIndex 1.
+        // Symbols are read row-major, with X varying fastest. With 3 columns, index 4 is labelled
+        // "2, 2" (1-based column, then row); the value is the cell's tooltip and detail header.
         var legendRows = Enumerable.Range(0, cellCount).Select(index => new LegendClassRow(
-            renderer.Symbols[index], string.Empty, string.Empty, new Dictionary<string, XElement> { ["bivariateCell"] = new("bivariateCell", new XAttribute("columnIndex", index % columns), new XAttribute("rowIndex", index / columns)) }, null)).ToArray();
+            renderer.Symbols[index], $"{index % columns + 1}, {index / columns + 1}", renderer.XField.Name + " × " + renderer.YField.Name)).ToArray();
         _specialLegendTabHeaders = ["字段 1 直方图", "字段 2 直方图", "图例"];
         // Records how many cells were actually built, which can be fewer than columns × rows.
         _bivariateMatrixCellCount = legendRows.Length;
@@ -47,7 +49,7 @@ internal sealed partial class SymbologyDialogV2 : Window
         var fieldOnePlot = new SymbologyHistogramPlot(
             renderer.XField.Name,
             fieldOneDistribution,
-            () => [renderer.XField.Name],
+            () => BivariateAxisColors(renderer, true),
             () => renderer.XBreaks,
             () => BivariateRange(renderer.XBreaks),
             false,
@@ -56,7 +58,7 @@ internal sealed partial class SymbologyDialogV2 : Window
         var fieldTwoPlot = new SymbologyHistogramPlot(
             renderer.YField.Name,
             fieldTwoDistribution,
-            () => [renderer.YField.Name],
+            () => BivariateAxisColors(renderer, false),
             () => renderer.YBreaks,
             () => BivariateRange(renderer.YBreaks),
             false,
@@ -114,6 +116,20 @@ internal sealed partial class SymbologyDialogV2 : Window
         // false.
         if (selected != null) ShowBivariateLayerDetail(selected, OpenSpecialLegendTabs);
         return graph;
+
+        // After renderer edits, reloads the field names, axis gradients and cell swatches and
+        // redraws both histograms.
+        void RefreshBivariateLegendVisuals()
+        {
+            fieldOne.Name.Text = renderer.XField.Name;
+            fieldTwo.Name.Text = renderer.YField.Name;
+            fieldOne.Swatch.Background = HorizontalGradient(BivariateAxisColors(renderer, true));
+            fieldTwo.Swatch.Background = HorizontalGradient(BivariateAxisColors(renderer, false));
+            foreach (var (button, index) in cellButtons)
+                button.Background = legendRows[index].Swatch;
+            fieldOnePlot.InvalidateVisual();
+            fieldTwoPlot.InvalidateVisual();
+        }
     }
 
     /// <summary>
@@ -164,7 +180,7 @@ internal sealed partial class SymbologyDialogV2 : Window
 
     /// <summary>
     /// Builds a header with the field name and a preview of the base symbol, plus a histogram with
-    /// no breaks and a fixed 0–1 range.
+    /// no breaks over the renderer's minimum–maximum range.
     /// </summary>
     private FrameworkElement BuildUnclassedLegend(UnclassedColorRendererDefinition renderer)
     {
@@ -175,21 +191,30 @@ internal sealed partial class SymbologyDialogV2 : Window
         rows.Children.Add(new TextBlock { Text = DisplayFieldName(renderer.Field.Name), Foreground = Theme.TextPrimary, FontWeight = FontWeights.SemiBold, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
         var symbol = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         var preview = new Image { Width = 32, Height = 24, Stretch = System.Windows.Media.Stretch.Uniform };
-        // Redraws the preview from the current renderer.Symbol. It is run once here, handed to the
-        // appearance editor so that edits redraw it, and also stored as the shared refresh
-        // delegate.
-        Action updatePreview = () => preview.Source = RasterSymbolPreviewBitmap(renderer.Symbol);
+        // Redraws the preview from a copy of renderer.BaseSymbol painted with the ramp colour at
+        // the middle of the range. It is run once here and also stored, with the histogram
+        // redraw, as the shared refresh delegate.
+        Action updatePreview = () =>
+        {
+            var sample = renderer.BaseSymbol.Clone();
+            sample.ApplyPrimaryColor(PrestyleClassification.InterpolateColor(renderer.Colors, 0.5));
+            preview.Source = SymbologySystem.CreateLegendBitmap(sample);
+        };
         symbol.Children.Add(preview);
         symbol.Children.Add(new TextBlock { Text = "基本符号", Foreground = Theme.TextSecondary, Margin = new(7,0,4,0), VerticalAlignment = VerticalAlignment.Center });
-        var edit = EditIcon(() => ShowAppearanceDetail("基本符号", renderer.Symbol, updatePreview));
+        var edit = EditIcon(() => ShowUnclassedSymbolDetail(renderer));
         symbol.Children.Add(edit); Grid.SetColumn(symbol, 1); rows.Children.Add(symbol); panel.Children.Add(rows);
-        var plot = new SymbologyHistogramPlot(renderer.Field.Name, DistributionFor(renderer.Field.Name), () => [renderer.Field.Name], () => Array.Empty<double>(), () => (0.0, 1.0), true,
-            null, false);
+        var plot = new SymbologyHistogramPlot(renderer.Field.Name, DistributionFor(renderer.Field.Name), () => renderer.Colors, () => Array.Empty<double>(), () => (renderer.Minimum, renderer.Maximum), true,
+            () => PrimaryLayer(renderer.BaseSymbol).OpacityValue(), false);
         Grid.SetRow(plot, 1); panel.Children.Add(plot);
         // Run once at build time, because the Image has no source until this call.
         updatePreview();
-        _editFirstSpecialLegendForSmoke = () => ShowAppearanceDetail("基本符号", renderer.Symbol, updatePreview);
-        _refreshSpecialLegendVisuals = updatePreview;
+        _editFirstSpecialLegendForSmoke = () => ShowUnclassedSymbolDetail(renderer);
+        _refreshSpecialLegendVisuals = () =>
+        {
+            updatePreview();
+            plot.InvalidateVisual();
+        };
         return panel;
     }
 

@@ -32,7 +32,7 @@ internal sealed partial class SymbologyDialogV2 : Window
             // Only rows after the first offer removal. A blank name deletes the field at this
             // position, and later fields shift down one slot. A name at an existing position
             // replaces that field, and a name past the end is appended.
-            configuration.Children.Add(FieldRow($"字段 {fieldIndex + 1}", renderer.Fields.ElementAtOrDefault(fieldIndex)?.Name, optional: false, remove: fieldIndex > 0, name =>
+            configuration.Children.Add(FieldRow($"字段 {fieldIndex + 1}", renderer.Fields.ElementAtOrDefault(fieldIndex)?.Name, false, fieldIndex > 0, name =>
             {
                 if (string.IsNullOrWhiteSpace(name))
                 {
@@ -59,7 +59,7 @@ internal sealed partial class SymbologyDialogV2 : Window
         {
             // The id is numbered from the current rule count: with 2 rules the new one gets
             // rule-3. Its only condition is IsNotNull on the first configured field, or on
-            // FirstFieldName() when no field is set yet.
+            // FirstFieldName(false) when no field is set yet.
             renderer.Rules.Add(new DictionaryRuleDefinition
             {
                 Id = $"rule-{renderer.Rules.Count + 1}",
@@ -68,7 +68,7 @@ internal sealed partial class SymbologyDialogV2 : Window
                 [
                     new DictionaryConditionDefinition
                     {
-                        Field = renderer.Fields.FirstOrDefault()?.Name ?? FirstFieldName(),
+                        Field = renderer.Fields.FirstOrDefault()?.Name ?? FirstFieldName(false),
                         Operator = DictionaryOperator.IsNotNull
                     }
                 ],
@@ -193,13 +193,24 @@ internal sealed partial class SymbologyDialogV2 : Window
             {
                 return;
             }
-            if (layerList.SelectedItem is SymbolLayerEntry entry)
+            if (layerList.SelectedItem is ListBoxItem { Tag: SymbolLayerEntry entry })
             {
                 selectedLayer = entry.Layer;
                 ShowLayerEditor(entry.Layer, symbol, changed, AddLayer, DeleteSelectedLayer, DuplicateSelectedLayer, upButton, downButton);
             }
         };
-        addButton.Click += (_, _) => AddLayer("SimpleMarker");
+        // The add button opens a menu of the layer types this geometry accepts.
+        addButton.Click += (_, _) =>
+        {
+            var menu = new ContextMenu { Style = UiKit.ContextMenuStyle(), PlacementTarget = addButton, Placement = PlacementMode.Bottom };
+            foreach (var type in AvailableLayerTypes())
+            {
+                var item = new MenuItem { Header = "添加" + type + "图层", Style = UiKit.MenuItemStyle() };
+                item.Click += (_, _) => AddLayer(type);
+                menu.Items.Add(item);
+            }
+            menu.IsOpen = true;
+        };
         deleteButton.Click += (_, _) => DeleteSelectedLayer();
         duplicateButton.Click += (_, _) => DuplicateSelectedLayer();
         upButton.Click += (_, _) => MoveSelectedLayer(-1);
@@ -211,41 +222,57 @@ internal sealed partial class SymbologyDialogV2 : Window
         _removeSelectedSymbolLayerForSmoke = DeleteSelectedLayer;
         _duplicateSelectedSymbolLayerForSmoke = DuplicateSelectedLayer;
         _moveSelectedSymbolLayerForSmoke = MoveSelectedLayer;
-        // Fills the list with nothing selected. Selection first happens when the user picks a row
-        // or a structural change passes a layer.
+        // Fills the list and selects the mapped layer, else the first one, so its properties show
+        // at once.
         RefreshLayers(null);
         return root;
 
         void AddLayer(string kind)
         {
-            // Only the exact kind SolidStroke yields a stroke. Any other kind copies the topmost
-            // layer, or makes a default shape marker when the symbol has no layers. For example,
-            // AddLayer("SimpleMarker") on a symbol whose last layer is a fill adds another fill.
-            SymbolLayerDefinition layer = kind == "SolidStroke"
-                ? SolidStrokeLayerDefinition.CreateDefault()
-                : symbol.Layers.Count == 0 ? ShapeMarkerLayerDefinition.CreateDefault() : CloneLayer(symbol.Layers[^1]);
-            // Forces the new layer visible, even when it was copied from a hidden layer.
-            layer.Enabled = true;
+            // kind is one of the names AvailableLayerTypes offers for this geometry ("标记",
+            // "笔划", "填充"); other names, or a symbol that already has 16 layers, add nothing.
+            if (symbol.Layers.Count >= 16 || !AvailableLayerTypes().Contains(kind, StringComparer.Ordinal))
+            {
+                return;
+            }
+            SymbolLayerDefinition layer = kind switch
+            {
+                "笔划" => SolidStrokeLayerDefinition.CreateDefault(),
+                "填充" => new SolidFillLayerDefinition(),
+                _ => ShapeMarkerLayerDefinition.CreateDefault()
+            };
+            // Each new layer gets a free id, and a marker sits at the centroid of a polygon or on
+            // the vertices of a point.
+            layer.LayerId = symbol.NextLayerId(LayerIdStem(layer));
+            if (layer is ShapeMarkerLayerDefinition marker)
+            {
+                marker.Placement = symbol.Geometry == SymbolGeometryKind.Polygon ? SymbolMarkerPlacement.Centroid : SymbolMarkerPlacement.Vertices;
+            }
             if (layer is SolidStrokeLayerDefinition added)
             {
-                // Caps the new stroke at 2. Existing widths of 0.5 and 1 give 1.5, a single width
-                // of 3 gives 2, and an empty symbol gives 0.
-                added.Width = Math.Min(2, symbol.Layers.Sum(item => item.Resolve().StrokeWidth));
+                // Caps the new stroke at 2 with a floor of 0.5. Existing stroke widths of 0.5 and 1
+                // give 1.5, a single width of 3 gives 2, and a symbol without strokes gives 0.5.
+                added.Width = Math.Max(0.5, Math.Min(2, symbol.Layers.OfType<SolidStrokeLayerDefinition>().Sum(item => item.Width)));
             }
             symbol.Layers.Add(layer);
+            // A polygon that gains its first marker needs a size binding.
+            symbol.RepairBindings();
             AfterStructureChange(layer);
         }
 
         bool DeleteSelectedLayer()
         {
-            // Refuses when no row is selected or when only one layer is left, so a symbol never
-            // drops below one layer through this path.
-            if (layerList.SelectedItem is not SymbolLayerEntry { Layer: var layer } || symbol.Layers.Count <= 1)
+            // Refuses when no row is selected, when only one layer is left or when the row is the
+            // mapped layer, so a symbol never drops below one layer or loses its mapped layer.
+            if (layerList.SelectedItem is not ListBoxItem { Tag: SymbolLayerEntry { Layer: var layer } } || symbol.Layers.Count <= 1
+                || ReferenceEquals(layer, mappedPrimary))
             {
                 return false;
             }
             var index = symbol.Layers.IndexOf(layer);
             symbol.Layers.RemoveAt(index);
+            // Bindings that named the removed layer move to the remaining layers.
+            symbol.RepairBindings();
             // After removal the topmost remaining layer is selected, not the neighbour of the
             // deleted one.
             AfterStructureChange(symbol.Layers[^1]);
@@ -254,7 +281,7 @@ internal sealed partial class SymbologyDialogV2 : Window
 
         bool DuplicateSelectedLayer()
         {
-            if (layerList.SelectedItem is not SymbolLayerEntry selected)
+            if (symbol.Layers.Count >= 16 || layerList.SelectedItem is not ListBoxItem { Tag: SymbolLayerEntry selected })
             {
                 return false;
             }
@@ -268,7 +295,7 @@ internal sealed partial class SymbologyDialogV2 : Window
 
         bool MoveSelectedLayer(int offset)
         {
-            if (layerList.SelectedItem is not SymbolLayerEntry selected)
+            if (layerList.SelectedItem is not ListBoxItem { Tag: SymbolLayerEntry selected })
             {
                 return false;
             }
@@ -294,6 +321,151 @@ internal sealed partial class SymbologyDialogV2 : Window
             structureChanged?.Invoke();
             changed();
             RefreshLayers(selected);
+        }
+
+        // Point symbols take only markers, line symbols only strokes, polygons all three kinds.
+        IReadOnlyList<string> AvailableLayerTypes() => symbol.Geometry switch
+        {
+            SymbolGeometryKind.Point => ["标记"],
+            SymbolGeometryKind.Line => ["笔划"],
+            _ => ["标记", "笔划", "填充"]
+        };
+
+        static string LayerIdStem(SymbolLayerDefinition layer) => layer switch
+        {
+            ShapeMarkerLayerDefinition => "marker",
+            SolidStrokeLayerDefinition => "stroke",
+            _ => "fill"
+        };
+
+        // The copy gets a free id with its kind's stem, so ids stay unique within the symbol.
+        SymbolLayerDefinition CloneLayer(SymbolLayerDefinition layer)
+        {
+            var copy = layer.Clone();
+            copy.LayerId = symbol.NextLayerId(LayerIdStem(layer));
+            return copy;
+        }
+
+        // Rebuilds every row from symbol.Layers. A kind is numbered only when it appears more than
+        // once, so kinds A, B, A are named "A 1", "B", "A 2". The names are published to the
+        // dialog, Add is disabled at 16 layers, and the selection goes to selected, else the
+        // mapped layer, else the first row, whose editor is then shown.
+        void RefreshLayers(SymbolLayerDefinition? selected)
+        {
+            var counts = symbol.Layers.GroupBy(LayerKindName).ToDictionary(group => group.Key, group => group.Count(), StringComparer.Ordinal);
+            var seen = new Dictionary<string, int>(StringComparer.Ordinal);
+            var entries = new List<SymbolLayerEntry>();
+            foreach (var layer in symbol.Layers)
+            {
+                var kind = LayerKindName(layer);
+                seen[kind] = seen.GetValueOrDefault(kind) + 1;
+                var name = counts[kind] > 1 ? $"{kind} {seen[kind]}" : kind;
+                // The mapped layer takes its colour from the ramp, so it gets the mapped editors.
+                var mapped = ReferenceEquals(layer, mappedPrimary) && mappedColors is not null;
+                entries.Add(layer switch
+                {
+                    SolidStrokeLayerDefinition stroke => new SymbolLayerEntry(layer, name, mapped ? "色带映射笔划" : StrokeTypeName(stroke),
+                        () => mapped ? MappedStrokeLayerEditor(stroke, mappedColors!(), LayerChanged) : StrokeLayerEditor(stroke, LayerChanged)),
+                    ShapeMarkerLayerDefinition marker => new SymbolLayerEntry(layer, name, mapped ? "色带映射标记" : "形状标记",
+                        () => mapped ? MappedMarkerLayerEditor(marker, mappedColors!(), LayerChanged) : MarkerLayerEditor(marker, LayerChanged)),
+                    _ => new SymbolLayerEntry(layer, name, (mapped ? "色带映射" : string.Empty) + FillTypeName(layer),
+                        () => mapped
+                            ? MappedFillLayerEditor(layer, mappedColors!(), LayerChanged, type => ChangeFillType(layer, type), RefreshEditor)
+                            : FillLayerEditor(layer, LayerChanged, type => ChangeFillType(layer, type), RefreshEditor))
+                });
+            }
+
+            ignoreSelection = true;
+            try
+            {
+                layerList.Items.Clear();
+                foreach (var entry in entries)
+                {
+                    layerList.Items.Add(new ListBoxItem
+                    {
+                        Tag = entry,
+                        Content = SymbolLayerListRow(entry, symbol, changed, ReferenceEquals(entry.Layer, mappedPrimary) ? mappedColors : null),
+                        Style = SymbolLayerListItemStyle()
+                    });
+                }
+                _visibleSymbolLayerNames = entries.Select(entry => entry.Name).ToArray();
+                addButton.IsEnabled = entries.Count < 16;
+                var target = selected ?? mappedPrimary;
+                layerList.SelectedItem = layerList.Items.OfType<ListBoxItem>()
+                        .FirstOrDefault(item => item.Tag is SymbolLayerEntry entry && ReferenceEquals(entry.Layer, target))
+                    ?? layerList.Items.OfType<ListBoxItem>().FirstOrDefault();
+            }
+            finally
+            {
+                ignoreSelection = false;
+            }
+
+            if (layerList.SelectedItem is ListBoxItem { Tag: SymbolLayerEntry current })
+            {
+                selectedLayer = current.Layer;
+                ShowLayerEditor(current.Layer, symbol, changed, AddLayer, DeleteSelectedLayer, DuplicateSelectedLayer, upButton, downButton);
+            }
+        }
+
+        // Puts the layer's editor in the property pane and sets the toolbar: delete needs more than
+        // one layer and never takes the mapped layer, duplicate needs room under the 16-layer cap,
+        // and up and down follow the layer's index.
+        void ShowLayerEditor(SymbolLayerDefinition layer, SymbolDefinition owner, Action layerChanged, Action<string> add,
+            Func<bool> delete, Func<bool> duplicate, Button up, Button down)
+        {
+            var entry = layerList.Items.OfType<ListBoxItem>().Select(item => item.Tag).OfType<SymbolLayerEntry>()
+                .FirstOrDefault(candidate => ReferenceEquals(candidate.Layer, layer));
+            propertyScroll.Content = entry?.Editor();
+            deleteButton.IsEnabled = owner.Layers.Count > 1 && !ReferenceEquals(layer, mappedPrimary);
+            duplicateButton.IsEnabled = owner.Layers.Count < 16;
+            var index = owner.Layers.IndexOf(layer);
+            up.IsEnabled = index > 0;
+            down.IsEnabled = index >= 0 && index < owner.Layers.Count - 1;
+        }
+
+        // Rebuilds the pane for the selected layer, for editors whose rows depend on the values.
+        void RefreshEditor()
+        {
+            if (selectedLayer is not null)
+            {
+                ShowLayerEditor(selectedLayer, symbol, changed, AddLayer, DeleteSelectedLayer, DuplicateSelectedLayer, upButton, downButton);
+            }
+        }
+
+        // Reports a property edit and redraws the selected row's thumbnail.
+        void LayerChanged()
+        {
+            changed();
+            if (layerList.SelectedItem is ListBoxItem { Tag: SymbolLayerEntry entry } item)
+            {
+                item.Content = SymbolLayerListRow(entry, symbol, changed, ReferenceEquals(entry.Layer, mappedPrimary) ? mappedColors : null);
+            }
+        }
+
+        // Replaces a fill with another fill type at the same index. LayerId, Enabled, colour and
+        // opacity are kept; a hatch gets a transparent background and a gradient runs from a 0.45
+        // blend of white and the colour to the colour. The mapped layer follows its replacement.
+        void ChangeFillType(SymbolLayerDefinition source, string type)
+        {
+            var index = symbol.Layers.IndexOf(source);
+            if (index < 0 || !source.IsFillLayer() || string.Equals(FillTypeName(source), type, StringComparison.Ordinal))
+            {
+                return;
+            }
+            var color = source.ColorValue();
+            var opacity = source.OpacityValue();
+            SymbolLayerDefinition replacement = type switch
+            {
+                "影线填充" => new HatchFillLayerDefinition { LayerId = source.LayerId, Enabled = source.Enabled, ForegroundColor = color, ForegroundOpacity = opacity, BackgroundColor = "#FFFFFF", BackgroundOpacity = 0, Pattern = HatchPattern.DiagonalCross, Spacing = 8, StrokeWidth = 1 },
+                "渐变填充" => new GradientFillLayerDefinition { LayerId = source.LayerId, Enabled = source.Enabled, GradientType = GradientFillType.Linear, Angle = 0, Stops = [new GradientStopDefinition { Offset = 0, Color = PrestyleClassification.InterpolateOklchColor("#FFFFFF", color, 0.45), Opacity = opacity }, new GradientStopDefinition { Offset = 1, Color = color, Opacity = opacity }] },
+                _ => new SolidFillLayerDefinition { LayerId = source.LayerId, Enabled = source.Enabled, Color = color, Opacity = opacity }
+            };
+            symbol.Layers[index] = replacement;
+            if (ReferenceEquals(source, mappedPrimary))
+            {
+                mappedPrimary = replacement;
+            }
+            AfterStructureChange(replacement);
         }
     }
 

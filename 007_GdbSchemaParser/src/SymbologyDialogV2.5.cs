@@ -524,12 +524,12 @@ internal sealed partial class SymbologyDialogV2 : Window
             HorizontalContentAlignment = System.Windows.HorizontalAlignment.Left
         };
 
-        // The picker opens with the normalised current colour and the opacity in percent.
-        // Cancelling leaves the layer and the swatch unchanged.
+        // The picker opens with the normalised current colour and opacity, with its opacity
+        // slider shown. Cancelling leaves the layer and the swatch unchanged.
         button.Click += (_, _) =>
         {
-            var dialog = new WebColorPickerWindow(SymbolDefinition.NormalizeHex(getColor()),
-                                                  getOpacity() * 100)
+            var dialog = new SymbologyColorDialog(SymbolDefinition.NormalizeHex(getColor()),
+                                                  getOpacity(), null, true)
             {
                 Owner = this,
                 Title = colorTitle == "颜色" ? "选择颜色" : $"选择{colorTitle}"
@@ -540,8 +540,8 @@ internal sealed partial class SymbologyDialogV2 : Window
             }
 
             setColor(dialog.SelectedHex);
-            // The picker gives opacity in percent, and the layer stores it as a fraction.
-            setOpacity(dialog.Opacity / 100);
+            // The picker gives opacity as a fraction, as the layer stores it.
+            setOpacity(dialog.SelectedOpacity);
             UpdateSwatch();
             changed();
         };
@@ -582,7 +582,7 @@ internal sealed partial class SymbologyDialogV2 : Window
                                   Func<int> classCount)
     {
         var button = Button(text, async (_, _) => await RunAnalysisAsync(
-                                kind, fields(), classCount(), resolveFullRange: false));
+                                kind, fields(), classCount(), requireSuccess: false));
         button.IsEnabled = _analysisService is not null;
         return button;
     }
@@ -599,12 +599,12 @@ internal sealed partial class SymbologyDialogV2 : Window
                 // Unique-value analysis uses every configured field and passes a class count of
                 // zero.
                 _ = RunAnalysisAsync(kind, unique.Fields.Select(field => field.Name).ToArray(), 0,
-                                     resolveFullRange: false);
+                                     requireSuccess: false);
                 break;
             case UnclassedColorRendererDefinition unclassed when kind == SymbologyRendererKind.UnclassedColor:
                 // Unclassed colour analysis uses its single field and resolves the full value
                 // range.
-                _ = RunAnalysisAsync(kind, [unclassed.Field.Name], 0, resolveFullRange: true);
+                _ = RunAnalysisAsync(kind, [unclassed.Field.Name], 0, requireSuccess: true);
                 break;
             case BivariateColorRendererDefinition bivariate when kind == SymbologyRendererKind.BivariateColor:
                 // The class count is taken from an earlier request for this kind if there is one.
@@ -614,7 +614,7 @@ internal sealed partial class SymbologyDialogV2 : Window
                     kind, bivariate.XBreaks.Count + 1);
                 _ = RunAnalysisAsync(kind,
                                      [bivariate.XField.Name, bivariate.YField.Name],
-                                     fallbackCount, resolveFullRange: true);
+                                     fallbackCount, requireSuccess: true);
                 break;
         }
     }

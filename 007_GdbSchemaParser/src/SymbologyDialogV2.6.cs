@@ -31,7 +31,7 @@ internal sealed partial class SymbologyDialogV2 : Window
         // ones, so every renderer still builds with an empty field reference instead of throwing.
         string firstField = FirstFieldName(false);
         string numericField = FirstFieldName(true);
-        // Unique value and dictionary renderers use the first field of any type as a string
+        // Unique value and dictionary renderers use the first field of any type as an any-type
         // reference. Graduated, unclassed and proportional renderers use the first numeric field
         // and mark the reference numeric.
         return kind switch
@@ -158,9 +158,10 @@ internal sealed partial class SymbologyDialogV2 : Window
     private string FirstFieldName(bool numeric) => (numeric ? NumericFields() : _context.Fields).FirstOrDefault()?.Name ?? string.Empty;
 
     /// <summary>
-    /// Defaults to a string-typed reference, so numeric callers must pass true.
+    /// Defaults to a reference of any type (unique-value and dictionary fields), so numeric callers
+    /// must pass true.
     /// </summary>
-    private static PrestyleFieldReference FieldReference(string name, bool numeric = false) => new() { Name = name, ExpectedType = numeric ? PrestyleFieldType.Numeric : PrestyleFieldType.String };
+    private static PrestyleFieldReference FieldReference(string name, bool numeric = false) => new() { Name = name, ExpectedType = numeric ? PrestyleFieldType.Numeric : PrestyleFieldType.Any };
 
     /// <summary>
     /// Resolves the layer named by the symbol's primary color binding. It throws

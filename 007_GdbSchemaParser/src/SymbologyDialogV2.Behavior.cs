@@ -17,7 +17,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using GDBPreviewer.Infrastructure.Native;
 
 namespace GdbSchemaParser;
 

@@ -169,14 +169,18 @@ internal sealed partial class SymbologyDialogV2 : System.Windows.Window
         {
             UniqueValueItem item = renderer.Items[i];
             // The label is captured before the value is removed. If it equals the joined values,
-            // it was automatic and is regenerated. Example: values ["A","B"] with label "A,B",
-            // removing index 1, gives ["A"] with label "A". A custom label is left alone.
+            // it was automatic and is regenerated in the same form. Example: values ["A","B"] with
+            // label "A,B", removing index 1, gives ["A"] with label "A"; the analysis form
+            // "A, B" (nulls as <NULL>) becomes "A". A custom label is left alone.
             string automaticLabel = string.Join(",", item.Values.Select(value => value ?? string.Empty));
+            string analysisLabel = string.Join(", ", item.Values.Select(value => value ?? "<NULL>"));
             if (index < item.Values.Count) item.Values.RemoveAt(index);
             while (item.Values.Count > renderer.Fields.Count) item.Values.RemoveAt(item.Values.Count - 1);
             while (item.Values.Count < renderer.Fields.Count) item.Values.Add(null);
             if (string.Equals(item.Label, automaticLabel, StringComparison.Ordinal))
                 item.Label = string.Join(",", item.Values.Select(value => value ?? string.Empty));
+            else if (string.Equals(item.Label, analysisLabel, StringComparison.Ordinal))
+                item.Label = string.Join(", ", item.Values.Select(value => value ?? "<NULL>"));
             // Dropping a field can make items collide. For example, ["A","B"] and ["A","C"] both
             // become ["A"], and the first occurrence is kept. The i-- keeps the loop on the item
             // that shifted into the removed position.

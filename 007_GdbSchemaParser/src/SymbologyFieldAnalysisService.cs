@@ -204,7 +204,7 @@ internal sealed class SymbologyFieldAnalysisService : ISymbologyFieldAnalysisSer
     private static PrestyleRendererDefinition Classified(SymbologyAnalysisRequest request, IReadOnlyList<FeatureRecord> rows, bool graduatedSymbol, CancellationToken token)
     {
         double[] values = Numbers(rows, 0);
-        if (values.Length < 2)
+        if (values.Length < 2 || values.Distinct().Count() < 2)
         {
             throw new InvalidDataException("字段没有足够的数值。");
         }
@@ -231,7 +231,7 @@ internal sealed class SymbologyFieldAnalysisService : ISymbologyFieldAnalysisSer
                 // Sizes are applied only to point and multipoint geometry; other geometries differ
                 // by colour only.
                 double size = 4 + 20d * index / Math.Max(1, breaks.Length - 1);
-                switch (request.Geometry) { case SymbolGeometryKind.Point: case SymbolGeometryKind.MultiPoint: symbol.ApplySizeMetric(size); break; }
+                switch (request.Geometry) { case SymbolGeometryKind.Point: symbol.ApplySizeMetric(size); break; }
             }
             double lower = index == 0 ? min : breaks[index - 1];
             classes.Add(new NumericClassItem

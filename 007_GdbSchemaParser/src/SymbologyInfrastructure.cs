@@ -129,6 +129,12 @@ internal sealed class ShapeMarkerLayerDefinition : SymbolLayerDefinition
     [JsonConverter(typeof(JsonStringEnumConverter))]
     public SymbolMarkerPlacement Placement { get; set; }
 
+    /// <summary>
+    /// A circle marker with the default colour and size; the caller assigns a free LayerId and the
+    /// placement that fits the geometry.
+    /// </summary>
+    internal static ShapeMarkerLayerDefinition CreateDefault() => new();
+
     internal override SymbolLayerDefinition Clone()
     {
         return new ShapeMarkerLayerDefinition

@@ -45,6 +45,11 @@ namespace GdbSchemaParser
         public StrokeDashCap DashCap { get; set; } = StrokeDashCap.Round;
 
         /// <summary>
+        /// A solid stroke with the default colour and width; the caller assigns a free LayerId.
+        /// </summary>
+        internal static SolidStrokeLayerDefinition CreateDefault() => new();
+
+        /// <summary>
         /// DashArray is copied with ToList, so editing the clone's dashes leaves the source list
         /// untouched.
         /// </summary>

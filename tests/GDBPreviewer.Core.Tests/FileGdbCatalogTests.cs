@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Security.Cryptography;
 using GDBPreviewer.Abstractions;
 using GDBPreviewer.Kernel;
 using GDBPreviewer.Modules.FileGdb;
@@ -15,45 +16,37 @@ namespace GDBPreviewer.Core.Tests;
 /// </summary>
 public sealed class FileGdbCatalogSource : IDisposable
 {
+    private readonly TestData _data = new();
+
     public FileGdbCatalogSource()
     {
-        Root = Directory.CreateTempSubdirectory("gdbp-catalog-").FullName;
-        GdbPath = Path.Combine(Root, "source.gdb");
+        GdbPath = _data.PathOf("source.gdb");
         Payload = GeodatabaseGatherFixtureBuilder.CreateAttachmentFixture(GdbPath);
-        AddFeatureClass("roads", """
-            {"type":"FeatureCollection","features":[
-            {"type":"Feature","properties":{"NAME":"north"},"geometry":{"type":"LineString","coordinates":[[116.1,39.9],[116.2,39.95]]}},
-            {"type":"Feature","properties":{"NAME":"south"},"geometry":{"type":"LineString","coordinates":[[116.1,39.8],[116.3,39.85]]}}]}
-            """);
-        AddFeatureClass("parcels", """
-            {"type":"FeatureCollection","features":[
-            {"type":"Feature","properties":{"CODE":"P1"},"geometry":{"type":"Polygon","coordinates":[[[116.0,39.0],[116.1,39.0],[116.1,39.1],[116.0,39.0]]]}}]}
-            """);
+        AddFeatureClass("roads",
+            """{"type":"Feature","properties":{"NAME":"north"},"geometry":{"type":"LineString","coordinates":[[116.1,39.9],[116.2,39.95]]}}""",
+            """{"type":"Feature","properties":{"NAME":"south"},"geometry":{"type":"LineString","coordinates":[[116.1,39.8],[116.3,39.85]]}}""");
+        AddFeatureClass("parcels",
+            """{"type":"Feature","properties":{"CODE":"P1"},"geometry":{"type":"Polygon","coordinates":[[[116.0,39.0],[116.1,39.0],[116.1,39.1],[116.0,39.0]]]}}""");
     }
 
-    public string Root { get; }
     public string GdbPath { get; }
     public byte[] Payload { get; }
 
-    private void AddFeatureClass(string name, string geoJson)
-    {
-        var source = Path.Combine(Root, name + ".geojson");
-        File.WriteAllText(source, geoJson);
-        FileGdbCatalogTests.Run("ogr2ogr", "-update", "-f", "OpenFileGDB", GdbPath, source, "-nln", name,
-            "-lco", "FEATURE_DATASET=transport");
-    }
+    private void AddFeatureClass(string name, params string[] features)
+        => _data.Ogr2Ogr(TestData.FeatureCollection(4326, features), "OpenFileGDB", GdbPath,
+            "-update", "-nln", name, "-lco", "FEATURE_DATASET=transport");
 
-    public void Dispose() => Directory.Delete(Root, recursive: true);
+    public void Dispose() => _data.Dispose();
 }
 
 public sealed class FileGdbCatalogTests : IClassFixture<FileGdbCatalogSource>, IDisposable
 {
     private readonly FileGdbCatalogSource _source;
-    private readonly string _work = Directory.CreateTempSubdirectory("gdbp-catalog-work-").FullName;
+    private readonly TestData _work = new();
 
     public FileGdbCatalogTests(FileGdbCatalogSource source) => _source = source;
 
-    public void Dispose() => Directory.Delete(_work, recursive: true);
+    public void Dispose() => _work.Dispose();
 
     private static IDataSourceSession Open(string path) => new PreviewerKernelBuilder()
         .AddModule(new FileGdbPreviewerModule())
@@ -172,7 +165,7 @@ public sealed class FileGdbCatalogTests : IClassFixture<FileGdbCatalogSource>, I
     public void Binary_field_digest_is_equal_for_the_same_blobs_and_differs_when_one_changes()
     {
         var copy = CopySource("copy.gdb");
-        var rebuilt = Path.Combine(_work, "rebuilt.gdb");
+        var rebuilt = _work.PathOf("rebuilt.gdb");
         Assert.Equal(_source.Payload, GeodatabaseGatherFixtureBuilder.CreateAttachmentFixture(rebuilt));
 
         string Digest(string gdb)
@@ -182,9 +175,10 @@ public sealed class FileGdbCatalogTests : IClassFixture<FileGdbCatalogSource>, I
         }
 
         var original = Digest(_source.GdbPath);
-        Assert.Matches("^[0-9A-F]{64}$", original);
+        // One row: its length as 4 little-endian bytes, then the attachment bytes.
+        Assert.Equal(Convert.ToHexString(SHA256.HashData([.. BitConverter.GetBytes(_source.Payload.Length), .. _source.Payload])), original);
         Assert.Equal(original, Digest(rebuilt));
-        Run("ogrinfo", copy, "-q", "-dialect", "SQLite", "-sql", "UPDATE owners__ATTACH SET DATA = X'0102'");
+        RunOgrInfo(copy, "-q", "-dialect", "SQLite", "-sql", "UPDATE owners__ATTACH SET DATA = X'0102'");
         Assert.NotEqual(original, Digest(copy));
         using var session = Open(copy);
         Assert.Throws<InvalidDataException>(() => ((IGeodatabaseBinaryContentSession)session).ComputeBinaryFieldDigest("owners__ATTACH", "NO_FIELD"));
@@ -194,7 +188,7 @@ public sealed class FileGdbCatalogTests : IClassFixture<FileGdbCatalogSource>, I
     [Fact]
     public void Gather_plan_executed_into_a_new_gdb_holds_the_chosen_items_with_rows_domains_and_relationships()
     {
-        var destination = Path.Combine(_work, "gathered.gdb");
+        var destination = _work.PathOf("gathered.gdb");
         var plan = BuildPlan(destination);
         Assert.True(plan.CanExecute, plan.Summary);
 
@@ -232,8 +226,8 @@ public sealed class FileGdbCatalogTests : IClassFixture<FileGdbCatalogSource>, I
     [Fact]
     public void Cancelled_gather_stops_at_the_next_item_and_leaves_no_target_behind()
     {
-        var destination = Path.Combine(_work, "cancelled.gdb");
-        var staging = Path.Combine(_work, ".cancelled.gather-staging.gdb");
+        var destination = _work.PathOf("cancelled.gdb");
+        var staging = _work.PathOf(".cancelled.gather-staging.gdb");
         var plan = BuildPlan(destination);
         using var cancellation = new CancellationTokenSource();
         var progress = new CancelAfterFirst(cancellation);
@@ -243,30 +237,6 @@ public sealed class FileGdbCatalogTests : IClassFixture<FileGdbCatalogSource>, I
 
         Assert.Equal(1, progress.Reports);
         Assert.False(Directory.Exists(destination));
-    }
-
-    [Fact]
-    public void ScratchShp()
-    {
-        var json = Path.Combine(_work, "p.geojson");
-        File.WriteAllText(json, """{"type":"FeatureCollection","features":[{"type":"Feature","properties":{"NAME":"a","N":1,"R":1.5,"D":"2020-01-02"},"geometry":{"type":"Point","coordinates":[1,2]}},{"type":"Feature","properties":{"NAME":"b","N":2,"R":2.5,"D":"2020-01-03"},"geometry":{"type":"Point","coordinates":[3,4]}}]}""");
-        var shp = Path.Combine(_work, "p.shp");
-        Run("ogr2ogr", shp, json);
-        using var s = GdbSchemaParser.NativeDataSourceGateway.Open(shp, PreviewerDataSourceKind.Shapefile);
-        var layer = s.GetLayers()[0];
-        foreach (var f in layer.Fields) Console.WriteLine($"SCRATCH field {f.Name} {f.Schema}");
-        var rows = s.ReadFeatures(0, layer.Fields.Count, false, 0);
-        foreach (var r in rows) Console.WriteLine("SCRATCH before " + string.Join("|", r.Values));
-        AttributeValueDescriptor V(AttributeValueKind k, string? v) => new(k, v);
-        var cs = new AttributeChangeSetDescriptor(Guid.NewGuid(), 0, layer.Name, "", [
-            new AttributeRowChangeDescriptor(0, "", [
-                new AttributeFieldChangeDescriptor("NAME", V(AttributeValueKind.String, rows[0].Values[0]), V(AttributeValueKind.String, "中文")),
-                new AttributeFieldChangeDescriptor("N", V(AttributeValueKind.Int64, rows[0].Values[1]), V(AttributeValueKind.Int64, "42")),
-                new AttributeFieldChangeDescriptor("R", V(AttributeValueKind.Double, rows[0].Values[2]), V(AttributeValueKind.Null, null)),
-                new AttributeFieldChangeDescriptor("D", V(AttributeValueKind.DateTime, rows[0].Values[3]), V(AttributeValueKind.DateTime, "2024/05/06"))])]);
-        var result = s.ApplyAttributeChangeSet(cs);
-        Console.WriteLine($"SCRATCH result {result.Status} {result.Message}");
-        foreach (var r in s.ReadFeatures(0, layer.Fields.Count, false, 0)) Console.WriteLine("SCRATCH after " + string.Join("|", r.Values.Select(v => v ?? "NULL")));
     }
 
     /// <summary>
@@ -300,21 +270,21 @@ public sealed class FileGdbCatalogTests : IClassFixture<FileGdbCatalogSource>, I
 
     private string CopySource(string name)
     {
-        var target = Path.Combine(_work, name);
+        var target = _work.PathOf(name);
         Directory.CreateDirectory(target);
         foreach (var file in Directory.GetFiles(_source.GdbPath))
             File.Copy(file, Path.Combine(target, Path.GetFileName(file)));
         return target;
     }
 
-    internal static void Run(string tool, params string[] arguments)
+    private static void RunOgrInfo(params string[] arguments)
     {
-        var start = new ProcessStartInfo(tool) { RedirectStandardError = true, RedirectStandardOutput = true };
+        var start = new ProcessStartInfo("ogrinfo") { RedirectStandardError = true, RedirectStandardOutput = true };
         foreach (var argument in arguments) start.ArgumentList.Add(argument);
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
         var error = process.StandardError.ReadToEnd();
         process.WaitForExit();
-        Assert.True(process.ExitCode == 0, tool + " failed: " + error + output.Result);
+        Assert.True(process.ExitCode == 0, "ogrinfo failed: " + error + output.Result);
     }
 }

@@ -22,11 +22,12 @@ internal sealed class JetMdbWriter
         "GEOGCS[\"GCS_WGS_1984\",DATUM[\"D_WGS_1984\",SPHEROID[\"WGS_1984\",6378137.0,298.257223563]]," +
         "PRIMEM[\"Greenwich\",0.0],UNIT[\"Degree\",0.0174532925199433]]";
 
-    internal static readonly string LongNote = string.Concat(Enumerable.Repeat("memo-0123456789 ", 400));
+    internal static readonly string LongNote = string.Concat(Enumerable.Repeat("memo-0123456789 ", 132));
 
     /// <summary>
-    /// Points (OBJECTID, SHAPE, NAME, COUNT, VALUE, OBSERVED, NOTE), Lines and Polygons (OBJECTID,
-    /// SHAPE, NAME), registered in GDB_GeomColumns with SRID 1 (WGS 84) in GDB_SpatialRefs.
+    /// Points (OBJECTID, SHAPE, NAME, COUNT, VALUE, OBSERVED, NOTE), Lines (OBJECTID, SHAPE, NAME,
+    /// SURVEYED) and Polygons (OBJECTID, SHAPE, NAME, AREA_CODE), registered in GDB_GeomColumns
+    /// with SRID 1 (WGS 84) in GDB_SpatialRefs.
     /// </summary>
     internal static void WritePersonalGdb(string path)
     {
@@ -52,11 +53,11 @@ internal sealed class JetMdbWriter
                     ("OBSERVED", Date), ("NOTE", Memo),
                 },
                 new object?[] { 1, PointBlob(points[0]), "Zürich 北京", 7, 2.5, new DateTime(2024, 3, 1, 10, 20, 30), LongNote },
-                new object?[] { 2, PointBlob(points[1]), "plain", null, -1.25, new DateTime(2023, 12, 31, 0, 0, 0, 250), "short" },
+                new object?[] { 2, PointBlob(points[1]), "plain", null, -1.25, new DateTime(2023, 12, 31, 23, 59, 59), "short" },
                 new object?[] { 3, PointBlob(points[2]), null, 42, null, null, null })
-            .Table("Lines", new[] { ("OBJECTID", Long), ("SHAPE", Ole), ("NAME", Text) },
-                new object?[] { 1, PartsBlob(3, line1), "河流" },
-                new object?[] { 2, PartsBlob(3, line2), "two parts" })
+            .Table("Lines", new[] { ("OBJECTID", Long), ("SHAPE", Ole), ("NAME", Text), ("SURVEYED", Date) },
+                new object?[] { 1, PartsBlob(3, line1), "河流", new DateTime(2023, 12, 31, 0, 0, 0, 250) },
+                new object?[] { 2, PartsBlob(3, line2), "two parts", null })
             .Table("Polygons", new[] { ("OBJECTID", Long), ("SHAPE", Ole), ("NAME", Text), ("AREA_CODE", Short) },
                 new object?[] { 1, PartsBlob(5, square), "Café", 12 });
         writer.Save(path);
