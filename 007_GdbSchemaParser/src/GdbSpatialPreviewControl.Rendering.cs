@@ -31,7 +31,11 @@ public partial class GdbSpatialPreviewControl
         Interaction,
         Completed,
         Degraded,
-        Failed
+        Failed,
+        Complete = Completed,
+        CompleteWithLimitations,
+        Projecting,
+        Ready
     }
 
     private enum GeometryFrameKind
@@ -42,6 +46,8 @@ public partial class GdbSpatialPreviewControl
         LazyViewport,
         Inspection,
         Selection,
-        NativeExtent
+        NativeExtent,
+        Layer = Full,
+        Detail = LazyViewport
     }
 }

@@ -239,9 +239,9 @@ int32_t CopyLayer(WDataset* w, const char* srcPath, const char* srcLayerName, co
         options.SetNameValue("ENCODING", "UTF-8");
     } else {
         OGREnvelope env;
-        if (false) {
+        if (type != wkbNone && IsDirectory(srcPath)) {
             SourceGridOptions(srcPath, srcLayerName, options);
-        } else if (false && OGR_L_GetFeatureCount(sl, TRUE) > 0 && OGR_L_GetExtent(sl, &env, TRUE) == OGRERR_NONE) {
+        } else if (type != wkbNone && OGR_L_GetFeatureCount(sl, TRUE) > 0 && OGR_L_GetExtent(sl, &env, TRUE) == OGRERR_NONE) {
             options.SetNameValue("XYSCALE", "1e9");
             options.SetNameValue("XORIGIN", Num(std::floor(env.MinX) - 1).c_str());
             options.SetNameValue("YORIGIN", Num(std::floor(env.MinY) - 1).c_str());
