@@ -1849,7 +1849,8 @@ internal sealed class NativeDataSourceSession : IDataSourceSession
 
     /// <summary>
     /// Checks that the temporary output matches the sources before anything is replaced. For GDB
-    /// output the layer count must equal the plan's (a whole-source copy may hold more). Each layer must then match in feature count,
+    /// output the layer count must equal the plan's (a whole-source copy may hold more). Each
+    /// layer must then match in feature count,
     /// geometry family, field count, each field's expected name and type in order, attribute
     /// values, extent (whole-layer exports only) and coordinate system. The first difference throws
     /// InvalidDataException.

@@ -274,6 +274,7 @@ internal sealed partial class AttributeTableWindow : Window
         // C:\data\a.gdb, as the starting folder.
         FileDialogDefaults.ApplyExportDirectory(dlg, Path.GetDirectoryName(_gdbPath.TrimEnd('\\')));
         if (dlg.ShowDialog(this) != true) return;
+        FileDialogDefaults.RememberExportDirectory(dlg.FileName);
         var exportProgress = new ProgressController(this, $"导出 {filterName}");
         var filePath = dlg.FileName;
 

@@ -329,6 +329,7 @@ internal sealed partial class AttributeTableWindow : Window
         // otherwise yield "C:\d\x.gdb" instead of "C:\d" as the start directory.
         FileDialogDefaults.ApplyExportDirectory(dialog, Path.GetDirectoryName(_gdbPath.TrimEnd('\\')));
         if (dialog.ShowDialog(this) != true) return;
+        FileDialogDefaults.RememberExportDirectory(dialog.FileName);
 
         var outPath = dialog.FileName;
         // For 1234 OIDs the N0 format gives "1,234" (culture-dependent separator).

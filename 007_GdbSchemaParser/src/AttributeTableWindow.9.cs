@@ -140,7 +140,7 @@ namespace GdbSchemaParser
         /// <summary>
         /// Scans every row of the column and skips DBNull, blank text and text that lacks the
         /// filter. It keeps the first occurrence of each text, ignoring case, sorts by the column
-        /// type, then returns one page. For example, with 25 distinct values, Offset 20 and Limit
+        /// type (numeric fields as numbers), then returns one page. For example, with 25 distinct values, Offset 20 and Limit
         /// 10 return 5 items with hasMore false, because 25 &gt; 30 is false. Offset 0 returns 10
         /// items with hasMore true.
         /// </summary>

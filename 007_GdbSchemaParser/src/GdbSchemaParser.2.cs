@@ -8,6 +8,7 @@
  * and PrestyleCanonicalBuilder appends typed, delimited tokens whose order is part of the result.
  */
 using System.Globalization;
+using System.IO;
 using System.Text;
 using System.Text.Json;
 

@@ -659,7 +659,7 @@ namespace GdbSchemaParser
                 {
                     complete(true);
                 }
-                else if (!IsBusyRenderStage(args.Stage))
+                else if (!args.IsBusy)
                 {
                     complete(false);
                 }

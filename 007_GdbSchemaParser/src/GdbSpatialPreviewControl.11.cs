@@ -122,6 +122,134 @@ public partial class GdbSpatialPreviewControl : UserControl
     private readonly Brush _focusBrush = new SolidColorBrush(Color.FromRgb(247, 201, 72));
     private readonly Brush _focusFillBrush = new SolidColorBrush(Color.FromArgb(114, 247, 201, 72));
 
+    /// <summary>
+    /// Whole-layer geometry entries in the shared MemoryManager; viewport entries use
+    /// ViewportCachePrefix.
+    /// </summary>
+    private const string CachePrefix = "geo_full_";
+    /// <summary>
+    /// Read budgets of a whole-layer frame and of one viewport detail frame.
+    /// </summary>
+    private const int MaxFeatures = 200_000;
+    private const int MaxVertices = 6_000_000;
+    private const int MaxViewportFeatures = 120_000;
+    private const int MaxViewportVertices = 4_000_000;
+    private const int MaxPickVertices = 65_536;
+    private const double MaxZoom = 100_000d;
+    /// <summary>
+    /// Layers with more rows than this start from an overview frame.
+    /// </summary>
+    private const long OverviewFeatureThreshold = 50_000;
+    private const int MaxAnnotationOverlayLabels = 4_000;
+    private const int AnnotationReadableMaxLabels = 1_200;
+    private const double AnnotationCollisionCellSize = 48d;
+    private const int InteractionRenderDelayMs = 120;
+    private static readonly (byte R, byte G, byte B) NormalLineRasterColor = (37, 99, 235);
+    private static readonly (byte R, byte G, byte B) NormalPointRasterColor = (220, 38, 38);
+    private static readonly (byte R, byte G, byte B) BackgroundRasterColor = (255, 255, 255);
+    private static readonly (byte R, byte G, byte B, byte A) NormalFillRasterColor = (59, 130, 246, 72);
+    private const double WebMercatorOrigin = BasemapTileProjection.WebMercatorOrigin;
+    private const double WebMercatorMaxLat = BasemapTileProjection.WebMercatorMaxLat;
+    private const int TileSize = BasemapTileProjection.TileSize;
+
+    private GeometryData? _selectionData;
+    /// <summary>
+    /// Frame read from the annotation label disk cache, kept while _persistentAnnotationOverlayKey
+    /// stays the same.
+    /// </summary>
+    private GeometryData? _persistentAnnotationOverlayFrame;
+    private string? _persistentAnnotationOverlayKey;
+    /// <summary>
+    /// Layers of the preview canvas: basemap tiles (z 0), labels (z 15), selection (z 20).
+    /// </summary>
+    private Canvas? _basemapCanvas;
+    private Canvas? _featureOverlay;
+    private Canvas? _selectionOverlay;
+    /// <summary>
+    /// Projection now in use (UpdateProjectionState) and centre of the view in map units.
+    /// </summary>
+    private double _projOffsetX;
+    private double _projOffsetY;
+    private double _projCanvasHeight;
+    private bool _projReady;
+    private double _viewCenterX;
+    private double _viewCenterY;
+    private bool _viewCenterReady;
+    /// <summary>
+    /// Projection of the frame on screen, captured by CapturePresentedProjection.
+    /// </summary>
+    private double _renderedScale;
+    private double _renderedOffsetX;
+    private double _renderedOffsetY;
+    private double _renderedViewW;
+    private double _renderedViewH;
+    private bool _isPanning;
+    private Point _panStart;
+    private double _panCenterX;
+    private double _panCenterY;
+    private bool _pressValid;
+    private Point _pressScreen;
+    private bool _selectionPreviewLocked;
+    private bool _shapeOnlyPreviewMode;
+    private bool _nativeRuntimeLogged;
+    private bool _layoutSpatialReferenceOverrideEnabledForSmoke;
+    /// <summary>
+    /// Stopwatch timestamps of the last interaction preview and coordinate read-out.
+    /// </summary>
+    private long _lastInteractionPreviewTicks;
+    private long _lastCoordinateReadoutTicks;
+    private long _annotationDisplayCacheHits;
+    private long _annotationDisplayCacheMisses;
+    private long _annotationDisplayCacheStores;
+    private long _annotationDisplayCacheBypasses;
+    private long _discardedRasterFrames;
+    private long _discardedViewportFrames;
+    private long _layoutMapFrameActivationGeneration;
+    /// <summary>
+    /// Id of the newest load; background results of an older id are dropped.
+    /// </summary>
+    private int _loadRequestId;
+    /// <summary>
+    /// Number of merged layers in the frame; 0 for a single layer.
+    /// </summary>
+    private int _multiLayerCount;
+    private int _jobCount;
+    private int _polyGroupCount;
+    private int _symbologyLayoutSyncGeneration;
+    private int _layoutDataSourceBindingRequestCount;
+    private int _locateRequestId;
+    private int _featureLocateRequestId;
+    private int _pickRequestId;
+    private int _selectionOverlayRequestId;
+    private int _basemapRequestId;
+    private int _prebuildRequestId;
+    private RenderStage _renderStage;
+    private CancellationTokenSource? _loadCts;
+    private CancellationTokenSource? _selectionLocateCts;
+    private CancellationTokenSource? _selectionOverlayCts;
+    private CancellationTokenSource? _deferredRenderCts;
+    private CancellationTokenSource? _prebuildCts;
+    private CancellationTokenSource? _automaticPrebuildScheduleCts;
+    private long? _selectedOid;
+    private long? _focusedSelectionOid;
+    private LayerActivationEventArgs? _selectionActivation;
+    private SymbolMarkerShape _selectionPointShape;
+    private string? _automaticPrebuildInFlightKey;
+    private string? _pendingPrebuildStatusSummary;
+    private string? _pendingPrebuildStatusRasterKey;
+    private string? _lastPrebuildStatusSummary;
+    private string? _lastPrebuildStatusRasterKey;
+    private List<int>? _polyQueryBuf;
+    private List<int>? _lineQueryBuf;
+    private List<int>? _pointQueryBuf;
+    private LayoutSceneFrameKey? _lastCommittedLayoutSceneKey;
+    /// <summary>
+    /// Smoke hook: when set, the layout sync takes its result from here instead of capturing.
+    /// </summary>
+    private Func<LayoutSceneSyncMode, (bool, string)>? _layoutSyncResultOverrideForSmoke;
+    private static string? s_annotationLabelCacheRootOverride;
+    private static long s_cacheInvalidationVersion;
+
     public GdbSpatialPreviewControl()
     {
         // Named elements such as PreviewViewport exist only after InitializeComponent, so it has
@@ -317,7 +445,7 @@ public partial class GdbSpatialPreviewControl : UserControl
 
     private bool ShouldDimUnselectedFeatures() => _selectedOids.Count > 0;
 
-    private void SetRenderStage(RenderStage stage, string? detail = null, bool log = false)
+    private void SetRenderStage(RenderStage stage, string? detail = null, bool log = false, bool showStatus = false)
     {
         // The stage is stored before the event is raised, so handlers that read state see the new
         // stage.
@@ -327,6 +455,9 @@ public partial class GdbSpatialPreviewControl : UserControl
             var layer = _current is null ? "未激活图层" : DescribeLayerForPerf(_current);
             DiagnosticsLog.Perf($"空间预览状态 {stage}: {layer}; {detail ?? string.Empty}");
         }
+        // Outside layout mode the detail also goes to the status line when asked for.
+        if (showStatus && !IsLayoutModeActive && detail != null)
+            TxtPreviewStatus.Text = detail;
         RaiseRenderStateChanged(stage, detail);
     }
 
@@ -338,7 +469,8 @@ public partial class GdbSpatialPreviewControl : UserControl
         var args = new SpatialPreviewRenderStateChangedEventArgs(
             isBusy,
             BuildRenderStageUserStatus(stage),
-            detail ?? string.Empty);
+            detail ?? string.Empty,
+            Volatile.Read(ref _loadRequestId));
 
         // On the UI thread the progress bar and both events are updated synchronously; from other
         // threads they are posted, and dropped once the dispatcher has begun shutting down.
@@ -370,12 +502,14 @@ public partial class GdbSpatialPreviewControl : UserControl
     }
 
     /// <summary>
-    /// Only loading, overview, rasterizing and refining count as busy; Complete,
+    /// Only loading, overview, ready, projecting, rasterizing and refining count as busy; Complete,
     /// CompleteWithLimitations and Failed hide the progress bar.
     /// </summary>
     private static bool IsBusyRenderStage(RenderStage stage)
         => stage is RenderStage.Loading
             or RenderStage.Overview
+            or RenderStage.Ready
+            or RenderStage.Projecting
             or RenderStage.Rasterizing
             or RenderStage.Refining;
 
@@ -387,6 +521,8 @@ public partial class GdbSpatialPreviewControl : UserControl
         {
             RenderStage.Loading => "正在加载要素类",
             RenderStage.Overview => "正在准备空间预览",
+            RenderStage.Ready => "正在准备空间预览",
+            RenderStage.Projecting => "正在投影当前视口",
             RenderStage.Rasterizing => "正在绘制当前视口",
             RenderStage.Refining => "正在绘制当前视口",
             RenderStage.Failed => "空间预览失败",

@@ -71,7 +71,7 @@ public partial class GdbSpatialPreviewControl : UserControl
         _current = e;
         _activeLayers = null;
         _singleOid = null;
-        ResetViewState(clearCameraPersistence: true);
+        ResetViewState();
         UpdateHeader(e);
         // A null or layer-less activation goes to Idle rather than Degraded, because nothing was
         // asked to draw.
@@ -192,7 +192,7 @@ public partial class GdbSpatialPreviewControl : UserControl
         _activeLayers = drawable;
         _multiLayerCount = drawable.Count;
         _singleOid = null;
-        ResetViewState(clearCameraPersistence: true);
+        ResetViewState();
         UpdateHeader(_current);
         if (drawable.Count == 0)
         {

@@ -120,11 +120,7 @@ public partial class GdbSpatialPreviewControl : UserControl
         // Invariant formatting keeps the key independent of the user's decimal separator. The
         // viewport is rounded to 4 decimals, offsets to 2, and the target size to whole pixels.
         return FormattableString.Invariant(
-            $"{BuildCurrentRasterSceneIdentity()}|{quantizedScale:0.###}|" +
-            $"{Math.Round(viewport.MinX, 4)}|{Math.Round(viewport.MinY, 4)}|" +
-            $"{Math.Round(viewport.MaxX, 4)}|{Math.Round(viewport.MaxY, 4)}|" +
-            $"{Math.Round(offsetX, 2)}|{Math.Round(offsetY, 2)}|" +
-            $"{Math.Round(viewW)}x{Math.Round(viewH)}|{basemapVisible}|{dimmed}");
+            $"{BuildCurrentRasterSceneIdentity()}|{quantizedScale:0.###}|{Math.Round(viewport.MinX, 4)}|{Math.Round(viewport.MinY, 4)}|{Math.Round(viewport.MaxX, 4)}|{Math.Round(viewport.MaxY, 4)}|{Math.Round(offsetX, 2)}|{Math.Round(offsetY, 2)}|{Math.Round(viewW)}x{Math.Round(viewH)}|{basemapVisible}|{dimmed}");
     }
 
     /// <summary>
@@ -256,7 +252,7 @@ public partial class GdbSpatialPreviewControl : UserControl
         // Records the projection this image matches, then drops any interim pan or zoom transform
         // because the cached image already fits the viewport.
         CapturePresentedProjection(scale, offsetX, offsetY, viewW, viewH);
-        ClearTransientPreviewTransform(applyFinalTransform: true);
+        ClearTransientPreviewTransform(true);
         UpdateFeatureOverlay(frame, viewW, viewH, scale, offsetX, offsetY, viewport);
         UpdateSelectionOverlay(viewW, viewH, scale, offsetX, offsetY);
         RecordPreviewTruncation(frame);
@@ -649,8 +645,7 @@ public partial class GdbSpatialPreviewControl : UserControl
             0,
             0,
             MaxFeatures: maxFeatures,
-            MaxVertices: maxVertices,
-            AllowCallerReader: true));
+            MaxVertices: maxVertices));
         sw.Stop();
 
         PopulateGeometryFromRows(frame, result.Features, maxFeatures, maxVertices);

@@ -556,7 +556,7 @@ public partial class GdbSpatialPreviewControl : UserControl
 		// a wrapped-around buffer.
 		var stride = checked(width * 4);
 		var frame = new byte[checked(stride * height)];
-		FillNativeCompositeBackground(frame, alphaPremultiplied: false);
+		FillNativeCompositeBackground(frame, false);
 
 		long scanned = 0;
 		long drawn = 0;
@@ -630,8 +630,8 @@ public partial class GdbSpatialPreviewControl : UserControl
 					PackBgra(_normalFillColor),
 					PackBgra(_normalPointColor, 255));
 				layerRendered = GdbPreviewNative.TryRenderViewportFrameV5(
-					ref fillRequestV4,
-					ref layerResult) &&
+					in fillRequestV4,
+					out layerResult) &&
 					layerResult.Succeeded;
 			}
 
@@ -658,8 +658,8 @@ public partial class GdbSpatialPreviewControl : UserControl
 					PackBgra(_normalFillColor),
 					PackBgra(_normalPointColor, 255));
 				layerRendered = GdbPreviewNative.TryRenderViewportFrameV5(
-					ref rasterRequestV4,
-					ref layerResult) &&
+					in rasterRequestV4,
+					out layerResult) &&
 					layerResult.Succeeded;
 			}
 

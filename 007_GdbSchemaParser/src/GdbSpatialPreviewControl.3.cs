@@ -212,7 +212,7 @@ private void ClearRejectedNativePreviewFrame(
         _presentedDrawn = 0;
         _presentedPerfSummary = string.Empty;
         _renderedProjectionReady = false;
-        ClearTransientPreviewTransform(trackCurrentViewport: true);
+        ClearTransientPreviewTransform(true);
         HideFeatureOverlay();
         UpdateSelectionOverlay(viewW, viewH, scale, offsetX, offsetY);
     }
@@ -367,10 +367,10 @@ private void ClearRejectedNativePreviewFrame(
             ScannedFeatures: scanned,
             DrawnFeatures: drawn,
             DrawnVertices: vertices,
-            TimedOut: false,
+            Degraded: false,
             ElapsedMilliseconds: sw.ElapsedMilliseconds,
-            ExitCode: 0,
-            ErrorDetail: "",
+            ErrorCode: 0,
+            ErrorMessage: "",
             ParticipatedFeatures: participated,
             WrittenPixels: written,
             FoldedGeometries: foldedGeometries,
@@ -390,19 +390,7 @@ private void ClearRejectedNativePreviewFrame(
             SkippedOffscreenFeatures: skippedOffscreen,
             SkippedBudgetFeatures: skippedBudget,
             CurveSegments: curveSegments,
-            PolygonCoverageRasterized: coveragePolygons,
-            LazyRequestedTiles: 0,
-            LazyCompletedTiles: 0,
-            LazyPruned: 0,
-            LazyQueueMs: -1,
-            LazyTileScanMs: -1,
-            LazySkippedValid: -1,
-            LazyPrefilterSkipped: -1,
-            LazyRectCalls: -1,
-            LazyWkbFromIndex: -1,
-            LazyParsedTileRows: 0,
-            LazyCalledParsedRows: 0,
-            DirectoryCuratedViaTilePath: false);
+            PolygonCoverageRasterized: coveragePolygons);
 
 // Logs layer count, total wall time, the sum of native per-layer times and per-layer details; a
 // gap between the first two shows blending and request overhead.
@@ -618,9 +606,9 @@ PerfLog(
             budgetUnits,
             pixelCount,
             PackBgra(_backgroundColor, transparentBackground ? (byte)0 : (byte)255),
-            PackBgra(ResolveNativePaint(layers, SymbolGeometryKind.Line, ToRasterPaint(_normalLineColor), dimmed)),
+            PackBgra(ResolveNativePaint(layers, SymbolGeometryKind.Line, ToRasterPaint(_normalLineColor, 255), dimmed)),
             PackBgra(ResolveNativePaint(layers, SymbolGeometryKind.Polygon, ToRasterPaint(_normalFillColor), dimmed)),
-            PackBgra(ResolveNativePaint(layers, SymbolGeometryKind.Point, ToRasterPaint(_normalPointColor), dimmed)));
+            PackBgra(ResolveNativePaint(layers, SymbolGeometryKind.Point, ToRasterPaint(_normalPointColor, 255), dimmed)));
         return true;
     }
 
@@ -675,9 +663,9 @@ PerfLog(
             0,
             pixelCount,
             PackBgra(_backgroundColor, transparentBackground ? (byte)0 : (byte)255),
-            PackBgra(ResolveNativePaint(layers, SymbolGeometryKind.Line, ToRasterPaint(_normalLineColor), dimmed)),
+            PackBgra(ResolveNativePaint(layers, SymbolGeometryKind.Line, ToRasterPaint(_normalLineColor, 255), dimmed)),
             PackBgra(ResolveNativePaint(layers, SymbolGeometryKind.Polygon, ToRasterPaint(_normalFillColor), dimmed)),
-            PackBgra(ResolveNativePaint(layers, SymbolGeometryKind.Point, ToRasterPaint(_normalPointColor), dimmed)));
+            PackBgra(ResolveNativePaint(layers, SymbolGeometryKind.Point, ToRasterPaint(_normalPointColor, 255), dimmed)));
         return true;
     }
 
@@ -808,9 +796,9 @@ PerfLog(
             shardSize,
             flags,
             PackBgra(_backgroundColor, transparentBackground ? (byte)0 : (byte)255),
-            PackBgra(ResolveNativePaint(layers, SymbolGeometryKind.Line, ToRasterPaint(_normalLineColor), dimmed)),
+            PackBgra(ResolveNativePaint(layers, SymbolGeometryKind.Line, ToRasterPaint(_normalLineColor, 255), dimmed)),
             PackBgra(ResolveNativePaint(layers, SymbolGeometryKind.Polygon, ToRasterPaint(_normalFillColor), dimmed)),
-            PackBgra(ResolveNativePaint(layers, SymbolGeometryKind.Point, ToRasterPaint(_normalPointColor), dimmed)));
+            PackBgra(ResolveNativePaint(layers, SymbolGeometryKind.Point, ToRasterPaint(_normalPointColor, 255), dimmed)));
         return true;
     }
 

@@ -504,7 +504,7 @@ public partial class GdbSpatialPreviewControl : System.Windows.Controls.UserCont
         _current = e;
         _activeLayers = null;
         _singleOid = oid;
-        ResetViewState(clearActivation: false, preserveSessionCaches: false);
+        ResetViewState(preserveSessionCaches: false);
         UpdateHeader(e);
 
         // An activation without a layer or geometry shows the empty state at once and never starts
@@ -579,7 +579,7 @@ public partial class GdbSpatialPreviewControl : System.Windows.Controls.UserCont
         _activeLayers = null;
         _singleOid = null;
         _selectedOids.Clear();
-        ResetViewState(clearActivation: false, preserveSessionCaches: preserveSessionCaches);
+        ResetViewState(preserveSessionCaches: preserveSessionCaches);
         ShowEmpty(message);
         TxtPreviewStatus.Text = message;
     }
@@ -598,7 +598,7 @@ public partial class GdbSpatialPreviewControl : System.Windows.Controls.UserCont
         _current = e;
         _activeLayers = null;
         _singleOid = null;
-        ResetViewState(clearActivation: false, preserveSessionCaches: false);
+        ResetViewState(preserveSessionCaches: false);
         // Selection-only mode and the lock are set after the reset, and the focused selection is
         // cleared before any read.
         _selectionOnlyPreviewMode = true;
@@ -725,7 +725,7 @@ public partial class GdbSpatialPreviewControl : System.Windows.Controls.UserCont
         _current = e;
         _activeLayers = null;
         _singleOid = null;
-        ResetViewState(clearActivation: false, preserveSessionCaches: false);
+        ResetViewState(preserveSessionCaches: false);
         _selectionPreviewLocked = lockSelectionPreview;
         UpdateHeader(e);
 

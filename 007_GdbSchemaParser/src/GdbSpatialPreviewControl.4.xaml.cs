@@ -858,7 +858,7 @@ namespace GdbSchemaParser
             }
 
             CancelDeferredRender();
-            SetRenderStage(RenderStage.Interaction, $"等待 {delayMs}ms 后重绘", dirtyRegionAvailable: false);
+            SetRenderStage(RenderStage.Interaction, $"等待 {delayMs}ms 后重绘");
             var cts = new CancellationTokenSource();
             _deferredRenderCts = cts;
             _ = Task.Run(async () =>
@@ -944,8 +944,7 @@ namespace GdbSchemaParser
 
             CancelActiveRasterForInteraction();
             SetRenderStage(RenderStage.Interaction,
-                requestDeferredRender ? $"缩放预览，等待重绘" : "拖动预览",
-                dirtyRegionAvailable: false);
+                requestDeferredRender ? $"缩放预览，等待重绘" : "拖动预览");
             var presentFrame = ShouldPresentInteractionPreviewFrame(force);
 
             var viewW = Math.Max(PreviewViewport.ActualWidth, 200.0);

@@ -111,7 +111,7 @@ public partial class GdbSpatialPreviewControl : UserControl
                         // transform is cleared. Overlays and hit testing then line up with the new
                         // bitmap rather than the scaled old one.
                         CapturePresentedProjection(scale, offsetX, offsetY, viewW, viewH);
-                        ClearTransientPreviewTransform(clearZoomTransform: true);
+                        ClearTransientPreviewTransform(true);
                         UpdateFeatureOverlay(frame, viewW, viewH, scale, offsetX, offsetY, viewport);
                         UpdateSelectionOverlay(viewW, viewH, scale, offsetX, offsetY);
                         RecordPreviewTruncation(frame);
@@ -137,7 +137,7 @@ public partial class GdbSpatialPreviewControl : UserControl
                 Dispatcher.BeginInvoke(() =>
                 {
                     if (requestId == _renderRequestId)
-                        SetRenderStage(RenderStage.Failed, "生成预览失败：" + ex.Message, failed: true);
+                        SetRenderStage(RenderStage.Failed, "生成预览失败：" + ex.Message, showStatus: true);
                 });
             }
         }, token);
@@ -692,7 +692,7 @@ public partial class GdbSpatialPreviewControl : UserControl
             _zoom = newZoom;
         }
 
-        UpdateInteractionPreview(immediate: true, includeRuntimeOverlays: true);
+        UpdateInteractionPreview(true, force: true);
     }
 
     private static double ConfiguredZoomFactor(bool fine) =>

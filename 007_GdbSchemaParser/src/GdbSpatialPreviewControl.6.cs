@@ -1303,5 +1303,73 @@ public partial class GdbSpatialPreviewControl : UserControl
         {
             return LayoutEditor.RunInspectorContractForSmoke();
         }
+
+    /// <summary>
+    /// Builds a frame with a point (OID 7) and an annotation label (OID 8) at the same spot. It
+    /// checks that the feature overlay draws only the label's TextBlock and no shape for the point.
+    /// The overlay's children, visibility and transform are captured and restored afterwards.
+    /// </summary>
+    internal FeatureOverlayIsolationSmokeResult RunFeatureOverlayIsolationSmoke()
+    {
+        var extent = new Bounds(0, 0, 100, 100);
+        var frame = new GeometryData
+        {
+            FeatureCount = 2
+        };
+        frame.Points.Add(new PointF(50, 50));
+        frame.PointOids.Add(7L);
+        frame.PointLayerIds.Add(0);
+        frame.AnnotationLabels.Add(new AnnotationLabel(
+            X: 50,
+            Y: 50,
+            Text: "ANNOTATION",
+            Oid: 8L,
+            AngleDeg: 0,
+            HeightMm: 12,
+            FontName: "Arial",
+            Halo: false,
+            Bold: false,
+            Italic: false,
+            Color: null,
+            HaloColor: null,
+            HaloThickness: 0,
+            OffsetX: 0,
+            HorizontalAlignment: 0,
+            VerticalAlignment: 0));
+        frame.Expand(0, 0);
+        frame.Expand(100, 100);
+        frame.BuildIndex();
+
+        EnsureFeatureOverlay(400, 240);
+        var originalOverlayChildren = _featureOverlay?.Children.Cast<UIElement>().ToArray() ?? Array.Empty<UIElement>();
+        var originalOverlayVisibility = _featureOverlay?.Visibility ?? Visibility.Collapsed;
+        var originalOverlayTransform = _featureOverlay?.RenderTransform;
+        try
+        {
+            UpdateFeatureOverlay(frame, 400, 240, 2, 0, 220, extent);
+            var children = _featureOverlay?.Children.Cast<UIElement>().ToArray() ?? Array.Empty<UIElement>();
+            var onlyTextBlock = children.Length == 1 &&
+                children[0] is TextBlock text &&
+                string.Equals(text.Text, "ANNOTATION", StringComparison.Ordinal);
+            // This holds only if every child is a TextBlock, and together with the single-child
+            // check it rules out any geometry Path or marker.
+            var noGeometryPaths = children.All(child => child is TextBlock);
+            var passed = noGeometryPaths && onlyTextBlock;
+            return new FeatureOverlayIsolationSmokeResult(passed, noGeometryPaths, onlyTextBlock);
+        }
+        finally
+        {
+            if (_featureOverlay is not null)
+            {
+                _featureOverlay.Children.Clear();
+                foreach (var child in originalOverlayChildren)
+                    _featureOverlay.Children.Add(child);
+                _featureOverlay.Visibility = originalOverlayVisibility;
+                // Identity is used when no transform was captured, so the overlay never keeps a
+                // null transform.
+                _featureOverlay.RenderTransform = originalOverlayTransform ?? System.Windows.Media.Transform.Identity;
+            }
+        }
+    }
     }
 }

@@ -84,7 +84,7 @@ namespace GdbSchemaParser
             {
                 // At the end of a pan the preview is updated with promoteStableFrame set to true,
                 // unlike the false used during moves, and a deferred render is then requested.
-                UpdateInteractionPreview(false, promoteStableFrame: true);
+                UpdateInteractionPreview(false, force: true);
                 RequestDeferredRender(120);
             }
         }
@@ -111,11 +111,11 @@ namespace GdbSchemaParser
             }
             else if (e.Key == Key.Add || e.Key == Key.OemPlus)
             {
-                ZoomAtScreen(center, zoomIn: true, useActualCenter: false);
+                ZoomAtScreen(center, zoomIn: true, fine: false);
             }
             else if (e.Key == Key.Subtract || e.Key == Key.OemMinus)
             {
-                ZoomAtScreen(center, zoomIn: false, useActualCenter: false);
+                ZoomAtScreen(center, zoomIn: false, fine: false);
             }
             else if (e.Key == Key.Left)
             {
@@ -156,7 +156,7 @@ namespace GdbSchemaParser
             _viewCenterY -= dyScreen / _projScale;
             // Marks the center as set explicitly; it is set the same way during drag panning.
             _viewCenterReady = true;
-            UpdateInteractionPreview(false, promoteStableFrame: true);
+            UpdateInteractionPreview(false, force: true);
             RequestDeferredRender(120);
         }
 
@@ -371,7 +371,7 @@ namespace GdbSchemaParser
                 _viewCenterReady = true;
                 // promoteStableFrame is false during moves; EndPan passes true once the pan
                 // finishes.
-                UpdateInteractionPreview(false, promoteStableFrame: false);
+                UpdateInteractionPreview(false, force: false);
             }
 
             // The readout runs on every move, panning or not, and uses canvas coordinates like the
@@ -651,7 +651,7 @@ namespace GdbSchemaParser
                 if (!TryGetNativeSessionLocked(activation, out GdbPreviewNativeSession session) || session == null)
                     return false;
 
-                if (!session.TryHitTestPoint(activation.LayerIndex, sourceX, sourceY, sourceTolerance, ref hit))
+                if (!session.TryHitTestPoint(activation.LayerIndex, sourceX, sourceY, sourceTolerance, out hit))
                     return false;
 
                 // Only hits that were read directly and have a non-negative feature id count;

@@ -893,7 +893,8 @@ namespace GdbSchemaParser
                     sourceBounds.MinY,
                     sourceBounds.MaxX,
                     sourceBounds.MaxY,
-                    requiredFieldIndexes);
+                    requiredFieldIndexes,
+                    int.MaxValue);
                 // An empty read while the frame still shows this layer's features triggers the
                 // fallback. The whole layer extent is evaluated once and cached, so later calls
                 // with the same key skip the full read.
@@ -911,7 +912,8 @@ namespace GdbSchemaParser
                             extent.MinY,
                             extent.MaxX,
                             extent.MaxY,
-                            requiredFieldIndexes);
+                            requiredFieldIndexes,
+                            int.MaxValue);
                         fallbackValues = EvaluateFeatureRows(
                             activation,
                             compiled,

@@ -194,7 +194,7 @@ public partial class GdbSpatialPreviewControl
                 continue;
             if (!_selectedOids.Contains(label.Oid))
                 continue;
-            var labelPlacement = CreateAnnotationPlacement(label, scale, offsetX, offsetY, annotationLayout, useDisplayGeometry: true);
+            var labelPlacement = CreateAnnotationPlacement(label, scale, offsetX, offsetY, annotationLayout, focus: true);
             if (labelPlacement is not null)
             {
                 AddAnnotationLabelElement(_selectionOverlay, labelPlacement);
@@ -382,7 +382,7 @@ public partial class GdbSpatialPreviewControl
             },
             emptyFrame.PolylineParts,
             ref emptyPosition,
-            checkClosed: false);
+            consumeBudget: false);
 
         var frame = new GeometryData();
         var position = 8;
@@ -409,8 +409,8 @@ public partial class GdbSpatialPreviewControl
             Misses: _annotationDisplayCacheMisses,
             Stores: _annotationDisplayCacheStores,
             Bypasses: _annotationDisplayCacheBypasses,
-            ActiveHitLabelCount: _hitData?.AnnotationLabels.Count ?? 0,
-            ActiveVisibleLabelCount: _data?.AnnotationLabels.Count ?? 0);
+            HitDataAnnotationCount: _hitData?.AnnotationLabels.Count ?? 0,
+            DataAnnotationCount: _data?.AnnotationLabels.Count ?? 0);
     }
 
     /// <summary>
@@ -523,13 +523,13 @@ public partial class GdbSpatialPreviewControl
             NativeRasterOnly = true
         };
         var activation = new LayerActivationEventArgs(
-            relativePath: "contract-smoke.shp",
-            index: 0,
-            displayName: "Polygon",
-            engine: "polygon",
-            geometryKind: GDBPreviewer.Abstractions.PreviewerGeometryKind.Polygon,
-            pointCount: 100371744,
-            sourceKind: DataSourceKind.Shapefile);
+            gdbPath: "contract-smoke.shp",
+            layerIndex: 0,
+            layerName: "Polygon",
+            itemType: "polygon",
+            geometryType: GDBPreviewer.Abstractions.PreviewerGeometryKind.Polygon,
+            rowCount: 100371744,
+            dataSourceKind: DataSourceKind.Shapefile);
         var layers = new[] { activation };
         // The rendered box 11..988 by 11..588 lies one pixel inside the expected box 10..989 by
         // 10..589, which is expected to pass.
@@ -561,8 +561,8 @@ public partial class GdbSpatialPreviewControl
             scale: 1.0,
             offsetX: 0.0,
             offsetY: 0.0,
-            canvasWidth: complete.Width,
-            canvasHeight: complete.Height,
+            viewW: complete.Width,
+            viewH: complete.Height,
             out _);
         var cropResult = IsNativeFrameCompleteForPresentation(
             frame,
@@ -571,8 +571,8 @@ public partial class GdbSpatialPreviewControl
             scale: 1.0,
             offsetX: 0.0,
             offsetY: 0.0,
-            canvasWidth: regionLikeCrop.Width,
-            canvasHeight: regionLikeCrop.Height,
+            viewW: regionLikeCrop.Width,
+            viewH: regionLikeCrop.Height,
             out var cropReason);
         var hasCoverage = TryComputeNativeResultPixelCoverage(complete, out var percentW, out var percentH);
         var hasCropCoverage = TryComputeNativeResultPixelCoverage(regionLikeCrop, out var cropPercentW, out var cropPercentH);
@@ -588,71 +588,4 @@ public partial class GdbSpatialPreviewControl
             cropReason);
     }
 
-    /// <summary>
-    /// Builds a frame with a point (OID 7) and an annotation label (OID 8) at the same spot. It
-    /// checks that the feature overlay draws only the label's TextBlock and no shape for the point.
-    /// The overlay's children, visibility and transform are captured and restored afterwards.
-    /// </summary>
-    internal FeatureOverlayIsolationSmokeResult RunFeatureOverlayIsolationSmoke()
-    {
-        var extent = new Bounds(0, 0, 100, 100);
-        var frame = new GeometryData
-        {
-            FeatureCount = 2
-        };
-        frame.Points.Add(new PointF(50, 50));
-        frame.PointOids.Add(7L);
-        frame.PointLayerIds.Add(0);
-        frame.AnnotationLabels.Add(new AnnotationLabel(
-            X: 50,
-            Y: 50,
-            Text: "ANNOTATION",
-            Oid: 8L,
-            AngleDeg: 0,
-            HeightMm: 12,
-            FontName: "Arial",
-            Halo: false,
-            Bold: false,
-            Italic: false,
-            Color: null,
-            HaloColor: null,
-            HaloThickness: 0,
-            OffsetX: 0,
-            HorizontalAlignment: 0,
-            VerticalAlignment: 0));
-        frame.Expand(0, 0);
-        frame.Expand(100, 100);
-        frame.BuildIndex();
-
-        EnsureFeatureOverlay(400, 240);
-        var originalOverlayChildren = _featureOverlay?.Children.Cast<UIElement>().ToArray() ?? Array.Empty<UIElement>();
-        var originalOverlayVisibility = _featureOverlay?.Visibility ?? Visibility.Collapsed;
-        var originalOverlayTransform = _featureOverlay?.RenderTransform;
-        try
-        {
-            UpdateFeatureOverlay(frame, 400, 240, 2, 0, 220, extent);
-            var children = _featureOverlay?.Children.Cast<UIElement>().ToArray() ?? Array.Empty<UIElement>();
-            var onlyTextBlock = children.Length == 1 &&
-                children[0] is TextBlock text &&
-                string.Equals(text.Text, "ANNOTATION", StringComparison.Ordinal);
-            // This holds only if every child is a TextBlock, and together with the single-child
-            // check it rules out any geometry Path or marker.
-            var noGeometryPaths = children.All(child => child is TextBlock);
-            var passed = noGeometryPaths && onlyTextBlock;
-            return new FeatureOverlayIsolationSmokeResult(passed, noGeometryPaths, onlyTextBlock);
-        }
-        finally
-        {
-            if (_featureOverlay is not null)
-            {
-                _featureOverlay.Children.Clear();
-                foreach (var child in originalOverlayChildren)
-                    _featureOverlay.Children.Add(child);
-                _featureOverlay.Visibility = originalOverlayVisibility;
-                // Identity is used when no transform was captured, so the overlay never keeps a
-                // null transform.
-                _featureOverlay.RenderTransform = originalOverlayTransform ?? System.Windows.Media.Transform.Identity;
-            }
-        }
-    }
 }

@@ -32,10 +32,10 @@ public partial class GdbSpatialPreviewControl
         Completed,
         Degraded,
         Failed,
-        Complete = Completed,
         CompleteWithLimitations,
         Projecting,
-        Ready
+        Ready,
+        Complete = Completed
     }
 
     private enum GeometryFrameKind

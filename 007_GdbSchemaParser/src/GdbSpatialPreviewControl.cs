@@ -327,7 +327,7 @@ public partial class GdbSpatialPreviewControl
         long tableRows = session.ReadFeaturesStreaming(
             e.LayerIndex,
             0,
-            decodeGeometry: true,
+            geometryOnly: true,
             feature =>
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -593,7 +593,7 @@ public partial class GdbSpatialPreviewControl
         long parseTicks = 0;
         var readSw = Stopwatch.StartNew();
         session.ReadFeaturesStreaming(
-            e.LayerIndex, fieldCount, decodeGeometry: false,
+            e.LayerIndex, fieldCount, geometryOnly: false,
             feature =>
             {
                 cancellationToken.ThrowIfCancellationRequested();

@@ -269,15 +269,15 @@ namespace GdbSchemaParser
                 IsLayoutViewportReferenceCompatible(
                     "WGS 1984 Web Mercator Auxiliary Sphere (EPSG:3857)",
                     viewport,
-                    hasCachedMercatorReference: true)
+                    manualScale: true)
                 && !IsLayoutViewportReferenceCompatible(
                     string.Empty,
                     viewport,
-                    hasCachedMercatorReference: false)
+                    manualScale: false)
                 && !IsLayoutViewportReferenceCompatible(
                     "GCS WGS 1984 (EPSG:4326)",
                     viewport,
-                    hasCachedMercatorReference: false);
+                    manualScale: false);
             // A survey-foot factor, about 3.2808 map units per metre, is set on a viewport whose
             // reference resolves to 1. The unit mismatch alone must make the check fail, and the
             // factor is then set back to 1.
@@ -285,7 +285,7 @@ namespace GdbSchemaParser
             referencePassed &= !IsLayoutViewportReferenceCompatible(
                 "WGS 1984 Web Mercator Auxiliary Sphere (EPSG:3857)",
                 viewport,
-                hasCachedMercatorReference: true);
+                manualScale: true);
             viewport.MapUnitsPerMeter = 1;
             // The persistence fingerprint and the workspace parent are captured before any
             // rejected click. A rejected activation must change neither of them.

@@ -22,9 +22,13 @@ namespace GdbSchemaParser;
 /// </summary>
 internal sealed record LayoutSceneFrameKey(string OrderedLayerIdentity, string OrderedSourceRevision, string SymbologyFingerprint, string SpatialReference, double MinX, double MinY, double MaxX, double MaxY, long ScaleDenominator, int PixelWidth, int PixelHeight, string BasemapConfiguration, string DisplayConfiguration);
 
-public sealed class SpatialPreviewRenderStateChangedEventArgs(bool isBusy, string stage, string detail) : EventArgs
+public sealed class SpatialPreviewRenderStateChangedEventArgs(bool isBusy, string stage, string detail, int loadRequestId) : EventArgs
 {
     public bool IsBusy { get; } = isBusy;
+    /// <summary>
+    /// Load the state belongs to, so a waiter can ignore the states of another load.
+    /// </summary>
+    public int LoadRequestId { get; } = loadRequestId;
     public string Stage { get; } = stage;
     public string Detail { get; } = detail;
 }
@@ -295,6 +299,7 @@ public sealed class LayerActivationEventArgs : EventArgs
     private static PreviewerGeometryKind MapGeometryKind(PreviewerGeometryKind geometryType) => geometryType switch
     {
         PreviewerGeometryKind.Point => PreviewerGeometryKind.Point,
+        PreviewerGeometryKind.Multipoint => PreviewerGeometryKind.Multipoint,
         PreviewerGeometryKind.Polyline => PreviewerGeometryKind.Polyline,
         PreviewerGeometryKind.Polygon => PreviewerGeometryKind.Polygon,
         PreviewerGeometryKind.Annotation => PreviewerGeometryKind.Annotation,

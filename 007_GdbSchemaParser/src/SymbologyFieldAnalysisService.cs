@@ -7,6 +7,7 @@
  * them, and carries settings over from the current renderer when it is of the same type.
  */
 using System.Globalization;
+using System.IO;
 using System.Runtime.InteropServices;
 using GDBPreviewer.Abstractions;
 

@@ -67,7 +67,7 @@ int EpsgOf(OGRSpatialReferenceH srs) {
     int* confidence = nullptr;
     OGRSpatialReferenceH* matches = OSRFindMatches(srs, nullptr, &count, &confidence);
     int code = 0;
-    if (matches != nullptr && count > 0 && confidence[0] >= 50) {
+    if (matches != nullptr && count > 0 && confidence[0] >= 70) {
         auth = OSRGetAuthorityName(matches[0], nullptr);
         if (auth != nullptr && EQUAL(auth, "EPSG")) code = atoi(OSRGetAuthorityCode(matches[0], nullptr));
     }

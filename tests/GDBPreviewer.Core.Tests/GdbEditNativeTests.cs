@@ -220,7 +220,7 @@ public sealed class GdbEditNativeTests : IDisposable
     [Fact]
     public void Export_to_gdb_keeps_coordinates_finer_than_the_default_grid()
     {
-        // OpenFileGDB snaps projected coordinates to 1e-4 by default, which the extent check rejects.
+        // OpenFileGDB snaps projected coordinates to a 1e-4 grid by default; the writer must pick a finer one.
         var fine = TestData.FeatureCollection(32650,
             """{"type":"Feature","properties":{"N":1},"geometry":{"type":"Point","coordinates":[500000.123456789,3000000.987654321]}}""",
             """{"type":"Feature","properties":{"N":2},"geometry":{"type":"Point","coordinates":[500100.5,3000100.5]}}""");
