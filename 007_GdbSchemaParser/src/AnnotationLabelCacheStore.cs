@@ -5,6 +5,7 @@
  * against the key the caller expects and throws when the file is missing, damaged or built for
  * another key; callers catch and treat that as a cache miss.
  */
+using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

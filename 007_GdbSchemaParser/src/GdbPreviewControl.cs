@@ -466,11 +466,15 @@ public partial class GdbPreviewControl : UserControl
         if (node.IsSourceRoot || node.Key.StartsWith("layer:", StringComparison.Ordinal) && node.ItemType is not ("count" or "field"))
         {
             var check = new CheckBox { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 4, 0) };
-            check.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(GdbTreeNode.IsVisibleChecked)) { Source = node, Mode = BindingMode.TwoWay });
             check.SetBinding(VisibilityProperty, new Binding(nameof(GdbTreeNode.VisibilityCheckVisibility)) { Source = node });
             if (node.IsSourceRoot)
             {
+                // Shows the state of its layers (UpdateSourceChecks); a click sets all of them.
                 check.Click += (_, _) => CheckAllLayersOfSource(node, check.IsChecked == true);
+            }
+            else
+            {
+                check.SetBinding(ToggleButton.IsCheckedProperty, new Binding(nameof(GdbTreeNode.IsVisibleChecked)) { Source = node, Mode = BindingMode.TwoWay });
             }
 
             row.Children.Add(check);

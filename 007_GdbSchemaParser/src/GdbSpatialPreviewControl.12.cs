@@ -102,6 +102,7 @@ public partial class GdbSpatialPreviewControl : UserControl
             {
                 _data = annotationFrame;
                 _hitData = annotationFrame;
+                annotationFrame.SourceLayer = _current;
                 _spatialRefName = annotationFrame.SpatialRefName;
                 _isFullLayerLoading = false;
                 HideEmpty();
@@ -122,6 +123,7 @@ public partial class GdbSpatialPreviewControl : UserControl
                 {
                     _data = overview;
                     _hitData = overview;
+                    overview.SourceLayer = _current;
                     _spatialRefName = overview.SpatialRefName;
                     _isFullLayerLoading = overview.IsRefinableOverview;
                     HideEmpty();
@@ -143,6 +145,7 @@ public partial class GdbSpatialPreviewControl : UserControl
                 {
                     _data = extentFrame;
                     _hitData = extentFrame;
+                    extentFrame.SourceLayer = _current;
                     _spatialRefName = extentFrame.SpatialRefName;
                     _isFullLayerLoading = extentFrame.IsRefinableOverview;
                     HideEmpty();
@@ -222,6 +225,7 @@ public partial class GdbSpatialPreviewControl : UserControl
             // previous frame rather than leaving it on screen.
             _data = data;
             _hitData = data;
+            data.SourceLayer = _current;
             _spatialRefName = data.SpatialRefName;
             _isFullLayerLoading = data.IsRefinableOverview;
             if (!HasDrawableGeometry(data))
@@ -420,6 +424,7 @@ public partial class GdbSpatialPreviewControl : UserControl
     {
         _data = data;
         _hitData = data;
+        data.SourceLayer = _current;
         _spatialRefName = data.SpatialRefName;
         _isFullLayerLoading = isOverview;
         if (!HasDrawableGeometry(data))
@@ -544,6 +549,7 @@ public partial class GdbSpatialPreviewControl : UserControl
                     fallback.DisableNativeRaster = true;
                     _data = fallback;
                     _hitData = fallback;
+                    fallback.SourceLayer = _current;
                     _spatialRefName = fallback.SpatialRefName;
                     _isFullLayerLoading = false;
                     // View center and zoom are reset to 1 so the fallback frame is fitted fresh

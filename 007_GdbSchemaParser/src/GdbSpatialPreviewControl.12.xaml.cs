@@ -199,14 +199,20 @@ namespace GdbSchemaParser
         {
             internal FeatureRenderFacts(
                 CompiledPrestyleRenderer[] renderers,
-                Dictionary<long, PrestyleEvaluation>[] evaluations)
+                Dictionary<long, PrestyleEvaluation>[] evaluations,
+                IReadOnlySet<(int Layer, long Oid)> selectedFeatures)
             {
                 Renderers = renderers;
                 Evaluations = evaluations;
+                SelectedFeatures = selectedFeatures;
             }
 
             internal CompiledPrestyleRenderer[] Renderers { get; }
             internal Dictionary<long, PrestyleEvaluation>[] Evaluations { get; }
+            /// <summary>
+            /// Selected features as (render layer index, oid), captured on the UI thread.
+            /// </summary>
+            internal IReadOnlySet<(int Layer, long Oid)> SelectedFeatures { get; }
 
             /// <summary>
             /// Gets the result in one of three ways: from the default symbol for the fallback

@@ -343,6 +343,7 @@ public partial class GdbSpatialPreviewControl : UserControl
             SetRenderStage(RenderStage.Refining, "视口细节缓存命中", true);
             _viewportDetailKey = key;
             _hitData = cachedData;
+            cachedData.SourceLayer = _current;
             var cachedDimmed = ShouldDimUnselectedFeatures();
             var cachedRasterKey = BuildRasterCacheKey(
                 cachedData,
@@ -413,6 +414,7 @@ public partial class GdbSpatialPreviewControl : UserControl
 
                     // From here, hit tests follow the detailed frame that is about to be drawn.
                     _hitData = data;
+                    data.SourceLayer = _current;
                     var dimmed = ShouldDimUnselectedFeatures();
                     var rasterKey = BuildRasterCacheKey(
                         data,

@@ -8,6 +8,7 @@
  * the frame, AnnotationCollisionGrid rejects label rectangles that overlap ones already placed,
  * and GeometryMemoryEstimator gives a rough byte count for a frame.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -287,6 +288,25 @@ public partial class GdbSpatialPreviewControl : UserControl
         public bool IsRangeOverview { get; set; }
         public long? TotalFeatureCount { get; set; }
         public GeometryFrameKind FrameKind { get; set; }
+        /// <summary>
+        /// Layer whose load produced this frame; set when the frame is applied.
+        /// </summary>
+        public LayerActivationEventArgs? SourceLayer { get; set; }
+
+        /// <summary>
+        /// Query results index PolygonParts directly, so the part index is the query index.
+        /// </summary>
+        public bool TryGetPolygonPartIndex(int qi, out int outer)
+        {
+            outer = qi;
+            return qi >= 0 && qi < PolygonParts.Count;
+        }
+
+        public bool TryGetPolylinePartIndex(int qi, out int outer)
+        {
+            outer = qi;
+            return qi >= 0 && qi < PolylineParts.Count;
+        }
 
         /// <summary>
         /// Only ever widens the extent. NaN coordinates fail every comparison, so they leave the

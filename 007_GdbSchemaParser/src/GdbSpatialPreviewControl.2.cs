@@ -333,6 +333,7 @@ public partial class GdbSpatialPreviewControl
             : _current == null ? Array.Empty<LayerActivationEventArgs>() : [_current])
             .ToArray();
         var dimmed = ShouldDimUnselectedFeatures();
+        var selectedFeatures = CaptureSelectedFeatures(renderLayers);
         var pixels = await Task.Run(
             () =>
             {
@@ -346,7 +347,7 @@ public partial class GdbSpatialPreviewControl
                         : Array.Empty<byte>();
                 // Feature facts are built outside the lock, so only the shared renderer's state is
                 // held under _rasterLock.
-                var facts = BuildFeatureRenderFacts(frame, viewport, renderLayers, cancellationToken);
+                var facts = BuildFeatureRenderFacts(frame, viewport, renderLayers, selectedFeatures, cancellationToken);
                 // The try/finally starts only after the lock is taken, so Monitor.Exit runs only
                 // for a lock this thread owns.
                 EnterMonitorWithCancellation(_rasterLock, cancellationToken);

@@ -1230,6 +1230,9 @@ PerfLog(
     /// Underscores and hyphens become spaces and the text is upper-cased, so display names
     /// "WGS_1984" and "wgs-1984" both become "WGS 1984".
     /// </summary>
+    private static string ParseSpatialRefDisplayName(string? text)
+        => SpatialProjectionFactory.NormalizeSpatialReferenceName(text);
+
     private static string NormalizeNativeSpatialRefName(string? text)
         => ParseSpatialRefDisplayName(text)
             .Trim()

@@ -536,6 +536,7 @@ public partial class GdbSpatialPreviewControl : System.Windows.Controls.UserCont
 
             _data = data;
             _hitData = data;
+            data.SourceLayer = _current;
             _spatialRefName = data.SpatialRefName;
             // The index is built only for an accepted frame, before the bounds check and Render. A
             // frame without bounds still replaces _data and _hitData.
@@ -651,6 +652,7 @@ public partial class GdbSpatialPreviewControl : System.Windows.Controls.UserCont
 
             _data = data;
             _hitData = data;
+            data.SourceLayer = _current;
             _spatialRefName = data.SpatialRefName;
             data.BuildIndex();
 
@@ -776,6 +778,7 @@ public partial class GdbSpatialPreviewControl : System.Windows.Controls.UserCont
             var data = loaded.BaseFrame.HasBounds ? loaded.BaseFrame : loaded.SelectionFrame;
             _data = data;
             _hitData = data;
+            data.SourceLayer = _current;
             _selectionData = loaded.SelectionFrame;
             _spatialRefName = data.SpatialRefName;
             _isFullLayerLoading = data.IsRefinableOverview;

@@ -261,6 +261,7 @@ namespace GdbSchemaParser
                 {
                     _data = located;
                     _hitData = located;
+                    located.SourceLayer = _current;
                     _spatialRefName = located.SpatialRefName;
                 }
 

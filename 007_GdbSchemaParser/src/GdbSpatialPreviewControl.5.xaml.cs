@@ -50,6 +50,7 @@ public partial class GdbSpatialPreviewControl : UserControl
         // ToArray copies the list, so later changes to _activeLayers cannot affect the running
         // task.
         LayerActivationEventArgs[] renderLayersSnapshot = renderLayers.ToArray();
+        var selectedFeatures = CaptureSelectedFeatures(renderLayersSnapshot);
 
         // The returned task is discarded on purpose; the outcome reaches the UI only through the
         // Dispatcher calls below, and every outcome is tagged with requestId.
@@ -60,7 +61,7 @@ public partial class GdbSpatialPreviewControl : UserControl
                 token.ThrowIfCancellationRequested();
                 // Feature facts are built outside _rasterLock, so this possibly slow step can
                 // overlap with another frame that is rasterizing.
-                FeatureRenderFacts facts = BuildFeatureRenderFacts(frame, viewport, renderLayersSnapshot, token);
+                FeatureRenderFacts facts = BuildFeatureRenderFacts(frame, viewport, renderLayersSnapshot, selectedFeatures, token);
                 // _fastRenderer is a single shared buffer. Palette, background alpha, rasterizing
                 // and Present all happen under this one lock, so a second frame cannot reconfigure
                 // the renderer before this frame has been presented.
@@ -509,6 +510,32 @@ public partial class GdbSpatialPreviewControl : UserControl
         return new AnnotationPrebuildResult(cachePath, watch.ElapsedMilliseconds, written.Labels.Count);
     }
 
+    /// <summary>
+    /// Build step handed to PreviewNativeLayerCacheService. It runs off the UI thread: layers and
+    /// viewport are captured through the dispatcher, then the native prebuild runs under a fresh
+    /// prebuild request id.
+    /// </summary>
+    private PreviewNativeLayerCacheResult PrepareNativeCachePrebuild(CancellationToken token)
+    {
+        IReadOnlyList<LayerActivationEventArgs> layers = Array.Empty<LayerActivationEventArgs>();
+        Bounds viewport = default;
+        double scale = 0;
+        int width = 0;
+        int height = 0;
+        bool captured = false;
+        Dispatcher.Invoke(() =>
+        {
+            layers = GetNativeRasterLayers(_data).Where(IsPointLinePolygonLayer).ToArray();
+            captured = TryCaptureCurrentNativeViewport(out viewport, out scale, out width, out height);
+        }, System.Windows.Threading.DispatcherPriority.Normal, token);
+        if (layers.Count == 0 || !captured)
+            return new PreviewNativeLayerCacheResult(false, false, "当前视口没有可预构建的图层。");
+
+        var requestId = Interlocked.Increment(ref _prebuildRequestId);
+        var result = PrebuildNativeViewportTileCache(layers, viewport, scale, width, height, requestId, token);
+        return new PreviewNativeLayerCacheResult(result.Succeeded, false, result.Message);
+    }
+
     private NativeCachePrebuildResult PrebuildNativeViewportTileCache(
         IReadOnlyList<LayerActivationEventArgs> layers,
         Bounds viewport,
@@ -534,11 +561,11 @@ public partial class GdbSpatialPreviewControl : UserControl
                     scale,
                     width,
                     height,
-                    batchAuxiliaryStyleLayers: false,
-                    prebuild: true,
+                    dimmed: false,
+                    transparentBackground: false,
                     requestId,
-                    configureMetadataRuntime: false,
-                    forceTileStore: true,
+                    requireVerifiedFacts: false,
+                    disableFrameCacheWhenTileCache: true,
                     out request))
             {
                 return NativeCachePrebuildResult.Skipped("当前图层无法建立 native 视口预构建请求。");
@@ -550,7 +577,7 @@ public partial class GdbSpatialPreviewControl : UserControl
                 return NativeCachePrebuildResult.Skipped("当前比例尺未进入 L1/L2/L3 tile cache 档，无需预构建。");
 
             token.ThrowIfCancellationRequested();
-            bool ok = GdbPreviewNative.TryRenderViewportFrameV5(ref request, ref result);
+            bool ok = GdbPreviewNative.TryRenderViewportFrameV5(in request, out result);
             token.ThrowIfCancellationRequested();
             if (!ok || !result.Succeeded)
                 return NativeCachePrebuildResult.Failed(result.ErrorMessage);
@@ -566,8 +593,7 @@ public partial class GdbSpatialPreviewControl : UserControl
             if (request.Layers.Length == 1 &&
                 request.Layers[0].DataSource.TryQueryViewportLazyStats(
                     request.Layers[0].LayerIndex,
-                    ref stats) &&
-                stats.Succeeded)
+                    out stats))
             {
                 lazy = stats;
             }

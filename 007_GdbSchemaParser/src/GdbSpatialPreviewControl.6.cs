@@ -1371,5 +1371,122 @@ public partial class GdbSpatialPreviewControl : UserControl
             }
         }
     }
+
+        /// <summary>
+        /// Self-check that an advanced symbol changes the rendered result in a repeatable way. The
+        /// layer is drawn three times with the same fit: once with a default symbol for the
+        /// geometry kind, and twice with separate normalized clones of advancedSymbol. It passes
+        /// when the baseline and the first advanced pass both draw something, the advanced
+        /// fingerprint differs from the baseline, the two advanced passes give the same
+        /// fingerprint, and the polygon metadata rule is met.
+        /// </summary>
+        internal AdvancedSymbologyHostSmokeResult RunAdvancedSymbologyHostSmoke(
+            LayerActivationEventArgs activation,
+            SymbolDefinition advancedSymbol,
+            string outputPath = null)
+        {
+            GeometryData frame = InitializeLayerOverview(activation);
+            // With no drawable geometry or bounds, a result with every flag false is returned and
+            // the frame is never rasterized.
+            if (!HasDrawableGeometry(frame) || !frame.HasBounds)
+            {
+                return new AdvancedSymbologyHostSmokeResult(false, false, 0, 0, false, string.Empty, string.Empty);
+            }
+
+            // The spatial index is built before rendering, and its IndexBuilt flag is reported in
+            // the result.
+            frame.BuildIndex();
+            double dataWidth = Math.Max(frame.MaxX - frame.MinX, 1e-9);
+            double dataHeight = Math.Max(frame.MaxY - frame.MinY, 1e-9);
+            double scale = Math.Min((640 - 24.0) / dataWidth, (420 - 24.0) / dataHeight);
+            double offsetX = (640 - dataWidth * scale) * 0.5 - frame.MinX * scale;
+            double offsetY = (420 + dataHeight * scale) * 0.5 + frame.MinY * scale;
+            var viewport = new Bounds(frame.MinX, frame.MinY, frame.MaxX, frame.MaxY);
+            double mapTolerance = 0.5 / Math.Max(scale, 1e-9);
+            SymbolDefinition baseline = SymbolDefinition.CreateDefault(advancedSymbol.Geometry);
+
+            (long Count, string Fingerprint, int MetadataCount, BitmapSource Frame) Capture(SymbolDefinition symbol)
+            {
+                // Renders the frame with one symbol and returns the visible pixel count, the style
+                // fingerprint and the bitmap. When rasterizing or Present fails, it returns the
+                // raster count and a null bitmap instead.
+                ResolvedSymbolStyle resolved = symbol.Resolve();
+                ResolvedSymbolStyle diagnostic = resolved;
+                string diagnosticFingerprint = diagnostic.Fingerprint;
+                // For advanced renderers the render callbacks are cleared before the fingerprint
+                // is taken, so it reflects only the declared style data. The callbacks are cleared
+                // on diagnostic after the render style has been resolved from the symbol.
+                if (symbol.HasAdvancedRenderer)
+                {
+                    diagnostic.RenderCallback = null;
+                    diagnostic.PointGlyphRenderCallback = null;
+                    diagnosticFingerprint = diagnostic.Fingerprint;
+                }
+                BitmapSource image;
+                lock (_rasterLock)
+                {
+                    ConfigureRendererPalette(true);
+                    _fastRenderer.SetBackgroundAlpha(0);
+                    long rasterized = RasterizeFrame(
+                        frame,
+                        viewport,
+                        mapTolerance,
+                        scale,
+                        offsetX,
+                        offsetY,
+                        640,
+                        420,
+                        CancellationToken.None,
+                        new RenderPerfInfo(),
+                        new[] { resolved });
+                    image = _fastRenderer.Present() as BitmapSource;
+                    if (rasterized <= 0 || image == null)
+                    {
+                        return (rasterized, diagnosticFingerprint, 0, null);
+                    }
+                    int stride = image.PixelWidth * 4;
+                    var pixels = new byte[stride * image.PixelHeight];
+                    image.CopyPixels(pixels, stride, 0);
+                    int visiblePixels = 0;
+                    // Counts pixels with nonzero alpha. Because the background alpha was set to 0,
+                    // these are the pixels the symbol drew.
+                    for (int alphaOffset = 3; alphaOffset < pixels.Length; alphaOffset += 4)
+                    {
+                        if (pixels[alphaOffset] > 0)
+                        {
+                            visiblePixels++;
+                        }
+                    }
+                    return (visiblePixels, diagnosticFingerprint, 0, image);
+                }
+            }
+
+            var baselineFrame = Capture(baseline);
+            // Each advanced pass uses its own normalized clone, so normalization never changes the
+            // caller's symbol, and the replay starts from the same input as the first pass.
+            var advancedFrame = Capture(advancedSymbol.Clone().Normalize());
+            var advancedReplay = Capture(advancedSymbol.Clone().Normalize());
+            if (!string.IsNullOrWhiteSpace(outputPath))
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(outputPath));
+                var encoder = new PngBitmapEncoder();
+                // The saved PNG is the first advanced pass, not the baseline or the replay.
+                encoder.Frames.Add(BitmapFrame.Create(advancedFrame.Frame));
+                using FileStream stream = File.Create(outputPath);
+                encoder.Save(stream);
+            }
+            return new AdvancedSymbologyHostSmokeResult(
+                baselineFrame.Count > 0
+                && advancedFrame.Count > 0
+                && !string.Equals(baselineFrame.Fingerprint, advancedFrame.Fingerprint, StringComparison.Ordinal)
+                && string.Equals(advancedFrame.Fingerprint, advancedReplay.Fingerprint, StringComparison.Ordinal)
+                && (advancedSymbol.Geometry != SymbolGeometryKind.Polygon || advancedFrame.MetadataCount >= 5),
+                frame.IndexBuilt,
+                advancedFrame.Count,
+                advancedFrame.MetadataCount,
+                string.Equals(advancedFrame.Fingerprint, advancedReplay.Fingerprint, StringComparison.Ordinal),
+                baselineFrame.Fingerprint,
+                advancedFrame.Fingerprint);
+        }
     }
 }

@@ -443,6 +443,7 @@ namespace GdbSchemaParser
                 FileDialogDefaults.ApplyExportDirectory(dialog, _current?.GdbPath is null ? null : Path.GetDirectoryName(_current.GdbPath.TrimEnd('\\')));
                 if (dialog.ShowDialog() != true)
                     return;
+                FileDialogDefaults.RememberExportDirectory(dialog.FileName);
 
                 using (DiagnosticsLog.Measure("导出空间预览图片 " + BuildExportFileName(), true))
                 {
@@ -525,6 +526,7 @@ namespace GdbSchemaParser
             var owner = Window.GetWindow(this);
             if (dialog.ShowDialog(owner) != true)
                 return;
+            FileDialogDefaults.RememberExportDirectory(dialog.FileName);
 
             // The selected OIDs are copied before export, so the request and the reported count
             // both use this copy.

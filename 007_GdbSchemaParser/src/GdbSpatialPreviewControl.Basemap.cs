@@ -45,6 +45,7 @@ public partial class GdbSpatialPreviewControl
         // Called before the early exits, so it runs on every update whether or not a basemap is
         // drawn.
         EnsureBasemapCanvas(viewW, viewH);
+        UpdateWebMercatorState(_data);
         if (_shapeOnlyPreviewMode)
         {
             ClearBasemap();
@@ -126,6 +127,30 @@ public partial class GdbSpatialPreviewControl
         if (!string.IsNullOrWhiteSpace(result.StatusText))
             AddBasemapWarning(result.StatusText, viewW);
         return true;
+    }
+
+    private static readonly DependencyPropertyKey IsWebMercatorPropertyKey = DependencyProperty.RegisterReadOnly(
+        nameof(IsWebMercator), typeof(bool), typeof(GdbSpatialPreviewControl), new PropertyMetadata(false));
+
+    public static readonly DependencyProperty IsWebMercatorProperty = IsWebMercatorPropertyKey.DependencyProperty;
+
+    /// <summary>
+    /// True while the shown frame lies in a system the basemap can be drawn under (degrees or Web
+    /// Mercator); the basemap buttons bind their IsEnabled to it.
+    /// </summary>
+    public bool IsWebMercator => (bool)GetValue(IsWebMercatorProperty);
+
+    private void UpdateWebMercatorState(GeometryData? frame)
+    {
+        var supported = false;
+        if (frame != null && frame.HasBounds)
+        {
+            var spatialRefName = string.IsNullOrWhiteSpace(frame.ViewSpatialRefName) ? frame.SpatialRefName : frame.ViewSpatialRefName;
+            supported = BasemapTileProjection.ResolveViewportCrs(spatialRefName, frame.MinX, frame.MinY, frame.MaxX, frame.MaxY)
+                is BasemapViewportCrs.Geographic or BasemapViewportCrs.WebMercator;
+        }
+        if (IsWebMercator != supported)
+            SetValue(IsWebMercatorPropertyKey, supported);
     }
 
     /// <summary>

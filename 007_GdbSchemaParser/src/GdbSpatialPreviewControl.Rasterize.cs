@@ -685,6 +685,50 @@ public partial class GdbSpatialPreviewControl
             _polyGroupCount++;
             start = end;
         }
+
+        // Casts 33 horizontal scanlines between top and bottom over the group's projected parts
+        // and returns the midpoint of the widest inside span (even-odd pairs of the sorted
+        // crossings); with no crossing it falls back to the group's first vertex.
+        (int X, int Y) FindStableAnchorY(int groupStart, int groupEnd, int top, int bottom)
+        {
+            double bestSpan = -1, bestX = 0, bestY = 0;
+            double height = Math.Max(1, bottom - top);
+            const int scanlineCount = 33;
+            for (int line = 0; line < scanlineCount; line++)
+            {
+                double y = top + (line + 0.5) * height / scanlineCount;
+                anchorIntersections.Clear();
+                for (int i = groupStart; i < groupEnd; i++)
+                {
+                    int job = _polyGroupOrder[i];
+                    int base0 = _polyStart[job];
+                    int vertexCount = _polyLen[job];
+                    for (int v = 0; v < vertexCount; v++)
+                    {
+                        int next = v + 1 == vertexCount ? 0 : v + 1;
+                        double y1 = _projY[base0 + v], y2 = _projY[base0 + next];
+                        // Half-open test: a vertex on the scanline counts once and horizontal
+                        // edges are skipped.
+                        if (!((y1 <= y && y2 > y) || (y2 <= y && y1 > y))) continue;
+                        double x1 = _projX[base0 + v], x2 = _projX[base0 + next];
+                        anchorIntersections.Add(x1 + (y - y1) * (x2 - x1) / (y2 - y1));
+                    }
+                }
+                anchorIntersections.Sort();
+                for (int edge = 0; edge + 1 < anchorIntersections.Count; edge += 2)
+                {
+                    double span = anchorIntersections[edge + 1] - anchorIntersections[edge];
+                    if (span <= bestSpan) continue;
+                    bestSpan = span;
+                    bestX = (anchorIntersections[edge] + anchorIntersections[edge + 1]) * 0.5;
+                    bestY = y;
+                }
+            }
+            if (bestSpan >= 0)
+                return ((int)Math.Round(bestX), (int)Math.Round(bestY));
+            int firstVertex = _polyStart[_polyGroupOrder[groupStart]];
+            return (_projX[firstVertex], _projY[firstVertex]);
+        }
     }
 
     /// <summary>
@@ -1094,160 +1138,132 @@ public partial class GdbSpatialPreviewControl
         // 924 to 999.
         int bandH = (h + slotCount - 1) / slotCount;
 
-        ResolvedSymbolLayer[] renderPolygonLayers = RenderableSymbolLayers(
-            symbolStyles.Select(s => s.PolygonFill).ToArray(),
-            SymbolGeometryKind.Polygon);
-        ResolvedSymbolLayer[] renderLineLayers = RenderableSymbolLayers(
-            symbolStyles.Select(s => s.Line).ToArray(),
-            SymbolGeometryKind.Line);
-        ResolvedSymbolLayer[] renderPointLayers = RenderableSymbolLayers(
-            symbolStyles.Select(s => s.Point).ToArray(),
-            SymbolGeometryKind.Point);
-        // The number of drawing passes is the largest symbol-layer count over all styles and
-        // geometry kinds.
-        int maxPolygonLayers = MaxResolvedSymbolLayerCount(symbolStyles, SymbolGeometryKind.Polygon);
-        int maxLineLayers = MaxResolvedSymbolLayerCount(symbolStyles, SymbolGeometryKind.Line);
-        int maxPointLayers = MaxResolvedSymbolLayerCount(symbolStyles, SymbolGeometryKind.Point);
+        // Depth bound per geometry kind: the most layers in any resolved style or in the feature
+        // facts. Depth 0 paints the last layer of a style first.
+        int MaxSymbolLayers(SymbolGeometryKind geometry)
+            => Math.Max(
+                symbolStyles.Where(style => style.Geometry == geometry).Select(style => style.Layers.Count).DefaultIfEmpty(0).Max(),
+                featureFacts?.MaxSymbolLayerCount(geometry) ?? 0);
+        int maxPolygonLayers = MaxSymbolLayers(SymbolGeometryKind.Polygon);
+        int maxLineLayers = MaxSymbolLayers(SymbolGeometryKind.Line);
+        int maxPointLayers = MaxSymbolLayers(SymbolGeometryKind.Point);
 
-        void RasterizeBandProto(int s)
+        // A layer paints at this depth only when it is of the asked kind and keeps non-zero alpha
+        // after the unselected treatment.
+        bool TryGetPaintLayer(ResolvedSymbolStyle style, int depth, ResolvedSymbolLayerKind kind, out ResolvedSymbolLayer layer)
         {
-            // A band covers rows [bandMin, bandMax). With h = 65 and 16 bands, bandH is 5, and
-            // band 13 starts at 65 and is clipped to 0 rows, so it returns at once.
-            int bandMin = s * bandH;
-            int bandMax = bandMin + bandH;
-            if (bandMax > h) bandMax = h;
+            int index = style.Layers.Count - 1 - depth;
+            if ((uint)index < (uint)style.Layers.Count && style.Layers[index].Kind == kind)
+            {
+                layer = style.Layers[index];
+                if (desaturateUnselected)
+                    layer = ApplyUnselectedColorTreatment(layer, true);
+                return layer.Paint.A > 0;
+            }
+            layer = default;
+            return false;
+        }
 
-            int rows = bandMax - bandMin;
-            if (rows <= 0) return;
+        // Draws rows [yStart, yEnd) of band bi: polygon layers in order, per depth group fills or
+        // markers and then part strokes; then lines; then points unless aggregated into pixels.
+        // Each group, part, line and point is drawn once per depth.
+        void RenderBand(int bi)
+        {
+            int yStart = bi * bandH;
+            int yEnd = Math.Min(h, yStart + bandH);
+            if (yStart >= yEnd) return;
 
             int[] px = ppx;
             int[] py = ppy;
-            ResolvedSymbolLayer[] polygonLayers = renderPolygonLayers;
-            ResolvedSymbolLayer[] lineLayers = renderLineLayers;
-            ResolvedSymbolLayer[] pointLayers = renderPointLayers;
-            // Each pass turns its number into a layer key with LayerObjectIdFor and draws, in
-            // order, that key's polygon fills, polygon outlines, the first point pass, the
-            // polylines and the second point pass.
-            for (ushort pass = 0; pass < (ushort)Math.Max(maxPointLayers, Math.Max(maxPolygonLayers, maxLineLayers)); pass++)
+            var bandScratch = new FastBitmapRenderer.BandScratch();
+            int tick = 0;
+            foreach (int layerId in polygonLayerOrder)
             {
-                ReadOnlySpan<int> polygonCandidates = polygonGroupsByLayer.TryGetValue(LayerObjectIdFor(pass), out var groups)
-                    ? CollectionsMarshal.AsSpan(groups)
-                    : ReadOnlySpan<int>.Empty;
-                // Every branch resolves to the group list filed under this pass's layer key, so
-                // polygonInteriors holds the same groups as polygonCandidates.
-                ReadOnlySpan<int> polygonInteriors = pass < polygonLayers.Length
-                    && polygonLayers[pass].Kind == SymbolLayerKind.SimpleFill
-                        ? SymbologySystem.FillInteriorRule(polygonLayers[pass], SymbolGeometryKind.Polygon) == FillRule.Nonzero
-                            ? polygonGroupsByLayer.TryGetValue(LayerObjectIdFor(pass), out var nonzeroGroups)
-                                ? CollectionsMarshal.AsSpan(nonzeroGroups)
-                                : ReadOnlySpan<int>.Empty
-                            : polygonGroupsByLayer.TryGetValue(LayerObjectIdFor(pass), out var evenOddGroups)
-                                ? CollectionsMarshal.AsSpan(evenOddGroups)
-                                : ReadOnlySpan<int>.Empty
-                        : polygonCandidates;
-                // Draws the fill of one polygon slot with this pass's polygon layer. The outer
-                // part index is passed as the feature id only when symbol styles exist, otherwise
-                // -1.
-                var drawPolygonPart = new Action<int>(part =>
+                polygonGroupsByLayer.TryGetValue(layerId, out var layerGroups);
+                polygonPartsByLayer.TryGetValue(layerId, out var layerParts);
+                for (int layerDepth = 0; layerDepth < maxPolygonLayers; layerDepth++)
                 {
-                    if (!CanDrawBand(part, polyBuf, polyPartPool: polygonLayers.Length > 0 ? true : false, lineLineLayers: lineLayers.Length > 0,
-                        pointLayers: pointLayers.Length > 0)) return;
-                    if (!frame.TryGetPolygonPartIndex(polyBuf[part], out int outer) || outer < 0 || outer >= frame.PolygonParts.Count)
-                        return;
-                    if (pass < polygonLayers.Length)
-                        DrawSymbolPolygon(frame.PolygonHolesByOuterIndex, outer, polygonLayers[pass], true, scale, offsetX, offsetY, w, h, bandMin, rows, symbolStyles.Length > 0 ? outer : -1);
-                });
-
-                // The interior pass draws only the first part of each group.
-                foreach (int gi in polygonInteriors)
-                {
-                    int j = _polyGroupOrder[_polyGroupStart[gi]];
-                    drawPolygonPart(j);
-                }
-
-                // A group is skipped when its first part was rejected or has no rows inside the
-                // band; otherwise every part of the group is drawn, so a feature's parts are
-                // filled together.
-                if (polygonLayers.Length > 0)
-                {
-                    foreach (int gi in polygonCandidates)
+                    if (layerGroups != null)
                     {
-                        int start = _polyGroupStart[gi];
-                        int len = _polyGroupLen[gi];
-                        int jobIndex = _polyGroupOrder[start];
-                        if (_polyKind[jobIndex] != 0 || _polyLen[jobIndex] < 3)
-                            continue;
-                        // A part overlaps the band unless it ends above bandMin or starts below
-                        // the band's last row; with rows 100 to 199, a part on rows 180 to 250 is
-                        // kept and one on rows 40 to 99 is skipped.
-                        if (_polyBotY[jobIndex] < bandMin || _polyTopY[jobIndex] > bandMax - 1)
-                            continue;
-                        drawPolygonPart(jobIndex);
-                        for (int i = 1; i < len; i++)
-                            drawPolygonPart(_polyGroupOrder[start + i]);
+                        foreach (int gi in layerGroups)
+                        {
+                            if (((++tick) & 0x3FFF) == 0 && token.IsCancellationRequested) return;
+                            // A group takes the style of its first part, so all its parts share
+                            // that feature's style.
+                            int firstPart = _polyGroupOrder[_polyGroupStart[gi]];
+                            long oid = GetPolygonOid(frame, polyBuf[firstPart]);
+                            var style = ResolveFeatureStyle(featureFacts, symbolStyles, layerId, oid, SymbolGeometryKind.Polygon);
+                            if (TryGetPaintLayer(style, layerDepth, ResolvedSymbolLayerKind.SolidFill, out var layer))
+                            {
+                                if (_polyGroupBotY[gi] >= yStart && _polyGroupTopY[gi] < yEnd)
+                                {
+                                    bandScratch.Ensure(_polyGroupVertLen[gi]);
+                                    _fastRenderer.FillProjectedPolygonGroupBand(
+                                        px, py, _polyStart, _polyLen,
+                                        _polyGroupOrder, _polyGroupStart[gi], _polyGroupLen[gi],
+                                        bandScratch.Xbuf, yStart, yEnd,
+                                        layer.FillStyle ?? ResolvedFillStyle.Solid(layer.Paint),
+                                        (int)Math.Round(offsetX),
+                                        (int)Math.Round(offsetY));
+                                }
+                            }
+                            else if (TryGetPaintLayer(style, layerDepth, ResolvedSymbolLayerKind.ShapeMarker, out layer))
+                            {
+                                if (_polyGroupAnchorY[gi] + layer.Metric < yStart ||
+                                    _polyGroupAnchorY[gi] - layer.Metric >= yEnd)
+                                    continue;
+                                _fastRenderer.DrawMarkerPixelBand(
+                                    _polyGroupAnchorX[gi], _polyGroupAnchorY[gi],
+                                    layer.Metric, layer.Shape, yStart, yEnd, layer.Paint);
+                            }
+                        }
+                    }
+                    if (layerParts != null)
+                    {
+                        foreach (int qi in layerParts)
+                        {
+                            if (((++tick) & 0x3FFF) == 0 && token.IsCancellationRequested) return;
+                            if (_polyBotY[qi] < yStart || _polyTopY[qi] >= yEnd || _polyKind[qi] != 0) continue;
+                            long oid = GetPolygonOid(frame, polyBuf[qi]);
+                            var style = ResolveFeatureStyle(featureFacts, symbolStyles, layerId, oid, SymbolGeometryKind.Polygon);
+                            if (!TryGetPaintLayer(style, layerDepth, ResolvedSymbolLayerKind.SolidStroke, out var layer))
+                                continue;
+                            _fastRenderer.StrokeProjectedPolygonBand(px, py, _polyStart[qi], _polyLen[qi], yStart, yEnd, layer);
+                        }
                     }
                 }
-
-                // Polygon outlines for the same layer id.
-                bool hasPolyHere = polygonPartsByLayer.TryGetValue(LayerObjectIdFor(pass), out var parts);
-                ReadOnlySpan<int> lineCandidates = hasPolyHere
-                    ? CollectionsMarshal.AsSpan(parts)
-                    : ReadOnlySpan<int>.Empty;
-
-                // Polygon outlines are stroked from the frame's ring-line tables with every line
-                // layer, and the polygon flag is true.
-                foreach (int pp in lineCandidates)
+            }
+            // Lines come after every polygon layer, so they sit above all fills in the band.
+            for (int layerDepth = 0; layerDepth < maxLineLayers; layerDepth++)
+            {
+                for (int qi = 0; qi < lineBuf.Count; qi++)
                 {
-                    if (!CanDrawBand(pp, polyBuf, false, lineLayers.Length > 0, pointLayers.Length > 0)) continue;
-                    if (!frame.TryGetPolygonPartIndex(polyBuf[pp], out int outer) || outer < 0 || outer >= frame.PolygonParts.Count)
+                    if (((++tick) & 0x3FFF) == 0 && token.IsCancellationRequested) return;
+                    if (_lnKind[qi] != 0 || _lnBotY[qi] < yStart || _lnTopY[qi] >= yEnd) continue;
+                    int pi = lineBuf[qi];
+                    int layerId = pi < frame.PolylineLayerIds.Count ? frame.PolylineLayerIds[pi] : 0;
+                    long oid = pi < frame.PolylineOids.Count ? frame.PolylineOids[pi] : 0;
+                    var style = ResolveFeatureStyle(featureFacts, symbolStyles, layerId, oid, SymbolGeometryKind.Line);
+                    if (!TryGetPaintLayer(style, layerDepth, ResolvedSymbolLayerKind.SolidStroke, out var layer))
                         continue;
-                    for (int k = 0; k < lineLayers.Length; k++)
-                    {
-                        var l = lineLayers[k];
-                        DrawSymbolLine(frame.PolygonRingLinesByOuterIndex, frame.PolygonRingUndirectedLinesByOuterIndex, outer, l, true, scale, offsetX, offsetY, w, h, bandMin, rows, symbolStyles.Length > 0 ? outer : -1);
-                    }
+                    _fastRenderer.StrokeProjectedPolylineBand(px, py, _lnStart[qi], _lnLen[qi], yStart, yEnd, layer);
                 }
-
-                foreach (int pi in pointBuf)
+            }
+            // Aggregated points are drawn as pixels after the bands instead.
+            if (aggregatedPointPixels != null) return;
+            for (int layerDepth = 0; layerDepth < maxPointLayers; layerDepth++)
+            {
+                for (int qi = 0; qi < pointBuf.Count; qi++)
                 {
-                    // This check is keyed on the point id, not on the loop position, so it fires
-                    // when an id is a multiple of 16384.
-                    if ((pi & 16383) == 0) token.ThrowIfCancellationRequested();
-                    for (int l = 0; l < pointLayers.Length; l++)
-                    {
-                        DrawSymbolPoint(frame, pi, pointLayers[l], true, scale, offsetX, offsetY, w, h, bandMin, rows, pass, symbolStyles.Length > 0 ? pi : -1);
-                    }
-                }
-
-                // Polylines.
-                for (int j = 0; j < lineBuf.Count; j++)
-                {
-                    if (_lnKind[j] != 0) continue;
-                    // The same band overlap test as for polygon groups, using the line's projected
-                    // Y bounds.
-                    if (_lnBotY[j] < bandMin || _lnTopY[j] > bandMax - 1) continue;
-                    if (!frame.TryGetPolylinePartIndex(lineBuf[j], out int outer) || outer < 0 || outer >= frame.PolylineParts.Count)
+                    if (((++tick) & 0x3FFF) == 0 && token.IsCancellationRequested) return;
+                    int pi = pointBuf[qi];
+                    var point = frame.Points[pi];
+                    int layerId = pi < frame.PointLayerIds.Count ? frame.PointLayerIds[pi] : 0;
+                    long oid = pi < frame.PointOids.Count ? frame.PointOids[pi] : 0;
+                    var style = ResolveFeatureStyle(featureFacts, symbolStyles, layerId, oid, SymbolGeometryKind.Point);
+                    if (!TryGetPaintLayer(style, layerDepth, ResolvedSymbolLayerKind.ShapeMarker, out var layer))
                         continue;
-                    for (int k = 0; k < lineLayers.Length; k++)
-                    {
-                        var l = lineLayers[k];
-                        // Polylines are stroked from their own line and segment-hash tables, and
-                        // the polygon flag is false.
-                        DrawSymbolLine(frame.LineAtDrawingByOuterIndex, frame.PolylineUndirectedSegmentHashesByOuterIndex, outer, l, false, scale, offsetX, offsetY, w, h, bandMin, rows, symbolStyles.Length > 0 ? outer : -1);
-                    }
-                }
-
-                // Points pass for the same layer id.
-                foreach (int pi in pointBuf)
-                {
-                    // The second point pass passes false where the first passed true; both draw
-                    // every queried point with every point layer.
-                    if ((pi & 0x3FFF) == 0) token.ThrowIfCancellationRequested();
-                    for (int l = 0; l < pointLayers.Length; l++)
-                    {
-                        var ly = pointLayers[l];
-                        DrawSymbolPoint(frame, pi, ly, false, scale, offsetX, offsetY, w, h, bandMin, rows, pass, symbolStyles.Length > 0 ? pi : -1);
-                    }
+                    _fastRenderer.DrawMarkerBand(point.X, point.Y, scale, offsetX, offsetY, layer.Metric, layer.Shape, yStart, yEnd, layer.Paint);
                 }
             }
         }
@@ -1255,9 +1271,9 @@ public partial class GdbSpatialPreviewControl
         // Each band gets its own row range. The parallel loop takes no cancellation token;
         // cancellation during drawing comes only from the token checks inside the band.
         if (slotCount == 1)
-            RasterizeBandProto(0);
+            RenderBand(0);
         else
-            Parallel.For(0, slotCount, RasterizeBandProto);
+            Parallel.For(0, slotCount, RenderBand);
 
         // Aggregated points are drawn one pixel each, after all bands and on one thread.
         if (aggregatedPointPixels != null)
@@ -1377,6 +1393,27 @@ public partial class GdbSpatialPreviewControl
             var rouge = desaturateUnselected && facts.SelectedFeatures.Count > 0 && !facts.SelectedFeatures.Contains((layer, oid));
             DrawChart(layer, visual, map, scale, offsetX, offsetY, width, height, rouge);
         }
+    }
+
+    /// <summary>
+    /// Draws one chart symbol at the feature's anchor, projected with y flipped. Anchors more than
+    /// 256 px off screen are dropped; colours get the unselected treatment when rouge is set. A pie
+    /// has radius size / 2 (at least 1); bars fill a size by size box below the anchor's centre.
+    /// </summary>
+    private void DrawChart(int layer, ChartPayload visual, PointF map, double scale, double offX, double offY, int w, int h, bool rouge)
+    {
+        var px = (int)(offX + map.X * scale);
+        var py = (int)(offY - map.Y * scale);
+        if (px < -256 || py < -256 || px > w + 256 || py > h + 256)
+            return;
+        var colors = visual.Colors
+            .Select(color => ApplyUnselectedColorTreatment(RasterPaint.FromHex(color, 1d), rouge))
+            .ToArray();
+        int size = Math.Max(2, (int)Math.Round(visual.Size));
+        if (visual.Type == ChartSymbolType.Pie)
+            _fastRenderer.DrawPieChart(px, py, Math.Max(1, size / 2), visual.Values, colors);
+        else
+            _fastRenderer.DrawBarChart(px, py + size / 2, size, size, visual.Values, colors);
     }
 
     /// <summary>

@@ -50,7 +50,7 @@ namespace GdbSchemaParser
         {
             // Storage must be redirected before the snapshot check below, so that the check reads
             // state from the test root for this source.
-            LayoutEditor.UseStorageRootForSmoke(root, sourcePath, enabled: true);
+            LayoutEditor.UseStorageRootForSmoke(root, sourcePath);
             if (LayoutEditor.HasMapSnapshot)
             {
                 throw new InvalidOperationException("新数据源在同步前不得继承测试布局。");
@@ -120,7 +120,7 @@ namespace GdbSchemaParser
                 },
                 "规划布局图",
                 OverviewFeatureThreshold,
-                mode: LayoutSceneSyncMode.ViewportAndContent);
+                syncMode: LayoutSceneSyncMode.ViewportAndContent);
             ShowLayoutMode();
         }
 
@@ -130,7 +130,7 @@ namespace GdbSchemaParser
         /// </summary>
         internal BitmapSource RenderLayoutPageForSmoke()
         {
-            return LayoutEditor.RenderPageBitmap(96, dropRecordMap: false);
+            return LayoutEditor.RenderPageBitmap(96);
         }
 
         /// <summary>
@@ -580,7 +580,7 @@ namespace GdbSchemaParser
                 },
                 "规划布局图",
                 OverviewFeatureThreshold,
-                mode: LayoutSceneSyncMode.ViewportAndContent);
+                syncMode: LayoutSceneSyncMode.ViewportAndContent);
             ActivateLayoutPage();
             UpdateLayout();
             BitmapSource secondCapture = CapturePresentedLayoutFrameBitmap();
@@ -836,12 +836,12 @@ namespace GdbSchemaParser
                             dimmed,
                             transparentBackground: true,
                             requestId,
-                            perfTraceEnabled: false,
-                            allowKnownV5Rejection: true,
+                            requireVerifiedFacts: false,
+                            disableFrameCacheWhenTileCache: false,
                             out NativePreviewFrameRequestV4 request)
                         || !GdbPreviewNative.TryRenderViewportFrameV5(
-                            ref request,
-                            ref result))
+                            in request,
+                            out result))
                     {
                         return false;
                     }
@@ -900,9 +900,9 @@ namespace GdbSchemaParser
         /// <summary>
         /// Starts a background native render for the preview viewport and returns true as soon as
         /// it is scheduled. It returns false only when no raster layers are available, with
-        /// rejectionReason filled by GetNativeRasterLayers. An accepted frame is turned into a
-        /// bitmap off the UI thread and drawn through the dispatcher only while its request id is
-        /// still current. A run that ends before acceptance marks the render stage Failed.
+        /// rejectionReason filled by GetNativeRasterLayers. The frame is presented through the
+        /// dispatcher only while its render request id is still current; an empty frame or an
+        /// exception falls back to managed drawing, and native-only frames go to recovery.
         /// </summary>
         private bool TryScheduleNativeRasterize(
             GeometryData frame,
@@ -941,167 +941,200 @@ namespace GdbSchemaParser
             layerSummary = string.Join(", ", layers.Select(DescribeLayerForPerf));
             // The token is also passed to Task.Run. If it is already cancelled, the delegate never
             // runs, and neither does its finally block.
+            // The render runs off the UI thread; presentation, the managed fallback and native-only
+            // recovery run on the dispatcher, and only for the render request that is still
+            // current.
             _ = Task.Run(() =>
             {
-                NativePreviewFrameResult nativeResult = default;
-                int perfRenderMs = 0;
-                int perfEncodeMs = 0;
-                int perfBlitMs = 0;
-                bool resultAccepted = false;
-                long perfBytes = 0;
-
-                int perfBitmapMs = Stopwatch.StartNew().ElapsedMilliseconds <= 0 ? 1 : 0;
+                const string nativeMode = "native-v5";
                 try
                 {
-                    // Perf tracing is requested only when the token is not yet cancelled at the
-                    // moment the work starts.
-                    bool perfTraceEnabled = token.IsCancellationRequested == false;
-                    var renderSw = Stopwatch.StartNew();
-                    bool rendered;
+                    NativePreviewFrameResult nativeResult = NativePreviewFrameResult.Unavailable;
+                    EnterMonitorWithCancellation(_nativeSessionLock, token);
                     try
                     {
-                        EnterMonitorWithCancellation(_nativeSessionLock, token);
-                        try
+                        token.ThrowIfCancellationRequested();
+                        if (TryBuildNativeV4ViewportRequestLocked(
+                                layers,
+                                viewport,
+                                scale,
+                                w,
+                                h,
+                                dimmed,
+                                transparentBackground,
+                                requestId,
+                                requireVerifiedFacts: false,
+                                disableFrameCacheWhenTileCache: false,
+                                out NativePreviewFrameRequestV4 schedulerRequest))
                         {
-                            token.ThrowIfCancellationRequested();
-                            rendered =
-                                TryBuildNativeV4ViewportRequestLocked(
-                                    layers,
-                                    viewport,
-                                    scale,
-                                    w,
-                                    h,
-                                    dimmed,
-                                    transparentBackground,
-                                    requestId,
-                                    perfTraceEnabled,
-                                    allowKnownV5Rejection: false,
-                                    out NativePreviewFrameRequestV4 schedulerRequest)
-                                && GdbPreviewNative.TryRenderViewportFrameV5(
-                                    ref schedulerRequest,
-                                    ref nativeResult);
-                        }
-                        finally
-                        {
-                            Monitor.Exit(_nativeSessionLock);
+                            GdbPreviewNative.TryRenderViewportFrameV5(in schedulerRequest, out nativeResult);
                         }
                     }
                     finally
                     {
-                        renderSw.Stop();
+                        Monitor.Exit(_nativeSessionLock);
                     }
-                    perfRenderMs = Math.Max(
-                        1,
-                        (int)Math.Ceiling(renderSw.Elapsed.TotalMilliseconds));
-                    // Besides native success and the degradation counters, the frame needs
-                    // positive dimensions, a pixel buffer, rows of at least width × 4 bytes, and
-                    // enough coverage of the expected area for presentation. Any failure returns
-                    // before the frame is accepted, so the finally block reports Failed.
-                    if (!rendered
-                        || token.IsCancellationRequested
-                        || !nativeResult.Succeeded
-                        || !IsValidFinalNativeFrame(nativeResult)
-                        || nativeResult.Width <= 0
-                        || nativeResult.Height <= 0
-                        || nativeResult.Pixels == null
-                        || nativeResult.Stride < nativeResult.Width * 4
-                        || !IsNativeFrameCompleteForPresentation(
+                    if (token.IsCancellationRequested)
+                    {
+                        return;
+                    }
+                    _ = Dispatcher.InvokeAsync(
+                        () => PresentNativeResult(nativeResult),
+                        DispatcherPriority.Render);
+                }
+                catch (OperationCanceledException)
+                {
+                }
+                catch (Exception ex)
+                {
+                    if (Dispatcher.HasShutdownStarted || Dispatcher.HasShutdownFinished)
+                    {
+                        return;
+                    }
+                    _ = Dispatcher.InvokeAsync(() => RecoverFromNativeException(ex));
+                }
+
+                void PresentNativeResult(NativePreviewFrameResult result)
+                {
+                    // A newer render request would be overwritten by this frame, so it is dropped.
+                    if (requestId != _renderRequestId)
+                    {
+                        RecordDiscardedRasterFrame(requestId, "已有更新的渲染请求");
+                        return;
+                    }
+
+                    // An empty frame falls back to managed drawing unless the frame is
+                    // native-only, which is cleared and recovered instead.
+                    if (result.Width <= 0
+                        || result.Height <= 0
+                        || result.Stride <= 0
+                        || result.Pixels == null
+                        || result.Pixels.Length == 0)
+                    {
+                        if (!frame.NativeRasterOnly)
+                        {
+                            ScheduleManagedRasterize(
+                                frame,
+                                viewport,
+                                0.5 / Math.Max(scale, 1e-9),
+                                scale,
+                                offsetX,
+                                offsetY,
+                                viewW,
+                                viewH,
+                                rasterKey,
+                                dimmed,
+                                transparentBackground,
+                                requestId,
+                                token);
+                            return;
+                        }
+
+                        DiagnosticsLog.RuntimeHealth($"native-required frame was empty: request={requestId}");
+                        ClearRejectedNativePreviewFrame(viewW, viewH, scale, offsetX, offsetY);
+                        RecoverNativeRasterFailure(frame, "native-empty-frame");
+                        return;
+                    }
+
+                    // An invalid or incomplete frame never falls back to managed drawing:
+                    // native-only frames are recovered, all others end in Failed.
+                    string? rejection = null;
+                    if (!IsValidFinalNativeFrame(result))
+                    {
+                        rejection = "native-invalid-final-frame";
+                    }
+                    else if (!IsNativeFrameCompleteForPresentation(
+                        frame,
+                        layers,
+                        result,
+                        scale,
+                        offsetX,
+                        offsetY,
+                        viewW,
+                        viewH,
+                        out var nativeIncompleteReason))
+                    {
+                        rejection = "native-incomplete-frame:" + nativeIncompleteReason;
+                    }
+                    if (rejection != null)
+                    {
+                        PerfLog(
+                            $"拒绝 native 最终帧 {layerSummary}: {rejection}; " +
+                            $"folded={result.FoldedGeometries:N0}, polygonBox={result.PolygonRenderedAsBox:N0}, " +
+                            $"polygonPoint={result.PolygonRenderedAsPoint:N0}, budgetSkip={result.SkippedBudgetFeatures:N0}, " +
+                            $"rendered=({result.RenderedPixelMinX},{result.RenderedPixelMinY})-({result.RenderedPixelMaxX},{result.RenderedPixelMaxY}), " +
+                            $"expected=({result.ExpectedPixelMinX},{result.ExpectedPixelMinY})-({result.ExpectedPixelMaxX},{result.ExpectedPixelMaxY}), " +
+                            $"degraded={result.Degraded}");
+                        if (frame.NativeRasterOnly)
+                        {
+                            DiagnosticsLog.RuntimeHealth($"native-required frame rejected: request={requestId}, reason={rejection}");
+                            ClearRejectedNativePreviewFrame(viewW, viewH, scale, offsetX, offsetY);
+                            RecoverNativeRasterFailure(frame, rejection);
+                            return;
+                        }
+
+                        SetRenderStage(
+                            RenderStage.Failed,
+                            "原生光栅渲染失败，当前视口没有完整地图内容",
+                            showStatus: true);
+                        return;
+                    }
+
+                    var wb = new WriteableBitmap(result.Width, result.Height, 96, 96, PixelFormats.Bgra32, null);
+                    wb.WritePixels(new Int32Rect(0, 0, result.Width, result.Height), result.Pixels, result.Stride, 0);
+                    var perfSummary = $"{nativeMode} {result.ElapsedMilliseconds}ms";
+                    if (_previewImage != null)
+                    {
+                        _previewImage.Source = wb;
+                        ApplyFeatureOpacity();
+                        StoreRasterCache(rasterKey, wb, result.DrawnFeatures, perfSummary);
+                    }
+                    _presentedRasterKey = rasterKey;
+                    _presentedDrawn = result.DrawnFeatures;
+                    _presentedPerfSummary = perfSummary;
+                    // Overlays follow the projection the pixels were drawn with, and the stage
+                    // completes once all presented state is set.
+                    CapturePresentedProjection(scale, offsetX, offsetY, viewW, viewH);
+                    ClearTransientPreviewTransform(true);
+                    HideFeatureOverlay();
+                    UpdateSelectionOverlay(viewW, viewH, scale, offsetX, offsetY);
+                    CompleteRenderStage(frame, result.DrawnFeatures, perfSummary, nativeMode);
+                    PerfLog(
+                        $"{nativeMode.Replace('-', ' ')} 预览 {layerSummary}: scanned={result.ScannedFeatures:N0}, " +
+                        $"drawn={result.DrawnFeatures:N0}, vertices={result.DrawnVertices:N0}, pixels={result.WrittenPixels:N0}, " +
+                        $"out={w}x{h}, elapsed={result.ElapsedMilliseconds:N0}ms");
+                }
+
+                void RecoverFromNativeException(Exception ex)
+                {
+                    // A superseded or cancelled request drops the exception; its frame would be
+                    // discarded anyway.
+                    if (requestId != _renderRequestId || token.IsCancellationRequested)
+                    {
+                        return;
+                    }
+                    if (!frame.NativeRasterOnly)
+                    {
+                        ScheduleManagedRasterize(
                             frame,
-                            layers,
-                            nativeResult,
+                            viewport,
+                            0.5 / Math.Max(scale, 1e-9),
                             scale,
                             offsetX,
                             offsetY,
                             viewW,
                             viewH,
-                            out _))
-                    {
+                            rasterKey,
+                            dimmed,
+                            transparentBackground,
+                            requestId,
+                            token);
                         return;
                     }
 
-                    // The flag is set before the bitmap is built. If the bitmap comes back null or
-                    // cancellation arrives after this point, the method returns without reporting
-                    // Failed.
-                    resultAccepted = true;
-
-                    var bitmapSw = Stopwatch.StartNew();
-                    BitmapSource source = CreateBitmapSourceFromNativeResultOnBackground(nativeResult);
-                    bitmapSw.Stop();
-                    perfBitmapMs = Math.Max(
-                        1,
-                        (int)Math.Ceiling(
-                            bitmapSw.Elapsed.TotalMilliseconds));
-                    perfEncodeMs = Math.Max(0, (int)nativeResult.PngEncodeMilliseconds);
-                    perfBytes = nativeResult.Pixels.Length;
-                    if (token.IsCancellationRequested || source == null)
-                    {
-                        return;
-                    }
-                    // Render priority is used for the UI-thread step. The request is checked again
-                    // there, because a newer load may have started while the bitmap was being
-                    // built.
-                    _ = Dispatcher.InvokeAsync(() =>
-                    {
-                        if (!IsCurrentLoadRequest(requestId) || token.IsCancellationRequested)
-                        {
-                            return;
-                        }
-                        var blitSw = Stopwatch.StartNew();
-                        RenderNativeFrame(source, offsetX, offsetY, viewW, viewH, rasterKey);
-                        // GC.KeepAlive keeps the native result reachable until the blit has
-                        // finished.
-                        GC.KeepAlive(nativeResult);
-                        blitSw.Stop();
-                        perfBlitMs = Math.Max(
-                            1,
-                            (int)Math.Ceiling(
-                                blitSw.Elapsed.TotalMilliseconds));
-                        PerfLog(
-                            "preview-perf: native-render"
-                            + $" source={DescribeContentSource(_contentSource)}"
-                            + $" request={requestId}"
-                            + $" rendered={Math.Max(perfRenderMs, 1)}ms"
-                            + $" png={Math.Max(perfEncodeMs, 0)}ms"
-                            + $" bitmapFreeze={Math.Max(perfBitmapMs, 1)}ms"
-                            + $" blit={Math.Max(perfBlitMs, 1)}ms"
-                            + $" total={Math.Max(perfRenderMs + perfEncodeMs + perfBitmapMs + perfBlitMs, 1)}ms"
-                            + $" out={w}x{h}"
-                            + $" scale={scale:0.#########}"
-                            + $" expected={nativeResult.ExpectedPixelMinX},{nativeResult.ExpectedPixelMinY}-"
-                            + $"{nativeResult.ExpectedPixelMaxX},{nativeResult.ExpectedPixelMaxY}"
-                            + $" rendered={nativeResult.RenderedPixelMinX},{nativeResult.RenderedPixelMinY}-"
-                            + $"{nativeResult.RenderedPixelMaxX},{nativeResult.RenderedPixelMaxY}"
-                            + $" bytes={Math.Max(perfBytes, 0)}"
-                            + $" path={nativeResult.EncodePath}"
-                            + $" facts={(nativeResult.GridFactsAccepted ? "grid" : "none")}"
-                            + $" rowCount={nativeResult.GridRowCount}"
-                            + $" columnCount={nativeResult.GridColumnCount}"
-                            + $" cellCounts={nativeResult.GridColumnCounts}/{nativeResult.GridRowCounts}"
-                            + $" center={nativeResult.GridCenterX:0.###},{nativeResult.GridCenterY:0.###}"
-                            + $" cellSize={nativeResult.GridCellWidth:0.###}x{nativeResult.GridCellHeight:0.###}"
-                            + $" fit={nativeResult.GridFitScale:0.###}"
-                            + $" layers={layerSummary}");
-
-                        }, DispatcherPriority.Render);
-                }
-                catch (OperationCanceledException)
-                {
-                }
-                catch
-                {
-                }
-                finally
-                {
-                    // Any path that did not accept a frame ends here: rejection, cancellation or a
-                    // swallowed exception. All of them report a Failed stage marked as a layer
-                    // failure with the same message.
-                    if (!resultAccepted)
-                    {
-                        SetRenderStage(
-                            GdbSpatialPreviewControl.RenderStage.Failed,
-                            "原生光栅渲染失败，当前视口没有完整地图内容",
-                            isLayerFailure: true);
-                    }
+                    DiagnosticsLog.RuntimeHealth($"native-required frame threw: request={requestId}, error={ex.Message}");
+                    ClearRejectedNativePreviewFrame(viewW, viewH, scale, offsetX, offsetY);
+                    RecoverNativeRasterFailure(frame, "native-exception:" + ex.GetType().Name);
                 }
             }, token);
             return true;
@@ -1293,5 +1326,332 @@ namespace GdbSchemaParser
             heightRatio = (double)coveredHeight / expectedHeight;
             return widthRatio >= 0.95 && heightRatio >= 0.95;
         }
+        // ---- Layout mode hand-off: the control shows either the preview or LayoutEditor and
+        // ---- forwards the host's layout calls to it.
+
+        /// <summary>
+        /// Raised with true when the layout page becomes active and false for the preview page.
+        /// </summary>
+        public event Action<bool>? ViewModeChanged;
+
+        public event Action? LayoutTargetChanged;
+
+        /// <summary>
+        /// Forwarded from LayoutEditor.LayoutSceneSwitchRequested; MainWindow restores the scene.
+        /// </summary>
+        internal event Func<LayoutSceneSwitchRequestedEventArgs, Task<bool>>? LayoutSourceSwitchRequested;
+
+        private bool _layoutModeActive;
+        /// <summary>
+        /// True between a map-frame activation and the settle of its first frame
+        /// (CompletePendingLayoutMapFrameActivation).
+        /// </summary>
+        private bool _layoutMapFrameActivationPending;
+
+        internal bool IsLayoutModeActive => _layoutModeActive;
+
+        internal bool HasActiveLayoutRecord => LayoutEditor.HasActiveLayoutRecord;
+
+        private void InitializeLayoutMode()
+        {
+            LayoutEditor.SyncCurrentViewRequested += () =>
+                SynchronizeLayoutCoreAsync(LayoutSceneSyncMode.ViewportAndContent, null, CancellationToken.None);
+            LayoutEditor.MapFrameActivationRequested += (_, _) => ToggleLayoutMapFrameActivation();
+            LayoutEditor.LiveMapFrameSizeChanged += (_, _) => RefreshAfterHostResize();
+            LayoutEditor.LayoutTargetChanged += (_, _) => LayoutTargetChanged?.Invoke();
+            LayoutEditor.LayoutSceneSwitchRequested += args =>
+                LayoutSourceSwitchRequested?.Invoke(args) ?? Task.FromResult(false);
+            LayoutEditor.ExportMapSnapshotRequested += RenderLayoutExportMapSnapshotAsync;
+            LayoutEditor.AttachRecordToolbar(LayoutHeaderToolsHost);
+            ShowPreviewMode();
+        }
+
+        private void ShowLayoutMode()
+        {
+            _layoutModeActive = true;
+            BtnLayoutMode.IsChecked = true;
+            BtnPreviewMode.IsChecked = false;
+            LayoutEditor.Visibility = Visibility.Visible;
+            LayoutHeaderToolsHost.Visibility = Visibility.Visible;
+            PreviewToolsPanel.Visibility = Visibility.Collapsed;
+            PreviewFooterTools.Visibility = Visibility.Collapsed;
+            PreviewWorkspace.Visibility = Visibility.Collapsed;
+            LayoutEditor.SetModeActive(true);
+        }
+
+        private void ShowPreviewMode()
+        {
+            _layoutModeActive = false;
+            BtnLayoutMode.IsChecked = false;
+            BtnPreviewMode.IsChecked = true;
+            LayoutEditor.Visibility = Visibility.Collapsed;
+            LayoutHeaderToolsHost.Visibility = Visibility.Collapsed;
+            PreviewToolsPanel.Visibility = Visibility.Visible;
+            PreviewFooterTools.Visibility = Visibility.Visible;
+            PreviewWorkspace.Visibility = Visibility.Visible;
+            LayoutEditor.SetModeActive(false);
+        }
+
+        /// <summary>
+        /// A page switch never synchronizes the layout.
+        /// </summary>
+        internal void ActivateLayoutPage()
+        {
+            ShowLayoutMode();
+            ViewModeChanged?.Invoke(true);
+        }
+
+        internal void ActivatePreviewPage()
+        {
+            if (LayoutEditor.IsMapFrameActive)
+                CompleteLayoutMapFrameActivation();
+            ShowPreviewMode();
+            ViewModeChanged?.Invoke(false);
+        }
+
+        private void BtnPreviewMode_Click(object sender, RoutedEventArgs e)
+        {
+            if (!_layoutModeActive)
+            {
+                BtnPreviewMode.IsChecked = true;
+                return;
+            }
+            if (!ResolveUnsavedLayoutBeforeExternalTransition())
+            {
+                // The user kept the layout page: the toggles go back to it.
+                BtnPreviewMode.IsChecked = false;
+                BtnLayoutMode.IsChecked = true;
+                return;
+            }
+            ActivatePreviewPage();
+        }
+
+        private void BtnLayoutMode_Click(object sender, RoutedEventArgs e)
+        {
+            ActivateLayoutPage();
+        }
+
+        internal void AttachLayoutInspector(ContentControl host) => LayoutEditor.AttachInspector(host);
+
+        internal void SetLayoutDataSource(string? dataSourcePath)
+        {
+            _layoutDataSourceBindingRequestCount++;
+            LayoutEditor.SetDataSource(dataSourcePath ?? string.Empty);
+        }
+
+        internal void SetLayoutSessionMapAvailable(bool available)
+        {
+            _layoutSessionMapAvailableByHost = available;
+            LayoutEditor.SetSessionMapAvailable(available);
+        }
+
+        internal bool ResolveUnsavedLayoutBeforeExternalTransition()
+            => LayoutEditor.ResolveUnsavedChangesBeforeExternalTransition();
+
+        internal bool SelectLayoutRecord(string layoutId) => LayoutEditor.SelectLayoutRecord(layoutId);
+
+        internal void BeginLayoutSceneRefresh(int generation) => LayoutEditor.BeginLayoutSceneRefresh(generation);
+
+        internal void FailLayoutSceneRefresh(int generation) => LayoutEditor.FailLayoutSceneRefresh(generation);
+
+        internal void ClearLayoutSceneMap(LayoutSceneSyncMode syncMode, int generation)
+            => LayoutEditor.ClearMapScene(syncMode, generation);
+
+        /// <summary>
+        /// Shows a frame of the same scene kept from an earlier sync, while it is still alive.
+        /// </summary>
+        internal bool TryPresentCachedLayoutScene(int generation, IReadOnlyList<LayerActivationEventArgs> layers)
+        {
+            if (!TryBuildLayoutSceneFrameKey(layers, out var key) ||
+                !_layoutSceneFrameCache.TryGetValue(key, out var reference) ||
+                !reference.TryGetTarget(out var bitmap))
+                return false;
+            TouchLayoutSceneFrameCache(key);
+            return LayoutEditor.TryPresentCachedLayoutScene(generation, bitmap);
+        }
+
+        /// <summary>
+        /// Refresh generations of the control's own symbology and edit redraws start far above the
+        /// host's, so the two never collide.
+        /// </summary>
+        private int BeginStandaloneLayoutSceneRefresh(IReadOnlyList<LayerActivationEventArgs> layers)
+        {
+            var generation = ++_standaloneLayoutRefreshGeneration;
+            LayoutEditor.BeginLayoutSceneRefresh(generation);
+            return generation;
+        }
+
+        internal Task<bool> SynchronizeLayoutAfterSceneContentChangeAsync(int? refreshGeneration, CancellationToken cancellationToken = default)
+            => SynchronizeLayoutCoreAsync(LayoutSceneSyncMode.ContentOnly, refreshGeneration, cancellationToken);
+
+        internal Task<bool> SynchronizeLayoutAfterSceneContentChangeAsync(CancellationToken cancellationToken)
+            => SynchronizeLayoutAfterSceneContentChangeAsync(null, cancellationToken);
+
+        internal Task<bool> SynchronizeLayoutAfterMapNavigationAsync(CancellationToken cancellationToken)
+            => SynchronizeLayoutCoreAsync(LayoutSceneSyncMode.ViewportAndContent, null, cancellationToken);
+
+        /// <summary>
+        /// Pushes the presented frame, legend, viewport and layer sources into the layout. Nothing is
+        /// awaited before the frame wait, so the smoke override runs synchronously.
+        /// </summary>
+        private async Task<bool> SynchronizeLayoutCoreAsync(
+            LayoutSceneSyncMode mode,
+            int? refreshGeneration,
+            CancellationToken cancellationToken)
+        {
+            if (!IsLayoutModeActive)
+                return false;
+            if (mode == LayoutSceneSyncMode.ViewportAndContent && LayoutEditor.IsMapExtentLocked)
+            {
+                TxtPreviewStatus.Text = "地图框已锁定";
+                return false;
+            }
+            if (_layoutSyncResultOverrideForSmoke is { } overrideResult)
+            {
+                var (overrideOk, overrideMessage) = overrideResult(mode);
+                if (overrideOk)
+                    TxtPreviewStatus.Text = "布局已同步";
+                else
+                    _lastLayoutSyncFailureForSmoke = overrideMessage;
+                return overrideOk;
+            }
+
+            if (!await WaitForCurrentPresentedFrameAsync(cancellationToken).ConfigureAwait(true))
+                return false;
+
+            var bitmap = CapturePresentedLayoutFrameBitmap();
+            var viewport = CaptureLayoutViewport(0);
+            IReadOnlyList<LayerActivationEventArgs> layers = _activeLayers is { Count: > 0 } active
+                ? active
+                : _current != null ? new[] { _current } : Array.Empty<LayerActivationEventArgs>();
+            var mapLayers = layers
+                .Select(layer => new LayoutMapLayerSourceV1(
+                    layer.GdbPath ?? string.Empty,
+                    layer.StableLayerId,
+                    layer.LayerName,
+                    layer.DataSourceKind.ToString(),
+                    Convert.ToBase64String(PrestyleSerializer.Serialize(SymbologySystem.ResolveDocument(layer, out _)))))
+                .ToArray();
+            var ok = LayoutEditor.SyncFromPreview(
+                bitmap,
+                BuildLayoutLegendItems(),
+                _current?.LayerName ?? string.Empty,
+                viewport?.ScaleDenominator ?? 0,
+                mapLayers,
+                viewport,
+                mode,
+                refreshGeneration);
+            if (!ok)
+                return false;
+            if (TryBuildLayoutSceneFrameKey(layers, out var key))
+            {
+                StoreLayoutSceneFrame(key, bitmap);
+                _lastCommittedLayoutSceneKey = key;
+            }
+            TxtPreviewStatus.Text = "布局已同步";
+            return true;
+        }
+
+        internal BitmapSource? CaptureCurrentLayoutRuntimeSnapshot() => CapturePresentedLayoutFrameBitmap();
+
+        /// <summary>
+        /// Starts, keeps or ends the live map frame: inactive → activate (pending until its frame
+        /// settles), pending → nothing, active → end.
+        /// </summary>
+        internal void ToggleLayoutMapFrameActivation()
+        {
+            if (LayoutEditor.IsMapFrameActive)
+            {
+                if (!_layoutMapFrameActivationPending)
+                    CompleteLayoutMapFrameActivation();
+                return;
+            }
+            if (!CanActivateRequestedLayoutViewport())
+                return;
+
+            var generation = ++_layoutMapFrameActivationGeneration;
+            _layoutMapFrameActivationPending = true;
+            ModeWorkspaceHost.Children.Remove(PreviewWorkspace);
+            PreviewWorkspace.Visibility = Visibility.Visible;
+            LayoutEditor.SetMapFrameActive(true, PreviewWorkspace);
+            ApplyRequestedLayoutViewport();
+            _ = CompleteLayoutMapFrameActivationWhenSettledAsync(generation);
+        }
+
+        private async Task CompleteLayoutMapFrameActivationWhenSettledAsync(long generation)
+        {
+            await WaitForCurrentPresentedFrameAsync().ConfigureAwait(true);
+            CompletePendingLayoutMapFrameActivation(generation);
+        }
+
+        /// <summary>
+        /// Ends a pending activation of this generation: with the extent locked the frame simply
+        /// stays active; otherwise the view is synchronized and a failed sync ends the frame.
+        /// </summary>
+        internal void CompletePendingLayoutMapFrameActivation(long generation)
+        {
+            if (!_layoutMapFrameActivationPending || generation != _layoutMapFrameActivationGeneration)
+                return;
+            _layoutMapFrameActivationPending = false;
+            if (LayoutEditor.IsMapExtentLocked)
+                return;
+            _ = SynchronizePendingLayoutMapFrameAsync(generation);
+        }
+
+        private async Task SynchronizePendingLayoutMapFrameAsync(long generation)
+        {
+            var ok = await SynchronizeLayoutCoreAsync(LayoutSceneSyncMode.ViewportAndContent, null, CancellationToken.None).ConfigureAwait(true);
+            if (!ok && generation == _layoutMapFrameActivationGeneration && LayoutEditor.IsMapFrameActive)
+                EndLayoutMapFrame();
+        }
+
+        /// <summary>
+        /// Ends the live map frame, syncing from the view first unless the extent is locked or the
+        /// activation is still pending; a late CompletePendingLayoutMapFrameActivation of the old
+        /// generation then does nothing.
+        /// </summary>
+        internal void CompleteLayoutMapFrameActivation()
+        {
+            if (!LayoutEditor.IsMapFrameActive)
+                return;
+            if (!_layoutMapFrameActivationPending && !LayoutEditor.IsMapExtentLocked)
+                _ = SynchronizeLayoutCoreAsync(LayoutSceneSyncMode.ViewportAndContent, null, CancellationToken.None);
+            EndLayoutMapFrame();
+        }
+
+        private void EndLayoutMapFrame()
+        {
+            _layoutMapFrameActivationPending = false;
+            _layoutMapFrameActivationGeneration++;
+            LayoutEditor.SetMapFrameActive(false, null);
+            if (PreviewWorkspace.Parent is Panel parent && !ReferenceEquals(parent, ModeWorkspaceHost))
+                parent.Children.Remove(PreviewWorkspace);
+            if (PreviewWorkspace.Parent == null)
+                ModeWorkspaceHost.Children.Insert(0, PreviewWorkspace);
+            PreviewWorkspace.Visibility = IsLayoutModeActive ? Visibility.Collapsed : Visibility.Visible;
+        }
+
+        /// <summary>
+        /// Settled: the presented frame belongs to this load and finished (also with limitations or
+        /// degraded).
+        /// </summary>
+        private bool IsCurrentPresentedFrameSettled(int loadId)
+            => loadId == Volatile.Read(ref _loadRequestId)
+               && _renderedProjectionReady
+               && _renderStage is RenderStage.Completed or RenderStage.CompleteWithLimitations or RenderStage.Degraded;
+
+        /// <summary>
+        /// Terminal: the load was superseded, or the stage is neither busy nor settled.
+        /// </summary>
+        private bool IsRenderStageTerminalFor(RenderStage stage, int loadId)
+            => loadId != Volatile.Read(ref _loadRequestId)
+               || (!IsBusyRenderStage(stage)
+                   && stage is not (RenderStage.Completed or RenderStage.CompleteWithLimitations or RenderStage.Degraded));
+
+        internal bool IsLayoutInspectorHostedBy(ContentControl host) => LayoutEditor.IsInspectorHostedBy(host);
+
+        internal string LayoutSessionDiagnosticForSmoke => LayoutEditor.SessionDiagnosticForSmoke;
+
+        internal void FlushPendingLayoutSaveForSmoke() => LayoutEditor.FlushPendingSaveForSmoke();
     }
 }

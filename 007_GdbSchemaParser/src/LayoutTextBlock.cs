@@ -174,7 +174,8 @@ internal sealed class LayoutTextBlock : FrameworkElement
                 current = next;
                 while (current.Glyphs.Count > 0 && current.Glyphs[0].IsSpace) current.Glyphs.RemoveAt(0);
                 currentWidth = MeasureLine(current.Glyphs, spacing);
-                lastBreak = -1;
+                lastBreak = current.Glyphs.FindLastIndex(item => item.IsSpace || IsCjk(item.Text));
+                lastBreak = lastBreak < 0 ? -1 : lastBreak + 1;
                 advance = (current.Glyphs.Count > 0 ? spacing : 0) + glyph.Width;
             }
             current.Glyphs.Add(glyph);

@@ -3,10 +3,11 @@
  * preview (SpatialCore), and the right inspector column, which holds either FeatureCore or the
  * layout inspector. Paths from the constructor, dialogs, drops and recent lists are checked by
  * TryNormalizeDataSource and opened by OpenDataSourcesAsync, which shows a cancellable overlay,
- * loads or appends each source in the tree, and makes the first one primary. Tree and map events
- * go through RunPreviewEventAsync into async handlers. Each handler takes a PreviewRequest from
- * _previewRequestGate and stops after any await once a newer request has replaced it. The handlers
- * share _visibleActivations, _lastActivation, _previewLoaded and the remembered column widths.
+ * loads or appends each source in the tree, and makes the first one primary when it replaces the
+ * tree. Tree and map events go through RunPreviewEventAsync into async handlers. Each handler
+ * takes a PreviewRequest from _previewRequestGate and stops after any await once a newer request
+ * has replaced it. The handlers share _visibleActivations, _lastActivation, _previewLoaded and
+ * the remembered column widths.
  * RestoreLayoutSceneAsync snapshots the current scene first and rolls back to it on failure.
  */
 using System;
@@ -396,9 +397,9 @@ namespace GdbSchemaParser
                     }
 
                     token.ThrowIfCancellationRequested();
-                    // Only the first path becomes primary. Appended sources are in the tree but do
+                    // Only a replacing load becomes primary. Appended sources are in the tree but do
                     // not change the title or the layout binding.
-                    if (i == 0)
+                    if (!append)
                     {
                         if (bindLayoutDataSource)
                         {
@@ -2168,130 +2169,9 @@ namespace GdbSchemaParser
             UpdateLayout();
         }
 
-        /// <summary>
-        /// Switches a real layer on, off and on again in layout mode. It expects the first refresh
-        /// to start within 100 ms with progress shown and to commit; hiding to commit an empty
-        /// snapshot; the second showing to be provisional within 250 ms; and both committed
-        /// snapshots to have the same 64-character pixel hash.
-        /// </summary>
-        internal RealLayoutLiveRefreshSmokeResult RunRealLayoutLiveRefreshSmoke(string sourcePath, string layerName, TimeSpan timeout)
-        {
-            try
-            {
-                NavigationCore.LoadDataSourceForVisibilitySmoke(sourcePath);
-                SpatialCore.ActivateLayoutPage();
-                UpdateSpatialViewChrome();
-                UpdateLayout();
-
-                int initialGeneration = SpatialCore.LayoutSceneRefreshTelemetryForSmoke.Generation;
-                Stopwatch stopwatch = Stopwatch.StartNew();
-                if (!NavigationCore.ToggleLayerVisibilityForSmoke(layerName, true))
-                {
-                    return new RealLayoutLiveRefreshSmokeResult(false, 0d, null, null, null, string.Empty, string.Empty, false, "layer-not-found");
-                }
-
-                // A refresh counts as started once the telemetry generation passes the value read
-                // before the toggle.
-                if (!PumpLayoutRefreshUntilStarted(initialGeneration, TimeSpan.FromMilliseconds(100d), out LayoutSceneRefreshTelemetry coldStart))
-                {
-                    stopwatch.Stop();
-                    return new RealLayoutLiveRefreshSmokeResult(false, stopwatch.Elapsed.TotalMilliseconds, null, null, null, string.Empty, string.Empty, false, "cold-start-timeout: " + LayoutLiveRefreshDiagnosticForSmoke());
-                }
-
-                stopwatch.Stop();
-                // The cold start passes only if it is pending, provisional or committed with
-                // progress visible, within 100 ms of the toggle.
-                bool coldStartedWithProgress =
-                    (coldStart.State == LayoutSceneRefreshState.Pending
-                        || coldStart.State == LayoutSceneRefreshState.Provisional
-                        || coldStart.State == LayoutSceneRefreshState.Committed)
-                    && coldStart.ProgressVisible
-                    && stopwatch.Elapsed.TotalMilliseconds <= 100d;
-
-                if (!PumpLayoutRefreshUntilTerminal(coldStart.Generation, timeout, out LayoutSceneRefreshTelemetry coldEnd))
-                {
-                    return new RealLayoutLiveRefreshSmokeResult(false, stopwatch.Elapsed.TotalMilliseconds, null, null, null, string.Empty, string.Empty, false, "cold-timeout: " + LayoutLiveRefreshDiagnosticForSmoke());
-                }
-
-                if (coldEnd.State != LayoutSceneRefreshState.Committed)
-                {
-                    return new RealLayoutLiveRefreshSmokeResult(false, stopwatch.Elapsed.TotalMilliseconds, null, coldEnd.CommitMilliseconds, null, string.Empty, string.Empty, false, "cold-not-committed: " + LayoutLiveRefreshDiagnosticForSmoke());
-                }
-
-                string coldHash = SpatialCore.LayoutSnapshotPixelHashForSmoke();
-                int coldGeneration = coldEnd.Generation;
-                if (!NavigationCore.ToggleLayerVisibilityForSmoke(layerName, false))
-                {
-                    throw new InvalidOperationException("关闭真实图层失败。");
-                }
-
-                // An empty pixel hash after the committed hide refresh shows that the layout
-                // snapshot was cleared.
-                bool hiddenCleared = PumpLayoutRefreshUntilStarted(coldGeneration, TimeSpan.FromMilliseconds(100d), out LayoutSceneRefreshTelemetry hideStart)
-                    && PumpLayoutRefreshUntilTerminal(hideStart.Generation, timeout, out LayoutSceneRefreshTelemetry hideEnd)
-                    && hideEnd.State == LayoutSceneRefreshState.Committed
-                    && string.IsNullOrEmpty(SpatialCore.LayoutSnapshotPixelHashForSmoke());
-
-                int hiddenGeneration = SpatialCore.LayoutSceneRefreshTelemetryForSmoke.Generation;
-                if (!NavigationCore.ToggleLayerVisibilityForSmoke(layerName, true))
-                {
-                    throw new InvalidOperationException("重开真实图层失败。");
-                }
-
-                if (!PumpLayoutRefreshUntilStarted(hiddenGeneration, TimeSpan.FromMilliseconds(100d), out LayoutSceneRefreshTelemetry hotStart))
-                {
-                    return new RealLayoutLiveRefreshSmokeResult(false, stopwatch.Elapsed.TotalMilliseconds, null, coldEnd.CommitMilliseconds, null, coldHash, string.Empty, false, "hot-start-timeout: " + LayoutLiveRefreshDiagnosticForSmoke());
-                }
-
-                if (!PumpLayoutRefreshUntilTerminal(hotStart.Generation, timeout, out LayoutSceneRefreshTelemetry hotEnd))
-                {
-                    return new RealLayoutLiveRefreshSmokeResult(false, stopwatch.Elapsed.TotalMilliseconds, hotStart.ProvisionalMilliseconds, coldEnd.CommitMilliseconds, null, coldHash, string.Empty, false, "hot-timeout: " + LayoutLiveRefreshDiagnosticForSmoke());
-                }
-
-                string hotHash = SpatialCore.LayoutSnapshotPixelHashForSmoke();
-                bool integrityPassed = SpatialCore.CommittedLayoutSnapshotIntegrityPassedForSmoke(layerName);
-                bool passed = coldStartedWithProgress
-                    && coldEnd.State == LayoutSceneRefreshState.Committed
-                    && hiddenCleared
-                    && hotEnd.State == LayoutSceneRefreshState.Committed
-                    && hotEnd.ProvisionalMilliseconds <= 250d
-                    && coldHash.Length == 64
-                    && string.Equals(coldHash, hotHash, StringComparison.Ordinal)
-                    && integrityPassed;
-                return new RealLayoutLiveRefreshSmokeResult(
-                    passed,
-                    stopwatch.Elapsed.TotalMilliseconds,
-                    hotEnd.ProvisionalMilliseconds,
-                    coldEnd.CommitMilliseconds,
-                    hotEnd.CommitMilliseconds,
-                    coldHash,
-                    hotHash,
-                    integrityPassed,
-                    passed ? string.Empty : "contract-failed");
-            }
-            catch (Exception ex)
-            {
-                // Any exception becomes a failed result that carries its message, so the caller
-                // gets a result instead of a throw.
-                return new RealLayoutLiveRefreshSmokeResult(false, 0d, null, null, null, string.Empty, string.Empty, false, ex.Message);
-            }
-        }
-
         internal void FlushPendingLayoutSaveForSmoke()
         {
             SpatialCore.FlushPendingLayoutSaveForSmoke();
-        }
-
-        internal bool LayoutPersistenceHardeningContractPassedForSmoke => SpatialCore.LayoutPersistenceHardeningContractPassedForSmoke;
-
-        internal bool RunRealLayoutExportResolutionSmoke()
-        {
-            return SpatialCore.RunLayoutExportResolutionSmoke(2);
-        }
-
-        internal bool RunSyntheticLayoutExportResolutionSmoke()
-        {
-            return SpatialCore.RunSyntheticLayoutExportResolutionSmoke();
         }
 
         /// <summary>
@@ -2322,66 +2202,6 @@ namespace GdbSchemaParser
                 && !sceneRequest.Token.IsCancellationRequested
                 && loadedSources.Count == 1
                 && LayoutSourceReferenceStore.PathsEqual(loadedSources[0], sourcePath);
-        }
-
-        private string LayoutLiveRefreshDiagnosticForSmoke()
-        {
-            return SpatialCore.LayoutLiveRefreshDiagnosticForSmoke
-                + ", gate=" + _previewRequestGate.Diagnostic
-                + ", handler=" + _layoutRefreshHandlerStageForSmoke
-                + $", visible={_visibleActivations.Count}:"
-                + string.Join(",", _visibleActivations.Select(layer => layer.LayerName));
-        }
-
-        /// <summary>
-        /// Pumps the dispatcher until a refresh with a newer generation and a non-default state
-        /// appears. After the timeout it checks once more, so a refresh that started during the
-        /// last pump still counts.
-        /// </summary>
-        private bool PumpLayoutRefreshUntilStarted(int previousGeneration, TimeSpan timeout, out LayoutSceneRefreshTelemetry telemetry)
-        {
-            Stopwatch stopwatch = Stopwatch.StartNew();
-            while (stopwatch.Elapsed < timeout)
-            {
-                telemetry = SpatialCore.LayoutSceneRefreshTelemetryForSmoke;
-                if (telemetry.Generation > previousGeneration && telemetry.State != default(LayoutSceneRefreshState))
-                {
-                    return true;
-                }
-
-                PumpDispatcherOnce();
-            }
-
-            telemetry = SpatialCore.LayoutSceneRefreshTelemetryForSmoke;
-            return telemetry.Generation > previousGeneration && telemetry.State != default(LayoutSceneRefreshState);
-        }
-
-        /// <summary>
-        /// Waits until the given generation is committed or failed. A newer generation does not
-        /// count, because only an exact generation match passes.
-        /// </summary>
-        private bool PumpLayoutRefreshUntilTerminal(int generation, TimeSpan timeout, out LayoutSceneRefreshTelemetry telemetry)
-        {
-            Stopwatch stopwatch = Stopwatch.StartNew();
-            while (stopwatch.Elapsed < timeout)
-            {
-                telemetry = SpatialCore.LayoutSceneRefreshTelemetryForSmoke;
-                if (IsTerminalRefresh(telemetry, generation))
-                {
-                    return true;
-                }
-
-                PumpDispatcherOnce();
-            }
-
-            telemetry = SpatialCore.LayoutSceneRefreshTelemetryForSmoke;
-            return IsTerminalRefresh(telemetry, generation);
-        }
-
-        private static bool IsTerminalRefresh(LayoutSceneRefreshTelemetry telemetry, int generation)
-        {
-            return telemetry.Generation == generation
-                && (telemetry.State == LayoutSceneRefreshState.Committed || telemetry.State == LayoutSceneRefreshState.Failed);
         }
 
         /// <summary>
@@ -2680,11 +2500,6 @@ namespace GdbSchemaParser
         internal bool RunLayoutCaptureContractForSmoke()
         {
             return SpatialCore.RunLayoutCaptureContractForSmoke();
-        }
-
-        internal bool RunLayoutSceneRestoreContractForSmoke()
-        {
-            return NavigationCore.RunLayoutSceneRestoreContractForSmoke();
         }
 
         /// <summary>

@@ -23,6 +23,10 @@ internal sealed class ProgressController
     /// Set by Complete (on the UI thread); later reports are dropped and closing no longer cancels.
     /// </summary>
     private bool _completed;
+    /// <summary>
+    /// Set when the window has closed (e.g. with its owner); a closed window cannot be closed again.
+    /// </summary>
+    private bool _closed;
 
     public ProgressController(Window owner, string title)
     {
@@ -78,6 +82,7 @@ internal sealed class ProgressController
             if (!_completed)
                 Cancel();
         };
+        _window.Closed += (_, _) => _closed = true;
     }
 
     public CancellationToken Token => _cancellation.Token;
@@ -89,7 +94,7 @@ internal sealed class ProgressController
     /// </summary>
     public void Show()
     {
-        if (!_completed)
+        if (!_completed && !_closed)
             _window.Show();
     }
 
@@ -132,7 +137,8 @@ internal sealed class ProgressController
             return;
         _completed = true;
         _messageText.Text = message;
-        _window.Close();
+        if (!_closed)
+            _window.Close();
     }
 
     private void Cancel()

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.IO.Compression;
 using GdbSchemaParser;
 using GDBPreviewer.Abstractions;
 using Xunit;
@@ -8,8 +7,9 @@ namespace GDBPreviewer.App.Tests;
 
 /// <summary>
 /// The attribute table's non-WPF parts: the shared edit session the window stages into, the
-/// change set it saves through the data source session, the page-request coordinator and the
-/// Excel writer. The .gdb is written at test time by ogr2ogr from GeoJSON.
+/// change set it saves through the data source session, and the page-request coordinator. The
+/// .gdb is written at test time by ogr2ogr from GeoJSON. (Session history, registry overlays, the
+/// journal and the Excel writer are covered in SharedPiecesTests.)
 /// </summary>
 public sealed class AttributeTableTests : IDisposable
 {
@@ -18,7 +18,7 @@ public sealed class AttributeTableTests : IDisposable
     public void Dispose() => Directory.Delete(_root, recursive: true);
 
     [Fact]
-    public void StagedEditsIncludingANullCellCommitToAFileGdbAndReadBack()
+    public void Staged_edits_including_a_null_cell_commit_to_a_file_gdb_and_read_back()
     {
         string gdb = MakePlacesGdb();
         LayerDescriptor layer;
@@ -55,7 +55,7 @@ public sealed class AttributeTableTests : IDisposable
     }
 
     [Fact]
-    public void ACellChangedOnDiskSinceLoadingIsAConflictAndNothingIsWritten()
+    public void A_cell_changed_on_disk_since_loading_is_a_conflict_and_nothing_is_written()
     {
         string gdb = MakePlacesGdb();
         using var session = PreviewerRuntime.Kernel.Open(gdb);
@@ -84,36 +84,7 @@ public sealed class AttributeTableTests : IDisposable
     }
 
     [Fact]
-    public void UndoRedoReplayWholeBatchesAndStagingTheOriginalDropsTheEdit()
-    {
-        var edits = new AttributeEditSession();
-        edits.StageBatch(new[]
-        {
-            new AttributeStageRequest(1, "NAME", "a", "a", "b", "b"),
-            new AttributeStageRequest(2, "NAME", null, "", "c", "c"),
-        });
-        edits.Stage(new AttributeStageRequest(1, "NAME", "b", "b", "d", "d"));
-
-        // Undo of the second batch goes back to the first batch's value, not to the original.
-        Assert.True(edits.Undo(out var afterFirstUndo));
-        Assert.Equal("b", Assert.Single(afterFirstUndo).Value);
-        Assert.True(edits.Undo(out var afterSecondUndo));
-        Assert.Equal(0, edits.PendingCount);
-        Assert.Contains(afterSecondUndo, cell => cell.Key.Oid == 2 && cell.Value is null && cell.CellText == "");
-        Assert.True(edits.Redo(out _));
-        Assert.Equal(2, edits.PendingCount);
-        Assert.Equal(AttributeEditSessionState.Dirty, edits.State);
-
-        // Typing the original value back keeps the first original and removes the pending edit.
-        Assert.True(edits.Stage(new AttributeStageRequest(1, "name", "b", "b", "a", "a")));
-        Assert.False(edits.TryGet(1, "NAME", out _));
-        Assert.Equal(1, edits.PendingCount);
-        // A new edit cuts off the redo branch.
-        Assert.False(edits.CanRedo);
-    }
-
-    [Fact]
-    public void APastedBatchWithAnInvalidCellStagesNothing()
+    public void A_pasted_batch_with_an_invalid_cell_stages_nothing()
     {
         var edits = new AttributeEditSession();
         edits.Stage(new AttributeStageRequest(5, "NAME", "x", "x", "y", "y"));
@@ -131,29 +102,7 @@ public sealed class AttributeTableTests : IDisposable
     }
 
     [Fact]
-    public void ViewsOfOneLayerShareASessionAndItsPendingValues()
-    {
-        string gdb = Path.Combine(_root, "Shared.gdb");
-        var first = AttributeEditSessionRegistry.Get(gdb + Path.DirectorySeparatorChar, 0, "roads");
-        var second = AttributeEditSessionRegistry.Get(gdb, 0, " roads ");
-        var otherLayer = AttributeEditSessionRegistry.Get(gdb, 1, "roads");
-        Assert.Same(first, second);
-        Assert.NotSame(first, otherLayer);
-
-        var seen = new List<AttributeEditSessionChangeKind>();
-        second.Changed += (_, change) => seen.Add(change.Kind);
-        first.Stage(new AttributeStageRequest(3, "NAME", "a", "a", null, ""));
-
-        Assert.Equal(new[] { AttributeEditSessionChangeKind.Staged }, seen);
-        // A pending NULL is still an edit for other views.
-        Assert.True(AttributeEditSessionRegistry.TryGetOverlayValue(gdb, 0, "roads", 3, "name", out var value));
-        Assert.Null(value);
-        first.DiscardAll();
-        Assert.False(AttributeEditSessionRegistry.TryGetOverlayValue(gdb, 0, "roads", 3, "NAME", out _));
-    }
-
-    [Fact]
-    public async Task AnAttributePageReadSupersededByANewerOneIsDropped()
+    public async Task An_attribute_page_read_superseded_by_a_newer_one_is_dropped()
     {
         using var requests = new AttributePageRequestCoordinator();
         var older = requests.Begin(CancellationToken.None);
@@ -178,28 +127,6 @@ public sealed class AttributeTableTests : IDisposable
         // Completing the stale request leaves the newer one publishable.
         requests.Complete(older);
         Assert.True(requests.IsLatest(newer));
-    }
-
-    [Fact]
-    public void ExcelExportWritesNumericCellsAsNumbersAndTextAsInlineText()
-    {
-        var table = new System.Data.DataTable("t");
-        table.Columns.Add("Code", typeof(string));
-        table.Columns.Add("Score", typeof(object));
-        table.Rows.Add("007", 1234.5m);
-        table.Rows.Add("008", "NaN");
-        string path = Path.Combine(_root, "export.xlsx");
-
-        long rows = ExcelWorkbookWriter.Write(table, path, new[] { "编码", "得分" });
-
-        Assert.Equal(2, rows);
-        using var archive = ZipFile.OpenRead(path);
-        using var reader = new StreamReader(archive.GetEntry("xl/worksheets/sheet1.xml")!.Open());
-        string sheet = reader.ReadToEnd();
-        Assert.Contains("<c r=\"B2\" s=\"0\" t=\"n\"><v>1234.5</v></c>", sheet);
-        Assert.Contains("<c r=\"A2\" s=\"1\" t=\"inlineStr\">", sheet);
-        // Text that is not a number stays text even in an object-typed column.
-        Assert.Contains("<c r=\"B3\" s=\"1\" t=\"inlineStr\">", sheet);
     }
 
     /// <summary>

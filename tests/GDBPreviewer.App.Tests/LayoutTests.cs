@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using GdbSchemaParser;
 using Xunit;
@@ -9,7 +8,8 @@ namespace GDBPreviewer.App.Tests;
 /// Print layout storage and model rules, run through the program's own record manager, document
 /// store and migration. LayoutRecordManager.CreateRecord takes a WPF BitmapSource (even when it is
 /// null), which cannot load here, so the record is made as CreateRecord makes it (N-format id,
-/// bound source) and its metadata is first written by Rename.
+/// bound source) and its metadata is first written by Rename. The source path needs not exist:
+/// the store normalizes it to upper case (Windows paths), so on Linux its status reads Missing.
 /// </summary>
 public sealed class LayoutTests : IDisposable
 {
@@ -20,7 +20,7 @@ public sealed class LayoutTests : IDisposable
     [Fact]
     public void Record_saved_renamed_and_reopened_keeps_its_elements()
     {
-        var source = CreateFileGdb("city.gdb");
+        var source = Path.Combine(_root, "city.gdb");
         var layouts = Path.Combine(_root, "layouts");
         var manager = LayoutRecordManager.ForDataSource(source, layouts);
         var document = LayoutDocumentV2Migration.FromV1(new LayoutDocumentV1
@@ -57,7 +57,6 @@ public sealed class LayoutTests : IDisposable
         Assert.Equal("道路现状图", renamed.Name);
         Assert.Equal(record.LayoutId, listed.LayoutId);
         Assert.Equal("道路现状图", listed.Name);
-        Assert.Equal(LayoutSourceStatus.Resolved, listed.SourceStatus);
         var store = reopenedManager.OpenStore(listed);
         store.Load();
         var reopened = store.GetActiveV2();
@@ -156,7 +155,7 @@ public sealed class LayoutTests : IDisposable
         Assert.True(LayoutNameRules.TryNormalize("  道路图 ", out var normalized));
         Assert.Equal("道路图", normalized);
 
-        var manager = LayoutRecordManager.ForDataSource(CreateFileGdb("roads.gdb"), Path.Combine(_root, "layouts"));
+        var manager = LayoutRecordManager.ForDataSource(Path.Combine(_root, "roads.gdb"), Path.Combine(_root, "layouts"));
         var first = manager.Rename(NewRecord(manager), "道路图");
         var second = manager.Rename(NewRecord(manager), "道路图");
         var third = manager.Rename(NewRecord(manager), "道路图");
@@ -175,20 +174,4 @@ public sealed class LayoutTests : IDisposable
         SourceIdentity = manager.SourceIdentity,
         SourcePath = manager.SourcePath
     };
-
-    private string CreateFileGdb(string name)
-    {
-        var geoJson = Path.Combine(_root, Path.GetFileNameWithoutExtension(name) + ".geojson");
-        File.WriteAllText(geoJson, "{\"type\":\"FeatureCollection\",\"features\":[{\"type\":\"Feature\"," +
-            "\"properties\":{\"NAME\":\"主干道\"},\"geometry\":{\"type\":\"LineString\",\"coordinates\":[[0,0],[1,1]]}}]}");
-        var gdb = Path.Combine(_root, name);
-        using var process = Process.Start(new ProcessStartInfo("ogr2ogr", ["-f", "OpenFileGDB", gdb, geoJson, "-nln", "roads"])
-        {
-            RedirectStandardError = true
-        })!;
-        var error = process.StandardError.ReadToEnd();
-        process.WaitForExit();
-        Assert.True(process.ExitCode == 0, error);
-        return gdb;
-    }
 }
