@@ -8,6 +8,7 @@
  * symbology dialog. Open attribute table windows are kept so a map selection can select their
  * rows, and their locate and selection-preview requests are passed on to the main window.
  */
+using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

@@ -2537,11 +2537,6 @@ namespace GdbSchemaParser
                 && message.Contains("其余 1 个数据库", StringComparison.Ordinal);
         }
 
-        internal bool RunLayoutInspectorContractForSmoke()
-        {
-            return SpatialCore.RunLayoutInspectorContractForSmoke();
-        }
-
         internal void SelectLayoutInspectorTabForSmoke(int index)
         {
             SpatialCore.SelectLayoutInspectorTabForSmoke(index);

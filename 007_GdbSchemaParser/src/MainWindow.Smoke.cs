@@ -4,7 +4,8 @@
  * .LayoutPersistenceHardeningContractPassedForSmoke, .RunLayoutExportResolutionSmoke(int),
  * .RunSyntheticLayoutExportResolutionSmoke(), .LayoutLiveRefreshDiagnosticForSmoke and
  * NavigationCore.LoadDataSourceForVisibilitySmoke/ToggleLayerVisibilityForSmoke/
- * RunLayoutSceneRestoreContractForSmoke. Nothing in the program calls them.
+ * RunLayoutSceneRestoreContractForSmoke, and SpatialCore.RunLayoutInspectorContractForSmoke, which is left out
+ * with LayoutPageControl.14.xaml.cs. Nothing in the program calls them.
  */
 using System;
 using System.Collections.Generic;
@@ -200,6 +201,11 @@ namespace GdbSchemaParser
         internal bool RunLayoutSceneRestoreContractForSmoke()
         {
             return NavigationCore.RunLayoutSceneRestoreContractForSmoke();
+        }
+
+        internal bool RunLayoutInspectorContractForSmoke()
+        {
+            return SpatialCore.RunLayoutInspectorContractForSmoke();
         }
     }
 }
