@@ -113,9 +113,9 @@ public sealed class SharedPiecesTests : IDisposable
             session.Stage(new AttributeStageRequest(3, "NAME", "x", "x", "y", "y"));
             journal.SaveSnapshot(session.PendingEdits);
             // The journal's file name: Base64 of the lowercased "path|layer".
-            var name = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes((gdb + "|roads").ToLowerInvariant()))
+            var fileName = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes((gdb + "|roads").ToLowerInvariant()))
                 .Replace("/", "_").Replace("+", "-").Replace("=", "");
-            journalFile = Path.Combine(DiagnosticsLog.LogDirectory, "journals", name + ".journal.json");
+            journalFile = Path.Combine(DiagnosticsLog.LogDirectory, "journals", fileName + ".journal.json");
             Assert.True(File.Exists(journalFile + ".bak"));
         }
         File.WriteAllText(journalFile, "{broken");
