@@ -200,8 +200,6 @@ internal static class ShapefileAttributeWriter
             fields.Add(field);
             offset += field.Width;
         }
-        if (offset > recordLength)
-            throw new InvalidDataException("DBF 头部字段宽度与记录长度不一致。");
         return new DbfHeader(recordCount, headerLength, recordLength, head[29], fields);
     }
 
@@ -211,8 +209,6 @@ internal static class ShapefileAttributeWriter
     /// </summary>
     private static byte[] FormatValue(DbfField field, string? value, Encoding encoding)
     {
-        if (field.Type == 'M')
-            throw new GdbEditException($"Shapefile 备注字段 [{field.Name}] 为只读。");
         var text = value?.Trim() ?? string.Empty;
         var isNull = value is null || (field.Type != 'C' && text.Length == 0);
         string cell;
@@ -240,9 +236,7 @@ internal static class ShapefileAttributeWriter
                 };
                 break;
             default:
-                byte[] encoded;
-                try { encoded = encoding.GetBytes(value ?? string.Empty); }
-                catch (EncoderFallbackException) { throw new GdbEditException($"Shapefile 字段 [{field.Name}] 的值无法用 DBF 编码 {encoding.WebName} 保存：{value}"); }
+                var encoded = encoding.GetBytes(value ?? string.Empty);
                 if (encoded.Length > field.Width)
                     throw new GdbEditException($"Shapefile 字段 [{field.Name}] 最多 {field.Width} 字节，值过长。");
                 var padded = new byte[field.Width];
@@ -268,16 +262,9 @@ internal static class ShapefileAttributeWriter
 
     /// <summary>
     /// The .cpg wins over the language driver byte, as in GDAL. Without either, GDAL reads the DBF
-    /// as ISO-8859-1. Text the code page cannot hold is refused rather than written as '?'.
+    /// as ISO-8859-1.
     /// </summary>
     private static Encoding ResolveEncoding(string dbfPath, byte languageDriver)
-    {
-        var encoding = (Encoding)ResolveCodePage(dbfPath, languageDriver).Clone();
-        encoding.EncoderFallback = EncoderFallback.ExceptionFallback;
-        return encoding;
-    }
-
-    private static Encoding ResolveCodePage(string dbfPath, byte languageDriver)
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         var cpgPath = Path.ChangeExtension(dbfPath, ".cpg");

@@ -117,7 +117,12 @@ public partial class GdbPreviewControl : UserControl
 
         _sources.Add(source);
         RebuildTree();
-        DataSourcesChanged?.Invoke(this, GetLoadedDataSourcePaths());
+        // A replacing load leaves the new primary source to the caller, which binds the layout to
+        // it or, in a layout scene restore, keeps the layout's own binding. Only appends publish.
+        if (!replace)
+        {
+            DataSourcesChanged?.Invoke(this, GetLoadedDataSourcePaths());
+        }
         if (activateDefault)
         {
             TryActivateDefaultLayer();

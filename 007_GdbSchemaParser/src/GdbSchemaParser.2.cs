@@ -291,7 +291,7 @@ internal static class PrestyleValidation
     /// Length is measured after trimming. A null value counts as length 0, so it passes only when
     /// minimum is 0.
     /// </summary>
-    internal static void Text(string value, string path, int minimum = 0, int maximum = int.MaxValue)
+    internal static void Text(string value, string path, int minimum = 0, int maximum = 256)
     {
         int length = value?.Trim().Length ?? 0;
         if (length < minimum || length > maximum)

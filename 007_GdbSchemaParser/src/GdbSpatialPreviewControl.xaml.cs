@@ -1375,7 +1375,8 @@ namespace GdbSchemaParser
             LayoutHeaderToolsHost.Visibility = Visibility.Visible;
             PreviewToolsPanel.Visibility = Visibility.Collapsed;
             PreviewFooterTools.Visibility = Visibility.Collapsed;
-            PreviewWorkspace.Visibility = Visibility.Collapsed;
+            // A live map frame hosts the workspace inside the layout: it stays visible there.
+            PreviewWorkspace.Visibility = LayoutEditor.IsMapFrameActive ? Visibility.Visible : Visibility.Collapsed;
             LayoutEditor.SetModeActive(true);
         }
 

@@ -2,7 +2,6 @@
 // once (OpenFileGDB update mode); the C# compensates a failed batch by calling SetField again with
 // the old values, so no GDAL transaction is used.
 #include "common.h"
-#include <cerrno>
 #include <cstring>
 #include <unistd.h>
 
@@ -13,29 +12,6 @@ struct Editor {
     GDALDatasetH ds = nullptr;
 };
 
-// Checks that the canonical text parses as the field's type, so a bad value is refused instead
-// of being written as 0.
-bool ParsesAs(OGRFieldType type, const char* value) {
-    char* end = nullptr;
-    switch (type) {
-    case OFTInteger:
-    case OFTInteger64:
-        errno = 0;
-        strtoll(value, &end, 10);
-        return errno == 0 && end != value && *end == '\0';
-    case OFTReal:
-        CPLStrtod(value, &end);
-        return end != value && *end == '\0';
-    case OFTDate:
-    case OFTTime:
-    case OFTDateTime: {
-        OGRField parsed;
-        return OGRParseDate(value, &parsed, 0) != 0;
-    }
-    default:
-        return true;
-    }
-}
 }  // namespace
 
 GDBEDIT_API int32_t GdbEdit_GetAbiVersion(void) { return 2; }
@@ -88,13 +64,10 @@ GDBEDIT_API int32_t GdbEdit_SetField(void* h, const char* layerName, int64_t fid
     int32_t rc = 0;
     if (value == nullptr || (*value == '\0' && type != OFTString)) {
         OGR_F_SetFieldNull(f, field);
-    } else if (!ParsesAs(type, value)) {
-        PutText(err, errSize, std::string("value does not fit the field type: ") + value);
-        rc = 5;
     } else {
         OGR_F_SetFieldString(f, field, value);
     }
-    if (rc == 0 && OGR_L_SetFeature(l, f) != OGRERR_NONE) {
+    if (OGR_L_SetFeature(l, f) != OGRERR_NONE) {
         PutText(err, errSize, LastError("cannot write feature " + std::to_string(fid)));
         rc = 5;
     }

@@ -135,6 +135,21 @@ public sealed class SymbologyTests : IDisposable
     }
 
     [Fact]
+    public void Class_breaks_follow_each_method_and_collapse_to_one_class_for_equal_values()
+    {
+        double[] ranks = [10, 9, 8, 7, 6, 5, 4, 3, 2, 1];
+        double[] clusters = [31, 1, 12, 2, 30, 3, 10, 32, 11];
+
+        Assert.Equal([3.25, 5.5, 7.75, 10], PrestyleClassification.EqualIntervalBreaks(ranks, 4));
+        Assert.Equal([3, 5, 8, 10], PrestyleClassification.QuantileBreaks(ranks, 4));
+        Assert.Equal([3, 12, 32], PrestyleClassification.NaturalBreaks(clusters, 3));
+        double[] equal = [5, 5, 5, 5];
+        Assert.Equal([5], PrestyleClassification.EqualIntervalBreaks(equal, 3));
+        Assert.Equal([5], PrestyleClassification.QuantileBreaks(equal, 3));
+        Assert.Equal([5], PrestyleClassification.NaturalBreaks(equal, 3));
+    }
+
+    [Fact]
     public void Evaluation_sizes_proportional_lines_applies_class_bound_defaults_and_dictionary_match_modes()
     {
         var line = new PrestyleDocument
