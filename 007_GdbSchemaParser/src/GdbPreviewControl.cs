@@ -123,6 +123,7 @@ public partial class GdbPreviewControl : UserControl
         {
             DataSourcesChanged?.Invoke(this, GetLoadedDataSourcePaths());
         }
+
         if (activateDefault)
         {
             TryActivateDefaultLayer();

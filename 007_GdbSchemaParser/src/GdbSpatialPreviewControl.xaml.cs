@@ -825,8 +825,6 @@ namespace GdbSchemaParser
                 try
                 {
                     cancellationToken.ThrowIfCancellationRequested();
-                    // Known V5 rejections are allowed on this path, unlike the on-screen
-                    // scheduler, which passes false.
                     if (!TryBuildNativeV4ViewportRequestLocked(
                             layers,
                             viewport,
