@@ -1011,20 +1011,7 @@ namespace GdbSchemaParser
                     {
                         if (!frame.NativeRasterOnly)
                         {
-                            ScheduleManagedRasterize(
-                                frame,
-                                viewport,
-                                0.5 / Math.Max(scale, 1e-9),
-                                scale,
-                                offsetX,
-                                offsetY,
-                                viewW,
-                                viewH,
-                                rasterKey,
-                                dimmed,
-                                transparentBackground,
-                                requestId,
-                                token);
+                            FallBackToManagedRasterize();
                             return;
                         }
 
@@ -1103,6 +1090,11 @@ namespace GdbSchemaParser
                         $"out={w}x{h}, elapsed={result.ElapsedMilliseconds:N0}ms");
                 }
 
+                // The managed fallback draws the same frame at this request's viewport and scale.
+                void FallBackToManagedRasterize() =>
+                    ScheduleManagedRasterize(frame, viewport, 0.5 / Math.Max(scale, 1e-9), scale, offsetX, offsetY, viewW, viewH,
+                        rasterKey, dimmed, transparentBackground, requestId, token);
+
                 void RecoverFromNativeException(Exception ex)
                 {
                     // A superseded or cancelled request drops the exception; its frame would be
@@ -1113,20 +1105,7 @@ namespace GdbSchemaParser
                     }
                     if (!frame.NativeRasterOnly)
                     {
-                        ScheduleManagedRasterize(
-                            frame,
-                            viewport,
-                            0.5 / Math.Max(scale, 1e-9),
-                            scale,
-                            offsetX,
-                            offsetY,
-                            viewW,
-                            viewH,
-                            rasterKey,
-                            dimmed,
-                            transparentBackground,
-                            requestId,
-                            token);
+                        FallBackToManagedRasterize();
                         return;
                     }
 
