@@ -1,7 +1,8 @@
 /*
  * Turns requested object names into file geodatabase names. Normalize makes a single name valid:
  * characters that are not letters, digits or underscores become underscores, a blank or
- * all-underscore name becomes Object, a leading digit gets an underscore prefix, and the result is
+ * all-underscore name becomes Object, a leading digit or the reserved prefix gdb_ gets an underscore
+ * prefix, as the file geodatabase writer does, and the result is
  * cut to 160 characters. Allocate handles objects in input order and claims names without regard
  * to case.
  */
@@ -43,7 +44,7 @@ public static class FileGdbNameAllocator
         if (value.Length == 0) value = "Object";
         value = new string(value.Select(ch => char.IsLetterOrDigit(ch) || ch == '_' ? ch : '_').ToArray());
         if (value.All(ch => ch == '_')) value = "Object";
-        if (!char.IsLetter(value[0]) && value[0] != '_') value = "_" + value;
+        if (!char.IsLetter(value[0]) && value[0] != '_' || value.StartsWith("gdb_", StringComparison.Ordinal)) value = "_" + value;
         return Truncate(value, MaximumNameLength);
     }
 

@@ -1484,7 +1484,8 @@ internal sealed class NativeDataSourceSession : IDataSourceSession
 
     /// <summary>
     /// Resolves each planned layer by index, falling back to name ignoring case, and reads each
-    /// source's layer list once. GDB output keeps field names and types. Shapefile output
+    /// source's layer list once. GDB output takes the layer name the GDB writer would give, keeps
+    /// field names and types and writes date code 9 as 11. Shapefile output
     /// upper-cases names, cuts them to 10 characters and writes type code 11 as code 4. The CRS
     /// plan is NotApplicable without geometry and Preserved when the source has WKT; otherwise it
     /// follows the caller's decision, and several decisions add an error.
@@ -1518,7 +1519,8 @@ internal sealed class NativeDataSourceSession : IDataSourceSession
             var mappings = source.Fields.Select(field => new FieldExportMappingDescriptor(field.Index, field.Name,
                 field.OgrType,
                 request.Format == PreviewerExportFormat.Shapefile ? NormalizeDbfFieldName(field.Name) : field.Name,
-                request.Format == PreviewerExportFormat.Shapefile && field.OgrType == 11 ? 4 : field.OgrType)).ToArray();
+                request.Format == PreviewerExportFormat.Shapefile && field.OgrType == 11 ? 4
+                : request.Format == PreviewerExportFormat.FileGdb && field.OgrType == 9 ? 11 : field.OgrType)).ToArray();
 
             ExportCrsPlanDescriptor crsPlan;
             if (source.GeomType == GdbReadNative.OgrGeomType.None)
@@ -1586,7 +1588,13 @@ internal sealed class NativeDataSourceSession : IDataSourceSession
                     decision, string.Empty, string.Empty, assignedWkt);
             }
 
-            layers[i] = export with { FieldMappings = mappings, CrsPlan = crsPlan };
+            layers[i] = export with
+            {
+                FieldMappings = mappings, CrsPlan = crsPlan,
+                OutputLayerName = request.Format == PreviewerExportFormat.FileGdb
+                    ? FileGdbNameAllocator.Normalize(export.OutputLayerName)
+                    : export.OutputLayerName
+            };
         }
     }
 
@@ -2263,7 +2271,8 @@ internal sealed class NativeDataSourceSession : IDataSourceSession
     /// Blank values (null, empty or whitespace) on both sides are equal for every type code except
     /// 4. Under code 4 they are equal only when the target is a DBF. Otherwise a lone null never
     /// equals text. For codes 0, 2 and 12, values that both parse as doubles are equal within a
-    /// tolerance. Everything else must match exactly.
+    /// tolerance. Everything else must match exactly, except a date read back as that date at
+    /// midnight and DBF text cut to its field width.
     /// </summary>
     private static bool AreExportValuesEquivalent(string? source, string? target, int ogrType, bool dbf = false)
     {
@@ -2296,7 +2305,9 @@ internal sealed class NativeDataSourceSession : IDataSourceSession
             return Math.Abs(left - right) <= tolerance;
         }
 
-        return string.Equals(source, target, StringComparison.Ordinal);
+        return string.Equals(source, target, StringComparison.Ordinal)
+               || ogrType == 9 && string.Equals(source + " 00:00:00", target, StringComparison.Ordinal)
+               || dbf && ogrType == 4 && target.Length > 0 && source.StartsWith(target, StringComparison.Ordinal);
     }
 
     /// <summary>

@@ -116,7 +116,8 @@ internal static class ShapefileAttributeWriter
 
     /// <summary>
     /// Overwrites record i of a freshly exported .dbf with the i-th list. Names are matched ignoring
-    /// case, because plans upper-case them while the written DBF keeps their case.
+    /// case, because plans upper-case them while the written DBF keeps their case. Text is cut to
+    /// the field width.
     /// </summary>
     internal static void RewriteRowsSequential(string shpPath, IEnumerable<IReadOnlyList<GdbEditNative.FieldEdit>> rows)
     {
@@ -136,7 +137,7 @@ internal static class ShapefileAttributeWriter
             {
                 if (!byName.TryGetValue(edit.FieldName, out var field))
                     throw new InvalidDataException($"Shapefile 属性校准失败：输出 DBF 缺少字段 [{edit.FieldName}]。");
-                var bytes = FormatValue(field, edit.Value, encoding);
+                var bytes = FormatValue(field, edit.Value, encoding, cutText: true);
                 stream.Position = recordOffset + field.Offset;
                 stream.Write(bytes, 0, bytes.Length);
             }
@@ -205,9 +206,10 @@ internal static class ShapefileAttributeWriter
 
     /// <summary>
     /// Null is written the way shapelib writes it, which the native reader reads back as null:
-    /// spaces for text, asterisks for numbers, zeros for dates and '?' for logicals.
+    /// spaces for text, asterisks for numbers, zeros for dates and '?' for logicals. Text longer than
+    /// its field is refused, or with cutText cut at a character boundary, as an export cuts it.
     /// </summary>
-    private static byte[] FormatValue(DbfField field, string? value, Encoding encoding)
+    private static byte[] FormatValue(DbfField field, string? value, Encoding encoding, bool cutText = false)
     {
         var text = value?.Trim() ?? string.Empty;
         var isNull = value is null || (field.Type != 'C' && text.Length == 0);
@@ -237,6 +239,8 @@ internal static class ShapefileAttributeWriter
                 break;
             default:
                 var encoded = encoding.GetBytes(value ?? string.Empty);
+                for (var length = Math.Min(value?.Length ?? 0, field.Width + 1); cutText && encoded.Length > field.Width; )
+                    encoded = encoding.GetBytes(value![..(length -= char.IsLowSurrogate(value[length - 1]) ? 2 : 1)]);
                 if (encoded.Length > field.Width)
                     throw new GdbEditException($"Shapefile 字段 [{field.Name}] 最多 {field.Width} 字节，值过长。");
                 var padded = new byte[field.Width];

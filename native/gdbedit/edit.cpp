@@ -2,6 +2,8 @@
 // once (OpenFileGDB update mode); the C# compensates a failed batch by calling SetField again with
 // the old values, so no GDAL transaction is used.
 #include "common.h"
+#include <cerrno>
+#include <cstdlib>
 #include <cstring>
 #include <unistd.h>
 
@@ -11,6 +13,24 @@ namespace {
 struct Editor {
     GDALDatasetH ds = nullptr;
 };
+
+// OGR_F_SetFieldString clamps or cuts a number that its field cannot hold instead of failing.
+bool FitsField(OGRFieldDefnH defn, const char* value) {
+    OGRFieldType type = OGR_Fld_GetType(defn);
+    char* end = nullptr;
+    errno = 0;
+    if (type == OFTInteger || type == OFTInteger64) {
+        long long n = strtoll(value, &end, 10);
+        if (type == OFTInteger && (n < INT32_MIN || n > INT32_MAX)) return false;
+        if (OGR_Fld_GetSubType(defn) == OFSTInt16 && (n < INT16_MIN || n > INT16_MAX)) return false;
+    } else if (type == OFTReal) {
+        strtod(value, &end);
+    } else {
+        return true;
+    }
+    while (end != value && (*end == ' ' || *end == '\t')) end++;
+    return errno != ERANGE && end != value && *end == '\0';
+}
 
 }  // namespace
 
@@ -64,6 +84,10 @@ GDBEDIT_API int32_t GdbEdit_SetField(void* h, const char* layerName, int64_t fid
     int32_t rc = 0;
     if (value == nullptr || (*value == '\0' && type != OFTString)) {
         OGR_F_SetFieldNull(f, field);
+    } else if (!FitsField(OGR_F_GetFieldDefnRef(f, field), value)) {
+        OGR_F_Destroy(f);
+        PutText(err, errSize, std::string("value does not fit field ") + fieldName + ": " + value);
+        return 5;
     } else {
         OGR_F_SetFieldString(f, field, value);
     }

@@ -218,6 +218,63 @@ public sealed class GdbEditNativeTests : IDisposable
     }
 
     [Fact]
+    public void Shapefile_dates_and_names_the_gdb_writer_rewrites_export_to_gdb()
+    {
+        var dated = TestData.FeatureCollection(32650,
+            """{"type":"Feature","properties":{"name":"a","visited":"2024-01-15"},"geometry":{"type":"Point","coordinates":[500000,3000000]}}""");
+        foreach (var name in new[] { "site-points", "gdb_sites" })
+        {
+            var source = _data.Ogr2Ogr(dated, "ESRI Shapefile", _data.PathOf(name + ".shp"));
+            using (var shp = Kernel.Open(source))
+                Export(shp, new ExportRequestDescriptor(PreviewerExportScope.Layer, source, _data.PathOf(name + ".gdb"),
+                    PreviewerExportFormat.FileGdb, 0, name, name));
+            using var output = Kernel.Open(_data.PathOf(name + ".gdb"));
+            Assert.Equal(new[] { "name:4", "visited:11" }, FieldSignature(output.GetLayers().Single()));
+            Assert.Equal("2024/01/15 00:00:00", output.ReadFeatures(0, 2, false, 0)[0].Values[1]);
+        }
+        using var written = Kernel.Open(_data.PathOf("gdb_sites.gdb"));
+        Assert.Equal("_gdb_sites", written.GetLayers().Single().Name);
+    }
+
+    [Fact]
+    public void Export_to_shp_cuts_text_longer_than_the_dbf_field()
+    {
+        var note = string.Concat(Enumerable.Repeat("注记abcdefgh", 24));
+        var gdb = _data.Ogr2Ogr(TestData.FeatureCollection(32650,
+                """{"type":"Feature","properties":{"NOTE":""" + "\"" + note + "\"" + """},"geometry":{"type":"Point","coordinates":[500000,3000000]}}"""),
+            "OpenFileGDB", _data.PathOf("long.gdb"), "-nln", "long");
+        using (var session = Kernel.Open(gdb))
+            Export(session, new ExportRequestDescriptor(PreviewerExportScope.Layer, gdb, _data.PathOf("long.shp"),
+                PreviewerExportFormat.Shapefile, 0, "long"));
+        using var output = Kernel.Open(_data.PathOf("long.shp"));
+        var value = output.ReadFeatures(0, 1, false, 0)[0].Values[0]!;
+        Assert.StartsWith(value, note);
+        Assert.InRange(System.Text.Encoding.UTF8.GetByteCount(value), 252, 254);
+    }
+
+    [Fact]
+    public void A_gdb_integer_edit_that_does_not_fit_rejects_the_change_set_and_leaves_the_file_unchanged()
+    {
+        using (var s = Kernel.Open(_gdb))
+        {
+            var result = s.ApplyAttributeChangeSet(new AttributeChangeSetDescriptor(Guid.NewGuid(), IndexOf(s, "pts"), "pts", "", new[]
+            {
+                new AttributeRowChangeDescriptor(2, "", new[]
+                {
+                    new AttributeFieldChangeDescriptor("NAME", new AttributeValueDescriptor(AttributeValueKind.String, "b"),
+                        new AttributeValueDescriptor(AttributeValueKind.String, "乙")),
+                    new AttributeFieldChangeDescriptor("CODE", new AttributeValueDescriptor(AttributeValueKind.Int64, "2"),
+                        new AttributeValueDescriptor(AttributeValueKind.Int64, "3000000000")),
+                }),
+            }));
+            Assert.Equal(AttributeCommitStatus.RolledBack, result.Status);
+        }
+
+        using var reopened = Kernel.Open(_gdb);
+        Assert.Equal(new[] { "b", "2" }, reopened.ReadFeaturesByFids(IndexOf(reopened, "pts"), new[] { 2L }).Single().Values.Take(2));
+    }
+
+    [Fact]
     public void Export_to_gdb_keeps_coordinates_finer_than_the_default_grid()
     {
         // OpenFileGDB snaps projected coordinates to a 1e-4 grid by default; the writer must pick a finer one.
