@@ -682,6 +682,10 @@ public partial class GdbSpatialPreviewControl : UserControl
                             }
                             if (rememberPrebuildKey)
                                 RememberAutomaticPrebuildKey(key);
+                            // The progress reports left the stage at Refining; it returns to
+                            // complete once the build ends while the same layer is current.
+                            if (ReferenceEquals(_current, frame.SourceLayer))
+                                SetRenderStage(RenderStage.Complete);
                         });
                     });
                 });
