@@ -184,6 +184,9 @@ internal sealed partial class SymbologyDialogV2
     private void SelectRenderer(SymbologyRendererKind kind)
     {
         bool created = false;
+        // A running analysis belongs to the renderer being left; its late result must not
+        // replace this one.
+        _analysisCancellation?.Cancel();
         _switchingRenderer = true;
         try
         {

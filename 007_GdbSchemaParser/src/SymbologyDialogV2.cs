@@ -157,6 +157,9 @@ internal sealed partial class SymbologyDialogV2 : Window
         _rendererCache[KindOf(_working.Renderer)] = _working.Renderer;
         BuildUi();
         SelectRenderer(KindOf(_working.Renderer));
+        // Result is the live working document, so an analysis still running must not change it
+        // after the dialog closes.
+        Closed += (_, _) => _analysisCancellation?.Cancel();
     }
 
     /// <summary>
