@@ -335,20 +335,19 @@ public partial class GdbSpatialPreviewControl : UserControl
 	}
 
 	/// <summary>
-	/// Decides at layer activation whether a valid label cache exists for the fit-to-extent view.
-	/// If so, it returns an empty overview frame that carries only the layer extent. cachePath is
-	/// filled as soon as it is computed, so it is set even when the file is then missing or
-	/// invalid.
+	/// The label cache key of the fit-to-extent view an activation opens at. The viewport is the
+	/// one the render derives for that view, so TryAddPersistentAnnotationCacheOverlay reads the
+	/// same file; the automatic prebuild writes it.
 	/// </summary>
-	private bool TryCreatePersistentAnnotationActivationFrame(
-		LayerActivationEventArgs activation,
-		out GeometryData frame,
-		out string cachePath)
+	private bool TryBuildAnnotationActivationCacheKey(
+		LayerActivationEventArgs? activation,
+		out AnnotationLabelCacheExpectedKey expectedKey,
+		out LayerDescriptor descriptor)
 	{
-		frame = new GeometryData();
-		cachePath = string.Empty;
+		expectedKey = null!;
+		descriptor = null!;
 		if (!IsAnnotationLayer(activation) ||
-			activation.LayerMetadata is null ||
+			activation!.LayerMetadata is null ||
 			string.IsNullOrWhiteSpace(activation.GdbPath) ||
 			!activation.LayerMetadata.Extent.IsValid)
 		{
@@ -364,10 +363,31 @@ public partial class GdbSpatialPreviewControl : UserControl
 		var fitScale = Math.Min(Math.Max(viewW - 48, 50) / dataW, Math.Max(viewH - 48, 50) / dataH);
 		var scaleDenominator = EstimateScaleDenominator(fitScale);
 		if (scaleDenominator <= 0) return false;
-		var descriptor = BuildAnnotationLayerDescriptor(activation, activation.LayerMetadata);
-		// Uses the overload taking view size rather than a viewport, so this key may not match the
-		// one TryAddPersistentAnnotationCacheOverlay later derives from the live viewport.
-		var expectedKey = BuildAnnotationLabelCacheExpectedKey(activation.GdbPath!, descriptor, activation.LayerMetadata, scaleDenominator, viewW, viewH);
+		descriptor = BuildAnnotationLayerDescriptor(activation, activation.LayerMetadata);
+		expectedKey = BuildAnnotationLabelCacheExpectedKey(activation.GdbPath!, descriptor, activation.LayerMetadata, scaleDenominator,
+			BuildScreenViewport((extent.MinX + extent.MaxX) / 2.0, (extent.MinY + extent.MaxY) / 2.0, fitScale, viewW, viewH));
+		return true;
+	}
+
+	/// <summary>
+	/// Decides at layer activation whether a valid label cache exists for the fit-to-extent view.
+	/// If so, it returns an empty overview frame that carries only the layer extent. cachePath is
+	/// filled as soon as it is computed, so it is set even when the file is then missing or
+	/// invalid.
+	/// </summary>
+	private bool TryCreatePersistentAnnotationActivationFrame(
+		LayerActivationEventArgs activation,
+		out GeometryData frame,
+		out string cachePath)
+	{
+		frame = new GeometryData();
+		cachePath = string.Empty;
+		if (!TryBuildAnnotationActivationCacheKey(activation, out var expectedKey, out _))
+		{
+			return false;
+		}
+
+		var extent = activation.LayerMetadata!.Extent;
 		cachePath = BuildAnnotationLabelCachePath(expectedKey);
 		if (!File.Exists(cachePath)) return false;
 		try

@@ -523,26 +523,23 @@ public partial class GdbSpatialPreviewControl : UserControl
         int width = 0;
         int height = 0;
         bool captured = false;
-        LayerActivationEventArgs? annotation = null;
-        long scaleDenominator = 0;
+        string? annotationPath = null;
+        AnnotationLabelCacheExpectedKey? annotationKey = null;
+        LayerDescriptor? annotationLayer = null;
         Dispatcher.Invoke(() =>
         {
-            // An annotation layer builds its label cache for the current view instead, captured as
-            // TryBuildAutomaticPrebuildKey captures it.
-            if (IsAnnotationLayer(_current) && _current!.LayerMetadata != null)
+            // An annotation layer builds the label cache that its next activation reads.
+            if (TryBuildAnnotationActivationCacheKey(_current, out annotationKey, out annotationLayer))
             {
-                annotation = _current;
-                captured = TryCaptureCurrentAnnotationCacheViewport(out viewport, out scaleDenominator, out _, out _);
+                annotationPath = _current!.GdbPath;
                 return;
             }
             layers = GetNativeRasterLayers(_data).Where(IsPointLinePolygonLayer).ToArray();
             captured = TryCaptureCurrentNativeViewport(out viewport, out scale, out width, out height);
         }, System.Windows.Threading.DispatcherPriority.Normal, token);
-        if (annotation != null && captured && !string.IsNullOrWhiteSpace(annotation.GdbPath))
+        if (annotationKey != null)
         {
-            var annotationLayer = BuildAnnotationLayerDescriptor(annotation, annotation.LayerMetadata!);
-            var expectedKey = BuildAnnotationLabelCacheExpectedKey(annotation.GdbPath, annotationLayer, annotation.LayerMetadata!, scaleDenominator, viewport);
-            var prebuild = PrebuildAnnotationLabelCache(annotation.GdbPath, annotationLayer, expectedKey, BuildAnnotationLabelCachePath(expectedKey), token);
+            var prebuild = PrebuildAnnotationLabelCache(annotationPath!, annotationLayer!, annotationKey, BuildAnnotationLabelCachePath(annotationKey), token);
             return new PreviewNativeLayerCacheResult(true, false, $"注记显示缓存预构建完成：{prebuild.ElapsedMilliseconds:N0}ms，labels={prebuild.LabelCount:N0}，path={Path.GetFileName(prebuild.CachePath)}");
         }
         if (layers.Count == 0 || !captured)

@@ -59,6 +59,8 @@ internal sealed partial class SymbologyDialogV2 : Window
                 classCount,
                 _working.Renderer);
             var result = await _analysisService.AnalyzeAsync(request, _analysisCancellation.Token);
+            // A result that ends after the user switched renderer belongs to the renderer left.
+            if (KindOf(_working.Renderer) != kind) { _status.Text = string.Empty; return; }
             _status.Text = result.Status;
             // A failed result or a missing renderer changes only the status text; the working
             // renderer, cache and editor stay untouched.
