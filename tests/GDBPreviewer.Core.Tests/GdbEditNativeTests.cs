@@ -217,23 +217,34 @@ public sealed class GdbEditNativeTests : IDisposable
         Assert.Equal(new[] { "NAME:4", "CODE:0", "VAL:2" }, FieldSignature(fromShp.GetLayers().Single()));
     }
 
-    [Fact]
-    public void Shapefile_dates_and_names_the_gdb_writer_rewrites_export_to_gdb()
+    private const string Dated = """
+        {"type":"Feature","properties":{"name":"a","count":3,"visited":"2024-01-15"},"geometry":{"type":"Point","coordinates":[500000,3000000]}}
+        """;
+
+    private string ExportShapefileToGdb(string name)
     {
-        var dated = TestData.FeatureCollection(32650,
-            """{"type":"Feature","properties":{"name":"a","visited":"2024-01-15"},"geometry":{"type":"Point","coordinates":[500000,3000000]}}""");
-        foreach (var name in new[] { "site-points", "gdb_sites" })
-        {
-            var source = _data.Ogr2Ogr(dated, "ESRI Shapefile", _data.PathOf(name + ".shp"));
-            using (var shp = Kernel.Open(source))
-                Export(shp, new ExportRequestDescriptor(PreviewerExportScope.Layer, source, _data.PathOf(name + ".gdb"),
-                    PreviewerExportFormat.FileGdb, 0, name, name));
-            using var output = Kernel.Open(_data.PathOf(name + ".gdb"));
-            Assert.Equal(new[] { "name:4", "visited:11" }, FieldSignature(output.GetLayers().Single()));
-            Assert.Equal("2024/01/15 00:00:00", output.ReadFeatures(0, 2, false, 0)[0].Values[1]);
-        }
-        using var written = Kernel.Open(_data.PathOf("gdb_sites.gdb"));
-        Assert.Equal("_gdb_sites", written.GetLayers().Single().Name);
+        var source = _data.Ogr2Ogr(TestData.FeatureCollection(32650, Dated), "ESRI Shapefile", _data.PathOf(name + ".shp"));
+        using (var shp = Kernel.Open(source))
+            Export(shp, new ExportRequestDescriptor(PreviewerExportScope.Layer, source, _data.PathOf(name + ".gdb"),
+                PreviewerExportFormat.FileGdb, 0, name, name));
+        return _data.PathOf(name + ".gdb");
+    }
+
+    [Fact]
+    public void Shapefile_dates_export_to_gdb_as_date_times()
+    {
+        using var output = Kernel.Open(ExportShapefileToGdb("src"));
+        Assert.Equal(new[] { "name:4", "count:0", "visited:11" }, FieldSignature(output.GetLayers().Single()));
+        Assert.Equal("2024/01/15 00:00:00", output.ReadFeatures(0, 3, false, 0)[0].Values[2]);
+    }
+
+    [Theory]
+    [InlineData("site-points", "site_points")]
+    [InlineData("gdb_sites", "_gdb_sites")]
+    public void Layer_names_the_gdb_writer_rewrites_export_under_the_rewritten_name(string name, string written)
+    {
+        using var output = Kernel.Open(ExportShapefileToGdb(name));
+        Assert.Equal(written, output.GetLayers().Single().Name);
     }
 
     [Fact]
