@@ -13,7 +13,7 @@ public sealed class PersonalGdbPreviewerModule : IPreviewerModule
 {
     public string Id => "personal-gdb-mdb";
     public string DisplayName => "Personal Geodatabase";
-    public PreviewerDataSourceKind Kind => PreviewerDataSourceKind.PersonalGeodatabase;
+    public PreviewerDataSourceKind Kind => PreviewerDataSourceKind.PersonalGdbMdb;
     public bool CanOpen(string path)
     {
         var resolved = GdbPathResolver.Resolve(path);
