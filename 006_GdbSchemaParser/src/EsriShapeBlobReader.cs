@@ -118,7 +118,7 @@ static class EsriShapeBlobReader
                 _ => null
             };
         }
-        catch (Exception ex) when (ex is ArgumentOutOfRangeException or IndexOutOfRangeException)
+        catch (Exception ex) when (ex is ArgumentException or IndexOutOfRangeException)
         {
             // Only out-of-range reads, including the part-count guard in ReadPartHeader, become
             // null; any other exception propagates.
