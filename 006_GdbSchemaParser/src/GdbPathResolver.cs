@@ -48,10 +48,10 @@ internal static class GdbPathResolver
         var gdbDirs = EnumerateGdbDirectories(root, maxDepth).ToList();
         if (gdbDirs.Count == 0) return null;
 
-        // Unambiguous only: a candidate with recognizable FileGDB contents wins; otherwise
+        // Unambiguous only: a sole candidate with recognizable FileGDB contents wins; otherwise
         // a single nested .gdb is selected. Multiple candidates are never guessed.
-        var withContents = gdbDirs.FirstOrDefault(IsLikelyFileGdb);
-        if (!string.IsNullOrWhiteSpace(withContents)) return withContents;
+        var withContents = gdbDirs.Where(IsLikelyFileGdb).ToList();
+        if (withContents.Count == 1) return withContents[0];
         return gdbDirs.Count == 1 ? gdbDirs[0] : null;
     }
 

@@ -39,6 +39,13 @@ public sealed class KernelRoutingTests : IDisposable
         Assert.Null(kernel.ResolveModule(Path.Combine(_root, "missing.shp")));
         Assert.Throws<PreviewerKernelException>(() => kernel.Open(""));
         Assert.Throws<PreviewerKernelException>(() => kernel.Open(txt));
+
+        // A .gdb folder without tables resolves to a nested .gdb only while just one holds tables.
+        var first = Directory.CreateDirectory(Path.Combine(gdb, "first.gdb")).FullName;
+        File.WriteAllBytes(Path.Combine(first, "gdb"), [0]);
+        Assert.Equal(first, GdbSchemaParser.GdbPathResolver.Resolve(gdb));
+        File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(gdb, "second.gdb")).FullName, "gdb"), [0]);
+        Assert.Equal(gdb, GdbSchemaParser.GdbPathResolver.Resolve(gdb));
     }
 
     [Fact]
