@@ -49,10 +49,12 @@ public sealed class GdbPreviewNativeSession : IDisposable
         int layerIndex,
         out string errorMessage)
     {
-        return GdbPreviewNative.BuildLayerStore(
+        var built = GdbPreviewNative.BuildLayerStore(
             _handle,
             layerIndex,
             out errorMessage);
+        GC.KeepAlive(this);
+        return built;
     }
 
     public bool TryGetLayerStoreStats(
@@ -82,7 +84,7 @@ public sealed class GdbPreviewNativeSession : IDisposable
         int flags,
         out NativeViewportLazyStats result)
     {
-        return GdbPreviewNative.TryBuildViewportLazyStore(
+        var built = GdbPreviewNative.TryBuildViewportLazyStore(
             this,
             layerIndex,
             minX,
@@ -95,6 +97,8 @@ public sealed class GdbPreviewNativeSession : IDisposable
             tileSize,
             flags,
             out result);
+        GC.KeepAlive(this);
+        return built;
     }
 
     public bool TryQueryViewportLazyStats(
@@ -129,6 +133,7 @@ public sealed class GdbPreviewNativeSession : IDisposable
     public void ClearViewportLazyStore(int layerIndex)
     {
         GdbPreviewNative.ClearViewportLazyStore(_handle, layerIndex);
+        GC.KeepAlive(this);
     }
 
     public bool TryQueryStoreParity(
@@ -173,6 +178,7 @@ public sealed class GdbPreviewNativeSession : IDisposable
     public void ClearLayerStore(int layerIndex)
     {
         GdbPreviewNative.ClearLayerStore(_handle, layerIndex);
+        GC.KeepAlive(this);
     }
 
     public void Dispose()
