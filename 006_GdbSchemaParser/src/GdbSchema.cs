@@ -127,7 +127,7 @@ internal static class MdbTextCodec
         error = null;
         try
         {
-            encodedLength = Encode(kind, existingRawBytes!, value, "预检").Length;
+            encodedLength = Encode(kind, existingRawBytes ?? Array.Empty<byte>(), value, "预检").Length;
             return true;
         }
         catch (Exception ex)
@@ -360,12 +360,16 @@ internal static class MdbTextCodec
             return false;
         }
 
+        if (HasLoneSurrogate(text))
+        {
+            return false;
+        }
+
         var readable = 0;
         var suspicious = 0;
         foreach (var ch in text)
         {
             if (ch == '\uFFFD' ||
-                char.IsSurrogate(ch) ||
                 (char.IsControl(ch) && !char.IsWhiteSpace(ch)))
             {
                 return false;
@@ -373,6 +377,7 @@ internal static class MdbTextCodec
 
             var category = CharUnicodeInfo.GetUnicodeCategory(ch);
             if (IsCjk(ch) ||
+                char.IsSurrogate(ch) ||
                 char.IsLetterOrDigit(ch) ||
                 char.IsWhiteSpace(ch) ||
                 category == UnicodeCategory.DecimalDigitNumber ||
@@ -387,6 +392,25 @@ internal static class MdbTextCodec
         }
 
         return readable > 0 || suspicious == 0;
+    }
+
+    private static bool HasLoneSurrogate(string text)
+    {
+        for (var i = 0; i < text.Length; i++)
+        {
+            if (char.IsHighSurrogate(text[i]) && i + 1 < text.Length && char.IsLowSurrogate(text[i + 1]))
+            {
+                i++;
+                continue;
+            }
+
+            if (char.IsSurrogate(text[i]))
+            {
+                return true;
+            }
+        }
+
+        return false;
     }
 
     /// <summary>
@@ -486,15 +510,15 @@ internal static class MdbTextCodec
                 asciiLow++;
             }
 
-            // A high byte from 0x34 to 0x9F is counted as CJK, and a high byte from 0x20 to 0x7E
-            // as controlish; the CJK test passes only when at least half the units are CJK and
+            // A high byte from 0x34 to 0x9F is counted as CJK, and any other high byte from 0x20 to
+            // 0x7E as controlish; the CJK test passes only when at least half the units are CJK and
             // fewer than a third are controlish.
             if (high is >= 0x34 and <= 0x9F)
             {
                 cjk++;
             }
 
-            if (high is >= 0x20 and <= 0x7E)
+            else if (high is >= 0x20 and <= 0x7E)
             {
                 controlish++;
             }
