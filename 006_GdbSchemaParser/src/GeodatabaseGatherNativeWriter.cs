@@ -80,7 +80,7 @@ public static class GeodatabaseGatherNativeWriter
                     // Source FIDs are kept when any exported item from the same source is a
                     // raster, or is a closed relationship whose definition XML mentions
                     // REL_OBJECTID.
-                    bool preserve = exports.Any(x => x.SourcePath.Equals(item.SourcePath, StringComparison.OrdinalIgnoreCase) && x.Kind is GeodatabaseObjectKind.Raster or GeodatabaseObjectKind.ClosedGeodatabaseRelationship && x.SourceDefinitionXml.Contains("REL_OBJECTID", StringComparison.OrdinalIgnoreCase));
+                    bool preserve = exports.Any(x => x.SourcePath.Equals(item.SourcePath, StringComparison.OrdinalIgnoreCase) && (x.Kind == GeodatabaseObjectKind.Raster || (x.Kind == GeodatabaseObjectKind.ClosedGeodatabaseRelationship && x.SourceDefinitionXml.Contains("REL_OBJECTID", StringComparison.OrdinalIgnoreCase))));
                     // .mdb sources are written by MdbExporter directly into the open dataset,
                     // which bypasses the native copy and its return-code check here.
                     if (item.SourcePath.EndsWith(".mdb", StringComparison.OrdinalIgnoreCase)) MdbExporter.WriteMdbLayerIntoOpenGdb(dataset, item.SourcePath, SourceNative(item), item.TargetName);
