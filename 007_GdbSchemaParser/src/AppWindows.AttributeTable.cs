@@ -519,7 +519,8 @@ internal sealed partial class AttributeTableWindow
     {
         // Takes the laid-out width before collapsing and remembers it so reopening restores the
         // user's drag; an actual width of 1 or less means it was never laid out, so the stored
-        // width is used.
+        // width is used. MinWidth drops by the width it grew by when the panel was expanded.
+        var grownWidth = _previewColumnWidth + _previewSplitter.Width;
         var previousPreviewWidth = _previewColumn.ActualWidth > 1
             ? _previewColumn.ActualWidth
             : _previewColumnWidth;
@@ -539,7 +540,7 @@ internal sealed partial class AttributeTableWindow
             var narrowing = previousPreviewWidth + _previewSplitter.Width;
             // MinWidth is reduced first so the narrower Width is not held up by the old minimum;
             // both are clamped, MinWidth at 0 and Width at MinWidth.
-            MinWidth = Math.Max(0, MinWidth - narrowing);
+            MinWidth = Math.Max(0, MinWidth - grownWidth);
             Width = Math.Max(MinWidth, Width - narrowing);
         }
     }
