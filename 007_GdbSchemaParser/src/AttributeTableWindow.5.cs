@@ -649,12 +649,14 @@ internal sealed partial class AttributeTableWindow : Window
 
     /// <summary>
     /// Several session events that arrive before the dispatcher runs are merged into one callback.
-    /// That callback uses the latest change kind and refreshes the grid once.
+    /// That callback uses the latest change kind, or Committed when a commit is among them, and
+    /// refreshes the grid once.
     /// </summary>
     private void EditSession_Changed(object sender, AttributeEditSessionChangedEventArgs e)
     {
         // 把数据投影与单元格刷新合并到同一次 Dispatcher 回调中执行。
-        _pendingSharedSessionChangeKind = e.Kind;
+        if (!_sharedSessionProjectionQueued || _pendingSharedSessionChangeKind != AttributeEditSessionChangeKind.Committed)
+            _pendingSharedSessionChangeKind = e.Kind;
         // Committed edits are captured only for a Committed event. They are kept until the queued
         // callback has used them.
         if (e.Kind == AttributeEditSessionChangeKind.Committed)
