@@ -109,7 +109,7 @@ internal sealed partial class AttributeTableWindow : Window
             UpdateRowLimitText(truncated);
 
             _baseStatusText = baseStatusText + truncationSuffix;
-            _baseStatusForeground = truncated ? Theme.Warning : Theme.TextSecondary;
+            _baseStatusForeground = !_isPagedMode && truncated ? Theme.Warning : Theme.TextSecondary;
 
             // Recovered edits and the edit-session projection are applied before sorting and
             // binding, so the first rendered view already shows them.
