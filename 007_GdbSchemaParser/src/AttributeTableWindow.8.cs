@@ -58,17 +58,21 @@ internal sealed partial class AttributeTableWindow : Window
 
         // Any exception while opening the source or listing layers is swallowed, so that step
         // failing still leads to the feature-stream read rather than to an error.
+        bool usePagedRead = false;
         try
         {
             using IDataSourceSession session = PreviewerRuntime.Kernel.Open(_gdbPath);
             var layers = ((IDataSourceCatalogSession)session).GetLayers();
             if (_layerIndex >= 0 && _layerIndex < layers.Count && ShouldUsePagedAttributeRead(layers[_layerIndex].FeatureCount))
-                return ReadPagedAttributeData(0, progress, cancellationToken);
+                usePagedRead = true;
         }
         catch
         {
             // 回退到 FeatureStream 读取路径。
         }
+
+        if (usePagedRead)
+            return ReadPagedAttributeData(0, progress, cancellationToken);
 
         return ReadFeatureStreamData(table, fields, numericFieldNames, fieldMetadata, progress, cancellationToken);
     }
