@@ -696,7 +696,10 @@ internal sealed partial class AttributeTableWindow : Window
             _selectedFieldNames.Clear();
             _activeFieldName = null;
             _columnSelectionAnchorFieldName = null;
+            _focusedPreviewRow = null;
+            _focusedPreviewRows.Clear();
             RefreshGridView();
+            RefreshPreviewForSelectionIfOpen();
             _statusText!.Text = $"已清除选择，共 {_fullTable.Rows.Count:N0} 条记录";
             _statusText.Foreground = Theme.TextSecondary;
             return;
@@ -726,7 +729,10 @@ internal sealed partial class AttributeTableWindow : Window
 
         _activeFieldName = fieldNames.FirstOrDefault();
         _columnSelectionAnchorFieldName = _activeFieldName;
+        _focusedPreviewRow = null;
+        _focusedPreviewRows.Clear();
         RefreshGridView();
+        RefreshPreviewForSelectionIfOpen();
         _statusText!.Text = $"已全选当前视图：{rows.Count:N0} 行、{fieldNames.Count:N0} 个字段";
         _statusText.Foreground = Theme.TextSecondary;
     }

@@ -100,7 +100,13 @@ namespace GdbSchemaParser
                     _selectedRows.Add(row);
             }
 
+            _focusedPreviewRow = null;
+            _focusedPreviewRows.Clear();
             RefreshGridView();
+            if (IsPreviewPanelOpen)
+            {
+                LoadSelectedRowPreview();
+            }
             _statusText.Text = $"已切换选择：已选择 {_selectedRows.Count:N0} / {_fullTable.Rows.Count:N0} 条";
             _statusText.Foreground = Theme.TextSecondary;
         }
