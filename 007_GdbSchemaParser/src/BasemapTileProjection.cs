@@ -167,10 +167,10 @@ internal static class BasemapTileProjection
         const double earthEquatorMeters = 40075016.6855785;
         const double webMercatorMetersPerPixelAtZoomZero = earthEquatorMeters / TileSize;
         const double geographicDegreesPerPixelAtZoomZero = 360.0 / TileSize;
-        const double tiandituGeographicDegreesPerPixelAtZoomZero = 180.0 / TileSize;
+        const double tiandituGeographicDegreesPerPixelAtZoomZero = 360.0 / TileSize;
 
         // Geographic viewports measure in degrees, so this value is in degrees per pixel: 1.40625
-        // for the Mercator grid in degrees and 0.703125 for TiandituGeographic.
+        // for both the Mercator grid in degrees and TiandituGeographic.
         var metersPerPixelAtZoomZero = tileMatrixSet == BasemapTileMatrixSet.TiandituGeographic
             ? tiandituGeographicDegreesPerPixelAtZoomZero
             : mode == BasemapViewportCrs.WebMercator
