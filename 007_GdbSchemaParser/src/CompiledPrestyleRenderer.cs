@@ -146,6 +146,11 @@ internal sealed class CompiledPrestyleRenderer
         // Values outside the range are clamped to the ramp ends; with Minimum 0 and Maximum 100, a
         // value of 25 gives t = 0.25.
         double t = Math.Clamp((value - renderer.Minimum) / (renderer.Maximum - renderer.Minimum), 0, 1);
+        if (double.IsNaN(t))
+        {
+            t = 0;
+        }
+
         SymbolDefinition symbol = renderer.BaseSymbol.Clone();
         string color = InterpolateRamp(renderer.Colors, t);
         ApplyPrimaryColor(symbol, color);
@@ -172,6 +177,11 @@ internal sealed class CompiledPrestyleRenderer
         }
 
         double t = Math.Clamp((value - renderer.MinimumValue) / (renderer.MaximumValue - renderer.MinimumValue), 0, 1);
+        if (double.IsNaN(t))
+        {
+            t = 0;
+        }
+
         // The square root makes symbol area, not diameter, grow with the value: sizes 4 to 20 with
         // t = 0.25 give 4 + 16 × 0.5 = 12.
         double size = renderer.MinimumSize + (renderer.MaximumSize - renderer.MinimumSize) * Math.Sqrt(t);
