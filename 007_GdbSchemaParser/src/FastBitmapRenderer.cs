@@ -1255,8 +1255,9 @@ internal sealed class FastBitmapRenderer
     }
 
     /// <summary>
-    /// Walks the Bresenham path and stamps a disc of radius half at every step, keeping only rows
-    /// inside the band. Horizontal clipping is left to SetPixel. Widths 1 and 2 give half 0 and use
+    /// Walks the Bresenham path and gathers, for each row inside the band, the span covered by a
+    /// disc of radius half at every step, then paints each pixel of that span once. Horizontal
+    /// clipping is left to SetPixel. Widths 1 and 2 give half 0 and use
     /// the clipped one-pixel line instead. Width 5 gives half 2, and width 4 draws the same as
     /// width 3.
     /// </summary>
@@ -1277,6 +1278,13 @@ internal sealed class FastBitmapRenderer
         int sx = x0 < x1 ? 1 : -1;
         int sy = y0 < y1 ? 1 : -1;
         int err = dx - dy;
+        int top = Math.Max(bandY0, Math.Min(y0, y1) - half);
+        int bottom = Math.Min(bandY1 - 1, Math.Max(y0, y1) + half);
+        if (top > bottom) return;
+        var spanMin = new int[bottom - top + 1];
+        var spanMax = new int[bottom - top + 1];
+        Array.Fill(spanMin, int.MaxValue);
+        Array.Fill(spanMax, int.MinValue);
         while (true)
         {
             for (int ay = -half; ay <= half; ay++)
@@ -1286,7 +1294,11 @@ internal sealed class FastBitmapRenderer
                 for (int ax = -half; ax <= half; ax++)
                 {
                     if (ax * ax + ay * ay <= half * half)
-                        SetPixel(x0 + ax, y, paint.R, paint.G, paint.B, paint.A);
+                    {
+                        int x = x0 + ax;
+                        if (x < spanMin[y - top]) spanMin[y - top] = x;
+                        if (x > spanMax[y - top]) spanMax[y - top] = x;
+                    }
                 }
             }
             if (x0 == x1 && y0 == y1) break;
@@ -1294,6 +1306,9 @@ internal sealed class FastBitmapRenderer
             if (e2 > -dy) { err -= dy; x0 += sx; }
             if (e2 < dx) { err += dx; y0 += sy; }
         }
+        for (int y = top; y <= bottom; y++)
+            for (int x = spanMin[y - top]; x <= spanMax[y - top]; x++)
+                SetPixel(x, y, paint.R, paint.G, paint.B, paint.A);
     }
 
     private bool DrawLineBand(int x0, int y0, int x1, int y1,
