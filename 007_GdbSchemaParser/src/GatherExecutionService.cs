@@ -814,8 +814,8 @@ internal static class GatherExecutionService
         return simple switch
         {
             1 or 4 => 1,
-            2 or 5 or 8 or 9 or 11 or 12 => 2,
-            3 or 6 or 10 or 15 or 16 or 17 => 3,
+            2 or 5 or 8 or 9 or 11 => 2,
+            3 or 6 or 10 or 12 or 15 or 16 or 17 => 3,
             _ => 4
         };
     }
