@@ -977,6 +977,7 @@ internal static class GdbReadNative
             // 3, so FIDs 1, 4, 7, ... are tried until 300 rows are collected; when maxFeatures
             // exceeds featureCount the step is 1.
             var step = Math.Max(1, featureCount / maxFeatures);
+            var seenFids = new HashSet<long>();
             // FIDs start at 1 except for a single-feature layer, where 0 is tried first; the bound
             // is featureCount inclusive, so with featureCount 1 both 0 and 1 are tried.
             for (long fid = featureCount > 1 ? 1 : 0; fid <= featureCount && list.Count < maxFeatures; fid += step)
@@ -984,8 +985,9 @@ internal static class GdbReadNative
                 // Exact FID matching is turned off so the row carries whatever feature the library
                 // returns; if the FID itself fails, the one just below it is tried, covering
                 // sources that number from 0.
-                if (TryReadFeatureByFid(h, layerIndex, fid, out var row, false) ||
-                    (fid > 0 && TryReadFeatureByFid(h, layerIndex, fid - 1, out row, false)))
+                if ((TryReadFeatureByFid(h, layerIndex, fid, out var row, false) ||
+                    (fid > 0 && TryReadFeatureByFid(h, layerIndex, fid - 1, out row, false))) &&
+                    seenFids.Add(row.Fid))
                     list.Add(row);
             }
         }

@@ -509,6 +509,7 @@ internal static class GdbReadNative
             // give step 10 and targets 1, 11, 21 … 991. A one-feature layer starts at 0, so FID 0
             // is tried first.
             long start = featureCount > 1 ? 1 : 0;
+            var seenFids = new HashSet<long>();
             // The loop ends at featureCount or once maxFeatures rows are collected, whichever
             // comes first; a target with no readable feature adds nothing, so fewer rows can come
             // back.
@@ -516,8 +517,9 @@ internal static class GdbReadNative
             {
                 // With requireExactFid off, a row whose actual FID differs from the target is
                 // still accepted and keeps the FID actually read.
-                if (TryReadFeatureByFid(h, layerIndex, target, out FeatureRow row, false) ||
-                    (target > 0 && TryReadFeatureByFid(h, layerIndex, target - 1, out row, false)))
+                if ((TryReadFeatureByFid(h, layerIndex, target, out FeatureRow row, false) ||
+                    (target > 0 && TryReadFeatureByFid(h, layerIndex, target - 1, out row, false))) &&
+                    seenFids.Add(row.Fid))
                 {
                     rows.Add(row);
                 }
@@ -601,7 +603,7 @@ internal static class GdbReadNative
         int rc = GdbEdit_ExportFeatures(
             Utf8(srcPath), Utf8(srcLayerName),
             fidArr, fidCount,
-            Utf8(destPath), Utf8(destFormat!),
+            Utf8(destPath), destFormat == null ? null : Utf8(destFormat),
             string.IsNullOrEmpty(outLayerName) ? null : Utf8(outLayerName!),
             err, err.Length);
         // Any nonzero code becomes a GdbEditException carrying the code and the native message.

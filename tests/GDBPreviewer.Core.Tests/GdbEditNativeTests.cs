@@ -119,6 +119,7 @@ public sealed class GdbEditNativeTests : IDisposable
         Assert.Equal(new long[] { 0, 1, 2 }, shp.ReadFeatures(0, 3, false, 0).Select(row => row.Fid));
         Assert.Equal(new[] { "甲", "1" }, shp.ReadFeaturesByFids(0, new long[] { 0 }).Single().Values.Take(2));
         Assert.Equal("c", Assert.Single(shp.ReadAttributePage(new AttributePageRequest(0, 1, 2, 1)).Rows).Values[0]);
+        Assert.Equal(new long[] { 1, 2 }, shp.ReadSampledFeatures(0, 3, 3).Select(row => row.Fid));
     }
 
     [Fact]
