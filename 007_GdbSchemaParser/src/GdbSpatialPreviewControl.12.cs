@@ -173,7 +173,13 @@ public partial class GdbSpatialPreviewControl : UserControl
             ApplyLoadedLayerData(data, isOverview: false, viewportState);
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { RecordDiscardedLoad(loadRequestId, "完整图层加载已取消"); }
-        catch (Exception ex) { ShowEmpty("加载几何失败：" + ex.Message); SetRenderStage(RenderStage.Failed, ex.Message, true); }
+        catch (Exception ex)
+        {
+            if (!IsCurrentLoad(loadRequestId))
+                return;
+            ShowEmpty("加载几何失败：" + ex.Message);
+            SetRenderStage(RenderStage.Failed, ex.Message, true);
+        }
     }
 
     /// <summary>
