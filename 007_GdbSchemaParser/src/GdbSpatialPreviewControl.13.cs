@@ -336,10 +336,11 @@ public partial class GdbSpatialPreviewControl : UserControl
             return;
 
         var key = BuildViewportDetailCacheKey(layers, prefetchViewport, scale);
-        // On a cached hit, rasterizes straight away on the calling thread without bumping
-        // _viewportDetailRequestId.
+        // On a cached hit, bumps _viewportDetailRequestId so older reads are dropped, then
+        // rasterizes straight away on the calling thread.
         if (MemoryManager.Instance.Get<GeometryData>(ViewportCachePrefix + key) is { } cachedData)
         {
+            ++_viewportDetailRequestId;
             SetRenderStage(RenderStage.Refining, "视口细节缓存命中", true);
             _viewportDetailKey = key;
             _hitData = cachedData;
@@ -552,7 +553,7 @@ public partial class GdbSpatialPreviewControl : UserControl
     }
 
     /// <summary>
-    /// Compares by reference, not by value. Without _activeLayers, the captured list must be
+    /// Compares by reference, not by value. The captured list must be _activeLayers itself, or
     /// exactly the one-element list GetViewportDetailLayers builds around _current.
     /// </summary>
     private bool IsViewportContextCurrent(
@@ -562,9 +563,8 @@ public partial class GdbSpatialPreviewControl : UserControl
         if (!ReferenceEquals(_current, captured))
             return false;
 
-        return _activeLayers is not null
-            ? ReferenceEquals(_activeLayers, capturedLayers)
-            : capturedLayers.Count == 1 && ReferenceEquals(capturedLayers[0], _current);
+        return ReferenceEquals(_activeLayers, capturedLayers) ||
+               (capturedLayers.Count == 1 && ReferenceEquals(capturedLayers[0], _current));
     }
 
     /// <summary>
