@@ -882,8 +882,7 @@ namespace GdbSchemaParser
                 }
                 finally
                 {
-                    if (ReferenceEquals(_deferredRenderCts, cts))
-                        _deferredRenderCts = null;
+                    Interlocked.CompareExchange(ref _deferredRenderCts, null, cts);
                     cts.Dispose();
                 }
             });
