@@ -530,59 +530,69 @@ namespace GdbSchemaParser
             geometry.Expand(0, 0);
             geometry.Expand(100, 100);
 
-            _data = geometry;
-            _hitData = geometry;
+            var previousData = _data;
+            var previousHitData = _hitData;
+            try
+            {
+                _data = geometry;
+                _hitData = geometry;
 
-            // The baseline snapshot is taken after the geometry is assigned, so its annotation
-            // counts already include these three labels.
-            var initial = GetAnnotationDisplayCacheDebugSnapshot();
-            var viewport = new Bounds(0, 0, 100, 100);
-            var pixelsPerMapUnit = 2.0;
-            var offsetX = 0.0;
-            var offsetY = 240.0;
+                // The baseline snapshot is taken after the geometry is assigned, so its annotation
+                // counts already include these three labels.
+                var initial = GetAnnotationDisplayCacheDebugSnapshot();
+                var viewport = new Bounds(0, 0, 100, 100);
+                var pixelsPerMapUnit = 2.0;
+                var offsetX = 0.0;
+                var offsetY = 240.0;
 
-            AddAnnotationLabelsToOverlay(geometry, viewport, pixelsPerMapUnit, offsetX, offsetY, false, false);
-            var afterFirstPaint = GetAnnotationDisplayCacheDebugSnapshot();
-            // A missing overlay counts as zero children, which fails the firstTempCount > 0
-            // condition.
-            var firstTempCount = _featureOverlay?.Children.Count ?? 0;
+                AddAnnotationLabelsToOverlay(geometry, viewport, pixelsPerMapUnit, offsetX, offsetY, false, false);
+                var afterFirstPaint = GetAnnotationDisplayCacheDebugSnapshot();
+                // A missing overlay counts as zero children, which fails the firstTempCount > 0
+                // condition.
+                var firstTempCount = _featureOverlay?.Children.Count ?? 0;
 
-            // Clearing the overlay removes the painted visuals but not the cache, so the second
-            // paint has to be served from the cache.
-            ClearFeatureOverlay();
-            AddAnnotationLabelsToOverlay(geometry, viewport, pixelsPerMapUnit, offsetX, offsetY, false, false);
-            var afterSecondPaint = GetAnnotationDisplayCacheDebugSnapshot();
-            var secondTempCount = _featureOverlay?.Children.Count ?? 0;
+                // Clearing the overlay removes the painted visuals but not the cache, so the second
+                // paint has to be served from the cache.
+                ClearFeatureOverlay();
+                AddAnnotationLabelsToOverlay(geometry, viewport, pixelsPerMapUnit, offsetX, offsetY, false, false);
+                var afterSecondPaint = GetAnnotationDisplayCacheDebugSnapshot();
+                var secondTempCount = _featureOverlay?.Children.Count ?? 0;
 
-            // ReferenceEquals proves the field still points at the same object, and the unchanged
-            // count proves no labels were added to it by painting.
-            var hitDataUntouched = ReferenceEquals(_hitData, geometry)
-                && afterSecondPaint.HitDataAnnotationCount == initial.HitDataAnnotationCount;
-            var dataUntouched = ReferenceEquals(_data, geometry)
-                && afterSecondPaint.DataAnnotationCount == initial.DataAnnotationCount;
-            // The deltas are exact: one miss, one store, one hit, and a single cache entry. A
-            // second miss or a second entry would mean the repaint did not reuse the cached
-            // labels.
-            var ok = afterFirstPaint.Misses == initial.Misses + 1
-                && afterFirstPaint.Stores == initial.Stores + 1
-                && afterSecondPaint.Hits == afterFirstPaint.Hits + 1
-                && afterSecondPaint.EntryCount == 1
-                && firstTempCount > 0
-                && secondTempCount == firstTempCount
-                && hitDataUntouched
-                && dataUntouched
-                && _selectedOids.Count == 0;
+                // ReferenceEquals proves the field still points at the same object, and the unchanged
+                // count proves no labels were added to it by painting.
+                var hitDataUntouched = ReferenceEquals(_hitData, geometry)
+                    && afterSecondPaint.HitDataAnnotationCount == initial.HitDataAnnotationCount;
+                var dataUntouched = ReferenceEquals(_data, geometry)
+                    && afterSecondPaint.DataAnnotationCount == initial.DataAnnotationCount;
+                // The deltas are exact: one miss, one store, one hit, and a single cache entry. A
+                // second miss or a second entry would mean the repaint did not reuse the cached
+                // labels.
+                var ok = afterFirstPaint.Misses == initial.Misses + 1
+                    && afterFirstPaint.Stores == initial.Stores + 1
+                    && afterSecondPaint.Hits == afterFirstPaint.Hits + 1
+                    && afterSecondPaint.EntryCount == 1
+                    && firstTempCount > 0
+                    && secondTempCount == firstTempCount
+                    && hitDataUntouched
+                    && dataUntouched
+                    && _selectedOids.Count == 0;
 
-            return new AnnotationDisplayCacheDebugSmokeResult(
-                ok,
-                initial,
-                afterFirstPaint,
-                afterSecondPaint,
-                firstTempCount,
-                secondTempCount,
-                hitDataUntouched,
-                dataUntouched,
-                _selectedOids.Count);
+                return new AnnotationDisplayCacheDebugSmokeResult(
+                    ok,
+                    initial,
+                    afterFirstPaint,
+                    afterSecondPaint,
+                    firstTempCount,
+                    secondTempCount,
+                    hitDataUntouched,
+                    dataUntouched,
+                    _selectedOids.Count);
+            }
+            finally
+            {
+                _data = previousData;
+                _hitData = previousHitData;
+            }
         }
 
         /// <summary>
