@@ -406,6 +406,7 @@ public partial class GdbSpatialPreviewControl
             }
             await Dispatcher.InvokeAsync(() =>
             {
+                _tileLoadTasks.Remove(key);
                 // A result for an older draw returns here before being cached or applied.
                 if (requestId != _basemapRequestId)
                     return;
