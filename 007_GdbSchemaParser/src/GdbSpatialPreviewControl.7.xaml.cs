@@ -226,8 +226,8 @@ namespace GdbSchemaParser
                 if (!PointInPolygon(mapX, mapY, ring))
                     continue;
 
-                var oid = data.PolygonOids[pi];
-                // Parts with a negative OID are never candidates.
+                var oid = pi < data.PolygonOids.Count ? data.PolygonOids[pi] : -1;
+                // Parts with a negative OID, or with none stored, are never candidates.
                 if (oid < 0)
                     continue;
 
@@ -261,6 +261,7 @@ namespace GdbSchemaParser
                 var bestLine = tol;
                 foreach (var li in data.QueryPolylines(clickBounds))
                 {
+                    if (li >= data.PolylineOids.Count) continue;
                     var line = data.PolylineParts[li];
                     var dist = DistanceToPolyline(mapX, mapY, line);
                     if (dist < bestLine)
@@ -279,6 +280,7 @@ namespace GdbSchemaParser
                 var bestPt = tol;
                 foreach (var pi in data.QueryPoints(clickBounds))
                 {
+                    if (pi >= data.PointOids.Count) continue;
                     var pt = data.Points[pi];
                     var dx = pt.X - mapX;
                     var dy = pt.Y - mapY;

@@ -62,7 +62,7 @@ public partial class GdbSpatialPreviewControl
         var polygonPaths = new Dictionary<(int LayerId, long Oid), PathGeometry>();
         for (var i = 0; i < frame.PolygonParts.Count; i++)
         {
-            if (!BelongsToLayer(frame.PolygonLayerIds, i, selectionLayerId) || !_selectedOids.Contains(frame.PolygonOids[i]))
+            if (i >= frame.PolygonOids.Count || !BelongsToLayer(frame.PolygonLayerIds, i, selectionLayerId) || !_selectedOids.Contains(frame.PolygonOids[i]))
                 continue;
 
             var part = frame.PolygonParts[i];
@@ -70,8 +70,8 @@ public partial class GdbSpatialPreviewControl
             // skipped.
             if (part.Count < 3)
                 continue;
-            // The fallbacks in these helpers mean a part with no stored layer gets layer 0, and a
-            // part with no stored OID is keyed by its own index, so it stays separate.
+            // A part with no stored layer gets layer 0 from the helper; parts with no stored OID
+            // were skipped above.
             var key = (GetPolygonLayerId(frame, i), GetPolygonOid(frame, i));
             if (!polygonPaths.TryGetValue(key, out var fillAndOutline))
             {
@@ -111,7 +111,7 @@ public partial class GdbSpatialPreviewControl
         var any = false;
         for (var i = 0; i < frame.PolylineParts.Count; i++)
         {
-            if (!BelongsToLayer(frame.PolylineLayerIds, i, selectionLayerId) || !_selectedOids.Contains(frame.PolylineOids[i]))
+            if (i >= frame.PolylineOids.Count || !BelongsToLayer(frame.PolylineLayerIds, i, selectionLayerId) || !_selectedOids.Contains(frame.PolylineOids[i]))
                 continue;
             var part = frame.PolylineParts[i];
             // A line needs at least two vertices, so single-point parts are skipped.
@@ -143,7 +143,7 @@ public partial class GdbSpatialPreviewControl
 
         for (var i = 0; i < frame.Points.Count; i++)
         {
-            if (!BelongsToLayer(frame.PointLayerIds, i, selectionLayerId) || !_selectedOids.Contains(frame.PointOids[i]))
+            if (i >= frame.PointOids.Count || !BelongsToLayer(frame.PointLayerIds, i, selectionLayerId) || !_selectedOids.Contains(frame.PointOids[i]))
                 continue;
             var pt = ProjectToScreen(frame.Points[i], scale, offsetX, offsetY);
             // Triangle and diamond are defined in a unit box, and Stretch.Fill scales them to the
