@@ -126,10 +126,10 @@ internal sealed class LayoutDocumentV2
     {
         // This runs before the duplicate-id check, so if "scale" appears more than once, only the
         // first entry that has a scale-bar payload is migrated.
-        LayoutElementV2? scale = Elements.FirstOrDefault(item => string.Equals(item.Id, "scale", StringComparison.Ordinal) && item.ScaleBar is not null);
+        LayoutElementV2? scale = Elements.FirstOrDefault(item => string.Equals(item?.Id, "scale", StringComparison.Ordinal) && item.ScaleBar is not null);
         if (scale?.ScaleBar is null) return;
         bool showRatioText = scale.ScaleBar.ShowRatioText;
-        LayoutElementV2? ratioText = Elements.FirstOrDefault(item => string.Equals(item.Id, "scale-text", StringComparison.Ordinal));
+        LayoutElementV2? ratioText = Elements.FirstOrDefault(item => string.Equals(item?.Id, "scale-text", StringComparison.Ordinal));
         // A new element is created only when ratio text was on and no "scale-text" element exists
         // yet. If one already exists, only the flag is cleared.
         if (ratioText is null && showRatioText)
