@@ -160,6 +160,13 @@ public sealed partial class LayoutPageControl : UserControl
             Width = scale.BoundsMm.Width,
             Height = scale.BoundsMm.Height
         };
+        var mapBoundsSnapshot = new LayoutBoundsMmV2
+        {
+            X = map.BoundsMm.X,
+            Y = map.BoundsMm.Y,
+            Width = map.BoundsMm.Width,
+            Height = map.BoundsMm.Height
+        };
         var visibleSnapshot = scale.Visible;
         var selectedBeforeSmoke = _selectedElement;
         // ToArray copies the keys now, since the live set is cleared and refilled during the
@@ -795,6 +802,7 @@ public sealed partial class LayoutPageControl : UserControl
             scale.BoundsMm = boundsSnapshot;
             scale.Visible = visibleSnapshot;
             map.Map = mapSnapshot;
+            map.BoundsMm = mapBoundsSnapshot;
             // The V1 document, element bounds, common state and bar drawing are rebuilt from the
             // restored V2 data before the selection and panels are refreshed.
             _document = LayoutDocumentV2Migration.ToV1(_documentV2);
