@@ -25,8 +25,8 @@ public sealed partial class LayoutPageControl : UserControl
         // bytes per pixel, whatever format the inputs had.
         var normalizedFirst = new FormatConvertedBitmap(first, System.Windows.Media.PixelFormats.Bgra32, null, 0);
         var normalizedSecond = new FormatConvertedBitmap(second, System.Windows.Media.PixelFormats.Bgra32, null, 0);
-        var left = Math.Clamp(requestedRegion.X, 0, normalizedFirst.PixelWidth);
-        var top = Math.Clamp(requestedRegion.Y, 0, normalizedFirst.PixelHeight);
+        var left = Math.Clamp(requestedRegion.X, 0, Math.Min(normalizedFirst.PixelWidth, normalizedSecond.PixelWidth));
+        var top = Math.Clamp(requestedRegion.Y, 0, Math.Min(normalizedFirst.PixelHeight, normalizedSecond.PixelHeight));
         // The right and bottom edges are clamped to the smaller of the two images, so the compared
         // rectangle lies inside both bitmaps.
         var right = Math.Clamp(requestedRegion.X + requestedRegion.Width, left, Math.Min(normalizedFirst.PixelWidth, normalizedSecond.PixelWidth));
