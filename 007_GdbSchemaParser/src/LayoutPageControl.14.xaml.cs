@@ -455,9 +455,8 @@ public partial class LayoutPageControl
                 System.Windows.Media.PixelFormats.Bgra32, null);
             // Replacement switch handler that records what the request carried: the path, the
             // carried layer count, the stable Id and the symbology length. It also records whether
-            // the progress indicator was showing and the old frame was still displayed. Its
-            // TaskCompletionSource is never completed, so the returned task stays pending and the
-            // switch does not finish during the checks.
+            // the progress indicator was showing and the old frame was still displayed. It then
+            // hands back the incomplete snapshot as the restored frame and answers true at once.
             System.Func<LayoutSceneSwitchRequestedEventArgs, Task<bool>> previousHandler =
                 async args =>
                 {
@@ -473,8 +472,9 @@ public partial class LayoutPageControl
                         LayoutMapImage.Source, snapshotBeforeSwitch);
                     if (progressVisibleAtRequest && previousFrameHeldDuringSwitch)
                         LayoutMapFrameElement.UpdateLayout();
-                    var stalledSwitch = new TaskCompletionSource<bool>();
-                    return await stalledSwitch.Task;
+                    args.RestoredRuntimeSnapshot = incompleteRuntimeSnapshot;
+                    args.IsIncompleteRestore = true;
+                    return true;
                 };
             // The existing handlers are saved and replaced, and the finally block puts them back.
             // The decision override answers the first prompt with Cancel and every later prompt
@@ -1090,8 +1090,21 @@ public partial class LayoutPageControl
         map = FindV2Element("map");
         map.Name = propertyName;
         map.Opacity = propertyOpacity;
-        map.BoundsMm = propertyBounds;
-        map.Transform = propertyTransform;
+        map.BoundsMm = new LayoutBoundsMmV2
+        {
+            X = propertyBounds.X,
+            Y = propertyBounds.Y,
+            Width = propertyBounds.Width,
+            Height = propertyBounds.Height
+        };
+        map.Transform = new LayoutTransformV2
+        {
+            RotationDegrees = propertyTransform.RotationDegrees,
+            Anchor = propertyTransform.Anchor,
+            LockAspectRatio = propertyTransform.LockAspectRatio,
+            FlipHorizontal = propertyTransform.FlipHorizontal,
+            FlipVertical = propertyTransform.FlipVertical
+        };
         map.Appearance = propertyAppearance;
         map.Map = propertyMap;
         map.Visible = true;
