@@ -194,10 +194,14 @@ namespace GdbSchemaParser
             }
 
             // A WPF element can have only one logical parent, so the toolbar is detached from its
-            // panel before becoming the host's content.
+            // panel or previous host before becoming the host's content.
             if (LayoutRecordToolbar.Parent is Panel panel)
             {
                 panel.Children.Remove(LayoutRecordToolbar);
+            }
+            else if (LayoutRecordToolbar.Parent is ContentControl previousHost)
+            {
+                previousHost.Content = null;
             }
             host.Content = LayoutRecordToolbar;
         }
