@@ -272,8 +272,8 @@ public sealed partial class LayoutPageControl: UserControl, System.Windows.Marku
             return true;
         }
 
-        // The selected elements move together and are not snap targets.
-        HashSet<string> moving = _selectedLayoutLayerKeys.ToHashSet(StringComparer.Ordinal);
+        // The selected elements and their group members move together and are not snap targets.
+        HashSet<string> moving = ExpandSelectionToGroupBlocks(_selectedLayoutLayerKeys).ToHashSet(StringComparer.Ordinal);
 
         // Tries the selection's left edge, centre and right edge against every target, and keeps
         // the single closest adjustment.
