@@ -332,7 +332,7 @@ public sealed partial class LayoutPageControl : UserControl
                     // status is appended after that.
                     var displayLabel = storedRecordIsOpen
                         ? record.Name
-                        : $"{record.Name} · {System.IO.Path.GetFileName(record.SourcePath)}";
+                        : $"{record.Name} · {System.IO.Path.GetFileName(record.SourcePath.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar))}";
                     if (!string.IsNullOrEmpty(saveStatus))
                         displayLabel += $" · {saveStatus}";
                     var sourceStatus = DescribeSourceStatus(record.SourceStatus);
