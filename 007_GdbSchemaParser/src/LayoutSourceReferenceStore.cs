@@ -115,7 +115,7 @@ internal sealed class LayoutSourceReferenceStore
         {
             SourceReferenceId = id,
             LastKnownPath = NormalizePath(record.SourcePath),
-            SourceKind = GetSourceKind(record.SourcePath)
+            SourceKind = GetSourceKind(NormalizePath(record.SourcePath))
         };
         reference = Check(reference, persist: true);
         if (string.IsNullOrWhiteSpace(reference.BaselineFingerprint)) reference.BaselineFingerprint = reference.LastResolvedFingerprint;
