@@ -434,6 +434,10 @@ internal sealed class LayoutRecordManager
         LayoutRecordInfoV1 record,
         string? requestedName)
     {
+        if (!string.Equals(GetRecordSourceReferenceId(record), SourceIdentity, StringComparison.Ordinal))
+        {
+            throw new InvalidOperationException("不能修改其他数据库的布局记录。");
+        }
         // Re-reads the stored copy so a stale caller object cannot overwrite newer fields, and
         // excludes this record's own id from the name clash check; a blank name becomes the
         // default new-layout name instead of an error.
@@ -451,6 +455,10 @@ internal sealed class LayoutRecordManager
     /// </summary>
     internal LayoutRecordInfoV1 Touch(LayoutRecordInfoV1 record)
     {
+        if (!string.Equals(GetRecordSourceReferenceId(record), SourceIdentity, StringComparison.Ordinal))
+        {
+            throw new InvalidOperationException("不能修改其他数据库的布局记录。");
+        }
         record.ModifiedUtc = DateTimeOffset.UtcNow;
         SaveRecord(record);
         return record;
