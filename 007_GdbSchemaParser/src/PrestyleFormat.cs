@@ -298,9 +298,7 @@ internal enum PrestyleLibraryEntryStatus
     Ready,
     Corrupt,
     Incompatible,
-    Unreadable,
-    UnsupportedVersion = Incompatible,
-    Invalid = Corrupt
+    Unreadable
 }
 
 /// <summary>

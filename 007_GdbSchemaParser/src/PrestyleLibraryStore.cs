@@ -219,12 +219,12 @@ internal sealed class PrestyleLibraryStore
         {
             // Failures are split by message text: a message containing either marker, like those
             // thrown by PrestyleDocument.Validate for a wrong format or a schema version other
-            // than 1, becomes UnsupportedVersion; any other InvalidDataException becomes Invalid.
+            // than 1, becomes Incompatible; any other InvalidDataException becomes Corrupt.
             PrestyleLibraryEntryStatus status =
                 ex.Message.Contains("版本", StringComparison.Ordinal) ||
                 ex.Message.Contains("不是有效", StringComparison.Ordinal)
-                    ? PrestyleLibraryEntryStatus.UnsupportedVersion
-                    : PrestyleLibraryEntryStatus.Invalid;
+                    ? PrestyleLibraryEntryStatus.Incompatible
+                    : PrestyleLibraryEntryStatus.Corrupt;
             return new PrestyleLibraryEntry(path, fallbackName, null, string.Empty, null, status, ex.Message, null);
         }
         catch (JsonException ex)
