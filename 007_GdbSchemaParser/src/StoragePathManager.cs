@@ -248,6 +248,7 @@ internal static class StoragePathManager
             // These steps log their own failures instead of throwing, so once the locator is
             // written the result stays true.
             DeleteOldCacheData(previousCacheRoot, requestedCacheRoot);
+            DeleteOldLogData(previousLogRoot, requestedLogRoot);
             DeleteOldSymbologyData(previousSymbologyRoot, requestedSymbologyRoot);
             DeleteOldConfigurationFiles(previousConfigurationRoot, requestedConfigurationRoot);
             return true;
@@ -366,7 +367,8 @@ internal static class StoragePathManager
         }
         catch (Exception exception)
         {
-            // Keep the old value if the copy or target validation failed.
+            // Keep using the legacy folder, as an absolute path, if the copy or target validation
+            // failed.
             settings.SymbologyDirectory = source;
             // The error message is returned for the caller to show.
             errorMessage = exception.Message;
