@@ -39,6 +39,7 @@ internal sealed partial class SymbologyDialogV2 : Window
                     if (index < renderer.Fields.Count)
                     {
                         renderer.Fields.RemoveAt(index);
+                        BuildEditor();
                     }
                 }
                 else if (index < renderer.Fields.Count)
@@ -53,7 +54,7 @@ internal sealed partial class SymbologyDialogV2 : Window
         }
         // Unchecking drops the default symbol entirely. Checking it again makes a fresh default
         // for the current geometry rather than restoring the earlier one.
-        configuration.Children.Add(CheckRow("默认符号", renderer.DefaultSymbol is not null, value => renderer.DefaultSymbol = value ? SymbolDefinition.CreateDefault(_context.Geometry) : null));
+        configuration.Children.Add(CheckRow("默认符号", renderer.DefaultSymbol is not null, value => renderer.DefaultSymbol = value ? SymbolDefinition.CreateDefault(_context.Geometry) : null, BuildEditor));
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 10) };
         actions.Children.Add(Button("添加规则", (_, _) =>
         {

@@ -84,7 +84,7 @@ internal sealed partial class SymbologyDialogV2 : System.Windows.Window
         configuration.Children.Add(addField);
         // Turning the option on always creates a new default symbol for the geometry, so edits to
         // an earlier other-value symbol are lost after turning it off and on again.
-        configuration.Children.Add(CheckRow("其他值", renderer.OtherSymbol is not null, value => renderer.OtherSymbol = value ? SymbolDefinition.CreateDefault(_context.Geometry) : null));
+        configuration.Children.Add(CheckRow("其他值", renderer.OtherSymbol is not null, value => renderer.OtherSymbol = value ? SymbolDefinition.CreateDefault(_context.Geometry) : null, BuildEditor));
 
         StackPanel actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 4, 0, 10) };
         actions.Children.Add(AnalysisButton("添加全部值", SymbologyRendererKind.UniqueValue, () => renderer.Fields.Select(x => x.Name).ToArray(), () => renderer.Items.Count));
