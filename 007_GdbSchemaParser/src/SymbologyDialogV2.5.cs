@@ -266,6 +266,7 @@ internal sealed partial class SymbologyDialogV2 : Window
         var row = FormRow("色带映射");
         var ramp = CompactRamp(colors, opacity);
         ramp.Height = 24;
+        ramp.Width = double.NaN;
         ramp.HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch;
         Grid.SetColumn(ramp, 1);
         row.Children.Add(ramp);
