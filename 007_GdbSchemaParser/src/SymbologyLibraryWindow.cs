@@ -481,7 +481,8 @@ internal sealed partial class SymbologyLibraryWindow : Window
     {
         if (selectedKind == SymbologyRendererKind.SingleSymbol)
         {
-            foreach (LibraryItem item in _allItems.Where(item => item.Entry.Document?.Renderer is SingleSymbolRendererDefinition))
+            foreach (LibraryItem item in _allItems.Where(item => item.Entry.Document?.Renderer is SingleSymbolRendererDefinition
+                || item.Entry.Document == null && currentKind == SymbologyRendererKind.SingleSymbol))
             {
                 // Whole single-symbol entries are usable only if their entry is compatible.
                 yield return new LibraryChoice(item, null, item.Name, item.CanUse);
