@@ -385,7 +385,10 @@ namespace GdbSchemaParser
 
             // After the loop the last stop is set to exactly the normalized target, whatever the
             // remap returned for it.
-            Stops[^1].Color = color;
+            if (Stops.Count > 0)
+            {
+                Stops[^1].Color = color;
+            }
         }
 
         internal override ResolvedSymbolLayer Resolve()
