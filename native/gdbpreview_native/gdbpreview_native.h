@@ -1,7 +1,7 @@
 /*
  * STAND-IN for the program's native map renderer (gdbpreview_native.dll). The real renderer is not
  * rebuilt: this library reads the real features through GDAL and rasterises them simply into the
- * BGRA frame the C# expects. This header holds the structs shared with 006's GdbPreviewNative.cs;
+ * BGRA frame the C# expects. This header holds the structs shared with GdbSchemaParser's GdbPreviewNative.cs;
  * their layouts must match the C# *Native structs exactly (x64, default packing).
  */
 #pragma once
