@@ -829,7 +829,7 @@ internal sealed class LayoutDocumentStore
 
         // A uniform 16×16 BGRA image: 1024 bytes with a stride of 16×4 = 64, the smallest size
         // that passes validation.
-        var snapshot = new byte[16 * 16 * 4];
+        var snapshot = new byte[MinimumSnapshotDimension * MinimumSnapshotDimension * 4];
         for (var index = 0; index < snapshot.Length; index += 4)
         {
             snapshot[index] = 0xED;
@@ -837,13 +837,13 @@ internal sealed class LayoutDocumentStore
             snapshot[index + 2] = 0x2F;
             snapshot[index + 3] = 0xFF;
         }
-        var bitmap = BitmapSource.Create(16, 16, 96, 96, PixelFormats.Bgra32, null, snapshot, 16 * 4);
+        var bitmap = BitmapSource.Create(MinimumSnapshotDimension, MinimumSnapshotDimension, 96, 96, PixelFormats.Bgra32, null, snapshot, MinimumSnapshotDimension * 4);
         // SaveSnapshot writes render-cache.png without changing the V2 document, and LoadSnapshot
         // must return the same 16×16 size.
         store.SaveSnapshot(bitmap);
         var restoredSnapshot = store.LoadSnapshot();
-        if (restoredSnapshot?.PixelWidth != 16 ||
-            restoredSnapshot.PixelHeight != 16 ||
+        if (restoredSnapshot?.PixelWidth != MinimumSnapshotDimension ||
+            restoredSnapshot.PixelHeight != MinimumSnapshotDimension ||
             !string.Equals(Path.GetFileName(store.SnapshotPath), SnapshotFileName, StringComparison.Ordinal))
         {
             return false;
