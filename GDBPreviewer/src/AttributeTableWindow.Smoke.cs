@@ -1,6 +1,6 @@
 /*
  * Left out of the build (README): RunAttributeEditUiInvariantSmoke, moved unchanged from
- * AttributeTableWindow.8.cs. It needs SingleFeaturePanel.RunFeatureAttributeEditUiInvariantSmoke()
+ * AttributeTableWindow.Statistics.cs. It needs SingleFeaturePanel.RunFeatureAttributeEditUiInvariantSmoke()
  * and AttributeEditSessionState.Readonly, which exist nowhere.
  */
 using System.Windows;

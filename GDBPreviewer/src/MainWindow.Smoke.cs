@@ -1,11 +1,11 @@
 /*
  * Left out of the build (README): self-test members of MainWindow moved here unchanged from
- * MainWindow.2.xaml.cs. They need members that exist nowhere: SpatialCore.LayoutSnapshotPixelHashForSmoke(),
+ * MainWindow.xaml.cs. They need members that exist nowhere: SpatialCore.LayoutSnapshotPixelHashForSmoke(),
  * .LayoutPersistenceHardeningContractPassedForSmoke, .RunLayoutExportResolutionSmoke(int),
  * .RunSyntheticLayoutExportResolutionSmoke(), .LayoutLiveRefreshDiagnosticForSmoke and
  * NavigationCore.LoadDataSourceForVisibilitySmoke/ToggleLayerVisibilityForSmoke/
  * RunLayoutSceneRestoreContractForSmoke, and SpatialCore.RunLayoutInspectorContractForSmoke, which is left out
- * with LayoutPageControl.14.xaml.cs. Nothing in the program calls them.
+ * with LayoutPageControl.InspectorSmoke.cs. Nothing in the program calls them.
  */
 using System;
 using System.Collections.Generic;
