@@ -127,9 +127,9 @@ namespace GdbSchemaParser
                 .Append(DashOffset.ToString("R", CultureInfo.InvariantCulture)).Append('|')
                 .Append(DashCap).Append('|')
                 .Append(DashArray.Count).Append('|');
-            foreach (double value1 in DashArray)
+            foreach (double dash in DashArray)
             {
-                value.Append(value1.ToString("R", CultureInfo.InvariantCulture)).Append('|');
+                value.Append(dash.ToString("R", CultureInfo.InvariantCulture)).Append('|');
             }
         }
     }
