@@ -2,8 +2,9 @@
  * Predicate helpers for the layout page control, each a small class whose public fields the caller
  * fills before its methods run inside sequence lookups over shapes, combo box items, layer
  * references, layout elements and list rows. Most compare a string ordinally against one captured
- * value. pb and pc hold the layout-switch self-test state: pc reaches the control through pc.fcx
- * and then pb.fcs, so both links must be set before pc.fcy runs. Two record structs carry refresh
+ * value. LayoutSmokeState and LayoutSwitchSmokeState hold the layout-switch self-test state:
+ * LayoutSwitchSmokeState reaches the control through smokeState and then LayoutSmokeState.control,
+ * so both links must be set before RecordSceneSwitchRequest runs. Two record structs carry refresh
  * telemetry and export requests.
  */
 using System.Security.Cryptography;
@@ -38,65 +39,65 @@ public sealed partial class LayoutPageControl : UserControl
 // Decompiled closure classes: nothing references them (the source lambdas are built), so they stay
 // out of the build.
 #if LAYOUT_DECOMPILED_CLOSURES
-    private sealed partial class mj
+    private sealed partial class LayoutSmokeCachedPredicates
     {
         /// <summary>
         /// True only for a SolidColorBrush stroke whose color equals the parsed "#0000FF" and whose
         /// thickness is within 0.01 of 0.8 * 72 / 25.4 ≈ 2.2677. For example, 2.27 passes
         /// (difference 0.002) and 2.3 fails. Any non-solid or null stroke fails the pattern match.
         /// </summary>
-        internal bool esb(Shape shape)
+        internal bool IsBlue0Point8MmStroke(Shape shape)
         {
             return shape.Stroke is SolidColorBrush solidColorBrush
                 && solidColorBrush.Color == ParseColor("#0000FF")
                 && Math.Abs(shape.StrokeThickness - 0.8 * 72.0 / 25.4) < 0.01;
         }
 
-        internal Brush esc(Shape shape) => shape.Fill;
+        internal Brush GetFill(Shape shape) => shape.Fill;
 
         /// <summary>
         /// The thickness is printed with at most three decimals, so 2.26771 becomes "2.268". Two
         /// shapes with the same stroke text and rounded thickness give equal keys.
         /// </summary>
-        internal string esd(Shape shape)
+        internal string StrokeKey(Shape shape)
             => $"{shape.Stroke}:{shape.StrokeThickness:0.###}";
 
-        internal bool ese(bool item) => item;
+        internal bool IsTrue(bool item) => item;
 
-        internal bool esf(LayoutStyleOption item)
+        internal bool IsTriangleStyle(LayoutStyleOption item)
             => item.Id == "Triangle";
 
-        internal bool esg(LayoutStyleOption item)
+        internal bool IsProjectedBasicStyle(LayoutStyleOption item)
             => item.Id == "ProjectedBasic";
 
-        internal bool esh(LayoutElementV2 item) => item.Id == "north";
+        internal bool IsNorthElement(LayoutElementV2 item) => item.Id == "north";
     }
-    private sealed class mt
+    private sealed class UniqueValueLabelScope
     {
-        public UniqueValueRendererDefinition eyt;
+        public UniqueValueRendererDefinition renderer;
 
         /// <summary>
-        /// eyt must be set first, because the fallback reads its FieldSeparator. A blank or
+        /// renderer must be set first, because the fallback reads its FieldSeparator. A blank or
         /// whitespace Label is replaced by the joined values with nulls shown as the placeholder
         /// text. For example, values ["A", null] and separator "," give "A,&lt;空值&gt;".
         /// </summary>
-        internal (string Label, SymbolDefinition Symbol) eyu(UniqueValueItem item)
+        internal (string Label, SymbolDefinition Symbol) ToLabelAndSymbol(UniqueValueItem item)
             => (string.IsNullOrWhiteSpace(item.Label)
-                    ? string.Join(eyt.FieldSeparator, item.Values.Select(value => value ?? "<空值>"))
+                    ? string.Join(renderer.FieldSeparator, item.Values.Select(value => value ?? "<空值>"))
                     : item.Label,
                 item.Symbol);
     }
-    private sealed class my
+    private sealed class ElementGroupKeyFilter
     {
         public string key;
 
         /// <summary>
         /// Ordinal and case-sensitive, so "North" does not match a group holding "north".
         /// </summary>
-        internal bool eyz(LayoutElementGroupV2 item)
+        internal bool GroupContainsKey(LayoutElementGroupV2 item)
             => item.ElementIds.Contains(key, StringComparer.Ordinal);
     }
-    private sealed class nu
+    private sealed class AnchorComboFilter
     {
         public LayoutElementV2 v2Element;
 
@@ -104,10 +105,10 @@ public sealed partial class LayoutPageControl : UserControl
         /// The Tag is turned into a string before comparing. An item with a null Tag matches only
         /// when Anchor is also null, since string.Equals treats two nulls as equal.
         /// </summary>
-        internal bool fad(ComboBoxItem item)
+        internal bool MatchesAnchor(ComboBoxItem item)
             => string.Equals(item.Tag?.ToString(), v2Element.Transform.Anchor, StringComparison.Ordinal);
     }
-    private sealed class nv
+    private sealed class MapComboFilter
     {
         public LayoutMapPropertiesV2 map;
 
@@ -115,16 +116,16 @@ public sealed partial class LayoutPageControl : UserControl
         /// The same null and ordinal rule applies to the fit, clip shape and scale mode selectors
         /// below.
         /// </summary>
-        internal bool fae(ComboBoxItem item)
+        internal bool MatchesFit(ComboBoxItem item)
             => string.Equals(item.Tag?.ToString(), map.Fit, StringComparison.Ordinal);
 
-        internal bool faf(ComboBoxItem item)
+        internal bool MatchesClipShape(ComboBoxItem item)
             => string.Equals(item.Tag?.ToString(), map.ClipShape, StringComparison.Ordinal);
 
-        internal bool fag(ComboBoxItem item)
+        internal bool MatchesScaleMode(ComboBoxItem item)
             => string.Equals(item.Tag?.ToString(), map.ScaleMode, StringComparison.Ordinal);
     }
-    private sealed class of
+    private sealed class TextSourceLayerFilter
     {
         public LayoutTextPropertiesV2 text;
 
@@ -132,19 +133,19 @@ public sealed partial class LayoutPageControl : UserControl
         /// Both the source reference id and the stable layer id must match. A layer that shares
         /// only one of them is rejected.
         /// </summary>
-        internal bool fay(LayoutMapLayerReferenceV1 item)
+        internal bool MatchesSourceLayer(LayoutMapLayerReferenceV1 item)
             => string.Equals(item.SourceReferenceId, text.SourceReferenceId, StringComparison.Ordinal)
                && string.Equals(item.StableLayerId, text.SourceStableLayerId, StringComparison.Ordinal);
     }
-    private sealed class ou
+    private sealed class MarkerIdFilter
     {
         public string markerId;
 
-        internal bool fbv(LayoutElementV2 item) => item.Id == markerId;
-        internal bool fbw(LayoutElementV2 item) => item.Id == markerId;
-        internal bool fbx(LayoutElementV2 item) => item.Id == markerId;
+        internal bool IsMarkerElement(LayoutElementV2 item) => item.Id == markerId;
+        internal bool IsMarkerElement2(LayoutElementV2 item) => item.Id == markerId;
+        internal bool IsMarkerElement3(LayoutElementV2 item) => item.Id == markerId;
     }
-    private sealed class ov
+    private sealed class DashArrayFilter
     {
         public Shape lineShape;
 
@@ -152,50 +153,49 @@ public sealed partial class LayoutPageControl : UserControl
         /// Compares the value at position index against the shape's dash array at the same
         /// position, within 0.001. An index past the end of StrokeDashArray throws.
         /// </summary>
-        internal bool fby(double value, int index)
+        internal bool MatchesDashAt(double value, int index)
             => Math.Abs(lineShape.StrokeDashArray[index] - value) < 0.001;
     }
-    private sealed class pb
+    private sealed class LayoutSmokeState
     {
         public string secondTextId;
         public int layoutNameRequestCount;
-        public LayoutPageControl fcs;
+        public LayoutPageControl control;
         public string lockedMapFit;
 
         /// <summary>
         /// Matches only the row for secondTextId, and only while that row is hidden.
         /// </summary>
-        internal bool fct(LayoutLayerListItem item)
+        internal bool IsHiddenSecondTextRow(LayoutLayerListItem item)
             => item.Key == secondTextId && !item.IsVisible;
 
         /// <summary>
         /// Counts each call and returns the same fixed name whatever currentName holds, so the
         /// caller can check how often a name was requested.
         /// </summary>
-        internal string fcu(string currentName)
+        internal string RequestLayoutName(string currentName)
         {
-            var count = layoutNameRequestCount;
-            layoutNameRequestCount = count + 1;
+            layoutNameRequestCount++;
             return "验收布局";
         }
 
-        internal bool fcv(ComboBoxItem item)
+        internal bool IsNotLockedMapFit(ComboBoxItem item)
             => item.Tag?.ToString() != lockedMapFit;
 
         /// <summary>
         /// A missing title element counts as width 0, so it throws just as a title narrower than
         /// 100 mm does. stage names the checkpoint in the message.
         /// </summary>
-        internal void fcw(string stage)
+        internal void EnsureTitleWidth(string stage)
         {
-            var titleWidth = fcs.FindV2Element("title")?.BoundsMm.Width ?? 0;
+            var titleWidth = control.FindV2Element("title")?.BoundsMm.Width ?? 0;
             if (titleWidth < 100)
             {
                 throw new InvalidOperationException($"layout smoke title width collapsed at {stage}: {titleWidth:0.###} mm.");
             }
         }
     }
-    private sealed class pc
+    private sealed class LayoutSwitchSmokeState
     {
         public int requestCount;
         public bool switchProgressVisibleAtRequest;
@@ -209,7 +209,7 @@ public sealed partial class LayoutPageControl : UserControl
         public WriteableBitmap incompleteRuntimeSnapshot;
         public int promptCount;
         public LayoutRecordInfoV1 foreignRecord;
-        public LayoutPageControl.pb fcx;
+        public LayoutPageControl.LayoutSmokeState smokeState;
 
         /// <summary>
         /// Records what the control showed when the request arrived and what the request carried.
@@ -217,12 +217,11 @@ public sealed partial class LayoutPageControl : UserControl
         /// an empty string (0). The handler then marks the restore incomplete and answers true at
         /// once.
         /// </summary>
-        internal Task<bool> fcy(LayoutSceneSwitchRequestedEventArgs args)
+        internal Task<bool> RecordSceneSwitchRequest(LayoutSceneSwitchRequestedEventArgs args)
         {
-            var arg = requestCount;
-            requestCount = arg + 1;
-            switchProgressVisibleAtRequest = fcx.fcs.LayoutRecordSwitchProgressVisibleForSmoke;
-            previousFrameHeldDuringSwitch = ReferenceEquals(fcx.fcs.LayoutMapImage.Source, snapshotBeforeSwitch);
+            requestCount++;
+            switchProgressVisibleAtRequest = smokeState.control.LayoutRecordSwitchProgressVisibleForSmoke;
+            previousFrameHeldDuringSwitch = ReferenceEquals(smokeState.control.LayoutMapImage.Source, snapshotBeforeSwitch);
             requestedPath = args.PrimarySourcePath;
             carriedLayerCount = args.Layers.Count;
             carriedStableId = args.Layers.FirstOrDefault()?.StableLayerId ?? string.Empty;
@@ -235,19 +234,17 @@ public sealed partial class LayoutPageControl : UserControl
             return Task.FromResult(true);
         }
 
-        internal MessageBoxResult fcz()
+        internal MessageBoxResult AnswerSwitchPrompt()
         {
             // The first call returns No and every later call returns Yes: call 1 gives No, call 2
             // gives Yes.
-            var arg = promptCount + 1;
-            promptCount = arg;
-            return arg == 1 ? MessageBoxResult.No : MessageBoxResult.Yes;
+            return ++promptCount == 1 ? MessageBoxResult.No : MessageBoxResult.Yes;
         }
 
-        internal bool fda(LayoutRecordListItem item)
+        internal bool IsForeignRecordOnRejectedAttempt(LayoutRecordListItem item)
             => item.Record?.LayoutId == foreignRecord.LayoutId;
 
-        internal bool fdb(LayoutRecordListItem item)
+        internal bool IsForeignRecordOnAcceptedAttempt(LayoutRecordListItem item)
             => item.Record?.LayoutId == foreignRecord.LayoutId;
     }
 #endif
