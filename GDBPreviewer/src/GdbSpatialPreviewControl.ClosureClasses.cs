@@ -33,7 +33,7 @@ namespace GdbSchemaParser
 {
     public partial class GdbSpatialPreviewControl : UserControl
     {
-        private sealed partial class hr
+        private sealed partial class NativeRenderResultContext
         {
             /// <summary>
             /// The checks run in a fixed order and each returns on failure, so only a current,
@@ -45,9 +45,9 @@ namespace GdbSchemaParser
                 // _renderRequestId has moved on since this render started, and presenting now
                 // would overwrite a newer frame, so the result is recorded as discarded and
                 // dropped.
-                if (dix.requestId != dix.div._renderRequestId)
+                if (request.requestId != request.control._renderRequestId)
                 {
-                    dix.div.RecordDiscardedRasterFrame(dix.requestId, "已有更新的渲染请求");
+                    request.control.RecordDiscardedRasterFrame(request.requestId, "已有更新的渲染请求");
                     return;
                 }
 
@@ -60,25 +60,25 @@ namespace GdbSchemaParser
                 {
                     // Frames that allow managed drawing fall back to it here instead of being
                     // marked failed.
-                    if (!dix.frame.NativeRasterOnly)
+                    if (!request.frame.NativeRasterOnly)
                     {
                         // The third argument is half a screen pixel in map units: with scale 4 it
                         // is 0.125, and the 1e-9 floor keeps a zero or negative scale from
                         // dividing by zero.
-                        dix.div.ScheduleManagedRasterize(
-                            dix.frame,
-                            dix.viewport,
-                            0.5 / Math.Max(dix.scale, 1e-9),
-                            dix.scale,
-                            dix.offsetX,
-                            dix.offsetY,
-                            dix.viewW,
-                            dix.viewH,
-                            dix.rasterKey,
-                            dix.dimmed,
-                            dix.transparentBackground,
-                            dix.requestId,
-                            dix.token);
+                        request.control.ScheduleManagedRasterize(
+                            request.frame,
+                            request.viewport,
+                            0.5 / Math.Max(request.scale, 1e-9),
+                            request.scale,
+                            request.offsetX,
+                            request.offsetY,
+                            request.viewW,
+                            request.viewH,
+                            request.rasterKey,
+                            request.dimmed,
+                            request.transparentBackground,
+                            request.requestId,
+                            request.token);
                         return;
                     }
 
@@ -86,11 +86,11 @@ namespace GdbSchemaParser
                     // cleared for this view and projection, and recovery runs with the reason tag
                     // native-empty-frame.
                     DiagnosticsLog.RuntimeHealth(
-                        $"native-required frame was empty: request={dix.requestId}");
-                    dix.div.ClearRejectedNativePreviewFrame(dix.viewW, dix.viewH,
-                        dix.scale, dix.offsetX, dix.offsetY);
-                    dix.div.RecoverNativeRasterFailure(
-                        dix.frame,
+                        $"native-required frame was empty: request={request.requestId}");
+                    request.control.ClearRejectedNativePreviewFrame(request.viewW, request.viewH,
+                        request.scale, request.offsetX, request.offsetY);
+                    request.control.RecoverNativeRasterFailure(
+                        request.frame,
                         "native-empty-frame");
                     return;
                 }
@@ -101,27 +101,27 @@ namespace GdbSchemaParser
                 if (!GdbSpatialPreviewControl.IsValidFinalNativeFrame(result))
                 {
                     GdbSpatialPreviewControl.PerfLog(
-                        $"拒绝非法 native 最终帧 {dix.layerSummary}: " +
+                        $"拒绝非法 native 最终帧 {request.layerSummary}: " +
                         $"folded={result.FoldedGeometries:N0}/{result.FoldedPolygons:N0}/{result.FoldedLines:N0}, " +
                         $"polygonBox={result.PolygonRenderedAsBox:N0}, polygonPoint={result.PolygonRenderedAsPoint:N0}, " +
                         $"budgetSkip={result.SkippedBudgetFeatures:N0}, degraded={result.Degraded}");
 
-                    if (dix.frame.NativeRasterOnly)
+                    if (request.frame.NativeRasterOnly)
                     {
                         DiagnosticsLog.RuntimeHealth(
-                            $"native-required frame violated final-frame contract: request={dix.requestId}, " +
+                            $"native-required frame violated final-frame contract: request={request.requestId}, " +
                             $"folded={result.FoldedGeometries}, polygonBox={result.PolygonRenderedAsBox}, " +
                             $"polygonPoint={result.PolygonRenderedAsPoint}, budgetSkip={result.SkippedBudgetFeatures}, " +
                             $"degraded={result.Degraded}");
-                        dix.div.ClearRejectedNativePreviewFrame(dix.viewW, dix.viewH,
-                            dix.scale, dix.offsetX, dix.offsetY);
-                        dix.div.RecoverNativeRasterFailure(
-                            dix.frame,
+                        request.control.ClearRejectedNativePreviewFrame(request.viewW, request.viewH,
+                            request.scale, request.offsetX, request.offsetY);
+                        request.control.RecoverNativeRasterFailure(
+                            request.frame,
                             "native-invalid-final-frame");
                         return;
                     }
 
-                    dix.div.SetRenderStage(RenderStage.Failed, null, false);
+                    request.control.SetRenderStage(RenderStage.Failed, null, false);
                     return;
                 }
 
@@ -129,18 +129,18 @@ namespace GdbSchemaParser
                 // nativeIncompleteReason is logged and appended to the recovery tag after
                 // "native-incomplete-frame:".
                 if (!GdbSpatialPreviewControl.IsNativeFrameCompleteForPresentation(
-                    dix.frame,
-                    dix.layers,
+                    request.frame,
+                    request.layers,
                     result,
-                    dix.scale,
-                    dix.offsetX,
-                    dix.offsetY,
-                    dix.viewW,
-                    dix.viewH,
+                    request.scale,
+                    request.offsetX,
+                    request.offsetY,
+                    request.viewW,
+                    request.viewH,
                     out var nativeIncompleteReason))
                 {
                     GdbSpatialPreviewControl.PerfLog(
-                        $"拒绝不完整 native 最终帧 {dix.layerSummary}: {nativeIncompleteReason}; " +
+                        $"拒绝不完整 native 最终帧 {request.layerSummary}: {nativeIncompleteReason}; " +
                         $"rendered=({result.RenderedPixelMinX},{result.RenderedPixelMinY})-({result.RenderedPixelMaxX},{result.RenderedPixelMaxY}), " +
                         $"expected=({result.ExpectedPixelMinX},{result.ExpectedPixelMinY})-({result.ExpectedPixelMaxX},{result.ExpectedPixelMaxY}), " +
                         $"gridMappingMode={result.GridMappingMode}, gridSamplesChecked={result.GridSamplesChecked}, " +
@@ -148,21 +148,21 @@ namespace GdbSchemaParser
 
                     // Same split as the invalid-frame case: recovery for native-only frames, the
                     // Failed stage otherwise.
-                    if (dix.frame.NativeRasterOnly)
+                    if (request.frame.NativeRasterOnly)
                     {
                         DiagnosticsLog.RuntimeHealth(
-                            $"native-required frame rejected as incomplete: request={dix.requestId}, reason={nativeIncompleteReason}, " +
+                            $"native-required frame rejected as incomplete: request={request.requestId}, reason={nativeIncompleteReason}, " +
                             $"rendered=({result.RenderedPixelMinX},{result.RenderedPixelMinY})-({result.RenderedPixelMaxX},{result.RenderedPixelMaxY}), " +
                             $"expected=({result.ExpectedPixelMinX},{result.ExpectedPixelMinY})-({result.ExpectedPixelMaxX},{result.ExpectedPixelMaxY})");
-                        dix.div.ClearRejectedNativePreviewFrame(dix.viewW, dix.viewH,
-                            dix.scale, dix.offsetX, dix.offsetY);
-                        dix.div.RecoverNativeRasterFailure(
-                            dix.frame,
+                        request.control.ClearRejectedNativePreviewFrame(request.viewW, request.viewH,
+                            request.scale, request.offsetX, request.offsetY);
+                        request.control.RecoverNativeRasterFailure(
+                            request.frame,
                             "native-incomplete-frame:" + nativeIncompleteReason);
                         return;
                     }
 
-                    dix.div.SetRenderStage(RenderStage.Failed, null, false);
+                    request.control.SetRenderStage(RenderStage.Failed, null, false);
                     return;
                 }
 
@@ -177,31 +177,31 @@ namespace GdbSchemaParser
                     result.Pixels, result.Stride, 0);
                 // The cache entry is written only when an image element exists, but the presented
                 // key, count and summary below are set either way.
-                if (dix.div._previewImage != null)
+                if (request.control._previewImage != null)
                 {
-                    dix.div._previewImage.Source = wb;
-                    dix.div.ApplyFeatureOpacity();
-                    dix.div.StoreRasterCache(dix.rasterKey, wb, result.DrawnFeatures,
+                    request.control._previewImage.Source = wb;
+                    request.control.ApplyFeatureOpacity();
+                    request.control.StoreRasterCache(request.rasterKey, wb, result.DrawnFeatures,
                         $"{nativeMode} {result.ElapsedMilliseconds}ms");
                 }
-                dix.div._presentedRasterKey = dix.rasterKey;
-                dix.div._presentedDrawn = result.DrawnFeatures;
-                dix.div._presentedPerfSummary = $"{nativeMode} {result.ElapsedMilliseconds}ms";
+                request.control._presentedRasterKey = request.rasterKey;
+                request.control._presentedDrawn = result.DrawnFeatures;
+                request.control._presentedPerfSummary = $"{nativeMode} {result.ElapsedMilliseconds}ms";
                 // Projection capture, transform reset and overlay updates come after the new
                 // image, so overlays follow the projection the pixels were drawn with;
                 // CompleteRenderStage runs once all presented state is set.
-                dix.div.CapturePresentedProjection(dix.scale, dix.offsetX, dix.offsetY,
-                    dix.viewW, dix.viewH);
-                dix.div.ClearTransientPreviewTransform(true);
-                dix.div.HideFeatureOverlay();
-                dix.div.UpdateSelectionOverlay(
-                    dix.viewW, dix.viewH, dix.scale, dix.offsetX, dix.offsetY);
-                dix.div.CompleteRenderStage(
-                    dix.frame, result.DrawnFeatures, dix.div._presentedPerfSummary, nativeMode);
+                request.control.CapturePresentedProjection(request.scale, request.offsetX, request.offsetY,
+                    request.viewW, request.viewH);
+                request.control.ClearTransientPreviewTransform(true);
+                request.control.HideFeatureOverlay();
+                request.control.UpdateSelectionOverlay(
+                    request.viewW, request.viewH, request.scale, request.offsetX, request.offsetY);
+                request.control.CompleteRenderStage(
+                    request.frame, result.DrawnFeatures, request.control._presentedPerfSummary, nativeMode);
                 // The success log turns hyphens in the mode name into spaces and lists every
                 // result counter, bounds and grid sampling fact.
                 GdbSpatialPreviewControl.PerfLog(
-                    $"{nativeMode.Replace('-', ' ')} 预览 {dix.layerSummary}: scanned={result.ScannedFeatures:N0}, " +
+                    $"{nativeMode.Replace('-', ' ')} 预览 {request.layerSummary}: scanned={result.ScannedFeatures:N0}, " +
                     $"participated={result.ParticipatedFeatures:N0}, drawn={result.DrawnFeatures:N0}, " +
                     $"wkb={result.WkbFeatures:N0}, parsed={result.ParsedFeatures:N0}, visible={result.VisibleFeatures:N0}, " +
                     $"segments={result.WrittenSegments:N0}, malformed={result.MalformedFeatures:N0}, offscreen={result.SkippedOffscreenFeatures:N0}, " +
@@ -225,7 +225,7 @@ namespace GdbSchemaParser
         private sealed class NativeRenderFailureContext
         {
             public Exception ex;
-            public hq request;
+            public NativeRenderRequestContext request;
 
             public NativeRenderFailureContext()
             {
@@ -235,13 +235,13 @@ namespace GdbSchemaParser
             {
                 // If a newer request has started or this one was cancelled, nothing happens and
                 // the exception is dropped, because its frame would be discarded anyway.
-                if (request.requestId == request.div._renderRequestId && !request.token.IsCancellationRequested)
+                if (request.requestId == request.control._renderRequestId && !request.token.IsCancellationRequested)
                 {
                     // Same fallback rule as for an empty native frame: managed rasterization with
                     // half a pixel in map units, unless the frame is native-only.
                     if (!request.frame.NativeRasterOnly)
                     {
-                        request.div.ScheduleManagedRasterize(
+                        request.control.ScheduleManagedRasterize(
                             request.frame,
                             request.viewport,
                             0.5 / Math.Max(request.scale, 1e-9),
@@ -263,9 +263,9 @@ namespace GdbSchemaParser
                     // native-exception:InvalidOperationException.
                     DiagnosticsLog.RuntimeHealth(
                         $"native-required frame threw: request={request.requestId}, error={ex.Message}");
-                    request.div.ClearRejectedNativePreviewFrame(request.viewW, request.viewH,
+                    request.control.ClearRejectedNativePreviewFrame(request.viewW, request.viewH,
                         request.scale, request.offsetX, request.offsetY);
-                    request.div.RecoverNativeRasterFailure(
+                    request.control.RecoverNativeRasterFailure(
                         request.frame,
                         $"native-exception:{ex.GetType().Name}");
                 }
@@ -877,8 +877,8 @@ namespace GdbSchemaParser
             /// Each state change re-runs both tests; completion is tested first, so it wins if both
             /// hold.
             /// </summary>
-            internal void OnRenderStateChanged(object a,
-                SpatialPreviewRenderStateChangedEventArgs b)
+            internal void OnRenderStateChanged(object sender,
+                SpatialPreviewRenderStateChangedEventArgs e)
             {
                 if (IsRenderComplete())
                 {
@@ -913,7 +913,7 @@ namespace GdbSchemaParser
             }
         }
 
-        private sealed partial class jb
+        private sealed partial class AutomaticPrebuildScheduleContext
         {
             public CancellationTokenSource cts;
             public GdbSpatialPreviewControl control;
@@ -922,7 +922,7 @@ namespace GdbSchemaParser
             public Func<Task> runPrebuild;
             public Action clearSchedule;
 
-            public jb()
+            public AutomaticPrebuildScheduleContext()
             {
             }
 
