@@ -958,8 +958,8 @@ public partial class GdbSpatialPreviewControl : UserControl
         /// </summary>
         public override int GetHashCode()
         {
-            return EqualityComparer<double>.Default.GetHashCode(dct) * -1521134295
-                + EqualityComparer<double>.Default.GetHashCode(dcu);
+            return EqualityComparer<double>.Default.GetHashCode(_x) * -1521134295
+                + EqualityComparer<double>.Default.GetHashCode(_y);
         }
 
         /// <summary>
@@ -975,8 +975,8 @@ public partial class GdbSpatialPreviewControl : UserControl
             // EqualityComparer<double>.Default uses double.Equals, which treats NaN as equal to
             // NaN, unlike the == operator. This keeps equal points hashing alike even when a
             // coordinate is NaN.
-            return EqualityComparer<double>.Default.Equals(dct, other.dct)
-                && EqualityComparer<double>.Default.Equals(dcu, other.dcu);
+            return EqualityComparer<double>.Default.Equals(_x, other._x)
+                && EqualityComparer<double>.Default.Equals(_y, other._y);
         }
 
         /// <summary>
@@ -1039,23 +1039,23 @@ public partial class GdbSpatialPreviewControl : UserControl
             /// </summary>
             public bool Equals(AutomaticPrebuildSmokeResult other)
             {
-                return EqualityComparer<bool>.Default.Equals(dbg, other.dbg)
-                    && EqualityComparer<string>.Default.Equals(dbh, other.dbh)
-                    && EqualityComparer<string>.Default.Equals(dbi, other.dbi)
-                    && EqualityComparer<long>.Default.Equals(dbj, other.dbj)
-                    && EqualityComparer<string>.Default.Equals(dbk, other.dbk)
-                    && EqualityComparer<string>.Default.Equals(dbl, other.dbl)
-                    && EqualityComparer<bool>.Default.Equals(dbm, other.dbm)
-                    && EqualityComparer<bool>.Default.Equals(dbn, other.dbn)
-                    && EqualityComparer<long>.Default.Equals(dbo, other.dbo)
-                    && EqualityComparer<int>.Default.Equals(dbp, other.dbp)
-                    && EqualityComparer<bool>.Default.Equals(dbq, other.dbq)
-                    && EqualityComparer<long>.Default.Equals(dbr, other.dbr)
-                    && EqualityComparer<long>.Default.Equals(dbs, other.dbs)
-                    && EqualityComparer<bool>.Default.Equals(dbt, other.dbt)
-                    && EqualityComparer<int>.Default.Equals(dbu, other.dbu)
-                    && EqualityComparer<int>.Default.Equals(dbv, other.dbv)
-                    && EqualityComparer<int>.Default.Equals(dbw, other.dbw);
+                return EqualityComparer<bool>.Default.Equals(_passed, other._passed)
+                    && EqualityComparer<string>.Default.Equals(_samplePath, other._samplePath)
+                    && EqualityComparer<string>.Default.Equals(_layerName, other._layerName)
+                    && EqualityComparer<long>.Default.Equals(_scaleDenominator, other._scaleDenominator)
+                    && EqualityComparer<string>.Default.Equals(_cacheRoot, other._cacheRoot)
+                    && EqualityComparer<string>.Default.Equals(_cachePath, other._cachePath)
+                    && EqualityComparer<bool>.Default.Equals(_cacheExistedBefore, other._cacheExistedBefore)
+                    && EqualityComparer<bool>.Default.Equals(_cacheExistsAfter, other._cacheExistsAfter)
+                    && EqualityComparer<long>.Default.Equals(_cacheBytes, other._cacheBytes)
+                    && EqualityComparer<int>.Default.Equals(_labelCount, other._labelCount)
+                    && EqualityComparer<bool>.Default.Equals(_automaticKeyBuilt, other._automaticKeyBuilt)
+                    && EqualityComparer<long>.Default.Equals(_waitMilliseconds, other._waitMilliseconds)
+                    && EqualityComparer<long>.Default.Equals(_waitTargetMilliseconds, other._waitTargetMilliseconds)
+                    && EqualityComparer<bool>.Default.Equals(_inFlightCleared, other._inFlightCleared)
+                    && EqualityComparer<int>.Default.Equals(_dataAnnotationCount, other._dataAnnotationCount)
+                    && EqualityComparer<int>.Default.Equals(_hitDataAnnotationCount, other._hitDataAnnotationCount)
+                    && EqualityComparer<int>.Default.Equals(_selectedOidCount, other._selectedOidCount);
             }
 
             /// <summary>
@@ -1116,18 +1116,18 @@ public partial class GdbSpatialPreviewControl : UserControl
         {
             // Fetched once and reused for all three snapshot comparisons.
             var snapshotComparer = EqualityComparer<AnnotationDisplayCacheDebugSnapshot>.Default;
-            return csb == other.csb
-                && snapshotComparer.Equals(csc, other.csc)
-                && snapshotComparer.Equals(csd, other.csd)
-                && snapshotComparer.Equals(cse, other.cse)
-                && csf == other.csf
-                && csg == other.csg
-                && csh == other.csh
-                && csi == other.csi
-                && csj == other.csj
-                && csk == other.csk
-                && csl == other.csl
-                && csm == other.csm;
+            return _passed == other._passed
+                && snapshotComparer.Equals(_before, other._before)
+                && snapshotComparer.Equals(_afterFirst, other._afterFirst)
+                && snapshotComparer.Equals(_afterSecond, other._afterSecond)
+                && _displayZoomResult == other._displayZoomResult
+                && _displayZoomSelectionChangedDelta == other._displayZoomSelectionChangedDelta
+                && _displayZoomSelectedOidCount == other._displayZoomSelectedOidCount
+                && _factZoomResult == other._factZoomResult
+                && _factZoomSelectionChangedDelta == other._factZoomSelectionChangedDelta
+                && _lastSelectionOidCount == other._lastSelectionOidCount
+                && _selectedContainsFactOid == other._selectedContainsFactOid
+                && _selectedContainsDisplayOid == other._selectedContainsDisplayOid;
         }
 
         /// <summary>
