@@ -2,7 +2,7 @@
  * Supports the symbology dialog's layer panel and its property editors. The row controls keep the
  * add, delete, duplicate and move buttons in step with the selected list item, and they cap a
  * symbol at 16 layers. Small context classes each hold a layer, a row or a picker's delegates, and
- * they expose handlers as methods, so UI events and editor builders route back to the row's gq
+ * they expose handlers as methods, so UI events and editor builders route back to the row's
  * methods. ColorPickerContext keeps an RGBA label and a swatch matched to getter and setter
  * delegates. NumericInputSync keeps a slider and a text box at one rounded, clamped value, and it
  * guards against feedback with its syncing flag.
@@ -62,9 +62,9 @@ internal sealed partial class SymbologyDialogV2 : Window
 
         internal void OnAddClicked(object sender, RoutedEventArgs e)
         {
-            // The menu lists whatever types gqh returns; an empty list or a full symbol makes the
+            // The menu lists whatever types AvailableLayerTypes returns; an empty list or a full symbol makes the
             // click do nothing.
-            IReadOnlyList<string> types = gqh();
+            IReadOnlyList<string> types = AvailableLayerTypes();
             if (types.Count == 0 || symbol.Layers.Count >= 16)
             {
                 return;
@@ -80,7 +80,7 @@ internal sealed partial class SymbologyDialogV2 : Window
 
             foreach (string type in types)
             {
-                // Each item gets its own context holding its type name, so a click passes to gqk
+                // Each item gets its own context holding its type name, so a click passes to AddLayer
                 // the type that item was built for.
                 var context = new AddLayerMenuContext { row = this, name = type };
                 var item = new MenuItem
@@ -97,23 +97,23 @@ internal sealed partial class SymbologyDialogV2 : Window
 
         internal void OnDeleteClicked(object sender, RoutedEventArgs e)
         {
-            gqm();
+            DeleteSelected();
         }
 
         internal void OnDuplicateClicked(object sender, RoutedEventArgs e)
         {
-            gqn();
+            DuplicateSelected();
         }
 
         internal void OnUpClicked(object sender, RoutedEventArgs e)
         {
-            // Up and down share gqo and differ only in the sign of the step, -1 or 1.
-            gqo(-1);
+            // Up and down share MoveSelected and differ only in the sign of the step, -1 or 1.
+            MoveSelected(-1);
         }
 
         internal void OnDownClicked(object sender, RoutedEventArgs e)
         {
-            gqo(1);
+            MoveSelected(1);
         }
     }
 
@@ -131,12 +131,12 @@ internal sealed partial class SymbologyDialogV2 : Window
         public Action? layerAction;
 
         /// <summary>
-        /// Only the layer id is passed on, so gqi works from the id rather than from the layer
+        /// Only the layer id is passed on, so RefreshLayerRow works from the id rather than from the layer
         /// object.
         /// </summary>
         internal void NotifyLayerChanged()
         {
-            row.gqi(layer.LayerId);
+            row.RefreshLayerRow(layer.LayerId);
         }
 
         /// <summary>
@@ -144,22 +144,22 @@ internal sealed partial class SymbologyDialogV2 : Window
         /// </summary>
         internal void ChangeMappedLayerType(string type)
         {
-            row.gql(layer, type);
+            row.ChangeFillType(layer, type);
         }
 
         internal void HandleMappedLayerAction()
         {
-            row.gqj(layer.LayerId);
+            row.RefreshLayerEditor(layer.LayerId);
         }
 
         internal void ChangeLayerType(string type)
         {
-            row.gql(layer, type);
+            row.ChangeFillType(layer, type);
         }
 
         internal void HandleLayerAction()
         {
-            row.gqj(layer.LayerId);
+            row.RefreshLayerEditor(layer.LayerId);
         }
     }
 
@@ -174,25 +174,25 @@ internal sealed partial class SymbologyDialogV2 : Window
 
         internal FrameworkElement CreateMappedFillEditor()
         {
-            SymbologyDialogV2 dialog = context.row.gqf;
+            SymbologyDialogV2 dialog = context.row.owner;
             SymbolLayerDefinition layer = context.layer;
             IReadOnlyList<string> colors = context.row.mappedColors();
             Action changed = layerChanged;
             // ??= stores the delegate on the shared context the first time, so rebuilding the
             // mapped editor hands out the same instances. The unmapped slots are filled
             // separately.
-            Action<string> typeChanged = context.mappedTypeChanged ??= type => context.row.gql(context.layer, type);
-            Action layerAction = context.mappedLayerAction ??= () => context.row.gqj(context.layer.LayerId);
+            Action<string> typeChanged = context.mappedTypeChanged ??= type => context.row.ChangeFillType(context.layer, type);
+            Action layerAction = context.mappedLayerAction ??= () => context.row.RefreshLayerEditor(context.layer.LayerId);
             return dialog.MappedFillLayerEditor(layer, colors, changed, typeChanged, layerAction);
         }
 
         internal FrameworkElement CreateFillEditor()
         {
-            SymbologyDialogV2 dialog = context.row.gqf;
+            SymbologyDialogV2 dialog = context.row.owner;
             SymbolLayerDefinition layer = context.layer;
             Action changed = layerChanged;
-            Action<string> typeChanged = context.typeChanged ??= type => context.row.gql(context.layer, type);
-            Action layerAction = context.layerAction ??= () => context.row.gqj(context.layer.LayerId);
+            Action<string> typeChanged = context.typeChanged ??= type => context.row.ChangeFillType(context.layer, type);
+            Action layerAction = context.layerAction ??= () => context.row.RefreshLayerEditor(context.layer.LayerId);
             return dialog.FillLayerEditor(layer, changed, typeChanged, layerAction);
         }
     }
@@ -212,22 +212,22 @@ internal sealed partial class SymbologyDialogV2 : Window
         internal FrameworkElement CreateMappedStrokeEditor()
         {
             // The mapped editors also read the row's mapped colour list fresh on each build.
-            return fillContext.context.row.gqf.MappedStrokeLayerEditor(mappedStroke, fillContext.context.row.mappedColors(), fillContext.layerChanged);
+            return fillContext.context.row.owner.MappedStrokeLayerEditor(mappedStroke, fillContext.context.row.mappedColors(), fillContext.layerChanged);
         }
 
         internal FrameworkElement CreateMappedMarkerEditor()
         {
-            return fillContext.context.row.gqf.MappedMarkerLayerEditor(mappedMarker, fillContext.context.row.mappedColors(), fillContext.layerChanged);
+            return fillContext.context.row.owner.MappedMarkerLayerEditor(mappedMarker, fillContext.context.row.mappedColors(), fillContext.layerChanged);
         }
 
         internal FrameworkElement CreateStrokeEditor()
         {
-            return fillContext.context.row.gqf.StrokeLayerEditor(stroke, fillContext.layerChanged);
+            return fillContext.context.row.owner.StrokeLayerEditor(stroke, fillContext.layerChanged);
         }
 
         internal FrameworkElement CreateMarkerEditor()
         {
-            return fillContext.context.row.gqf.MarkerLayerEditor(marker, fillContext.layerChanged);
+            return fillContext.context.row.owner.MarkerLayerEditor(marker, fillContext.layerChanged);
         }
     }
 
@@ -248,7 +248,7 @@ internal sealed partial class SymbologyDialogV2 : Window
 
         internal void Reselect()
         {
-            row.gqi(layerId);
+            row.RefreshLayerRow(layerId);
         }
     }
 
@@ -277,7 +277,7 @@ internal sealed partial class SymbologyDialogV2 : Window
         /// </summary>
         internal void Reselect()
         {
-            keyFilter.row.gqi(entry.Layer.LayerId);
+            keyFilter.row.RefreshLayerRow(entry.Layer.LayerId);
         }
     }
 
@@ -288,7 +288,7 @@ internal sealed partial class SymbologyDialogV2 : Window
 
         internal void OnClick(object sender, RoutedEventArgs e)
         {
-            row.gqk(name);
+            row.AddLayer(name);
         }
     }
 
