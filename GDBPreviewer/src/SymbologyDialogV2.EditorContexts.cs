@@ -62,8 +62,8 @@ internal sealed partial class SymbologyDialogV2 : Window
 
         internal void OnAddClicked(object sender, RoutedEventArgs e)
         {
-            // The menu lists whatever types AvailableLayerTypes returns; an empty list or a full symbol makes the
-            // click do nothing.
+            // The menu lists whatever types AvailableLayerTypes returns; an empty list or a full
+            // symbol makes the click do nothing.
             IReadOnlyList<string> types = AvailableLayerTypes();
             if (types.Count == 0 || symbol.Layers.Count >= 16)
             {
@@ -80,8 +80,8 @@ internal sealed partial class SymbologyDialogV2 : Window
 
             foreach (string type in types)
             {
-                // Each item gets its own context holding its type name, so a click passes to AddLayer
-                // the type that item was built for.
+                // Each item gets its own context holding its type name, so a click passes to
+                // AddLayer the type that item was built for.
                 var context = new AddLayerMenuContext { row = this, name = type };
                 var item = new MenuItem
                 {
@@ -131,8 +131,8 @@ internal sealed partial class SymbologyDialogV2 : Window
         public Action? layerAction;
 
         /// <summary>
-        /// Only the layer id is passed on, so RefreshLayerRow works from the id rather than from the layer
-        /// object.
+        /// Only the layer id is passed on, so RefreshLayerRow works from the id rather than from
+        /// the layer object.
         /// </summary>
         internal void NotifyLayerChanged()
         {
