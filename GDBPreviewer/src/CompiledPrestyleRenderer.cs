@@ -145,12 +145,7 @@ internal sealed class CompiledPrestyleRenderer
 
         // Values outside the range are clamped to the ramp ends; with Minimum 0 and Maximum 100, a
         // value of 25 gives t = 0.25.
-        double t = Math.Clamp((value - renderer.Minimum) / (renderer.Maximum - renderer.Minimum), 0, 1);
-        if (double.IsNaN(t))
-        {
-            t = 0;
-        }
-
+        double t = RangePosition(value, renderer.Minimum, renderer.Maximum);
         SymbolDefinition symbol = renderer.BaseSymbol.Clone();
         string color = InterpolateRamp(renderer.Colors, t);
         ApplyPrimaryColor(symbol, color);
@@ -176,12 +171,7 @@ internal sealed class CompiledPrestyleRenderer
             value /= normalization;
         }
 
-        double t = Math.Clamp((value - renderer.MinimumValue) / (renderer.MaximumValue - renderer.MinimumValue), 0, 1);
-        if (double.IsNaN(t))
-        {
-            t = 0;
-        }
-
+        double t = RangePosition(value, renderer.MinimumValue, renderer.MaximumValue);
         // The square root makes symbol area, not diameter, grow with the value: sizes 4 to 20 with
         // t = 0.25 give 4 + 16 × 0.5 = 12.
         double size = renderer.MinimumSize + (renderer.MaximumSize - renderer.MinimumSize) * Math.Sqrt(t);
@@ -199,6 +189,16 @@ internal sealed class CompiledPrestyleRenderer
         }
 
         return Symbol(symbol, value.ToString("G6", CultureInfo.InvariantCulture));
+    }
+
+    /// <summary>
+    /// Where the value lies between minimum and maximum, clamped to 0..1; a value that parsed as
+    /// NaN counts as the minimum.
+    /// </summary>
+    private static double RangePosition(double value, double minimum, double maximum)
+    {
+        double t = Math.Clamp((value - minimum) / (maximum - minimum), 0, 1);
+        return double.IsNaN(t) ? 0 : t;
     }
 
     /// <summary>
