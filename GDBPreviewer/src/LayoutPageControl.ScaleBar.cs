@@ -641,19 +641,20 @@ public sealed partial class LayoutPageControl : System.Windows.Controls.UserCont
                 ? scaleBar.SegmentValue
                 : configuredLengthMm * denominator / 1000d / divisions;
         var totalGroundMeters = segmentGroundMeters * divisions;
-        // PhysicalLength keeps the configured length. Other modes draw the length the ground
-        // distance needs at this scale, at least 0.1 mm, so 4 segments of 500 m at 1:25,000 give
-        // 80 mm; when that exceeds the configured length, the segment value is rounded down to fit.
-        var renderedLengthMm = string.Equals(scaleBar.SizingMode, "PhysicalLength", StringComparison.Ordinal)
-            ? configuredLengthMm
-            : Math.Clamp(totalGroundMeters * 1000d / denominator, 0.1, configuredLengthMm);
-        if (!string.Equals(scaleBar.SizingMode, "PhysicalLength", StringComparison.Ordinal)
-            && totalGroundMeters * 1000d / denominator > configuredLengthMm)
+        var physicalLength = string.Equals(scaleBar.SizingMode, "PhysicalLength", StringComparison.Ordinal);
+        // A ground distance that needs more than the configured length at this scale has its
+        // segment value rounded down to fit.
+        if (!physicalLength && totalGroundMeters * 1000d / denominator > configuredLengthMm)
         {
             segmentGroundMeters = NiceScaleValueFloor(configuredLengthMm * denominator / 1000d / divisions);
             totalGroundMeters = segmentGroundMeters * divisions;
-            renderedLengthMm = Math.Clamp(totalGroundMeters * 1000d / denominator, 0.1, configuredLengthMm);
         }
+        // PhysicalLength keeps the configured length. Other modes draw the length the ground
+        // distance needs at this scale, clamped between 0.1 mm and the configured length, so 4
+        // segments of 500 m at 1:25,000 give 80 mm.
+        var renderedLengthMm = physicalLength
+            ? configuredLengthMm
+            : Math.Clamp(totalGroundMeters * 1000d / denominator, 0.1, configuredLengthMm);
         // The label is "km" only when the resolved unit is exactly 1000 m, and "m" otherwise;
         // decimals are clamped to 0–6.
         var unitMeters = ResolveScaleUnitMeters(scaleBar.Unit, totalGroundMeters);
