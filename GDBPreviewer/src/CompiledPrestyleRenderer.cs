@@ -383,11 +383,12 @@ internal sealed class CompiledPrestyleRenderer
     }
 
     /// <summary>
-    /// Invariant culture is tried first, with the current culture as fallback; null never parses.
+    /// Invariant culture is tried first, without group separators, so a decimal comma such as
+    /// "12,5" falls to the current culture rather than reading as 125; null never parses.
     /// </summary>
     private static bool TryNumber(string? value, out double number)
     {
-        return double.TryParse(value, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out number)
+        return double.TryParse(value, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out number)
                || double.TryParse(value, NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowThousands | NumberStyles.AllowExponent, CultureInfo.CurrentCulture, out number);
     }
 

@@ -1,9 +1,9 @@
 /*
  * Gives one process exclusive write ownership of a geodatabase directory by holding a lock file
- * inside it open with no sharing until disposed. The constructor creates the file, writes the
- * holder's process, user, machine and time as JSON, and keeps the stream open. A second open fails
- * with IOException, which becomes GdbConcurrentAccessException with the holder details read back
- * from the file. Dispose closes the stream and deletes the file, so the lock belongs in a using
+ * inside it open until disposed, on Windows shared for reading only. The constructor creates the
+ * file, writes the holder's process, user, machine and time as JSON, and keeps the stream open. A
+ * second open fails with IOException, which becomes GdbConcurrentAccessException with the holder
+ * details read back from the file. Dispose closes the stream and deletes the file, so the lock belongs in a using
  * block around the write.
  */
 using System.IO;
@@ -38,8 +38,9 @@ internal sealed class GdbWriteLock : IDisposable
             };
             string json = JsonSerializer.Serialize(info, new JsonSerializerOptions { WriteIndented = true });
             // FileMode.Create overwrites a lock file that no process holds open, so only a live
-            // holder blocks; FileShare.None is what makes a second open fail.
-            _lockStream = new FileStream(_lockPath, FileMode.Create, FileAccess.ReadWrite, FileShare.None);
+            // holder blocks; on Windows FileShare.Read is what makes a second open for writing fail
+            // while ReadLockInfo can still read the holder's details.
+            _lockStream = new FileStream(_lockPath, FileMode.Create, FileAccess.ReadWrite, OperatingSystem.IsWindows() ? FileShare.Read : FileShare.None);
             byte[] bytes = System.Text.Encoding.UTF8.GetBytes(json);
             _lockStream.Write(bytes, 0, bytes.Length);
             _lockStream.Flush();
@@ -65,7 +66,8 @@ internal sealed class GdbWriteLock : IDisposable
         try
         {
             if (!File.Exists(lockPath)) return "(锁文件已消失，可能是瞬时冲突，请重试)";
-            string json = File.ReadAllText(lockPath, System.Text.Encoding.UTF8);
+            using var stream = new FileStream(lockPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            string json = new StreamReader(stream, System.Text.Encoding.UTF8).ReadToEnd();
             var info = JsonSerializer.Deserialize<LockInfo>(json);
             if (info == null) return "(锁文件格式异常)";
             return $"  程序：{info.ProcessName} (PID {info.ProcessId})\n" +
@@ -80,7 +82,7 @@ internal sealed class GdbWriteLock : IDisposable
 
     /// <summary>
     /// A second call returns at once. The stream is closed before the delete because the file can't
-    /// be removed while this process holds it with FileShare.None, and errors from either step are
+    /// be removed while this process holds it open, and errors from either step are
     /// ignored.
     /// </summary>
     public void Dispose()

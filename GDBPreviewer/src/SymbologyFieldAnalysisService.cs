@@ -411,9 +411,10 @@ internal sealed class SymbologyFieldAnalysisService : ISymbologyFieldAnalysisSer
     private static bool TryNumber(string? text, out double value)
     {
         const NumberStyles styles = NumberStyles.Float | NumberStyles.AllowThousands | NumberStyles.AllowLeadingSign;
-        // Tries invariant culture first and falls back to the current culture. Text such as
-        // "1,234.5" therefore parses the same way under any current culture.
-        return double.TryParse(text, styles, CultureInfo.InvariantCulture, out value)
+        // Tries invariant culture first, without group separators, and falls back to the current
+        // culture. A decimal comma such as "12,5" is therefore read by the current culture, as the
+        // renderer reads it, rather than as 125.
+        return double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)
             || double.TryParse(text, styles, CultureInfo.CurrentCulture, out value);
     }
 

@@ -1,10 +1,10 @@
 /*
- * Takes an exclusive lock on a geodatabase folder by creating a lock file inside it with no
- * sharing. The file holds JSON naming the holding process, user, machine and UTC time, and the
- * handle stays open until disposal. A second opener fails with an IOException, which the
- * constructor turns into GdbConcurrentAccessException with whatever holder details ReadLockInfo
- * can recover. Dispose closes the handle first and then deletes the file, so the lock lasts
- * exactly as long as the instance lives.
+ * Takes an exclusive lock on a geodatabase folder by creating a lock file inside it that others
+ * may only read (on Windows) or not open at all. The file holds JSON naming the holding process,
+ * user, machine and UTC time, and the handle stays open until disposal. A second opener fails
+ * with an IOException, which the constructor turns into GdbConcurrentAccessException with whatever
+ * holder details ReadLockInfo can recover. Dispose closes the handle first and then deletes the
+ * file, so the lock lasts exactly as long as the instance lives.
  */
 #nullable enable
 using System;
@@ -58,13 +58,15 @@ internal sealed class GdbWriteLock : IDisposable
             string json = JsonSerializer.Serialize(info, new JsonSerializerOptions { WriteIndented = true });
 
             // FileMode.Create truncates a leftover file that no one holds open, so a file left
-            // behind by a process that has exited does not block. FileShare.None makes any
-            // concurrent open, even from this same process, throw IOException.
+            // behind by a process that has exited does not block. On Windows FileShare.Read makes
+            // any concurrent open for writing, even from this same process, throw IOException,
+            // while ReadLockInfo can still read the holder's details. Elsewhere .NET maps every
+            // share mode but None to a shared advisory lock, so only None keeps a second writer out.
             _lockStream = new FileStream(
                 _lockPath,
                 FileMode.Create,
                 FileAccess.ReadWrite,
-                FileShare.None);
+                OperatingSystem.IsWindows() ? FileShare.Read : FileShare.None);
 
             byte[] content = Encoding.UTF8.GetBytes(json);
             _lockStream.Write(content, 0, content.Length);
@@ -94,7 +96,9 @@ internal sealed class GdbWriteLock : IDisposable
                 return "(锁文件已消失，可能是瞬时冲突，请重试)";
             }
 
-            string json = File.ReadAllText(lockPath, Encoding.UTF8);
+            // The holder keeps the file open for writing, so the read must share write access.
+            using var stream = new FileStream(lockPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            string json = new StreamReader(stream, Encoding.UTF8).ReadToEnd();
             var info = JsonSerializer.Deserialize<LockInfo>(json);
             if (info is null)
             {

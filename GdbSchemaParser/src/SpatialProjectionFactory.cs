@@ -105,8 +105,9 @@ internal static class SpatialProjectionFactory
             return false;
 
         var text = spatialRefName.ToLowerInvariant();
-        // Projected keywords act as a veto. A name like "Xian_1980_3_Degree_GK_Zone_39" describes
-        // a projected grid even though it may mention a geographic datum.
+        // Projected keywords act as a veto. A name like "Xian_1980_3_Degree_GK_Zone_39" or
+        // "WGS_1984_UTM_Zone_50N" describes a projected grid even though it mentions a geographic
+        // datum.
         if (LooksLikeProjected(text))
             return false;
 
@@ -137,13 +138,14 @@ internal static class SpatialProjectionFactory
             || text.Contains("gk_cm")
             || text.Contains("transverse_mercator")
             || text.Contains("transverse mercator")
+            || text.Contains("utm")
             || text.Contains("albers")
             || text.Contains("lambert");
 
     /// <summary>
-    /// Only names mentioning CGCS, China Geodetic Coordinate System 2000, WGS or an EPSG code are
-    /// parsed. Any other name returns false and leaves projection null, so the caller falls back to
-    /// the identity projection.
+    /// Only names mentioning CGCS, China Geodetic Coordinate System 2000, WGS, Xian 1980, Beijing
+    /// 1954 or an EPSG code are parsed. Any other name returns false and leaves projection null, so
+    /// the caller falls back to the identity projection.
     /// </summary>
     private static bool TryCreateProjectedToWebMercator(string sourceName, double minX, double minY, double maxX, double maxY, out ISpatialProjection? projection)
     {
@@ -153,6 +155,8 @@ internal static class SpatialProjectionFactory
         var isChineseOrWgsLike = text.Contains("cgcs")
             || text.Contains("china geodetic coordinate system 2000")
             || text.Contains("wgs")
+            || text.Contains("xian")
+            || text.Contains("beijing")
             || text.Contains("epsg:");
 
         if (!isChineseOrWgsLike)

@@ -189,6 +189,18 @@ public sealed class SymbologyTests : IDisposable
         });
         Assert.Equal("high", classes.Evaluate(Values(("v", "10"))).Label);
         Assert.False(classes.Evaluate(Values(("v", "20"))).Visible);
+        // Text written with a decimal comma is read by the current culture, not as a grouped 125.
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal("high", classes.Evaluate(Values(("v", "12,5"))).Label);
+            Assert.Equal("low", classes.Evaluate(Values(("v", "1.5"))).Label);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
 
         PrestyleDocument Dictionary(DictionaryMatchMode mode) => new()
         {
