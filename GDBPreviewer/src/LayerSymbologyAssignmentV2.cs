@@ -203,9 +203,11 @@ internal sealed class SymbologyAssignmentStoreV2
         if (backup.Assignment != null)
         {
             var recovered = backup.Assignment;
-            // The primary file is rebuilt from the recovered backup. The detail falls back to the
-            // primary's failure message so the reason for recovery is kept.
-            AtomicFileWriter.Write(path, SymbologyAssignmentSerializer.Serialize(recovered), backupCurrent: false);
+            // A damaged primary file is rebuilt from the recovered backup; an incompatible one, such
+            // as a newer assignment saved with another geometry, is kept. The detail falls back to
+            // the primary's failure message so the reason for recovery is kept.
+            if (!primary.Incompatible)
+                AtomicFileWriter.Write(path, SymbologyAssignmentSerializer.Serialize(recovered), backupCurrent: false);
             Remember(cacheKey, recovered);
             return new SymbologyAssignmentLoadResult(
                 backup.WasMigrated

@@ -83,13 +83,15 @@ public sealed partial class LayoutPageControl
             return;
         }
         // Only the title font-size box is handled here. The value is clamped to 8..96, so 120
-        // becomes 96, and it is written to the V1 document and the visible title. Other senders,
-        // and text that fails to parse, still refresh the inspector and save.
+        // becomes 96, and it is written to the V1 document, the V2 title element that the V1 copy
+        // is rebuilt from, and the visible title. Other senders, and text that fails to parse,
+        // still refresh the inspector and save.
         if (ReferenceEquals(sender, TitleFontSizeTextBox) &&
             CanMutateElement("title") &&
             TryParseNumber(TitleFontSizeTextBox.Text, out var fontSize))
         {
             _document.TitleFontSize = Math.Clamp(fontSize, 8, 96);
+            if (FindV2Element("title")?.Text is { } titleText) titleText.FontSizePt = _document.TitleFontSize * 72 / 96;
             LayoutTitleText.FontSize = _document.TitleFontSize;
         }
         RefreshElementProperties();

@@ -765,12 +765,13 @@ internal sealed class NativeDataSourceSession : IDataSourceSession
         cancellationToken.ThrowIfCancellationRequested();
         stopwatch.Stop();
         var hasPrevious = pageIndex > 0;
-        // Compares the end of this page with the layer's feature count. With 120 features and
-        // pageSize 50, page 1 ends at 100 < 120 so hasNext is true, while page 2 ends at 150 so it
-        // is false. A negative count is treated as 0.
-        var hasNext = (long)(pageIndex + 1) * pageSize < Math.Max(0L, layer.FeatureCount);
+        // Compares the end of this page with the FID list's length, or else the layer's feature
+        // count. With 120 features and pageSize 50, page 1 ends at 100 < 120 so hasNext is true,
+        // while page 2 ends at 150 so it is false. A negative count is treated as 0.
+        var total = request.FeatureIds is { Count: > 0 } ? request.FeatureIds.Count : Math.Max(0L, layer.FeatureCount);
+        var hasNext = (long)(pageIndex + 1) * pageSize < total;
         return new AttributePageResult(request with { PageIndex = pageIndex, PageSize = pageSize }, rows,
-            Math.Max(0L, layer.FeatureCount), hasPrevious, hasNext, stopwatch.ElapsedMilliseconds, issues);
+            total, hasPrevious, hasNext, stopwatch.ElapsedMilliseconds, issues);
     }
 
     /// <summary>

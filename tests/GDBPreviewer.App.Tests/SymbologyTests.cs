@@ -245,11 +245,11 @@ public sealed class SymbologyTests : IDisposable
     public void Layer_assignments_round_trip_and_recover_from_their_backup()
     {
         var store = new SymbologyAssignmentStoreV2(_root);
-        LayerSymbologyAssignmentV2 Assignment(string color)
+        LayerSymbologyAssignmentV2 Assignment(string color, SymbolGeometryKind geometry = SymbolGeometryKind.Point)
         {
-            PrestyleDocument document = Clone(Documents()[0]);
+            var document = new PrestyleDocument { Geometry = geometry, Renderer = new SingleSymbolRendererDefinition { Symbol = SymbolDefinition.CreateDefault(geometry) } };
             ((SingleSymbolRendererDefinition)document.Renderer).Symbol.ApplyPrimaryColor(color);
-            return new LayerSymbologyAssignmentV2 { LayerIdentity = "layer|1", LayerName = "roads", Geometry = SymbolGeometryKind.Point, Renderer = document.Renderer };
+            return new LayerSymbologyAssignmentV2 { LayerIdentity = "layer|1", LayerName = "roads", Geometry = geometry, Renderer = document.Renderer };
         }
 
         LayerSymbologyAssignmentV2 first = store.Save(Assignment("#2F80ED"));
@@ -266,6 +266,12 @@ public sealed class SymbologyTests : IDisposable
         // Asked for another geometry, the stored point assignment is incompatible.
         Assert.Equal(SymbologyAssignmentLoadStatus.Incompatible,
             new SymbologyAssignmentStoreV2(_root).Load("layer|1", SymbolGeometryKind.Line).Status);
+
+        // A newer assignment saved with another geometry is not overwritten by recovering the older backup.
+        LayerSymbologyAssignmentV2 line = store.Save(Assignment("#27AE60", SymbolGeometryKind.Line));
+        Assert.Equal(SymbologyAssignmentLoadStatus.Recovered, new SymbologyAssignmentStoreV2(_root).Load("layer|1", SymbolGeometryKind.Point).Status);
+        Assert.Equal(line.RendererFingerprint(),
+            new SymbologyAssignmentStoreV2(_root).Load("layer|1", SymbolGeometryKind.Line).Assignment?.RendererFingerprint());
     }
 
     [Fact]

@@ -114,6 +114,9 @@ public sealed class GdbEditNativeTests : IDisposable
         var page = s.ReadAttributePage(new AttributePageRequest(pts, 1, 2, 2));
         Assert.Equal((3L, true, false), (page.TotalFeatureCount, page.HasPreviousPage, page.HasNextPage));
         Assert.Equal(new[] { "c", "3" }, Assert.Single(page.Rows).Values);
+        // A page over an explicit FID list counts that list, not the layer.
+        var listed = s.ReadAttributePage(new AttributePageRequest(pts, 0, 1, 2, null, new long[] { 3 }));
+        Assert.Equal((1L, false), (listed.TotalFeatureCount, listed.HasNextPage));
 
         using var shp = Kernel.Open(_shp);
         Assert.Equal(new long[] { 0, 1, 2 }, shp.ReadFeatures(0, 3, false, 0).Select(row => row.Fid));
