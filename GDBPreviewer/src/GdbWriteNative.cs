@@ -3,8 +3,8 @@
  * inside it open until disposed, on Windows shared for reading only. The constructor creates the
  * file, writes the holder's process, user, machine and time as JSON, and keeps the stream open. A
  * second open fails with IOException, which becomes GdbConcurrentAccessException with the holder
- * details read back from the file. Dispose closes the stream and deletes the file, so the lock belongs in a using
- * block around the write.
+ * details read back from the file. Dispose closes the stream and deletes the file, so the lock
+ * belongs in a using block around the write.
  */
 using System.IO;
 using System.Text.Json;

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using GDBPreviewer.Abstractions;
@@ -190,8 +191,8 @@ public sealed class SymbologyTests : IDisposable
         Assert.Equal("high", classes.Evaluate(Values(("v", "10"))).Label);
         Assert.False(classes.Evaluate(Values(("v", "20"))).Visible);
         // Text written with a decimal comma is read by the current culture, not as a grouped 125.
-        var culture = System.Globalization.CultureInfo.CurrentCulture;
-        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+        var previous = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = CultureInfo.GetCultureInfo("de-DE");
         try
         {
             Assert.Equal("high", classes.Evaluate(Values(("v", "12,5"))).Label);
@@ -199,7 +200,7 @@ public sealed class SymbologyTests : IDisposable
         }
         finally
         {
-            System.Globalization.CultureInfo.CurrentCulture = culture;
+            CultureInfo.CurrentCulture = previous;
         }
 
         PrestyleDocument Dictionary(DictionaryMatchMode mode) => new()
@@ -247,9 +248,9 @@ public sealed class SymbologyTests : IDisposable
         var store = new SymbologyAssignmentStoreV2(_root);
         LayerSymbologyAssignmentV2 Assignment(string color, SymbolGeometryKind geometry = SymbolGeometryKind.Point)
         {
-            var document = new PrestyleDocument { Geometry = geometry, Renderer = new SingleSymbolRendererDefinition { Symbol = SymbolDefinition.CreateDefault(geometry) } };
-            ((SingleSymbolRendererDefinition)document.Renderer).Symbol.ApplyPrimaryColor(color);
-            return new LayerSymbologyAssignmentV2 { LayerIdentity = "layer|1", LayerName = "roads", Geometry = geometry, Renderer = document.Renderer };
+            SymbolDefinition symbol = SymbolDefinition.CreateDefault(geometry);
+            symbol.ApplyPrimaryColor(color);
+            return new LayerSymbologyAssignmentV2 { LayerIdentity = "layer|1", LayerName = "roads", Geometry = geometry, Renderer = new SingleSymbolRendererDefinition { Symbol = symbol } };
         }
 
         LayerSymbologyAssignmentV2 first = store.Save(Assignment("#2F80ED"));
